@@ -1,0 +1,20 @@
+namespace GoldBox.Data.Por.Dosbox;
+
+/// <summary>
+/// Compare only ever sets Match or Diverged.
+/// </summary>
+public enum CaptureOutcome
+{
+    Match = 0,
+    Diverged = 1,
+    NoVmSteps = 2,
+}
+
+/// <summary>
+/// SaveA is zero, so a default party selects SaveA.
+/// </summary>
+public enum CaptureParty
+{
+    SaveA = 0,
+    SaveB = 1,
+}

@@ -1,0 +1,592 @@
+using GoldBox.Core.Abstractions;
+
+namespace GoldBox.Data.Por;
+
+/// <summary>
+/// POR text/image catalogue. The overlay is one contiguous array in file order —
+/// these are exactly gold-box-companion's <c>por-overlay.ts</c> targets, so the
+/// TS Body offsets are reproduced byte-for-byte. A blob is a one-byte length in
+/// the emitted data plus the length prefix (credits and the level-up preamble
+/// read back the same way). See program-text-catalogue spec §"Per-program catalogues".
+/// </summary>
+public static class PorTextCatalog
+{
+    /// <summary>POR_OVERLAY_SIZE of por-1.3; the overlay is built as exactly this size.</summary>
+    public const int V13OverlaySize = 206105;
+
+    /// <summary>
+    /// Holds the POR 1.3 catalogue once it has been built. It stays null until the first read of
+    /// Por13, and every later read returns this same instance.
+    /// </summary>
+    private static ProgramTextCatalog? _por13;
+
+    /// <summary>
+    /// The catalogue is built lazily, on first access, rather than in a field initializer. Static
+    /// field initializers run in the order they appear in the file. _por13 sits above Overlay and
+    /// Image, so an eager initializer here would pass both dictionaries as null. Deferring the
+    /// build to the first property read guarantees the type initializer has already filled both
+    /// tables. V13OverlaySize is the size the overlay is built to, so every offset in Overlay is
+    /// meant to fall below 206105.
+    /// </summary>
+    public static ProgramTextCatalog Por13 => _por13 ??= new ProgramTextCatalog(
+        "por-1.3", V13OverlaySize, Overlay, Image);
+
+    /// <summary>
+    /// String-blob decode for the image: null when absent or not a clean POR string
+    /// (POR levels run past text -> junk, so junk reads as null rather than
+    /// mojibake; mirrors the TS readImageString guard).
+    /// </summary>
+    public static string? ImageString(byte[] image, int offset)
+    {
+        // Each blob is a length byte at offset followed by that many text bytes. A negative
+        // offset, or one at or past the end, has no room even for the length byte, so it yields
+        // null rather than an index exception. offset == image.Length is rejected as well, because
+        // image[offset] would then be one past the last element.
+        if (offset < 0 || offset >= image.Length) return null;
+        // The prefix is a single unsigned byte, so a blob carries 0 to 255 text bytes and spans at
+        // most 256 bytes including the prefix.
+        int length = image[offset];
+        // A zero length is treated as "absent" rather than as an empty string, so callers see
+        // null, never "", for such a slot. The second test requires the whole text to lie inside
+        // the image: the last text byte is at offset + length, so offset + 1 + length may equal
+        // image.Length but not exceed it. For example, with a 100-byte image and offset 95, length
+        // 4 ends at 95 + 1 + 4 = 100 and is accepted (bytes 96 to 99). Length 5 gives 101 and
+        // returns null.
+        if (length == 0 || offset + 1 + length > image.Length) return null;
+        // The span starts after the prefix byte, so the length byte itself is never part of the
+        // decoded text.
+        var span = image.AsSpan(offset + 1, length);
+        // This is the junk filter. IndexOfAnyExceptInRange returns the index of the first byte
+        // outside 32..126 inclusive, or -1 when every byte is inside. Only plain printable ASCII,
+        // from space through '~', passes. Control bytes such as 0x00, 0x09, 0x0A and 0x0D, and
+        // anything from 0x7F upward, make the whole blob null, even if the rest reads as text. A
+        // single stray byte anywhere in the run is enough. For example, 05 48 65 6C 6C 6F decodes,
+        // while 05 48 65 0A 6C 6F is rejected. Dropping this check would let non-text regions be
+        // returned as garbled strings instead of null.
+        if (span.IndexOfAnyExceptInRange((byte)32, (byte)126) >= 0) return null;
+        // Latin-1 maps each byte to the character with the same code, one to one. Because the
+        // previous check limits every byte to 32..126, the result is identical to an ASCII decode.
+        // The string's length always equals the length byte. For example, 03 41 42 43 yields
+        // "ABC", three characters.
+        return System.Text.Encoding.Latin1.GetString(span);
+    }
+
+    /// <summary>Overlay blobs (TS por-overlay.ts <c>PORGOLD.EXE@&lt;n&gt;</c> targets).</summary>
+    public static readonly IReadOnlyDictionary<string, int> Overlay =
+        new Dictionary<string, int>
+        {
+            ["Msg.CureAnyway"]       = 17783,  // 'should we go ahead and cure them anyway?'
+            ["Msg.WillOnlyCost"]     = 17901,  // 'CURE only costs...'
+            ["Msg.GoldPieces"]       = 17918,  // 'gold pieces'
+            ["Msg.PayForCure"]       = 17932,  // 'pay for the cure?'
+            ["Msg.TempleNoMoney"]       = 17946,  // 'You do not have enough money in your reserves so...'
+            ["Msg.IsCured"]          = 17964,  // 'is cured!'
+            ["Msg.HowCanWeHelp"]     = 20269,  // 'How can we help you?'
+            ["Msg.NotBlind"]         = 18339,  // 'is not blind!'
+            ["Msg.NotDiseased"]      = 18502,  // 'should not be sick unless there's something...'
+            ["Msg.NotDead"]          = 19055,  // 'is not dead! We don't do resurrections here...'
+            ["Msg.NotPoisoned"]      = 19621,  // 'is not poisoned!'
+            ["Msg.NotCursed"]        = 19861,  // 'is not cursed!'
+            ["Msg.NotStoned"]        = 20097,  // 'is not stoned!'
+            ["Msg.TempleMoneyLeft"]  = 20997,  // 'You have enough money left in your reserve for...'
+            ["Msg.TempleGoBack"]     = 21072,  // 'so you'd better go back to the surface...'
+            ["Msg.LostDuel"]         = 23995,  // 'lost, and owes the casino...' (split payout follows)
+            ["Msg.WonDuel"]          = 24019,  // 'won, and the casino ows it...' (split payout follows)
+            ["Msg.PartyWon"]         = 24042,  // 'Your party won!'
+            ["Msg.PartyFled"]        = 24061,  // 'Your party fled!'
+            ["Msg.FoundTreasure"]    = 24081,  // 'Great news! You found...coins!'
+            ["Msg.DuelistReceives"]  = 24111,  // 'Duelist [A..] receives:'
+            ["Msg.EachReceives"]     = 24133,  // 'Each member of party receives:'
+            ["Msg.ExperiencePoints"] = 24158,  // 'experience points...'
+            ["Msg.PressEnter"]       = 24177,  // 'Press ENTER to continue...'
+            ["Msg.LootTitle"]        = 24704,  // 'List of treasure contents'
+            ["Msg.ItemsHeader"]      = 24709,  // 'items: (magic items are displayed in inverse)'
+            ["Msg.TakePrompt"]       = 25246,  // 'Do you want to take all of this treasure? (Y/N)...'
+            ["Msg.TreasureLeft"]      = 25595,  // 'The rest of the treasure was left...'
+            ["Msg.ClaimTreasure"]    = 25627,  // 'Everybody agree on a way to claim the treasure...'
+            ["Msg.TakesShare"]       = 26663,  // 'takes X/Y% of the total wealth...'
+            ["Msg.MonstersRejoice"]  = 27221,  // 'The monsters rejoice in their victory:'
+            ["Msg.ShareContinue"]    = 26691,  // 'you collectively may negotiate a share...'
+            ["Msg.EndTitle"]         = 27212,  // 'Poor title for the end demo'
+            ["Msg.PressAnyKey"]      = 27275,  // 'Press ANY KEY to continue...' (BIOS wait)
+            ["Msg.PartyKilled"] = 13436,
+            ["Msg.DamageContinue"] = 13464,  // 'Continue...' (damage display)
+            ["Msg.DamageDies"] = 38228,  // ' dies.'
+            ["Msg.DamageHitFor"] = 38236,  // ' hit for:'
+            ["Msg.DamagePoints"] = 38249,  // ' points of damage!'
+            ["Msg.DamageHitContinue"] = 38268,  // 'Continue...' (hit display)
+            ["Msg.ShopTitle"]        = 27891,  // 'Friendly Neighborhood Weapon Shoppe'
+            ["Msg.ShopOverloaded"]   = 28418,  // 'Sorry, you are carrying too much to buy that...'
+            ["Msg.ShopNoMoney"]      = 28707,  // 'Sorry, you don't have enough money...'
+            ["Msg.ShopMoneyLeft"]    = 29076,  // 'You now have enough money left in your pocket...'
+            ["Msg.ShopGoBack"]       = 29159,  // 'So, you'd better go sneak back to the city...'
+            ["Msg.MakesCamp"]        = 104020, // '\n\rTo Make Camp'
+            ["Msg.CampPrompt"]       = 104076, // 'Will the part make camp? Yes...: '
+            ["Msg.QuitToDos"]        = 104083, // '(or quit to DOS): '
+            ["Msg.RiverBlocks"]      = 93887,  // 'A river blocks...'
+            ["Msg.NoAreaMapHere"]      = 94278,  // 'No area map to be found...'
+            ["Msg.EncounterMenuParley"]   = 11233,  // 'Parley'
+            ["Msg.EncounterMenuAdvance"]  = 11261,  // 'Advance'
+            ["Msg.BothSidesWait"]     = 11290,  // 'Both sides wait, looking at each other.'
+            ["Msg.MonstersFlee"]      = 11307,  // 'The monsters flee!'
+            ["Msg.ParleyAttitudes"]   = 13038,  // '(monster attitudes)' parley menu
+            ["Msg.HmenuButton"]        = 7627,  // 'Button to run away...'
+            ["Msg.HmenuEnter"]         = 7664,  // '...(ENTER) to Quit.'
+            ["Msg.NoMagicHere"]          = 97075,  // 'No Magic In This Area'
+            ["Msg.NoCondition"]          = 97107,  // 'Not In Condition...'
+            ["Msg.CondCast"]             = 97130,  // 'Spells may be cast here...'
+            ["Msg.CondMemorise"]         = 97146,  // 'Spells may be memorized here...'
+            ["Msg.CondScribe"]           = 97162,  // 'Spells may be scribed here...'
+            ["Msg.NoSpellsMemorised"]    = 97466,  // 'No spells have been memorised so far!'
+            ["Msg.CanMemorise"]          = 97697,  // 'can memorize: (choices below)'
+            ["Msg.ClericSpells"]         = 97711,  // 'Cleric Spells:'
+            ["Msg.MageSpells"]           = 97730,  // 'Magic User Spells:'
+            ["Msg.MemoriseThese"]        = 98544,  // 'Memorize these:'
+            ["Msg.CannotMemorise"]       = 98568,  // 'Cannot memorize...' (split range follows)
+            ["Msg.MemoriseTheseAgain"]   = 98595,  // 'Memorize these (enter to leave):'
+            ["Msg.ScribeThese"]          = 99050,  // 'Scribe these...'
+            ["Msg.NoCopyableScrolls"]    = 99072,  // 'No copyable scrolls...'
+            ["Msg.AlreadyKnow"]          = 99096,  // 'Already know all spells...'
+            ["Msg.AlreadyScribing"]      = 99124,  // 'is already scribing spells...'
+            ["Msg.CannotScribe"]         = 99159,  // 'Cannot scribe...' (split range follows)
+            ["Msg.ScribeTheseAgain"]     = 99190,  // 'Scribe these (enter to leave):'
+            ["Msg.Funky"]          = 100081, // 'Funky!  =}'
+            ["Msg.NoSpellEffects"] = 100304, // 'No spell effects currently on characters...'
+            ["Msg.DisplayTitle"]   = 100324, // 'Display Spell Effects'
+            ["Msg.PartyOrder"]        = 102257, // 'Party Order'
+            ["Msg.HasBeenSelected"]   = 102303, // ' has been selected...'
+            ["Msg.QuitToDosDrop"]     = 102568, // '(or quit to DOS): ' at a Drop prompt
+            ["Msg.WillBeGone"]        = 102582, // ' will be gone forever...'
+            ["Msg.DropFromParty"]     = 102595, // 'OK, we'll drop him/her from the party...'
+            ["Msg.BidsFarewell"]      = 102613, // 'bids farewell and leaves the party...'
+            ["Msg.DumpedInDitch"]     = 102631, // 'was dumped in a ditch...'
+            ["Msg.SighOfRelief"]      = 102652, // 'You hear a slight sigh of relief...'
+            ["Msg.GameSpeedIs"]       = 103009, // 'Your current game speed is:  '
+            ["Msg.SpeedRange"]        = 103023, // 'Speed can be varied from: 0 (slowest) to 9 (fastest)...'
+            ["Msg.Faster"]            = 103046, // ' (more) Faster...'
+            ["Msg.Slower"]            = 103054, // 'Slower...'
+            ["Msg.SpeedExit"]         = 103062, // '(enter) to Exit: '
+            ["Msg.GameSpeedPrompt"]   = 103068, // 'Game Speed: '
+            ["Msg.AlterPrompt"]       = 103489, // 'Alter which parameter...'
+            ["Msg.MonstersOn"]        = 103497, // 'Monsters on, keep monsters...'
+            ["Msg.MonstersOff"]       = 103511, // 'No monsters please, scare easily...'
+            ["Msg.PortraitsOn"]       = 103526, // 'Character portraits on...'
+            ["Msg.PortraitsOff"]      = 103541, // 'Don't show portraits, they hog memory.'
+            ["Msg.PicsExit"]          = 103557, // '(enter) to Exit: '
+            ["Msg.RestTime"]          = 148399, // 'How long would you like to rest...'
+            ["Msg.RestMenu"]          = 148645, // 'Watches:  1 = A4 . . . 7 = E4...'
+            ["Msg.PartyHealed"]       = 149027, // 'Your party is fully healed!'
+            ["Msg.HasMemorised"]      = 149219, // 'has memorised: ' / gerund-cast line
+            ["Msg.HasScribed"]        = 149415, // 'has written spells ' / gerund-cast line
+            ["Msg.StopResting"]       = 150070, // 'Do you wish to stop resting?'
+            ["Msg.Interrupted"]       = 150085, // 'interrupts your sleep...'
+            ["Msg.SaveWhich"]       = 130219, // 'Which game would you like to save into? (A..)'
+            ["Msg.SaveSlots"]       = 130237, // ' [A] (empty>  (...) in use> ... CURRENT (unsaved)'
+            ["Msg.Saving"]          = 130321, // 'Saving game...'
+            ["Msg.SpellsWord"] = 145870, // 'spells' empty-book line
+            ["Msg.InMemory"] = 145779, // 'in memory'
+            ["Msg.InSpellBook"] = 145789, // 'in spell book'
+            ["Msg.OnScroll"] = 145803, // 'on scroll'
+            ["Msg.OnScrolls"] = 145813, // 'on scrolls'
+            ["Msg.ToBeMemorised"] = 145839, // '(to be memorized)'
+            ["Msg.ToBeScribed"] = 145855, // '(to be scribed)'
+            ["Msg.ChooseSpell"] = 159827, // '(#,A..) Choose spell...'
+            ["Msg.CastAction"] = 159768, // 'cast'
+            ["Msg.MemoriseAction"] = 159773, // 'memorize'
+            ["Msg.ScribeAction"] = 159782, // 'scribe'
+            ["Msg.CastOnWhom"] = 162454, // 'on whom...(A..)... (O..) All: '
+            ["Msg.CombatOnly"] = 162758, // 'Combat Only....Cannot be CAST now.'
+            ["Msg.LoseIt"] = 162784, // ' would lose it...'
+            ["Msg.ThatItem"] = 162794, // 'OK, that item...'
+            ["Msg.CombatOnlyItem"] = 162804, // 'That item can only be used...'
+            ["Msg.UseIt"] = 162829, // ', use it and suffer.'
+            ["Msg.Casts"] = 162838, // '\n SP CASTS A SPELL!'
+            ["Msg.Age"] = 135232, // 'Age           :'
+            ["Msg.Str"] = 135237, // '<S>trength    :'
+            ["Msg.Int"] = 135242, // '<I>ntelligence:'
+            ["Msg.Wis"] = 135247, // '<W>isdom      :'
+            ["Msg.Dex"] = 135252, // '<D>exterity   :'
+            ["Msg.Con"] = 135257, // '<C>onstitution:'
+            ["Msg.Cha"] = 135262, // '<Cha>risma    :'
+            ["Msg.Level"] = 135267, // 'Level '
+            ["Msg.Exp"] = 135275, // 'Exp '
+            ["Msg.Status"] = 135293, // 'Status  :'
+            ["Msg.Encumbrance"] = 136740, // ' Encumbrance:'
+            ["Msg.Movement"] = 136758, // 'Movement     : '
+            ["Msg.ViewPrompt"] = 137927, // '(Items, Spells, Trade or DROP): '
+            ["Msg.NpcTag"] = 135226, // ' NPC'
+            ["Msg.WeaponLabel"] = 135280, // ' Weapon  :'
+            ["Msg.ArmorLabel"] = 135287, // ' Armor   :'
+            ["Msg.AcLabel"] = 136696, // ' AC:'
+            ["Msg.HpLabel"] = 136703, // ' HP:'
+            ["Msg.Thac0Label"] = 136710, // 'THAC0: '
+            ["Msg.DamageLabel"] = 136725, // 'Damage:'
+            ["Msg.MustBeUnreadied"] = 138586, // 'Not SCRIBE: (must be unreadied...)'
+            ["Msg.ScribeWarning"] = 138604, // 'Warning:SCRIBE can be very lethal in combat! It takes some time...'
+            ["Msg.OkayToLose"] = 138642, // 'Are you sure you want to lose...? (Y/N): '
+            ["Msg.IllGiveYou"] = 142533, // 'I'll give you'
+            ["Msg.GoldPiecesForYour"] = 142548, // 'gold pieces for your'
+            ["Msg.IsItADeal"] = 142571, // 'Is it a deal? (Y/N): '
+            ["Msg.Sold"] = 142586, // 'Sold!...'
+            ["Msg.SoldOverloaded"] = 142592, // 'Sold, you are overloaded!...'
+            ["Msg.IdentifyOffer"] = 143106, // 'I'll identify it for you for' (caveat if carrying a scroll)
+            ["Msg.IdentifyDeal"] = 143146, // 'As long as we have a deal...'
+            ["Msg.IdentifyNoMoney"] = 143161, // 'Sorry, you don't have enough money...'
+            ["Msg.NothingNew"] = 143178, // 'There is nothing new to this item...'
+            ["Msg.LooksLike"] = 143216, // 'Looks like what it is...' (egg flavors follow)
+            ["Msg.TradeWithWhom"] = 141138, // 'Trade with whom? (A..)... : '
+            ["Msg.TradeOverloaded"] = 141155, // 'You are overloaded...'
+            ["Msg.TradeTo"] = 143700, // 'You are about to trade to'
+            ["Msg.TradeSelectCoin"] = 143712, // 'Select item of coin to trade...'
+            ["Msg.TradeHowMuch"] = 143733, // 'How much do you want to trade...? '
+            ["Msg.WillYouTrade"] = 143743, // ' will you trade? (Y/N): '
+            ["Msg.MoneyToPool"]    = 151140, // 'Your character is transferring his/her money to the party pool...'
+            ["Msg.Overloaded"]     = 151754, // '...is overloaded...'
+            ["Msg.CoinGems"]       = 153571, // 'Gems'
+            ["Msg.CoinGold"]       = 153577, // 'Gold'
+            ["Msg.CoinPlatinum"]   = 153583, // 'Platinum'
+            ["Msg.CoinElectrum"]   = 153593, // 'Electrum'
+            ["Msg.CoinSilver"]     = 153603, // 'Silver'
+            ["Msg.CoinCopper"]     = 153611, // 'Copper'
+            ["Msg.CoinJewelry"]    = 153619, // 'Jewelry'
+            ["Msg.SelectCoin"]     = 153926, // 'Select coin to edit...'
+            ["Msg.HowMuch"]        = 153946, // 'How much? '
+            ["Msg.WillYouTake"]    = 153956, // ' will you take? (Y/N): '
+            ["Msg.NoGems"]       = 157033, // 'no gems.'
+            ["Msg.OneGem"]       = 157052, // 'one gem!'
+            ["Msg.Gems"]         = 157057, // 'gems!'
+            ["Msg.OneJewel"]     = 157063, // 'one jewel!'
+            ["Msg.Jewels"]       = 157081, // 'jewels!'
+            ["Msg.FineCollection"] = 157100, // 'What a fine collection!'
+            ["Msg.GemsItem"]       = 157131, // 'gems, valued at about...'
+            ["Msg.JewelryItem"]    = 157138, // 'pieces of jewelry...'
+            ["Msg.AppraisePrompt"] = 157154, // 'would you like to have me appraise a particular item?'
+            ["Msg.GemValued"]      = 157166, // 'would be valued about...'
+            ["Msg.YouCan"]         = 157208, // 'You can get...' (cash-paid range follows)
+            ["Msg.JewelValued"]    = 157219, // 'should be valued around...' (cash-paid range follows)
+            ["CombatMsg.MenuMove"]       = 40448,  // '(M)ove party'
+            ["CombatMsg.MenuViewAim"]    = 40454,  // '(V)iew/Aim'
+            ["CombatMsg.MenuUse"]        = 40464,  // '(U)se'
+            ["CombatMsg.MenuCast"]       = 40469,  // '(C)ast'
+            ["CombatMsg.MenuTurn"]       = 40475,  // '(T)urn monsters'
+            ["CombatMsg.MenuQuickDone"]  = 40481,  // '(Q)uick End Turn(s)'
+            ["CombatMsg.MagicOn"]       = 39676,  // '(magic ON)'
+            ["CombatMsg.MagicOff"]      = 39685,  // '(magic is OFF)'
+            ["CombatMsg.DoesNotWork"]   = 39695,  // '(Combat magic does not work this far from town...)'
+            ["Fight.Password"]       = 90996,  // 'What's the password?'
+            ["CombatMsg.GodsIntervene"]  = 91002,  // 'Whoa! The gods intervene...'
+            ["CombatMsg.TeammateDying"]  = 41055,  // 'teammate(s) is(are) dying...'
+            ["CombatMsg.ContinueBattle"]  = 41078,  // 'Continue the battle?'
+            ["CombatMsg.MoveLeft"]        = 41403,  // 'Party can try to move if Combat Turns are left...'
+            ["CombatMsg.Flee"]           = 41432,  // 'All able party members will flee!'
+            ["CombatMsg.Blocked"]        = 41438,  // 'Party can not move in this direction.'
+            ["CombatMsg.NotWithThatWeapon"]  = 42295,  // 'not with that weapon...'
+            ["CombatMsg.DoneGuard"]      = 42501,  // 'Done(Guard)'
+            ["CombatMsg.DoneDelayQuit"]  = 42508,  // 'Done(Delay Quit)'
+            ["CombatMsg.DoneBandage"]    = 42520,  // 'Done(Bandage)'
+            ["CombatMsg.DoneSpeedExit"]  = 42529,  // 'Done(Game Speed)(Exit)'
+            ["CombatMsg.IsBandaged"]     = 43002,  // 'Rough but effective bandages placed...'
+            ["CombatMsg.GameSpeed"]      = 43222,  // 'Combat Speed:'
+            ["CombatMsg.Slower"]         = 43240,  // 'Slower'
+            ["CombatMsg.Faster"]         = 43248,  // 'Faster'
+            ["CombatMsg.SpeedExit"]      = 43256,  // 'Exit'
+            ["CombatMsg.Backstabs"]      = 76333,  // 'backstabs'
+            ["CombatMsg.SlaysHelpless"]  = 76345,  // 'slays (a helpless) '
+            ["CombatMsg.Attacks"]        = 76360,  // 'attacks'
+            ["CombatMsg.FromBehind"]     = 76368,  // ' from behind'
+            ["CombatMsg.HittingFor"]     = 76403,  // 'hitting for'
+            ["CombatMsg.Point"]          = 76416,  // ' point'
+            ["CombatMsg.Points"]         = 76424,  // ' points'
+            ["CombatMsg.OfDamage"]       = 76433,  // ' of damage!'
+            ["CombatMsg.AndMisses"]      = 76443,  // 'and misses!'
+            ["CombatMsg.LostSpell"]      = 76454,  // 'LOST a spell!'
+            ["CombatMsg.GoesDown"]       = 76467,  // 'goes down!'
+            ["CombatMsg.AndIsDying"]     = 76477,  // 'and is dying!'
+            ["CombatMsg.IsKilled"]       = 76522,  // 'is killed.!'
+            ["CombatMsg.GotAway"]        = 78922,  // 'Made it! got away!'
+            ["CombatMsg.EscapeBlocked"]  = 78931,  // '...did not escape. There must be something blocking it!'
+            ["CombatMsg.Sweeps"]         = 79478,  // 'sweeps'
+            ["CombatMsg.TurnsUndead"]    = 80171,  // 'turns undead...'
+            ["CombatMsg.IsTurned"]       = 80187,  // 'is turned!'
+            ["CombatMsg.IsDestroyed"]    = 80197,  // 'is destroyed!'
+            ["CombatMsg.NothingHappens"]  = 80210,  // 'Nothing happens,'
+            ["CombatMsg.CampOnlySpell"]  = 84976,  // 'That spell can only be cast in camp! Nothing happens...'
+            ["CombatMsg.BeginsCasting"]  = 84992,  // 'begins casting '
+            ["CombatMsg.AttackAlly"]     = 86405,  // 'attack an ally!!!'
+            ["CombatMsg.Range"]          = 86628,  // 'Range    <-: '
+            ["CombatMsg.Target"]         = 86640,  // 'Target    <->: '
+            ["CombatMsg.AimNextPrevManual"]  = 86648,  // 'Next    + ,'
+            ["CombatMsg.AimCenterExit"]      = 86666,  // 'Center  5/H: ,  Exit (ENTER): '
+            ["CombatMsg.AimPrompt"]      = 86678,  // 'Aim Target Prompt: '
+            ["CombatMsg.UseCursorKeys"]  = 87522,  // 'Use cursor keys (ENTER to quit)'
+            ["CombatMsg.Casts"] = 162838, // 'SP CASTS A SPELL!'
+            ["CombatMsg.CastsASpell"] = 172829, // 'casts a spell!'
+            ["CombatMsg.SpellLabel"] = 172843, // ' Spell: '
+            ["CombatMsg.YesNo"] = 186745, // ' (Y/N): '
+            ["CombatMsg.AlreadyTargeted"] = 84136, // 'Already targeted: '
+            ["CombatMsg.AbortSpell"] = 162844, // ',  abort spell? (Y/N): '
+            ["CombatMsg.SpellAborted"] = 162858, // 'Spell aborted.'
+            ["CombatMsg.ViewItems"] = 137894, // 'Items'
+            ["CombatMsg.ViewSpells"] = 137901, // 'Spells'
+            ["CombatMsg.ViewTrade"] = 137909, // 'Trade'
+            ["CombatMsg.ViewDrop"] = 137916, // 'DROP'
+            ["CombatMsg.ViewExit"] = 137922, // 'Exit'
+            ["CombatMsg.ViewPrompt"] = 137927, // '(Items, Spells, Trade or DROP): '
+            ["CombatMsg.ItemsReady"] = 138941, // 'Ready'
+            ["CombatMsg.ItemsUse"] = 138947, // 'Use'
+            ["CombatMsg.ItemsTrade"] = 138952, // 'Trade'
+            ["CombatMsg.ItemsDrop"] = 138959, // 'Drop'
+            ["CombatMsg.ItemsHalve"] = 138965, // 'Halve'
+            ["CombatMsg.ItemsJoin"] = 138972, // 'Join'
+            ["CombatMsg.ItemsSell"] = 138978, // 'Sell'
+            ["CombatMsg.ItemsId"] = 138984, // 'Identify'
+            ["CombatMsg.ItemsTitle"] = 138988, // 'Items'
+            ["CombatMsg.ItemsHeading"] = 138994, // ' (#,A..)Item name   (#)Items   WT   Status              Value'
+            ["CombatMsg.MustBeReadied"] = 139005, // 'Not ready...If the item is a weapon or armor...'
+            ["CombatMsg.Your"] = 139021, // 'Your'
+            ["CombatMsg.GoneForever"] = 139027, // 'is gone forever.'
+            ["CombatMsg.DropIt"] = 139048, // 'Drop it? (Y/N): '
+            ["CombatMsg.MustBeUnreadied"] = 138586, // 'Not SCRIBE: (must be unreadied...)'
+            ["CombatMsg.ScribeWarning"] = 138604, // 'Warning:SCRIBE can be very lethal in combat! It takes some time...'
+            ["CombatMsg.OkayToLose"] = 138642, // 'Are you sure you want to lose...? (Y/N): '
+            ["CombatMsg.Cursed"] = 140494, // 'is cursed!'
+            ["CombatMsg.WrongClass"] = 140506, // 'class. They would'
+            ["CombatMsg.AlreadyUsing"] = 140518, // 'is already using ... Doing so would loose the use of it.'
+            ["CombatMsg.HandsFull"] = 140533, // 'you will need empty hand(s) to do it effectively...'
+            ["CombatMsg.CannotHalve"] = 141334, // 'is too tiny to be halved any further.'
+            ["CombatMsg.UsesAnItem"] = 142001, // 'uses an item!'
+            ["CombatMsg.ItemLabel"] = 142014, // 'Item: ... (Cursed)...'
+            ["CombatMsg.SelectCoin"] = 144562, // 'Select item of coin to drop...'
+            ["CombatMsg.HowMuch"] = 144583, // 'How much do you want to drop...? '
+            ["CombatMsg.WillYouDrop"] = 144593, // ' will you drop it? (Y/N): '
+            ["CombatMsg.FleesInPanic"]    = 43968,  // ' and the remainder flee in panic!'
+            ["CombatMsg.AiMagicOn"]       = 47982,  // '(MAGIC ON) (Type H or ? for help)'
+            ["CombatMsg.AiMagicOff"]      = 47991,  // '(MAGIC is OFF) (Type H or ? for help)'
+            ["CombatMsg.ForcedToFlee"]    = 48250,  // ...is forced to flee!
+            ["CombatMsg.Surrenders"]      = 48268,  // ...heroicly surrenders...
+            ["CombatMsg.CruelBlow"]       = 76383,  // 'And a Cruel Blow for an additional'
+            ["CombatMsg.AiMoveLeft"]      = 45974,  // ...You can do some more.  Continue with the fight?
+            ["CombatMsg.Takes"] = 180593, // ' takes'
+            ["CombatMsg.PointsOfDamage"] = 180600, // ' points of damage!'
+            ["CombatMsg.TakesOnePoint"] = 180619, // ' takes 1 point of damage!'
+            ["CombatMsg.FromFire"] = 180644, // ' from FIRE!'
+            ["CombatMsg.FromCold"] = 180654, // ' from COLD!'
+            ["CombatMsg.FromElectricity"] = 180664, // ' from ELECTRICITY!'
+            ["CombatMsg.FromAcid"] = 180681, // ' from ACID!'
+            ["CombatMsg.FromMagic"] = 180691, // ' from MAGIC!'
+            ["CombatMsg.SpellLostSpell"] = 180702, // 'LOST a spell!'
+            ["CombatMsg.SpellGoesDown"] = 180715, // 'goes down!'
+            ["CombatMsg.SpellAndIsDying"] = 180725, // 'and is dying!'
+            ["CombatMsg.SpellIsKilled"] = 180772, // 'is killed.!'
+            ["CombatMsg.Unaffected"] = 181554, // 'remains unaffected.'
+            ["CombatMsg.HandlerGazes"] = 67816, // '(I) gazes at's eyes. They sparkle and seem to charm ...'
+            ["CombatMsg.HandlerGazeReflected"] = 67825, // 'y attacks him/her with the power of the gaze!'
+            ["CombatMsg.HandlerStoned"] = 67838, // 'turned to stone.'
+            ["CombatMsg.HandlerCharmGazes"] = 68286, // ' gazes at ... But the charm effect was reversed!'
+            ["CombatMsg.HandlerBreathes"] = 172263, // ' high stream of fire that strikes...'
+            ["CombatMsg.HandlerSpitsAcid"] = 71788, // ' thick spray of acid at...'
+            ["CombatMsg.BattleBegins"] = 58351, // 'The battle begins....'
+            ["CombatMsg.StatusPoisonDeath"] = 62399, // ' dies of poison!'
+            ["CombatMsg.StatusCollapses"] = 63340, // ' collapses.'
+            ["CombatMsg.Rots"] = 65501, // 'rots!'
+            ["CombatMsg.StatusRotsAway"] = 65509, // ' rots away!'
+            ["CombatMsg.Poisoned"] = 65930, // 'poisoned!'
+            ["CombatMsg.StatusPoisonKilled"] = 65942, // ' is killed by poison!'
+            ["CombatMsg.DrainedLevels"] = 68922, // 'drained at the moment of death...'
+            ["CombatMsg.DrainedOneLevel"] = 68930, // 'drained at the moment of death of one level.'
+            ["CombatMsg.Drained"] = 68938, // 'drained'
+            ["CombatMsg.StatusDeadForever"] = 68950, // ' is dead forever.'
+            ["CombatMsg.StatusDrainKilled"] = 68979, // ' is killed by the level drain.'
+            ["CombatMsg.StatusFallsDead"] = 70240, // ' slumps forward, dead.'
+            ["CombatMsg.StatusRevivedEnemy"] = 182066, // 'revives (the enemy)!'
+            ["CombatMsg.StatusRevived"] = 182086, // ' revives!'
+            ["CombatMsg.StatusEscapes"] = 70912, // ' escapes the fight!'
+            ["CombatMsg.HandlerDiseased"] = 69691, // 'y gets diseased.'
+            ["CombatMsg.HandlerRakes"] = 90564, // ' hits the throat with his/her talon and holds the hypnotized...'
+            ["CombatMsg.HandlerHeldFast"] = 66947, // 'the throat of ... and draws a steadily flowing stream of blood...'
+            ["CombatMsg.HandlerSucksBlood"] = 66489, // 'ce attaches itself to 's throat and drains 1 seg of blood each segment...'
+            ["CombatMsg.HandlerStronger"] = 72614, // ' and feels stronger....'
+            ["CombatMsg.HandlerAirClears"] = 63747, // ' and the air clears a bit.'
+            ["CombatMsg.HandlerNeedsGiantStrength"] = 73078, // ' needs Giant Strength!'
+            ["CombatMsg.HandlerStartsTraining"] = 60874, // ' starts training real hard...'
+            ["CombatMsg.HandlerHardier"] = 61059, // ' and becomes hardier.'
+            ["CombatMsg.HandlerSilenced"] = 62302, // 'y silences !'
+            ["CombatMsg.HandlerGainsItem"] = 62509, // 'y gains '
+            ["CombatMsg.HandlerLostImage"] = 62989, // ' and the image is now lost!'
+            ["CombatMsg.HandlerCoughing"] = 63156, // ' and is coughing!'
+            ["CombatMsg.HandlerAges"] = 63649, // ' and materially ages before your eyes...'
+            ["CombatMsg.HandlerAvoids"] = 64509, // 's terror and avoids it.'
+            ["CombatMsg.HandlerWeakened"] = 64813, // 'ce makes weak with his/her magic...'
+            ["CombatMsg.HandlerParalyzed"] = 66105, // 'y is paralyzed, incapable of action!'
+            ["CombatMsg.SpellReduced"] = 164725, // ' and was reduced to ... hit points!'
+            ["CombatMsg.SpellEffectRemoved"] = 180066, // ' all cancel...'
+            ["CombatMsg.SpellCloudFormed"] = 166673, // ' a thick copper pyramid...'
+            ["CombatMsg.SpellBlindnessCured"] = 168487, // 'opens the eyes y has been blinded...'
+            ["CombatMsg.SpellMagicDispelled"] = 168849, // ' completely.'
+            ["CombatMsg.SpellCurseLifted"] = 169270, // 'is lifted.'
+            ["CombatMsg.SpellItemUncursed"] = 169283, // 'removed from '
+            ["CombatMsg.SpellLevelRestored"] = 171087, // 'ss to their former true levels...'
+            ["EffectMsg.Blessed"] = 163868, // 'feels righteous'
+            ["EffectMsg.Cursed"] = 163918, // 'feels unclean'
+            ["EffectMsg.Affected"] = 164085, // 'affected'
+            ["EffectMsg.Protected"] = 164142, // 'Protected from'
+            ["EffectMsg.ColdResistant"] = 164200, // 'Cold resistant'
+            ["EffectMsg.Charmed"] = 164330, // 'Charmed
+            ["EffectMsg.Friendly"] = 164836, // 'friendly'
+            ["EffectMsg.Shielded"] = 165029, // 'Protected by a magic shield'
+            ["EffectMsg.Asleep"] = 165158, // 'Asleep!'
+            ["EffectMsg.Held"] = 165480, // 'Held immobile!'
+            ["EffectMsg.FireResistant"] = 165871, // 'Fire resistant'
+            ["EffectMsg.Silenced"] = 165934, // 'Silenced'
+            ["EffectMsg.SlowPoison"] = 165991, // 'Slow poison'
+            ["EffectMsg.SnakeCharm"] = 166172, // 'Hypnotized by a 'snake charm''
+            ["EffectMsg.Invisible"] = 166433, // 'Invisible'
+            ["EffectMsg.Knock"] = 166491, // 'Knocked'
+            ["EffectMsg.Duplicated"] = 166548, // 'Duplicated!'
+            ["EffectMsg.Weakened"] = 166616, // 'Weakened'
+            ["EffectMsg.Animated"] = 168059, // 'Animated deadaide'
+            ["EffectMsg.Blind"] = 168556, // 'Blind!'
+            ["EffectMsg.Diseased"] = 168792, // 'Diseased! (Endurance eroded by 1)'
+            ["EffectMsg.Praying"] = 169187, // 'Praying'
+            ["EffectMsg.BestowCurse"] = 169483, // 'Cursed by a bestow curse'
+            ["EffectMsg.Blinking"] = 169545, // 'Blinking'
+            ["EffectMsg.Hasted"] = 170144, // 'Hasted!'
+            ["EffectMsg.Slowed"] = 171031, // 'Slowed'
+            ["EffectMsg.Speedy"] = 171536, // 'Speedy!'
+            ["EffectMsg.Paralyzed"] = 171940, // 'Paralyzed!'
+            ["EffectMsg.InvisibleItem"] = 172085, // 'Invisible with...'
+            ["EffectMsg.Reading"] = 172207, // 'READING!!!'
+            ["EffectMsg.FearParalysis"] = 67290, // ' then axes quickly away making sure doesn't see them. They freeze unable to move.'
+            ["EffectMsg.FearWeakened"] = 67313, // ' then axes quickly away and straggle out of sight..'
+            ["EffectMsg.AuraParalysis"] = 67564, // ' sees the aura is unable to cope...They freeze unable to move.'
+            ["EffectMsg.CharmGaze"] = 68295, // '(I) gazes at 's eyes. They sparkle and seem to charm ...but the charm spell failed to affect him/her.'
+            ["EffectMsg.Coughs"] = 178597, // ' coughs.'
+            ["EffectMsg.Nausea"] = 178613, // ' loses '
+            ["PartyMsg.ChooseFunction"] = 105058, // 'Choose Function:'
+            ["PartyMsg.QuitToDos"] = 105141, // '(or quit to DOS): '
+            ["PartyMsg.KeepCharacter"] = 106180, // 'Keep this character (enter for no)?  '
+            ["PartyMsg.PickRace"] = 106096, // 'race (HFD E DWF G H-ELF):  '
+            ["PartyMsg.PickGender"] = 106110, // 'gender (MF): '
+            ["PartyMsg.PickClass"] = 106122, // 'class X /C T MU F P: '
+            ["PartyMsg.PickAlignment"] = 106133, // 'alignment /L N N C C: '
+            ["PartyMsg.CharacterName"] = 106202, // 'What do you wish to call yourself?  (up to 13 chars):  '
+            ["PartyMsg.Drop"] = 112721, // 'Drop this character ... forever ... From the roster...?'
+            ["PartyMsg.Forever"] = 112727, // 'forever'
+            ["PartyMsg.AreYouSure"] = 112738, // 'Are you sure this is what you want to do?'
+            ["PartyMsg.YouDump"] = 112753, // 'You dump'
+            ["PartyMsg.OutBack"] = 112763, // 'In a cold and cruel world. Sorry, we cannot give them their items back.'
+            ["PartyMsg.BidsFarewell"] = 112774, // 'bids farewell and leaves the party to make it on their own.'
+            ["PartyMsg.SighOfRelief"] = 112794, // 'You hear a slight sigh of relief...'
+            ["PartyMsg.CantModify"] = 113133, // 'Why would you want to modify'
+            ["PartyMsg.ModifyPrompt"] = 113153, // 'What parameter do you want changed? '
+            ["PartyMsg.KeepExit"] = 113172, // '(or enter to Exit): '
+            ["PartyMsg.AddPrompt"] = 117198, // 'Is this what you want to do? (C or enter to leave): '
+            ["PartyMsg.AddExit"] = 117216, // '(or enter to Exit): '
+            ["PartyMsg.PortraitMenu"] = 118103, // '(O) Gold Box Frames, (F) SVGA Frames, (N) ...'
+            ["PartyMsg.IconOld"] = 119112, // 'Old '
+            ["PartyMsg.IconFrames"] = 119116, // 'Gold Frames'
+            ["PartyMsg.IconNew"] = 119131, // 'SVGA '
+            ["PartyMsg.IconSmall"] = 119135, // 'Small Icons'
+            ["PartyMsg.IconLarge"] = 119141, // 'Large Icons'
+            ["PartyMsg.IconHair"] = 119147, // in-frame icon name
+            ["PartyMsg.IconFace"] = 119152, // in-frame icon name
+            ["PartyMsg.IconOk"] = 119194, // 'OK?'
+            ["PartyMsg.LoadWhich"] = 128371, // 'Which game would you like to load from?'
+            ["EffectLabel.0"] = 100089, // 'Blessed'
+            ["EffectLabel.1"] = 100122, // 'Cursed'
+            ["EffectLabel.2"] = 100160, // 'Protected'
+            ["EffectLabel.3"] = 100173, // 'Invisible'
+            ["EffectLabel.4"] = 100182, // 'Know Alignment'
+            ["EffectLabel.5"] = 100189, // 'Duplication'
+            ["EffectLabel.6"] = 100203, // 'Animate Dead'
+            ["EffectLabel.7"] = 100225, // 'Age Spell'
+            ["EffectLabel.8"] = 100234, // 'Bless Object'
+            ["EffectLabel.9"] = 100243, // 'Wizard Eye'
+            ["EffectLabel.10"] = 100256, // 'Monster Summoned'
+            ["EffectLabel.11"] = 100272, // 'Know Treasure'
+            ["EffectLabel.12"] = 100282, // 'Identify'
+            ["EffectLabel.13"] = 100294, // 'Rigormortis!'
+            ["Hall.ChooseFunction"]      = 105058,  // 'Choose Function:'
+            ["Hall.QuitToDos"]           = 105141,  // '(or quit to DOS): '
+            ["Hall.Password"]            = 105154,  // 'What's the password?'
+            ["Hall.Understood"]          = 105160,  // '...Understood...'
+            ["Hall.NotConscious"]        = 115309,  // 'not conscious! Why would you want to train a'
+            ["Hall.Costs"]               = 115340,  // 'It costs'
+            ["Hall.WrongClass"]          = 115364,  // 'B But that's the wrong class! (to be retrained...)'
+            ["Hall.NotEnoughXp"]         = 115395,  // 'But they don't have enough xp'
+            ["Hall.WillBecome"]          = 115417,  // 'will become'
+            ["Hall.ALevel"]              = 115431,  // 'a level'
+            ["Hall.AndALevel"]           = 115446,  // 'and a level'
+            ["Hall.WishToTrain"]         = 115459,  // 'Do you wish to train...(y/n)?'
+            ["Hall.Congratulations"]     = 115482,  // 'Congratulations!'
+            ["Hall.Learn"]               = 159789,
+            ["Menu.Shop"]                = 29000,  // '(I)dentify, (B)uy, (S)ell or (L)eave?'
+            ["Menu.ShopNoMoney"]         = 29039,  // '(I)dentify, (S)ell or (L)eave?'
+            ["Menu.Temple"]              = 20918,  // '(C)ure, (R)esurrect or (L)eave?'
+            ["Menu.TempleNoMoney"]       = 20958,  // '(R)esurrect or (L)eave?'
+            ["Menu.LootTake"]            = 25253,  // '(Y/N) Bashing Time!!  Now for the REAL Action!'
+            ["Menu.Loot"]                = 25516,  // '(T)ake Treasure, (L)eave It or (M)ore?'
+            ["Menu.LootDetect"]          = 25537,  // '(T)ake Treasure, (L)eave It, (M)ore? or (D)etect Magic'
+            ["Menu.LootMoney"]          = 25550,  // '(E)ven shares or (D)uel for it?'
+            ["Menu.LootItems"]           = 25571,  // '(I)ndividual secret or (S)ingle secret?'
+            ["Menu.SellKeep"]            = 157198,  // '...(S)ell any of it or (K)eep all of it:'
+            ["Hall.ToChooseFrom"]        = 145824,  // '...to choose from...'
+            ["End.0"] = 133041, // 'Congratulations!!!'
+            ["End.1"] = 133077, // 'You have hereby defeated the Marauders....'
+            ["End.2"] = 133114, // 'Though we would prefer you stay...'
+            ["End.3"] = 133144, // '(Poor title for the end demo)'
+            ["End.4"] = 133180, // 'As your party makes its way back to town...'
+            ["End.5"] = 133217, // 'Lies! Lies! It must be lies!'
+            ["End.6"] = 133256, // 'Look on a map to find the ... items...'
+            ["End.7"] = 133288, // 'But the Marauders have more than one camp...'
+            ["End.8"] = 133325, // 'to notify the public of this situation...'
+            ["End.9"] = 133334, // 'You may safely walk to the map to pick these items...'
+            ["End.10"] = 133373, // 'Go to and live long and prosper...'
+            ["End.11"] = 133413, // 'Until we meet again...'
+            ["End.12"] = 133432,
+            ["End.File"] = 133138, // 'File not found...'
+            ["Intro.0"] = 287, // 'INTRODUCTION TO SPECTRE CERBERUS'
+            ["Intro.1"] = 308, // '(pronounced "Spectral Sir-Beer-Us")'
+            ["Intro.2"] = 318, // author credit line
+            ["Intro.3"] = 327, // copyright line
+            ["Intro.4"] = 364, // 'CHARACTERS NEEDED!'
+            ["Intro.5"] = 381, // 'You will need to create four characters...'
+            ["Intro.6"] = 402, // 'To aid you in editing your current party...'
+            ["Intro.7"] = 414, // '...and print them out if your printer is installed...'
+            ["Intro.8"] = 427, // 'PLEASE READ THE ACCOMPANYING...IN SPECTRE...'
+            ["Intro.9"] = 436, // 'IF YOU HAVE TROUBLE READING ANY...'
+            ["Intro.10"] = 449, // 'TIPS ON USING THE GAME...'
+            ["Intro.11"] = 460, // 'IF YOU HAVE CHARACTERS...DUNGEON MASTERS GUILD...'
+            ["Intro.12"] = 472, // '...THEY MAY AWARD YOU PRIZE POINTS!!!'
+            ["Intro.13"] = 483, // 'GOOD ADVENTURING!'
+            ["Intro.14"] = 493, // 'Author's Note:'
+            ["Intro.15"] = 507, // 'This is the first production version...'
+            ["Intro.16"] = 525, // '...you already know (The Temple of Elemental Evil...'
+            ["Intro.17"] = 534, // 'Second, the "undercity" areas are difficult!'
+            ["Intro.18"] = 546, // '"Yes, but how do we escape?" Ah, that's the hard bit...'
+            ["Intro.19"] = 557, // 'Third, beware of spoilers in member council...'
+            ["Intro.20"] = 571, // 'Finally, ... is back! A lost party of adventurers...'
+            ["Intro.21"] = 585, // '...that remained hidden in the isolation of the mist-clad valley...'
+            ["Intro.22"] = 600, // '"Greetings, please accept this set of potions..."'
+            ["Intro.23"] = 613, // '"I bear a strange message for you..."'
+            ["Intro.24"] = 629, // '...a little stone crudely carved with an amusing angular image...'
+            ["Intro.25"] = 640, // '"This is one for memory, this is one for dreaming..."'
+            ["Intro.26"] = 658, // 'It may help somewhat to know...'
+            ["Intro.27"] = 667, // '...but, as said, a lot depends on...whether you might decide to take some part...'
+            ["Intro.28"] = 694, // '...but the world often doesn't care about needing or expecting...'
+        };
+
+    /// <summary>Image blobs.</summary>
+    public static readonly IReadOnlyDictionary<string, int> Image =
+        new Dictionary<string, int>
+        {
+            ["CombatMsg.PanelHitpoints"] = 5483, // 'HP    Hit Points       :'
+            ["CombatMsg.PanelAc"] = 5493, // 'AC    Armor Class      :'
+            ["CombatMsg.PanelHelpless"] = 5496, // ' (Helpless)'
+            ["CombatMsg.Guarding"] = 12829,
+            ["CombatMsg.FullyHealed"] = 11974,
+            ["CombatMsg.PartiallyHealed"] = 11990,
+            ["Pick.Select"] = 14305,
+            ["Pick.Exit"] = 14265,
+        };
+}
