@@ -1,8 +1,5 @@
 using GoldBox.Core;
 using GoldBox.Data;
-using GoldBox.Formats;
-using static GoldBox.Characters.CharacterTransfer;
-using static GoldBox.Data.IoPlan;
 
 namespace GoldBox.Characters;
 

@@ -1,5 +1,4 @@
 using GoldBox.Core.Ecl;
-using GoldBox.Core.Render;
 
 namespace GoldBox.Core.Explore;
 

@@ -1,4 +1,3 @@
-using GoldBox.Core.Render;
 
 namespace GoldBox.Core.Explore;
 

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using GoldBox.Core.Ecl;
-using GoldBox.Core.Formats;
 using GoldBox.Core.Game;
 using GoldBox.Data;
 namespace GoldBox.Client.Play;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using GoldBox.Core.Ecl;
 using GoldBox.Core.Game;
-using GoldBox.Core.Spells;
 using GoldBox.Data.Por;
 
 namespace GoldBox.Client.Play

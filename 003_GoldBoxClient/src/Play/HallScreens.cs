@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using GoldBox.Core.Ecl;
 using GoldBox.Core.Game;
-using GoldBox.Core.Spells;
 using GoldBox.Data.Por;
 
 namespace GoldBox.Client.Play

@@ -1,6 +1,4 @@
 using System.Text;
-using GoldBox.Core.Engine.Cure;
-using GoldBox.Core.Engine.Magic;
 
 namespace GoldBox.Client.Play;
 

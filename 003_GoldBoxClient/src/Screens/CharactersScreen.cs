@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Linq;
 using GoldBox.Characters;
 using GoldBox.Client.Input;
-using GoldBox.Core.Conversion;
 using GoldBox.Core.Explore;
 using GoldBox.Data.Por;
 

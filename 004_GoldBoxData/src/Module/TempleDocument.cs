@@ -1,4 +1,3 @@
-using GoldBox.Core.Resources;
 
 namespace GoldBox.Data.Module;
 

@@ -2,7 +2,6 @@ using GoldBox.Core.Ecl;
 using GoldBox.Core.Ecl.Profiles;
 using GoldBox.Core.Explore;
 using GoldBox.Core.Game;
-using GoldBox.Core.Json;
 using GoldBox.Data.Dax;
 using GoldBox.Data.Games;
 

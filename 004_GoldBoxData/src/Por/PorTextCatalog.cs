@@ -1,4 +1,3 @@
-using GoldBox.Core.Abstractions;
 
 namespace GoldBox.Data.Por;
 

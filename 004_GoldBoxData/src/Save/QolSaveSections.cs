@@ -1,6 +1,6 @@
 using System.Text.Json.Nodes;
 
-namespace GoldBox.Data.Save;
+namespace GoldBox.Data.Module;
 
 /// <summary>The registry of the QoL features' save sections: each feature registers its persistence under one key.</summary>
 public sealed class QolSaveSections

@@ -5,8 +5,6 @@ using GoldBox.Core.Ecl;
 using GoldBox.Data.Dax;
 using GoldBox.Data.Games;
 using GoldBox.Data.Por;
-using GoldBox.Data.Por.Records;
-using GoldBox.Data.Resource;
 
 namespace GoldBox.Data.Module.Por;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using GoldBox.Core.Dat.Dax;
 using GoldBox.Core.Ecl;
 using GoldBox.Core.Ecl.Profiles;
 using GoldBox.Core.Explore;
