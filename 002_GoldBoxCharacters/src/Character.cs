@@ -79,6 +79,11 @@ public sealed record KrynnInfo
   // The robe.
 
   public int Robe { get; init; }
+
+  /// <summary>
+  /// No Krynn block: null, so a character of the other games carries none in its JSON.
+  /// </summary>
+  public static KrynnInfo? None => null;
 }
 
 /// <summary>
@@ -97,6 +102,11 @@ public sealed record BuckRogersInfo
   /// equality does not compare the contents.
   /// </summary>
   public SortedDictionary<string, int> Skills { get; init; } = new();
+
+  /// <summary>
+  /// No Buck Rogers block: null, so a character of the other games carries none in its JSON.
+  /// </summary>
+  public static BuckRogersInfo? None => null;
 }
 
 /// <summary>

@@ -7,4 +7,10 @@ public sealed record Drain
 {
     public int Levels { get; init; }
     public int HitPoints { get; init; }
+
+    /// <summary>
+    /// No drain: null, which the codecs write as zero levels and zero hit points and the JSON
+    /// leaves out.
+    /// </summary>
+    public static Drain? None => null;
 }

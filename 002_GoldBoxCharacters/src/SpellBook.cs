@@ -13,4 +13,9 @@ public sealed record SpellBook
     public List<int> Memorized { get; init; } = new();
     public List<int> Pending { get; init; } = new();
     public List<int> Slots { get; init; } = new();
+
+    /// <summary>
+    /// No spell book: null, as a character that was never given one reads; the JSON leaves it out.
+    /// </summary>
+    public static SpellBook? Empty => null;
 }

@@ -799,7 +799,7 @@ public sealed class SettingToggle
                         (saved ?? settings.Save)();
                     },
                     "AMIGA POOL OF RADIANCE FOLDER", "NONE (DOS ART ONLY)", "maps",
-                    allowNesting: false, hold: false, accept: LooksLikeAmiga);
+                    writable: false, newFolder: false, refuse: LooksLikeAmiga);
             },
             [
                 "THE UNPACKED AMIGA DISKS, FOR THE",

@@ -57,7 +57,7 @@ public static class EclDecoder
         }
         // Variadic tail: the count operand must be an immediate literal; it
         // gives the number of operands that follow.
-        if (info.Variadic != EclOpcodes.VariadicKind.None)
+        if (info.Variadic != EclVariadic.None)
         {
             var cnt = ins.Operands[info.CountOperandIndex];
             // The count operand must be type 0 so that its Lo byte is the count, which allows at

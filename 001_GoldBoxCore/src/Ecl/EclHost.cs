@@ -61,7 +61,7 @@ public interface IEclHost
     bool FindItem(ushort item);
     void AddNpc(ushort monster, ushort morale);
 
-    (ushort Strength, ushort Range)? Spell(ushort spell);
+    (ushort Problem, ushort Spell)? Spell(ushort spell);
 
     void Picture(ushort picture);
 

@@ -132,7 +132,7 @@ public static class EclOpcodes
         Set(6, [ChkParty, Parley]);
         Set(8, [Treasure]);
         Set(14, [EncMenu]);
-        return new EclOpcodeTable(ops, skip, new() { [Undefined1F] = "UNDEF1F" });
+        return new EclOpcodeTable(ops, skip, new Dictionary<byte, string> { [Undefined1F] = "UNDEF1F" });
     }
 
     /// <summary>The base operand roles with the SotSB span's additions and skip counts.</summary>
@@ -156,7 +156,7 @@ public static class EclOpcodes
         Set(6, [ChkParty, Parley]);
         Set(8, [Treasure]);
         Set(14, [EncMenu]);
-        return new EclOpcodeTable(ops, skip, new() { [Undefined1F] = "UNDEF1F", [Protect] = "PROTECT" });
+        return new EclOpcodeTable(ops, skip, new Dictionary<byte, string> { [Undefined1F] = "UNDEF1F", [Protect] = "PROTECT" });
     }
 
     private static EclOpcodeTable BuildTable()
@@ -164,7 +164,7 @@ public static class EclOpcodes
         EclOpcodeInfo[] ops = Build();
         int[] skip = new int[256];
         for (int i = 0; i < 256; i++) skip[i] = i == Undefined1F ? 2 : ops[i]?.SkipCount ?? 0; // UNDEF1F skips 2
-        return new EclOpcodeTable(ops, skip, new() { [Undefined1F] = "UNDEF1F" });
+        return new EclOpcodeTable(ops, skip, new Dictionary<byte, string> { [Undefined1F] = "UNDEF1F" });
     }
 
     /// <summary>Whether the base table decodes <paramref name="op"/>.</summary>

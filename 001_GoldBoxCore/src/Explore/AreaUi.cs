@@ -24,6 +24,13 @@ public enum AreaCommand
     Look,
     /// <summary>The cast menu.</summary>
     Cast,
+    /// <summary>The overland's travel keys, the same headings: its map
+    /// keeps north up, so up, right, down and left are north, east,
+    /// south and west.</summary>
+    TravelForward = TravelNorth,
+    TravelRight = TravelEast,
+    TravelBack = TravelSouth,
+    TravelLeft = TravelWest,
 }
 
 /// <summary>The message-buffer line input: typed characters,

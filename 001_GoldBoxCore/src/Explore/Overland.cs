@@ -209,12 +209,12 @@ public static class OverlandRecovery
         // converts every remaining match.
         if (animated)
         {
-            frame?.Invoke(tables.First.Pic, tables.First.Colours);
+            frame?.Invoke(tables.First.X, tables.First.Y);
             foreach (var slot in tables.Pan)
             {
                 Pass(tables, tile, random, randomMode: true);
                 pass?.Invoke(true);
-                frame?.Invoke(slot.Pic, slot.Colours);
+                frame?.Invoke(slot.X, slot.Y);
             }
         }
 
@@ -222,7 +222,7 @@ public static class OverlandRecovery
         pass?.Invoke(false);
         if (animated)
         {
-            frame?.Invoke(tables.Last.Pic, tables.Last.Colours);
+            frame?.Invoke(tables.Last.X, tables.Last.Y);
             pause?.Invoke();
             pause?.Invoke();
         }

@@ -13,9 +13,9 @@ public sealed record OverlandRecoveryTables(
     IReadOnlyList<byte> From,
     IReadOnlyList<byte> ToA,
     IReadOnlyList<byte> ToB,
-    (int Channel, int Direction) First,
-    (int Channel, int Direction) Last,
-    IReadOnlyList<(int Channel, int Direction)> Pan)
+    (int X, int Y) First,
+    (int X, int Y) Last,
+    IReadOnlyList<(int X, int Y)> Pan)
 {
     /// <summary>Cheap sanity check of the table sizes.</summary>
     public string? Problem() =>

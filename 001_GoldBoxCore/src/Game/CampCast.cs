@@ -47,6 +47,9 @@ public sealed class CampCast
 
     private readonly EclParty _party;
 
+    /// <summary>The target mode of a spell that is cast only in combat.</summary>
+    public const int Combat = 0;
+
     /// <summary>The spell's target mode; 0 is combat only.</summary>
     public int TargetMode(int spell) => Spells.Table[spell].Target;
 

@@ -147,7 +147,7 @@ public sealed class CampSpells
                 { byte tmp = c[Memorised + k]; c[Memorised + k] = c[Memorised + i]; c[Memorised + i] = tmp; }
     }
 
-    public enum ScribeResult { Marked, AlreadyKnown, AlreadyScribing, NoSlot }
+    public enum ScribeResult { Marked, AlreadyKnown, AlreadyScribing, NoSlot, AlreadyWaiting = AlreadyScribing, DontKnow = NoSlot }
 
     /// <summary>Mark a spell on a scroll for scribing.</summary>
     public ScribeResult MarkScribe(EclCharacter c, int spell)
@@ -165,7 +165,14 @@ public sealed class CampSpells
         return ScribeResult.Marked;                                                      // ignored silently
     }
 
-    public enum ListKind { InMemory = 0, SpellBook = 1, OnScrolls = 3, ToMemorise = 5, ToScribe = 6 }
+    public enum ListKind
+    {
+        InMemory = 0, SpellBook = 1, OnScrolls = 3, ToMemorise = 5, ToScribe = 6,
+        // The screens' names: the memorised spells to cast, the book to memorise from, the
+        // scrolls to scribe from.
+        Known = InMemory, Memorised = InMemory, Spellbook = SpellBook, Memorise = SpellBook,
+        Scrolls = OnScrolls, Scribable = OnScrolls,
+    }
 
     /// <summary>The rows the camp panel shows for one list, with level headings between
     /// rows.</summary>

@@ -95,9 +95,10 @@ public sealed class CombatMap : IFightMap, IFightGeometry, IFightAuraRange, IFig
         for (int s = 1; s <= SlotCount && s <= MaxSlots; s++)
         {
             if (_size[s] == 0) continue;
+            int dx = 0, dy = 0;
             for (int k = 0; k <= 3; k++)
             {
-                if (!Tables.IconCell(_size[s], k, out int dx, out int dy)) continue;
+                if (!Tables.IconCell(_size[s], k, ref dx, ref dy)) continue;
                 int offs = ((sbyte)_y[s] + dy) * 50 + (sbyte)_x[s] + dx;
                 if (offs >= 0 && offs < _cells.Length) _cells[offs] = (byte)s;
             }
@@ -127,9 +128,10 @@ public sealed class CombatMap : IFightMap, IFightGeometry, IFightAuraRange, IFig
         int creatureSlot = 0, ground = GroundGrass, minCost = 1;
         int slot = Slot(c), x = (sbyte)_x[slot], y = (sbyte)_y[slot];
 
+        int dx = 0, dy = 0;
         for (int k = 0; k <= 3; k++)
         {
-            if (!Tables.IconCell(_size[slot], k, out int dx, out int dy)) continue;
+            if (!Tables.IconCell(_size[slot], k, ref dx, ref dy)) continue;
             var (cs, g) = Contents(x + dx + CombatTables.DirDx[dir], y + dy + CombatTables.DirDy[dir]);
             // The creature's own cells carry its own slot; dropping them keeps a creature from
             // blocking its own step.
@@ -458,8 +460,9 @@ public sealed class CombatMap : IFightMap, IFightGeometry, IFightAuraRange, IFig
     private (int X, int Y)?[] Cells(int x, int y, int size)
     {
         var cell = new (int X, int Y)?[4];
+        int dx = 0, dy = 0;
         for (int n = 0; n <= 3; n++)
-            cell[n] = Tables.IconCell(size, n, out int dx, out int dy)
+            cell[n] = Tables.IconCell(size, n, ref dx, ref dy)
                 ? ((sbyte)(byte)(x + dx), (sbyte)(byte)(y + dy))
                 : null;
         return cell;

@@ -17,25 +17,25 @@ public sealed class CombatTables
     /// <summary>The overland's own map plane records, its cell width (ovcd 174A).</summary>
     public const int WildMapStride = 44;
 
-    public CombatTables(byte[] terrain, byte[] iconDelta, byte[] ringDir, byte[] ringStart,
-        byte[] quadDir, byte[] startQuadX, byte[] startQuadY, byte[] rowBand, byte[]? wildMap = null)
+    public CombatTables(byte[] Terrain, byte[] IconDelta, byte[] RingDir, byte[] RingStart,
+        byte[] QuadDir, byte[] StartQuadX, byte[] StartQuadY, byte[] RowBand, byte[]? WildMap = null)
     {
         // Terrain may be longer than 256 bytes. Every other table must be exactly its size, and
         // the wild map is not checked.
-        Check(terrain, 256, nameof(terrain), true);
-        Check(iconDelta, 64, nameof(iconDelta));
-        Check(ringDir, 16, nameof(ringDir));
-        Check(ringStart, 16, nameof(ringStart));
-        Check(quadDir, 4, nameof(quadDir));
-        Check(startQuadX, 8, nameof(startQuadX));
-        Check(startQuadY, 8, nameof(startQuadY));
+        Check(Terrain, 256, nameof(Terrain), true);
+        Check(IconDelta, 64, nameof(IconDelta));
+        Check(RingDir, 16, nameof(RingDir));
+        Check(RingStart, 16, nameof(RingStart));
+        Check(QuadDir, 4, nameof(QuadDir));
+        Check(StartQuadX, 8, nameof(StartQuadX));
+        Check(StartQuadY, 8, nameof(StartQuadY));
         // Sixty bytes is five grids of twelve, six bound pairs each, matching grid * 12 + row * 2
         // in RowBandLo.
-        Check(rowBand, 60, nameof(rowBand));
+        Check(RowBand, 60, nameof(RowBand));
         // The arrays are kept as given, not copied, so later writes by the caller show through
         // every lookup.
-        Terrain = terrain; IconDeltaBytes = iconDelta; RingDir = ringDir; RingStart = ringStart;
-        QuadDir = quadDir; StartQuadX = startQuadX; StartQuadY = startQuadY; RowBand = rowBand; WildMap = wildMap;
+        this.Terrain = Terrain; IconDeltaBytes = IconDelta; this.RingDir = RingDir; this.RingStart = RingStart;
+        this.QuadDir = QuadDir; this.StartQuadX = StartQuadX; this.StartQuadY = StartQuadY; this.RowBand = RowBand; this.WildMap = WildMap;
     }
 
     /// <summary>
@@ -85,7 +85,7 @@ public sealed class CombatTables
     public byte Tile(int t) => TerrainByte(t, 3);
 
     /// <summary>One icon size's <paramref name="idx"/>th cell: its two sign-extended bytes and whether the row goes on — a negative dx is the terminator (40e1).</summary>
-    public bool IconCell(int size, int idx, out int dx, out int dy)
+    public bool IconCell(int size, int idx, ref int dx, ref int dy)
     {
         // Outputs are zeroed first so every false return leaves (0, 0).
         dx = dy = 0;

@@ -391,7 +391,7 @@ public sealed class EffectHandlers : IFightEffects
     /// the maximum with <paramref name="bypass"/> the healing always lands;
     /// otherwise effect 50 stops it, and so does <paramref name="bypass"/>.
     /// </summary>
-    public bool RestoreHitPoints(EclCharacter c, byte hp, bool bypass)
+    public bool RestoreHitPoints(EclCharacter c, byte hp, bool bypass = false)
     {
         if (Array.IndexOf(HealableStatus, c[Status]) < 0) return false;
 
@@ -1388,8 +1388,8 @@ public sealed class EffectHandlers : IFightEffects
     /// <summary>Re-applies the level statistics after a level has changed; the engine supplies it.</summary>
     public Action<EclCharacter>? LevelStats { get; set; }
 
-    /// <summary>The races' level limits, answering for one character; the engine's set.</summary>
-    public Func<EclCharacter, bool>? RaceLevelLimit { get; set; }
+    /// <summary>The races' level limits, answering for one character and class; the engine's set.</summary>
+    public Func<EclCharacter, int, bool>? RaceLevelLimit { get; set; }
 
     /// <summary>The experience of a class at a level; a miss is reported, not faked.</summary>
     public int Experience(int cls, int level)

@@ -100,7 +100,7 @@ public sealed class EncounterHost(EclMemory memory, IEclHost inner,
             Memory.Write(Distance, 2);
             return 2;
         }
-        return EncounterRules.ViewDistance(Map, wallScanned: false, position.X, position.Y,
+        return EncounterRules.ViewDistance(Map, outdoors: false, position.X, position.Y,
             position.Facing, CurrentBlock());
     }
 

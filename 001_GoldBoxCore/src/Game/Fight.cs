@@ -15,6 +15,9 @@ public interface IFightController
 
     /// <summary>The rest of battle menu asking whether to fight on (FUN_00004bf0): true repeats the rounds.</summary>
     bool ContinueBattle() => false;
+
+    /// <summary>The computer's controller this one hands turns to, if any.</summary>
+    IFightController? Ai => null;
 }
 
 /// <summary>A controller that ends every turn: the engine test driver.</summary>

@@ -14,7 +14,7 @@ namespace GoldBox.Core.Game;
 public interface IFightMap : IFightGeometry
 {
     // ---- position / membership ----
-    (int, int) Position(EclCharacter c);
+    (int X, int Y) Position(EclCharacter c);
     EclCharacter? At(int x, int y);
     bool OnMap(EclCharacter c);
     int DirectionToward(int fromX, int fromY, int toX, int toY);
@@ -66,7 +66,7 @@ public interface IFightMap : IFightGeometry
     /// the neighbouring cell in <paramref name="direction"/>, null when the
     /// cell is empty or holds the looker itself.
     /// </summary>
-    (byte found, EclCharacter? occupant) Look(EclCharacter c, int direction)
+    (byte Ground, EclCharacter? Creature) Look(EclCharacter c, int direction)
     {
         var (x, y) = Position(c);
         int[] dx = { 0, 1, 1, 1, 0, -1, -1, -1 };

@@ -57,7 +57,7 @@ public sealed class FightKit
         // Ch30: ready bubbles a sword's read item through its handler (head to read_it),
         // the others calling it with the not-a-touch flag as the air shim does. The
         // chooser doubles as screens (alternatives.h: both members).
-        var ai = new MonsterAi(AiSteps, spells: null, TurnUndead)
+        var ai = new MonsterAi(AiSteps, menu: null, TurnUndead)
         {
             ReadKey = AiKey,
             AltX = () => altX,
@@ -81,7 +81,7 @@ public sealed class FightKit
         };
         // The seams are set after the fight exists and before Attach, so the effects never see a
         // fight without them.
-        effects.LeaveMap = c => map.Remove(c, moving: true);
+        effects.LeaveMap = c => map.Remove(c, shown: true);
         fight.Recalculate = c => StatRecalc.Recalculate(c, Items);
         // The fight and the effects share the same recalculation delegate.
         effects.Recalculate = fight.Recalculate;

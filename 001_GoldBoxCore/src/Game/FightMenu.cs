@@ -304,7 +304,7 @@ public sealed class FightMenu
             // The computer takes the creature over and acts for it now.
             case FightCommand.Quick:
                 MakeQuick(Fight, actor);
-                Ai.Act(Fight, actor, quick: true);
+                Ai.Act(Fight, actor, auto: true);
                 return true;
 
             case FightCommand.Done:
@@ -639,7 +639,7 @@ public sealed class FightMenu
             return;
         }
 
-        done = Fight.Attack(actor, defender, throwing: false, weapon: null).ActionsDone;
+        done = Fight.Attack(actor, defender, fromBehind: false, ammo: null).ActionsDone;
     }
 
     /// An attack on an ally must be confirmed; once confirmed, allies count as attacked, every active party member
@@ -1079,7 +1079,7 @@ public sealed class FightMenu
             }
         }
 
-        return Fight.Attack(actor, target, throwing: false, weapon: drawn).ActionsDone;
+        return Fight.Attack(actor, target, fromBehind: false, ammo: drawn).ActionsDone;
     }
 
     /// The combat spell list: a chosen spell is cast now, begun for a later round, or refused as a camp-only spell.

@@ -237,7 +237,7 @@ public static class FightPlacement
         {
             int sx = unchecked((sbyte)(tg.PlaceX + area.PartyX));
             int sy = unchecked((sbyte)(tg.PlaceY + area.PartyY));
-            return area.ViewMode <= 1 && ArenaBuilder.WallBetween(area.Map!, area.PartyY, sx, sy, dir) == 1;
+            return area.ViewMode <= 1 && ArenaBuilder.WallBetween(area.Map!, area.EclBlock, sx, sy, dir) == 1;
         }
 
         bool lowerEdge = true;

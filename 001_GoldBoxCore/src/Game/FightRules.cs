@@ -317,20 +317,20 @@ public static class FightRules
         byte hp = 0;
         if (c[Hp] >= damage) hp = (byte)(c[Hp] - damage);
         else overkill = (byte)(damage - c[Hp]);
-        // Overkill over 9 means dying. So does reaching exactly 0 hp while the status is 1.
+        // Overkill over 9 means dead. So does reaching exactly 0 hp while the status is 1.
         if (overkill > 9 || (hp == 0 && c[Status] == 1))
         {
-            c[Status] = (byte)CreatureStatus.Dying;
+            c[Status] = (byte)CreatureStatus.Dead;
         }
         else if (overkill > 0)
         {
-            c[Status] = (byte)CreatureStatus.Unconscious;
+            c[Status] = (byte)CreatureStatus.Dying;
             // EndOfRoundCreature counts this value up each round.
             if (fight != null) fight.Record(c)[14] = overkill;
         }
         else if (hp == 0)
         {
-            c[Status] = (byte)CreatureStatus.Disabled;
+            c[Status] = (byte)CreatureStatus.Unconscious;
         }
 
         byte s = c[Status];
@@ -539,7 +539,7 @@ public static class FightRules
     }
 
     public readonly record struct AttackOutcome(bool AnyHit, bool DefenderDown,
-                                                bool ActionsDone, int Hits, int Attacks);
+                                                bool ActionsDone, int Hits = 0, int Attacks = 0);
 
     public static void DropSpentWeapon(EclCharacter attacker, byte[] weapon, FightState fight,
         EncounterState state, BaseItemTable items)
@@ -605,9 +605,9 @@ public static class FightRules
             CombatRecord rec = fight.Record(c);
             byte dmg = rec[14];
             rec[14] = (byte)(dmg + 1);
-            // A status-5 creature becomes Dying after its counter passes 9. For example, it starts
-            // at 3 and goes dying 7 rounds later.
-            if (rec[14] > 9) c[Status] = (byte)CreatureStatus.Dying;
+            // A status-5 creature dies after its counter passes 9. For example, it starts at 3 and
+            // dies 7 rounds later.
+            if (rec[14] > 9) c[Status] = (byte)CreatureStatus.Dead;
         }
 
     }

@@ -77,7 +77,7 @@ public sealed partial class FightSpells
             bool ok = true;
             // This Range overload sets the caster as current, so the range uses this caster's
             // level.
-            if (MonsterAi.AcquireTarget(fight, caster, Range(fight, caster, spell), byBow: false, anyTarget: true)) {
+            if (MonsterAi.AcquireTarget(fight, caster, Range(fight, caster, spell), relaxed: false, forceNew: true)) {
                 // A successful acquire is expected to leave the pick in record.Other.
                 var found = record.Other!;
                 if (info.AiRadius > 0) {

@@ -17,7 +17,13 @@ public sealed class IconEditor
     /// Values start at 1 because MenuLine multiplies them directly, so Main sits one line past
     /// MenuLines.
     /// </summary>
-    public enum Menu { Main = 1, Parts = 2, Colours = 3, Size = 4, Step = 5 }
+    public enum Menu
+    {
+        Main = 1, Parts = 2, Colours = 3, Size = 4, Step = 5,
+        // The screens' names: the part wheels (head, weapon), the colour wheels and the new or
+        // old size.
+        PartWheels = Parts, PartWheels2 = Colours, NewOld = Size,
+    }
 
     /// <summary>The number of heads offered.</summary>
     public const int HeadCount = 14;

@@ -13,8 +13,8 @@ public readonly record struct ItemChoice(ItemsEntry Entry, byte[] Item);
 /// </summary>
 public interface IItemScreenChooser
 {
-    /// <summary>Inventory only: the item view to show; null cancels.</summary>
-    ViewEntry? ChooseView(EclCharacter c, IReadOnlyList<ViewEntry> entries);
+    /// <summary>Inventory only: the item view to show; Exit cancels.</summary>
+    ViewEntry ChooseView(EclCharacter c, IReadOnlyList<ViewEntry> entries);
 
     /// <summary>Inventory: the item to use ends the screen, <c>DoAction(18)</c> drops
     /// the first list item. Loot (entries and items null): <c>SplitGold</c>,
@@ -37,7 +37,7 @@ public interface IItemScreenChooser
     /// <summary>A magic item's throw from Use/Repeat (NotWorth.md 2.38): the targets to
     /// feed magic_effect and the return-trip cell; null cancels back to the icon menu.
     /// The original opens the standard attack picker, which calls DoAction(9).</summary>
-    (IReadOnlyList<EclCharacter> Targets, (int X, int Y)? Back)? AimItem(Fight fight,
+    (IReadOnlyList<EclCharacter> Targets, (int X, int Y)? Where)? AimItem(Fight fight,
         EclCharacter user, int spell) => null;
 
     /// <summary>The touched item's reaction (FUN_0001cb08): the activation sound and the

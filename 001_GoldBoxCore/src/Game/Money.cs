@@ -106,7 +106,7 @@ public static class Money
     /// <summary>
     /// Character purse first, else the party purse. Returns who paid.
     /// </summary>
-    public static Payer Pay(EclCharacter c, uint[] pool, ushort price, bool wideCharacterTotal)
+    public static Payer Pay(EclCharacter c, uint[] pool, ushort price, bool wideCharacterTotal = false)
     {
         // Prices use the same 200 cp units as CharacterGold.
         int character = CharacterGold(c);

@@ -272,5 +272,8 @@ public static class PartyTools
         NotLevelOne,
         Abilities,
         Alignment,
+        NotFirstLevel = NotLevelOne,
+        AbilityTooLow = Abilities,
+        AlignmentRule = Alignment,
     }
 }

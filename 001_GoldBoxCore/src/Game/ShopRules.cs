@@ -373,11 +373,13 @@ public static class ShopRules
     public enum BuyResult
     {
         Bought, CannotCarry, NotEnoughMoney,
+        NoRoom = CannotCarry, Unaffordable = NotEnoughMoney,
     }
 
     /// <summary>IdentifyMenu's answers.</summary>
     public enum IdentifyResult
     {
         Identified, AlreadyIdentified, NotEnoughMoney,
+        NoneRemain = AlreadyIdentified, NoMoney = NotEnoughMoney,
     }
 }

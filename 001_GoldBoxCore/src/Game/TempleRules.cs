@@ -29,6 +29,9 @@ public static class TempleRules
         RemoveCurse,
         /// <summary>Stone to flesh: 2000 gp.</summary>
         StoneToFlesh,
+        Raise = RaiseDead,
+        Remove = RemoveCurse,
+        Stone = StoneToFlesh,
     }
 
     /// <summary>A cure's price in gold pieces.</summary>

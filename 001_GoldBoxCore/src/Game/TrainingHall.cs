@@ -14,11 +14,11 @@ public static class TrainingHall
     /// forty-two apart.</summary>
     public enum Entry
     {
-        Create = 0, Drop, Modify, Train, View, Add, Remove, Load, Save, Begin, Exit
+        Create = 0, Drop, Modify, Train, View, Add, Remove, Load, Save, Start, Quit
     }
 
     /// <summary>
-    /// Entries lie 42 apart, so Train (3) maps to 1561 + 126 = 1687 and Exit (10) to 1981.
+    /// Entries lie 42 apart, so Train (3) maps to 1561 + 126 = 1687 and Quit (10) to 1981.
     /// </summary>
     public static int EntryString(Entry e) => 1561 + 42 * (int)e;
 
@@ -37,9 +37,9 @@ public static class TrainingHall
         }
         else
         {
-            f[0] = f[5] = f[10] = true;   // Create, Add and Exit
+            f[0] = f[5] = f[10] = true;   // Create, Add and Quit
         }
-        // Drop, Modify, View, Remove, Save and Begin need a current character.
+        // Drop, Modify, View, Remove, Save and Start need a current character.
         f[1] = f[2] = f[4] = f[6] = f[8] = f[9] = hasCurrent;
         f[3] = hasCurrent && (hallMask > 0 || cheat);
         // Load is enabled only when there is no current character.

@@ -206,6 +206,9 @@ public sealed class TapHold
     /// taken.</summary>
     public bool LongPress { get; private set; }
 
+    /// <summary>Whether the action is down now: from its first down frame until its release.</summary>
+    public bool Down => _since.HasValue;
+
     /// <summary>True on the release of a press that was not taken as a hold.</summary>
     public bool Update(bool down, TimeSpan now)
     {

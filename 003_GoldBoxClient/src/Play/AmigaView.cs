@@ -82,7 +82,7 @@ public static class AmigaView
         // The box spans cells 27,0 to 39,12, the same as the Portrait constants; the picture at
         // pixel (224, 8) is cell (28, 1), one cell inside its corner.
         Chrome.Box(f, 27, 0, 39, 12);
-        pictures?.Draw(f, 224, 8, new ViewPicture(ViewPictureKind.Portrait, pt.Body, pt.Head, DiskFile: 3));
+        pictures?.Draw(f, 224, 8, new ViewPicture(ViewPictureKind.Portrait, pt.Body, pt.Head, 0, 3));
     }
 
     /// The body part's bitmap in the active build.
@@ -136,7 +136,7 @@ public static class AmigaView
 
     /// Split a line into its words and each word's hotkey: its first capital or
     /// digit, else its first letter upper-cased.
-    public static (List<string> Widths, string Keys) ParseLine(string line)
+    public static (List<string> Words, string Hotkeys) ParseLine(string line)
     {
         var widths = new List<string>();
         var keys = new System.Text.StringBuilder();

@@ -13,16 +13,16 @@ public sealed class CampContext
     public required CampSpells Spells { get; init; }
     public required CampRest Rest { get; init; }
     public required EclMemory Memory { get; init; }
-    public CampCast Cast { get; init; }
-    public Func<char, string> Save { get; init; }
-    public SaveBook Saves { get; init; }
-    public Action Quit { get; init; }
-    public Action<EclCharacter> EditIcon { get; init; }
-    public EffectHandlers Effects { get; init; }
-    public Action<SoundCue> Cue { get; init; }
-    public Action InterfaceRedraw { get; init; }
+    public CampCast Cast { get; set; }
+    public Func<char, string> Save { get; set; }
+    public SaveBook Saves { get; set; }
+    public Action Quit { get; set; }
+    public Action<EclCharacter> EditIcon { get; set; }
+    public EffectHandlers Effects { get; set; }
+    public Action<SoundCue> Cue { get; set; }
+    public Action InterfaceRedraw { get; set; }
     public Action<string> MagicEntry { get; set; }
-    public CampFix Fix { get; init; }
+    public CampFix Fix { get; set; }
 
     /// <summary>
     /// Each call builds a new message layer with resting fixed for it. The game speed is read at
@@ -55,6 +55,6 @@ public sealed class CampContext
     /// <summary>
     /// Resources and Care start as fresh instances when none are given.
     /// </summary>
-    public ClientResources Resources { get; init; } = new ClientResources();
-    public CampCareOptions Care { get; init; } = new CampCareOptions();
+    public ClientResources Resources { get; set; } = new ClientResources();
+    public CampCareOptions Care { get; set; } = new CampCareOptions();
 }

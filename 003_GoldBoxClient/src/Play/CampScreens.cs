@@ -87,7 +87,7 @@ public static class CampScreens
     {
         (List<string> words, string hotkeys) = ParseMenu(line);
         // A null answer counts as the last word, the one the menu starts on.
-        int chosen = c.Dialog.Ask(new ChoiceRequest(Words: words, Initial: words.Count - 1)
+        int chosen = c.Dialog.Ask(new ChoiceRequest(null, words, false, words.Count - 1)
         {
             MenuPrompt = prompt?.TrimEnd(),
             PartySelect = partySelect,
@@ -192,7 +192,7 @@ public static class CampScreens
         else
         {
             var (words, hotkeys) = ParseMenu(c.Text.Original(Msg.SaveSlots));
-            int chosen = c.Dialog.Ask(new ChoiceRequest(Words: words, Initial: -1)
+            int chosen = c.Dialog.Ask(new ChoiceRequest(null, words, false, -1)
             {
                 MenuPrompt = c.Text[Msg.SaveWhich].TrimEnd(),
                 Hotkeys = hotkeys,
@@ -421,8 +421,8 @@ public static class CampScreens
             {
                 window.ClearRect(1, 17, 38, 22);
                 window.Put(DisplayRows, 1, fromItem ? c.Text[Msg.ThatItem] : SpellName(c, spell), 10);
-                window.Put(20, 1, c.Text[fromItem ? Msg.UseItem : Msg.CombatOnly], 10);
-                return c.Dialog.YesNo(c.Text[fromItem ? Msg.LoseIt2 : Msg.LoseIt], null, VenueScreens.PayColours);
+                window.Put(20, 1, c.Text[fromItem ? Msg.CombatOnlyItem : Msg.CombatOnly], 10);
+                return c.Dialog.YesNo(c.Text[fromItem ? Msg.UseIt : Msg.LoseIt], null, VenueScreens.PayColours);
             },
             PickMember = r => PickTarget(c, r),
             End = () => window.ClearRect(1, 18, 38, 22),
@@ -639,11 +639,11 @@ public static class CampScreens
     {
         var lines = new List<ListLine> { new ListLine(AmigaView.Case(who.Name) + " " + c.Text[Msg.CanMemorise], 10, 1) };
         // Only spell levels 1 to 3 of each class are listed.
-        for (int cls = 0; cls <= 1; cls++) // 0 mage, 1 cleric
+        for (int cls = 0; cls <= 1; cls++) // 0 cleric, 1 mage
         {
             // The class label is right-aligned in 18 columns, then each level adds 3 columns, so a
             // row is 27 wide.
-            var row = new StringBuilder(c.Text[cls == 0 ? Msg.Mage : Msg.Cleric].PadLeft(18));
+            var row = new StringBuilder(c.Text[cls == 0 ? Msg.ClericSpells : Msg.MageSpells].PadLeft(18));
             bool any = false;
             for (int level = 1; level <= 3; level++)
             {
@@ -799,7 +799,7 @@ public static class CampScreens
         for (;;)
         {
             var (words, hotkeys) = ParseMenu(lines[choosing]);
-            int chosen = c.Dialog.Ask(new ChoiceRequest(Words: words, Initial: words.Count - 1)
+            int chosen = c.Dialog.Ask(new ChoiceRequest(null, words, false, words.Count - 1)
             {
                 MenuPrompt = c.Text[Msg.PartyOrder].TrimEnd(),
                 PartySelect = true,
@@ -859,7 +859,7 @@ public static class CampScreens
         if (c.Dialog.YesNo(c.Text[Msg.DropFromParty], 14))
         {
             // Whether the member leaves willingly is checked before the drop removes them.
-            Say(c, fellow, c.Text[CampParty.LeavesWillingly(fellow) ? Msg.SiteLeaves : Msg.SiteBanished]);
+            Say(c, fellow, c.Text[CampParty.LeavesWillingly(fellow) ? Msg.BidsFarewell : Msg.DumpedInDitch]);
             CampParty.Drop(c.Party, c.Memory);
             c.Trade.RosterDrawn(); // one fewer on the screen
         }
@@ -878,7 +878,7 @@ public static class CampScreens
             // Faster appears only above 0 and Slower only below 9, so the words never step past
             // the range.
             var (words, hotkeys) = ParseMenu((level > 0 ? c.Text.Original(Msg.Faster) : "") + (level < 9 ? c.Text.Original(Msg.Slower) : "") + c.Text.Original(Msg.SpeedExit));
-            int chosen = c.Dialog.Ask(new ChoiceRequest(Words: words, Initial: words.Count - 1)
+            int chosen = c.Dialog.Ask(new ChoiceRequest(null, words, false, words.Count - 1)
             {
                 MenuPrompt = c.Text[Msg.GameSpeedPrompt].TrimEnd(),
                 Hotkeys = hotkeys,
@@ -910,9 +910,9 @@ public static class CampScreens
             // Each toggle's word offers the opposite of its current setting, so the line is
             // rebuilt on every pass.
             var (words, hotkeys, columns) = PicsLine(
-                c.Text.Original(monsters ? Msg.CursePictures : Msg.BlessPictures) + c.Text.Original(portraits ? Msg.CursePortraits : Msg.BlessPortraits) + c.Text.Original(Msg.PicsExit),
+                c.Text.Original(monsters ? Msg.MonstersOn : Msg.MonstersOff) + c.Text.Original(portraits ? Msg.PortraitsOn : Msg.PortraitsOff) + c.Text.Original(Msg.PicsExit),
                 AmigaView.PicsLine(monsters, portraits));
-            int chosen = c.Dialog.Ask(new ChoiceRequest(Words: words, Initial: words.Count - 1) { Hotkeys = hotkeys, Columns = columns, Animates = true }) is int answer ? answer : words.Count - 1;
+            int chosen = c.Dialog.Ask(new ChoiceRequest(null, words, false, words.Count - 1) { Hotkeys = hotkeys, Columns = columns, Animates = true }) is int answer ? answer : words.Count - 1;
             // Esc and answers outside the words count as Exit.
             switch (chosen >= 0 && chosen < hotkeys.Length ? hotkeys[chosen] : 'E')
             {
@@ -1010,7 +1010,7 @@ public static class CampScreens
             {
                 Draw(menu.Selected);
                 // A null answer counts as the last word.
-                var chosen = c.Dialog.Ask(new ChoiceRequest(Words: words, Initial: words.Count - 1)
+                var chosen = c.Dialog.Ask(new ChoiceRequest(null, words, false, words.Count - 1)
                 {
                     Hotkeys = hotkeys,
                     UpAnswer = up < 0 ? null : up, DownAnswer = down < 0 ? null : down,

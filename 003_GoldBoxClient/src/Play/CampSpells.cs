@@ -21,7 +21,7 @@ public static class SpellLists
     public const int FirstRow = 5;
 
     // The NEXT/PREV paging words, with English fallbacks.
-    public static ListPaging Paging(CombatText text, bool memorize, int wordsAt)
+    public static ListPaging Paging(CombatText text, bool memorize = false, int wordsAt = 0)
     {
         var a = text.Words(CombatMsg.AimNextPrevManual);
         return new(
@@ -107,7 +107,7 @@ public static class SpellLists
             FirstRow, 18)
         {
             Labels = labels,
-            RowActions = new(){0},
+            RowActions = new HashSet<int> { 0 },
             Paging = Paging(res.CombatTexts, action == Msg.MemoriseAction,
                 words.Length - 1),
             Selected = place?.Row ?? 0,
@@ -148,7 +148,7 @@ public static class SpellLists
             if (!Enumerable.Range(1, 3).Any(l => CampSpells.SlotsFor(who, cls, l) != 0))
                 continue;
             box.Add(new(1, row, AmigaView.Case(
-                text[cls == 0 ? Msg.Cleric : Msg.MagicUser].TrimEnd()).PadLeft(18), 0x0A));
+                text[cls == 0 ? Msg.ClericSpells : Msg.MageSpells].TrimEnd()).PadLeft(18), 0x0A));
             for (int level = 1; level <= 3; level++)
             {
                 if (CampSpells.SlotsFor(who, cls, level) == 0)

@@ -630,7 +630,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     public void AddNpc(ushort monster, ushort morale) =>
         Log.Add($"ADDNPC {monster} {morale} [?] not applied");
 
-    public (ushort Case, ushort Target)? Spell(ushort spell) => null;
+    public (ushort Problem, ushort Spell)? Spell(ushort spell) => null;
 
     public void Picture(ushort picture)
     { }
@@ -993,13 +993,13 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     {
         if (text != null)
             Text.Print(text, true, 10);
-        var words = Resources.Texts.Words(kind == EncounterMenuKind.Distant ? Msg.DistantEncounterMenu : Msg.CloseEncounterMenu);
+        var words = Resources.Texts.Words(kind == EncounterMenuKind.Distant ? Msg.EncounterMenuAdvance : Msg.EncounterMenuParley);
         return Choose(null, words, animates: CloseUpAnimates);
     }
 
     public void ShowEncounterMessage(EncounterMessage message)
     {
-        Text.Print(Resources.Texts[message == EncounterMessage.Ignored ? Msg.EncounterIgnored : Msg.EncounterAnswered], true, 10);
+        Text.Print(Resources.Texts[message == EncounterMessage.BothSidesWait ? Msg.BothSidesWait : Msg.MonstersFlee], true, 10);
         sr.Ask(new DelayRequest(TimeSpan.FromMilliseconds(900)));
     }
 
@@ -1370,7 +1370,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     public void Bump() => Sound.Cue(SoundCue.Bump);
 
     public void Message(AreaMessage message) =>
-        Flash(Resources.Texts[message == AreaMessage.Blocked ? Msg.AreaBlocked : Msg.AreaNoEntry], 14);
+        Flash(Resources.Texts[message == AreaMessage.RiverBlocks ? Msg.RiverBlocks : Msg.NoAreaMapHere], 14);
 
     /// <summary>
     /// A line shown on the bottom row for the message hold of the game speed.

@@ -325,6 +325,10 @@ public sealed class CombatArt
 		}
 	}
 
+	/// The same, unmirrored, clipped to the view rectangle.
+	public static void Draw(IndexedFrame f, CombatPicture p, int x, int y,
+		(int X, int Y, int Right, int Bottom) view, bool opaque = false) => Draw(f, p, x, y, false, view, opaque);
+
 	private readonly Dictionary<int, CombatPicture?> _cpic = [];
 	private readonly Dictionary<int, CombatPicture?> _head = [];
 	private readonly Dictionary<int, CombatPicture?> _body = [];

@@ -990,7 +990,7 @@ public sealed class CombatChooser : IFightMenuChooser, IItemScreenChooser
 
     private void ClearMessageWindow() => View.Panel.ClearRect(23, 10, 38, 21);
 
-    private string HealedWords(EclCharacter c) => Text[c[283] == c[50] ? CombatMsg.HealedToFull : CombatMsg.HealedHits];
+    private string HealedWords(EclCharacter c) => Text[c[283] == c[50] ? CombatMsg.FullyHealed : CombatMsg.PartiallyHealed];
 
     /// <summary>A creature's message over the watched combat screen, with the message pause.</summary>
     private void Say(EclCharacter? who, string text)
@@ -1302,9 +1302,9 @@ public sealed class CombatChooser : IFightMenuChooser, IItemScreenChooser
             case EffectEvent.SpitsAcid:
                 HandlerMessage(c, t[CombatMsg.HandlerSpitsAcid], 10, true);
                 return;
-            case EffectEvent.SideChanged:
+            case EffectEvent.Revived:
                 StatusChangeScroll(c);
-                Say(c, t[c[FightRules.Hostile] == 1 ? CombatMsg.StatusJoinsMonsters : CombatMsg.StatusJoinsParty]);
+                Say(c, t[c[FightRules.Hostile] == 1 ? CombatMsg.StatusRevivedEnemy : CombatMsg.StatusRevived]);
                 return;
             case EffectEvent.Effect:
                 Say(c, HealedWords(c));

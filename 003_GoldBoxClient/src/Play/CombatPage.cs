@@ -33,8 +33,8 @@ public sealed class CombatPage
     /// <summary>The selected <see cref="Rows"/> index.</summary>
     public int Selected { get; set; }
 
-    /// <summary>The portrait cell, or null on pages without one.</summary>
-    public (int Row, int Col)? Portrait { get; init; }
+    /// <summary>The portrait's head and body pictures, or null on pages without one.</summary>
+    public (int Head, int Body)? Portrait { get; init; }
 
     /// <summary>The optional inner text box; null on every page without one.</summary>
     public TextWindow? Box { get; set; }

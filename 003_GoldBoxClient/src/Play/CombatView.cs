@@ -22,11 +22,11 @@ public sealed class CombatView
     public EclCharacter? Shown { get; set; }
     public int ViewX { get; set; }
     public int ViewY { get; set; }
-    public (int x, int y)? Cursor { get; set; }
+    public (int X, int Y)? Cursor { get; set; }
     /// <summary>Whether the cursor has been drawn over; the next copy clears it.</summary>
     public bool CursorDrawnOver { get; set; }
     /// <summary>The last square struck.</summary>
-    public (int x, int y)? HitMarker { get; set; }
+    public (int X, int Y)? HitMarker { get; set; }
     /// <summary>A spell's last effect where it struck.</summary>
     public (int x, int y, int element, bool bless)? Flash { get; set; }
     /// <summary>A spell's last glyph in its flight.</summary>

@@ -23,14 +23,15 @@ public sealed class Dialog(Func<PlayerRequest, object?> ask, TextWindow text)
     public int Menu(
         IReadOnlyList<string> items, string? prompt = null, int? cancel = null,
         bool partySelect = false, string? memberLetters = null, bool animates = false,
-        Func<byte, int?>? extendedKeys = null) =>
+        Func<byte, int?>? keys = null, bool returnStepsFirst = false) =>
         Ask(new ChoiceRequest(null, items, false, cancel)
         {
             MenuPrompt = prompt?.TrimEnd(),
             PartySelect = partySelect,
             MemberLetters = memberLetters,
             Animates = animates,
-            ExtendedKeys = extendedKeys,
+            ExtendedKeys = keys,
+            ExtendedKeysPickFirst = returnStepsFirst,
         }) is int item ? item : cancel ?? 0;
 
     // Yes (0) / No (1), default No: the first two lines of the menu.
@@ -45,7 +46,7 @@ public sealed class Dialog(Func<PlayerRequest, object?> ask, TextWindow text)
             // the int 0, a missing one included, counts as No.
             MenuPrompt = prompt?.TrimEnd(),
             MenuPromptColour = promptColour is { } p
-                ? TextWindow.AmigaInk(p) : null,
+                ? AmigaView.YesNoPrompt(p) : null,
             MenuColours = colours,
             Selected = 1,
             AmigaPens = colours == null ? null

@@ -14,7 +14,7 @@ namespace GoldBox.Client.Play
         public List<(int Col, int Row, string Text, byte Colour)>? Page { get; set; }
 
         /// <summary>The notice shown while a message waits.</summary>
-        public (string Text, byte Colour)? Message { get; set; }
+        public (string Text, byte Pen)? Message { get; set; }
 
         /// <summary>
         /// When set, Run returns right after the Load hook, without updating the member count.

@@ -17,7 +17,7 @@ public sealed record ListRequest(
     public const int RowPicked = -20;
 
     /// <summary>The row highlighted when the window opens.</summary>
-    public int Selected { get; init; }
+    public int Selected { get; set; }
 
     /// <summary>The action highlighted when the window opens.</summary>
     public int SelectedAction { get; init; }

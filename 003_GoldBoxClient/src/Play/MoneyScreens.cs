@@ -114,12 +114,12 @@ public static class MoneyScreens
             if (gems > 0)
             {
                 d.Text.NewLine();
-                d.Show(gems + t.Text[gems == 1 ? Msg.GemStanding : Msg.GemsStanding], false, 10);
+                d.Show(gems + t.Text[gems == 1 ? Msg.OneGem : Msg.Gems], false, 10);
             }
             if (jewels > 0)
             {
                 d.Text.NewLine();
-                d.Show(jewels + t.Text[jewels == 1 ? Msg.JewelryStanding : Msg.JewelriesStanding], false, 10);
+                d.Show(jewels + t.Text[jewels == 1 ? Msg.OneJewel : Msg.Jewels], false, 10);
             }
             var choices = new List<string>();
             if (gems > 0)
@@ -144,7 +144,7 @@ public static class MoneyScreens
             ShopRules.Appraise(c, t.Pool, jewellery, t.Random,
                 (value, canKeep) =>
                 {
-                    d.Show(GameText.Cat(t.Text[jewellery ? Msg.JewelryValue : Msg.GemValue], value), true, 10);
+                    d.Show(GameText.Cat(t.Text[jewellery ? Msg.JewelValued : Msg.GemValued], value), true, 10);
                     // KEEP is offered only when allowed; the callback returns true when KEEP is
                     // picked.
                     string[] actions = canKeep ? ["SELL", "KEEP"] : ["SELL"];

@@ -58,12 +58,12 @@ public sealed class OutsideEffectMessages(TextWindow window, Func<PlayerRequest,
                         : t[CombatMsg.DrainedOneLevel]), pause: true);
                     return true;
                 }
-            case EffectEvent.Curse:
-                // The revived callback runs before the curse line is drawn. Only Hostile == 1
+            case EffectEvent.Revived:
+                // The revived callback runs before the line is drawn. Only Hostile == 1
                 // takes the hostile wording; any other value reads as an ally.
                 revived?.Invoke(c);
-                Message(c, t[c[FightRules.Hostile] == 1 ? CombatMsg.HostileCastsCurse
-                    : CombatMsg.AllyCastsCurse], pause: true);
+                Message(c, t[c[FightRules.Hostile] == 1 ? CombatMsg.StatusRevivedEnemy
+                    : CombatMsg.StatusRevived], pause: true);
                 return true;
             case EffectEvent.Disease: Message(c, t[CombatMsg.HandlerDiseased], pause: true); return true;
             case EffectEvent.Bind: Message(c, t[CombatMsg.HandlerHeldFast], pause: true); return true;
@@ -99,11 +99,11 @@ public sealed class OutsideEffectMessages(TextWindow window, Func<PlayerRequest,
         }
     }
 
-    /// <summary>Healing's line: one wording when the caster heals themself, another
-    /// for someone else; then the pause and the list redrawn.</summary>
+    /// <summary>Healing's line: one wording when the character is whole again, another
+    /// when hit points are still missing; then the pause and the list redrawn.</summary>
     public void Healed(EclCharacter c)
     {
-        Message(c, texts[c[283] == c[50] ? CombatMsg.HealedSelf : CombatMsg.HealedOther], pause: true);
+        Message(c, texts[c[283] == c[50] ? CombatMsg.FullyHealed : CombatMsg.PartiallyHealed], pause: true);
         listDrawn?.Invoke();
     }
 

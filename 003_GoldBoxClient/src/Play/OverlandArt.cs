@@ -149,7 +149,7 @@ public sealed class OverlandArt
         // One all-true mask is shared by every tile of the sheet, so changing it changes them all.
         var all = new bool[pic.Width * pic.Height];
         Array.Fill(all, true);
-        return [.. pic.Items.Select(px => new OverlandPicture(CombatArt.Rebase(px, paletteBase3, force: true), all))];
+        return [.. pic.Items.Select(px => new OverlandPicture(CombatArt.Rebase(px, paletteBase3, opaque: true), all))];
     }
 
     /// <summary>The one static frame of a non-DOS catalogue picture by id and the

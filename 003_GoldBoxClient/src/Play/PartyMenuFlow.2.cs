@@ -66,7 +66,7 @@ public sealed partial class PartyMenuFlow
                 _texts.AddExit.Count - 1, AddFirstRow, 18)
             {
                 Selected = selected,
-                RowActions = [0],
+                RowActions = new HashSet<int> { 0 },
                 Paging = paging,
                 Spell = new SpellPageLayout("", 15, "") { CentredTitle = true, Prompt = AmigaView.Case(_texts.AddPrompt) },
             };

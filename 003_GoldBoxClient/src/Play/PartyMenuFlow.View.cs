@@ -161,4 +161,33 @@ public sealed partial class PartyMenuFlow
         // A cancel or non-number answer is the last entry.
         return answer is int i ? i : entries.Count - 1;
     }
+
+    /// <summary>
+    /// The sheet's coin picker (the money words of the view): the coin kinds offered with what the
+    /// character holds of each, then the amount. Null on a cancel or an answer that is no number.
+    /// Without texts the words are those of dropping coins.
+    /// </summary>
+    public (int Kind, ushort Amount)? Coins(EclCharacter c, IReadOnlyList<int> kinds, CoinTexts texts)
+    {
+        GameText words = Resources?.Texts ?? new GameText();
+        texts ??= new CoinTexts(CombatTexts[CombatMsg.SelectCoin], CombatTexts[CombatMsg.HowMuch], CombatTexts[CombatMsg.WillYouDrop]);
+        var rows = kinds.Select(k => (AmigaView.CoinListName(k) ?? words.Coin(k)) + " "
+            + FightItemScreens.Coins(c, k).ToString(System.Globalization.CultureInfo.InvariantCulture)).ToList();
+        var answer = _ask(new ListRequest([], rows, ["EXIT"], 0, 2, 18)
+        {
+            EnterPicks = true,
+            Spell = new("", 10, "")
+            {
+                CentredTitle = true,
+                RowColumn = MoneyScreens.CoinKindsColumn, Prompt = AmigaView.Case(texts.Title.TrimEnd()) + " ",
+            },
+        }) as ListAnswer;
+        // Only a pick of a listed row goes on to the amount.
+        if (answer is not { Action: ListRequest.RowPicked } || answer.Row < 0 || answer.Row >= kinds.Count) return null;
+        int kind = kinds[answer.Row];
+        string line = AmigaView.AmountPrompt(GameText.Cat(GameText.Cat(texts.HowMuch, words.Coin(kind)), texts.WillYou));
+        string? text = AmigaView.Number(_ask, new TextRequest(line, true, AmigaView.AmountLength(AmigaView.On)) { Maximum = FightItemScreens.Coins(c, kind) });
+        return ushort.TryParse(text, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out ushort amount)
+            ? (kind, amount) : null;
+    }
 }

@@ -59,7 +59,7 @@ public sealed class PartyMenuTexts
         var line = _program?.PascalString(IconEditor.MenuLine(m), 40);
         var text = line is { Length: > 0 } ? line : m switch
         {
-            EditorMenu.Parts => "Parts tint-1 tint-2 Size Exit",
+            EditorMenu.Main => "Parts tint-1 tint-2 Size Exit",
             EditorMenu.PartWheels => "Head Weapon Exit",
             EditorMenu.PartWheels2 => "Weapon Body .... Shield Arm Leg Exit",
             EditorMenu.NewOld => " Keep Exit",

@@ -83,7 +83,7 @@ public sealed record SheetRequest(EclCharacter Character, IReadOnlyList<string> 
 /// <param name="Prompt">The page's prompt.</param>
 /// <param name="CancelEntry">The entry the game takes to be the page's cancel label.</param>
 public sealed record CharacterPageRequest(
-    CombatPage Page, IReadOnlyList<string> Entries, string Prompt, int CancelEntry)
+    CombatPage Page, IReadOnlyList<string> Entries, string Prompt = null, int CancelEntry = 0)
     : PlayerRequest
 {
     /// <summary>The character sheet the page belongs to.</summary>

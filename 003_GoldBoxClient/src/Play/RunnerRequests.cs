@@ -4,7 +4,7 @@ using GoldBox.Core.Explore;
 namespace GoldBox.Client.Play;
 
 /// <summary>The answer to a list prompt.</summary>
-public sealed record ListAnswer(int Action, int Row, int Top = 0);
+public sealed record ListAnswer(int Action, int Row = 0, int Top = 0);
 
 /// <summary>Asking for one line of text, typed into the command line.</summary>
 public sealed record TextRequest(string Prompt, bool Numeric, int MaxLength) : PlayerRequest

@@ -196,7 +196,7 @@ public sealed class TradeContext
 
     public CombatText CombatTexts { get; init; } = new();
 
-    public System.ValueTuple<string, string> ListWords { get; init; } = ("NEXT", "PREV");
+    public (string next, string prev) ListWords { get; init; } = ("NEXT", "PREV");
 
     public Func<int, string?> Word { get; init; } = _ => null;
 

@@ -481,15 +481,15 @@ public static class VenueScreens
         // In a duel only won or lost counts. Otherwise HostileFound gives Victory before a flight
         // is checked.
         var message = duel ? outcome.Won ? Msg.WonDuel : Msg.LostDuel
-            : outcome.HostileFound ? Msg.Victory
+            : outcome.HostileFound ? Msg.PartyWon
             : outcome.PartyFled ? Msg.PartyFled
-            : Msg.LostBattle;
+            : Msg.MonstersRejoice;
         // A lost duel or a flight earns nothing. A lost battle still shows the experience share.
         int experience = message is Msg.LostDuel or Msg.PartyFled ? 0 : outcome.ExperienceShare;
         t.ShowWindow(new WindowLine[]
         {
             new(1, 3, t.Text[message]),
-            new(1, 5, GameText.Cat(t.Text[duel ? Msg.DuelExpGained : Msg.ExpGained], experience)),
+            new(1, 5, GameText.Cat(t.Text[duel ? Msg.DuelistReceives : Msg.EachReceives], experience)),
             new(1, 7, t.Text[Msg.ExperiencePoints]),
         });
         dialog.MenuKey(t.Text[Msg.PressEnter], t.Text.Original(Msg.PressEnter));
@@ -550,7 +550,7 @@ public static class VenueScreens
                     // With no money and no items left, the party leaves without the exit question.
                     if (!(pool || items)) return;
                     var pen = AmigaView.CallPen("treasureClaim");
-                    if (!MoneyScreens.StayAtExit(t, Msg.LootMoneyTake, Msg.LootAnyOtherMoney,
+                    if (!MoneyScreens.StayAtExit(t, Msg.TreasureLeft, Msg.ClaimTreasure,
                         pen is >= 16 and <= 31 ? (byte?)pen.Value : null)) return;
                     break;
             }

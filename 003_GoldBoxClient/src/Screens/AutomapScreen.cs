@@ -170,7 +170,7 @@ public sealed class AutomapScreen : IScreen
 
         // The command buttons, in the panel at the right.
         if (click.X / 8 >= PanelCol)
-            return click.Y / 8 switch
+            return (click.Y / 8) switch
             {
                 GridRow => GameAction.Search,
                 NextRow => GameAction.NextMember,

@@ -55,13 +55,13 @@ public sealed class CharactersScreen : IScreen
     /// </summary>
     private readonly List<CharacterEditor.Change> _draftChanges = new();
     /// <summary>Each game format's folder, where the character-file pickers open first.</summary>
-    public IReadOnlyDictionary<string, string> GameFolders { get; init; } = new Dictionary<string, string>();
+    public IReadOnlyDictionary<string, string> GameFolders { get; set; } = new Dictionary<string, string>();
     /// <summary>The folder last chosen in a picker: where the next one opens.</summary>
     private string? _lastFolder;
     /// <summary>What transfers need, the player's Curse program among it.</summary>
     public TransferContext Context { get; init; } = new TransferContext();
     /// <summary>The rules check for Curse characters. Null: no check for them.</summary>
-    public IRulesCheck? CotabCheck { get; init; }
+    public IRulesCheck? CotabCheck { get; set; }
 
     public CharactersScreen(TextFont font, IScreenHost host, CharacterLibrary library,
         string partyRoster, string savesFolder, IRulesCheck? check)
@@ -137,7 +137,7 @@ public sealed class CharactersScreen : IScreen
         rows.Add(("DELETE", () => Open(new Page(
             $"DELETE {c.Name.ToUpperInvariant()}?",
             new[] { "THE LIBRARY KEEPS A COPY: UNDO", "ON THE LIST BRINGS IT BACK." },
-            new[] { ("YES, DELETE", () => Delete(c)), ("NO", Back) }))));
+            new (string, Action)[] { ("YES, DELETE", () => Delete(c)), ("NO", Back) }))));
         rows.Add(("BACK", Back));
         return new Page(c.Name.ToUpperInvariant(), lines, rows);
     }
@@ -453,7 +453,7 @@ public sealed class CharactersScreen : IScreen
     /// <summary>The game's own name for a spell number; blank in a game with none.</summary>
     public Func<int, string?>? SpellName { get; init; }
     /// <summary>An item's name from its 63 stored bytes.</summary>
-    public Func<byte[], string?>? ItemName { get; init; }
+    public Func<byte[], string?>? ItemName { get; set; }
 
     // ----- Edit: a draft of one character, saved as one edit ------------
 
@@ -752,7 +752,7 @@ public sealed class CharactersScreen : IScreen
         string who = c.Name.ToUpperInvariant();
         var rows = new List<(string, Action)>();
         rows.AddRange(CharacterExport.Targets.Select(t =>
-            (t.Label, () => Open(ExportKinds(c, t)))));
+            (t.Label, (Action)(() => Open(ExportKinds(c, t))))));
         rows.Add(("BACK", Back));
         return new Page($"EXPORT: {who}", new[] { "TO WHICH GAME'S FILES?" }, rows);
     }
@@ -788,7 +788,7 @@ public sealed class CharactersScreen : IScreen
                 })));
         if (all is not null)
             kinds.Add(("ALL THE RULES MESSAGES", () =>
-                Open(new Page($"{game} RULES", Array.Empty<string>(), all.Select(l => (l, () => { })).Append(("BACK", Back)).ToList()))));
+                Open(new Page($"{game} RULES", Array.Empty<string>(), all.Select(l => (l, (Action)(() => { }))).Append(("BACK", Back)).ToList()))));
         kinds.Add(("BACK", Back));
         return new Page($"{game}: {who}", lines, kinds);
     }
@@ -865,7 +865,7 @@ public sealed class CharactersScreen : IScreen
         foreach (var s in plan.Stale)
             lines.Add("  " + Fit(Path.GetFileName(s).ToUpperInvariant(), LastRow) + " REMOVED");
         lines.Add("IN " + FolderBrowser.Shorten(dir, MinusCol));
-        Open(new Page("REPLACE THEM?", lines, new[]
+        Open(new Page("REPLACE THEM?", lines, new (string, Action)[]
         {
             ("YES, REPLACE THEM", () => Write(plan, true, stem is null)),
             ("NO", Back),

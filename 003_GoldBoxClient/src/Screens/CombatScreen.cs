@@ -1075,7 +1075,7 @@ public sealed class CombatScreen
     /// <summary>Text in the font's own glyphs, and where that does not draw, in the standard ones.</summary>
     private void Whole(IndexedFrame f, int col, int row, string s, byte colour)
     {
-        if (!_font.DrawString(f, col * 8, row * 8, s, colour)) Text(f, col, row, s, colour);
+        if (!_font.DrawString(f, col * 8, row * 8, s, colour, 0)) Text(f, col, row, s, colour);
     }
 
     private void DrawLines(IndexedFrame frame, ActionInput input)

@@ -224,28 +224,28 @@ public sealed class ExploreScreen : IScreen
     public PorGame Game => _game;
 
     /// <summary>The screen a party page request is shown on, or null where there is none.</summary>
-    public Func<IScreen> PartyPages { get; init; }
+    public Func<IScreen> PartyPages { get; set; }
     /// <summary>The party menu's page the View and text are drawn over, or null when there is none.</summary>
     public byte[] PartyMenuPage { get; set; }
-    public Func<char, IScreen> LoadSave { get; init; }
-    public Func<IScreen> PartyMenu { get; init; }
-    public IReadOnlyList<OptionGroup> OptionGroups { get; init; }
-    public InfoPanels Info { get; init; }
-    public Func<IScreen> Automap { get; init; }
-    public Func<bool> AutomapOn { get; init; }
-    public Func<IScreenHost, IScreen> PartyTools { get; init; }
-    public Action<EclParty, bool> PartyWatch { get; init; }
-    public Func<IScreen> Journal { get; init; }
-    public Func<IScreen> DebugMonitor { get; init; }
-    public Func<bool> DebugMonitorOn { get; init; }
-    public SoundSetting Sound { get; init; }
+    public Func<char, IScreen> LoadSave { get; set; }
+    public Func<IScreen> PartyMenu { get; set; }
+    public IReadOnlyList<OptionGroup> OptionGroups { get; set; }
+    public InfoPanels Info { get; set; }
+    public Func<IScreen> Automap { get; set; }
+    public Func<bool> AutomapOn { get; set; }
+    public Func<IScreenHost, IScreen> PartyTools { get; set; }
+    public Action<EclParty, bool> PartyWatch { get; set; }
+    public Func<IScreen> Journal { get; set; }
+    public Func<IScreen> DebugMonitor { get; set; }
+    public Func<bool> DebugMonitorOn { get; set; }
+    public SoundSetting Sound { get; set; }
     private bool AtCommandPrompt => !_combat.Active && !_left && _runner.Pending is null;
 
     /// <summary>The quick menu's entries; an entry that cannot open now has no screen.</summary>
     public IReadOnlyList<QuickMenuEntry> QuickMenuEntries()
     {
         var items = new List<QuickMenuEntry>();
-        items.Add(new("PARTY PAGE", GameAction.PartyPage, Info is { CanOpenParty: true } info
+        items.Add(new("PARTY PAGE", GameAction.PartyInfo, Info is { CanOpenParty: true } info
             ? info.PartyPage : null));
         items.Add(new("AUTOMAP", GameAction.Automap,
             AtCommandPrompt && (AutomapOn?.Invoke() ?? false) ? Automap : null));

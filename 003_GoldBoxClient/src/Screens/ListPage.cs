@@ -387,7 +387,7 @@ public sealed class ListPage
         int first = FirstRow(r), last = first + p.Rows - 1;
         // Uses pixel row 8, which is text row 1. Falls back to plain text when there is no Amiga
         // pen or DrawString returns false.
-        void Title(int col, string t) { if (s.AmigaTitlePen is not { } pen || !font.DrawString(f, col * 8, 8, t, pen)) Chrome.Text(f, font, col, 1, t, 15); }
+        void Title(int col, string t) { if (s.AmigaTitlePen is not { } pen || !font.DrawString(f, col * 8, 8, t, pen, 0)) Chrome.Text(f, font, col, 1, t, 15); }
         if (s.CentredTitle)
         {
             Chrome.Box(f, 0, 0, 39, 23);

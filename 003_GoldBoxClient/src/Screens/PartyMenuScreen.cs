@@ -650,7 +650,7 @@ public sealed class PartyMenuScreen(PartyMenuFlow flow, ScriptRunner runner, ISc
         {
             // A list draws modally and nothing else is drawn over it, neither the hall message nor
             // a fault.
-            _list.Draw(f, _font, list, input, modal: true);
+            _list.Draw(f, _font, list, input, highlight: true);
             return;
         }
         f.Clear(0);
@@ -669,7 +669,7 @@ public sealed class PartyMenuScreen(PartyMenuFlow flow, ScriptRunner runner, ISc
         if (_flow.PickScreen && q is ChoiceRequest or DelayRequest or KeyRequest)
         {
             Chrome.Box(f, 0, 0, 39, 23);
-            Chrome.PartyList(f, _font, _flow.Party, firstRow: 1, litSlot: _flow.PickLit is { } lit ? _flow.Party.Members.IndexOf(lit) : -1);
+            Chrome.PartyList(f, _font, _flow.Party, firstColumn: 1, litSlot: _flow.PickLit is { } lit ? _flow.Party.Members.IndexOf(lit) : -1);
             page = null;
         }
         switch (page)
@@ -780,7 +780,7 @@ public sealed class PartyMenuScreen(PartyMenuFlow flow, ScriptRunner runner, ISc
     {
         Chrome.Box(f, 0, 0, 39, 23);
         var party = _flow.Party;
-        if (party.Members.Count > 0) Chrome.PartyList(f, _font, party, firstRow: 1);
+        if (party.Members.Count > 0) Chrome.PartyList(f, _font, party, firstColumn: 1);
         for (var i = 0; i < m.Items.Count; i++)
         {
             var text = AmigaView.Case(m.Items[i].Item1);
@@ -819,7 +819,7 @@ public sealed class PartyMenuScreen(PartyMenuFlow flow, ScriptRunner runner, ISc
         var nameRow = AmigaView.On ? 2 : 1;
         var details = new List<(int X, int Y, string S, int C)>();
         foreach (var (x, y, t, colour) in AmigaView.Sheet(CombatSheet.Build(_resources, c, hand, defence,
-            it => AmigaView.Case(ItemNames.Compose(it, _resources.ItemWord, includeQuestionMark: false).Trim()),
+            it => AmigaView.Case(ItemNames.Compose(it, _resources.ItemWord, false).Trim()),
             WeaponSetQol.Spare(c, hand, Items)), c, details))
             if (c.Name.Length > 0 && !hideName || y != nameRow) // no name row for an unnamed or hidden character
                 Chrome.Text(f, _font, x, y, Fit(t, 40 - x), field is { } fd

@@ -264,9 +264,9 @@ public sealed class PartyToolsScreen : IScreen
             else if (c[PartyTools.ClassByte] == from)
                 verdicts.Add(ClassNames[to] + ": " + refusal switch
                 {
-                    PartyTools.ConvertRefusal.NotFirstLevel => "LEVEL 1 ONLY",
-                    PartyTools.ConvertRefusal.AbilityTooLow => "ABILITIES TOO LOW",
-                    PartyTools.ConvertRefusal.AlignmentRule => "ALIGNMENT NOT ALLOWED",
+                    PartyTools.ConvertRefusal.NotLevelOne => "LEVEL 1 ONLY",
+                    PartyTools.ConvertRefusal.Abilities => "ABILITIES TOO LOW",
+                    PartyTools.ConvertRefusal.Alignment => "ALIGNMENT NOT ALLOWED",
                     _ => "SINGLE CLASS ONLY",
                 });
         }

@@ -27,15 +27,15 @@ public sealed class UpdateScreen : IScreen
 	List<string> _notes = [];
 	string _error = "";
 
-	public UpdateScreen(TextFont font, IScreenHost host, Func<CancellationToken, Task<UpdateCheckResult>> check, Func<UpdateRelease, IProgress<double>, Task> install, bool isRelease, Action restart, UpdateCheckResult? found = null)
+	public UpdateScreen(TextFont font, IScreenHost host, Func<CancellationToken, Task<UpdateCheckResult>> check, Func<UpdateRelease, IProgress<double>, Task> install, bool isRelease, Action onRestart, UpdateCheckResult? preFound = null)
 	{
 		_font = font;
 		_host = host;
 		_check = check;
 		_install = install;
-		_restart = restart;
+		_restart = onRestart;
 		// A result already in hand is shown at once, and no second check is started.
-		if (found != null) { Show(found); return; }
+		if (preFound != null) { Show(preFound); return; }
 		if (!isRelease) { Current = State.DevBuild; return; }
 		Current = State.Checking;
 		// The check starts here. Update and Draw pick up its result through Poll, so the

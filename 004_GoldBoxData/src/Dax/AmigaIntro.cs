@@ -123,9 +123,9 @@ public static class AmigaIntro
         // hunk must reach SecondPalette + 32 = 0x1F56E, the end of the last palette. The code
         // hunk's 0x9B2 = 2476 + 6 is the end of the last check and covers the panel routines,
         // which end at 0x212.
-        if (hunks.Count <= PictureHunk || hunks[PictureHunk].Type != HunkCodec.Data
+        if (hunks.Count <= PictureHunk || hunks[PictureHunk].Type != AmigaHunks.Data
             || hunks[PictureHunk].DataOffset is not int picOffset || hunks[PictureHunk].Size < SecondPalette + 32
-            || hunks[CodeHunk].Type != HunkCodec.Code
+            || hunks[CodeHunk].Type != AmigaHunks.Code
             || hunks[CodeHunk].DataOffset is not int cdOffset || hunks[CodeHunk].Size < 0x9B2)
             throw new DaxFormatException("'intro': not the Amiga Pool of Radiance v1.0 intro (hunk layout)");
         foreach (var (offset, bytes) in Checks)

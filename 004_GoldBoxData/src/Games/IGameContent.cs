@@ -49,8 +49,9 @@ public interface IGameContent : IEclScriptSource, IAreaMapSource
 	/// the game this content belongs to
 	GameProfile Game => GameProfiles.Por;
 
-	/// a picture as DOS art on the EGA palette; null where there is none
-	PorArtImage? Art(string file, int id, PorArtChoice choice)
+	/// a picture as DOS art on the EGA palette (the DOS art unless another choice is given);
+	/// null where there is none
+	PorArtImage? Art(string file, int id, PorArtChoice choice = PorArtChoice.Dos)
 	{
 		// By default the art is the DOS frames on the EGA palette, and choice is not consulted, so
 		// a set with other art must override this.

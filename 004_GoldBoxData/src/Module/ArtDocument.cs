@@ -23,7 +23,7 @@ public sealed record ArtDocument
     /// <summary>
     /// A trailing digit becomes the variant; names without one get variant 0.
     /// </summary>
-    public static (string Stem, int Variant) SplitName(string name)
+    public static (string Container, int Variant) SplitName(string name)
     {
         // Only the last character counts, so "AB12" gives ("AB1", 2). The length check keeps a
         // lone digit such as "7" as the stem with variant 0 instead of leaving an empty stem.

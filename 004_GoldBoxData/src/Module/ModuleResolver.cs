@@ -127,7 +127,7 @@ public sealed class ModuleResolver
     /// is a call-site decision; resolution does not guess (docs/byoc-engine.md
     /// §6.6). Returns the file and the module it was found under so the
     /// caller can stat it.</summary>
-    public (ModuleDirectory Module, string File)? Find(ResourceKey key, string ext)
+    public (ModuleDirectory Module, string Path)? Find(ResourceKey key, string ext)
     {
         // The main module comes first, so it overrides every dependency.
         foreach (var m in Chain)

@@ -8,4 +8,9 @@ public enum HallLoad
     StayInMenu = 0,
     CarryOn = 1,
     EnterArea = 2,
+
+    /// <summary>The caller stays in the menu.</summary>
+    Stay = StayInMenu,
+    /// <summary>The save was applied in place and the hall is left for the area.</summary>
+    Leave = CarryOn,
 }

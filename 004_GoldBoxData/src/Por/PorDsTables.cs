@@ -71,11 +71,11 @@ public static class PorDsTables
             GnomeFoes = FoeNames(ds, bases[0], 4),
             DwarfFoes = FoeNames(ds, bases[1], 8),
             GiantFoes = FoeNames(ds, bases[2], 8),
+            // Each code name is copied so the result never shares arrays with the caller.
+            GnomeDefenseFoes = codeNames is { } c
+                ? c.Select(s => s.ToArray()).ToList()
+                : Array.Empty<byte[]>(),
         };
-        // Each code name is copied so the result never shares arrays with the caller.
-        t.GnomeDefenseFoes = codeNames is { } c
-            ? c.Select(s => s.ToArray()).ToList()
-            : Array.Empty<byte[]>();
         return t;
     }
 

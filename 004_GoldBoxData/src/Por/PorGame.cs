@@ -97,7 +97,7 @@ public sealed partial class PorGame
         {
             // An unreadable party file costs the companion sections and the party itself,
             // never the save: the original's own ECLSAVEx reads carry no error checks.
-            return (PorEngineSave.FromOriginal(save, null, identity), "party files not loaded: " + e.Message);
+            return (PorEngineSave.FromOriginal(save, readFile: null, identity), "party files not loaded: " + e.Message);
         }
     }
 
@@ -544,7 +544,7 @@ public sealed partial class PorGame
         public void SpriteOff() => Target.SpriteOff();
         public bool FindItem(ushort item) => Target.FindItem(item);
         public void AddNpc(ushort monster, ushort morale) => Target.AddNpc(monster, morale);
-        public (ushort Success, ushort Magic)? Spell(ushort spell) => Target.Spell(spell);
+        public (ushort Problem, ushort Spell)? Spell(ushort spell) => Target.Spell(spell);
         public void Picture(ushort picture) => Target.Picture(picture);
         public void LoadMap(int map) => Target.LoadMap(map);
         public void LoadOutdoorPicture() => Target.LoadOutdoorPicture();

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using GoldBox.Core.Ecl;
 using GoldBox.Core.Explore;
 using GoldBox.Core.Game;
@@ -117,8 +118,7 @@ public sealed class PorProgramData
         // null. Only FormatException is caught; anything else propagates.
         try
         {
-            var exe = new PorStartExe(start);
-            view = new PorViewTables(exe.Layout, exe.SkyColours, exe.ExploreCommands);
+            view = new PorViewTables(start);
         }
         catch (FormatException) { }
         var data = FromProgram(new PorProgram(start, overlay), view);
@@ -129,7 +129,7 @@ public sealed class PorProgramData
     /// Unpacks the program data from an already-loaded program. <paramref name="view"/>
     /// becomes <see cref="View"/>.
     /// </summary>
-    public static PorProgramData FromProgram(PorProgram p, PorViewTables? view)
+    public static PorProgramData FromProgram(PorProgram p, PorViewTables? view = null)
     {
         var gnomeDefenseNames = PorSpellData.GnomeDefenseNames(p);
         var portrait = p.NpcPortraitBases();
@@ -305,5 +305,252 @@ public sealed class PorProgramData
             Names = EffectNames(), Experience = ExperienceTable(),
             TurnUndead = TurnUndeadTable(), LevelTables = LevelTables(),
         };
+    }
+}
+
+/// <summary>
+/// A game's DOS program: START.EXE's load image (the MZ file without its header), the data
+/// segment its start-up code sets, and GAME.OVR, the overlay its code is swapped in from.
+/// The table finders search the code for the instructions that index each table and return
+/// null where a table is not found.
+/// </summary>
+public sealed class PorProgram
+{
+    /// <summary>START.EXE's load image and data segment, with the overlay beside it; throws
+    /// FormatException when START.EXE is no MZ program or no data segment load is found.</summary>
+    public PorProgram(byte[] start, byte[]? overlay)
+    {
+        var (image, load, entry) = LoadImage(start);
+        Image = image;
+        Overlay = overlay;
+        DataSegment = FindDataSegment(image, load, entry)
+            ?? throw new FormatException("START.EXE: no data segment found");
+    }
+
+    /// <summary>START.EXE's load image; segment values in it count from its first byte.</summary>
+    public byte[] Image { get; }
+
+    /// <summary>GAME.OVR's bytes, or null without an overlay.</summary>
+    public byte[]? Overlay { get; }
+
+    /// <summary>Where the data segment starts in <see cref="Image"/>.</summary>
+    public int DataSegment { get; }
+
+    /// <summary>The data segment: the image from <see cref="DataSegment"/> on, so DS offsets index it.</summary>
+    public ReadOnlySpan<byte> Ds => Image.AsSpan(DataSegment);
+
+    /// <summary>
+    /// The MZ file's load image: the bytes after the header up to the size the header gives,
+    /// the load module's length, and the entry point CS:IP as an offset in the image. Throws
+    /// FormatException when the file is not an MZ program or is shorter than its header says.
+    /// </summary>
+    public static (byte[] Image, int Load, int Entry) LoadImage(byte[] exe)
+    {
+        if (exe.Length < 0x1C || !(exe[0] == 'M' && exe[1] == 'Z' || exe[0] == 'Z' && exe[1] == 'M'))
+            throw new FormatException("not an MZ program");
+        int U16(int at) => BinaryPrimitives.ReadUInt16LittleEndian(exe.AsSpan(at));
+        // The file size is given in 512-byte pages, the last one holding only its low count of
+        // bytes (0 meaning a full page): 3 pages with 100 in the last make 1124 bytes.
+        var lastPage = U16(2);
+        var size = U16(4) * 512 - (lastPage == 0 ? 0 : 512 - lastPage);
+        var header = U16(8) * 16;
+        if (header < 0x1C || size < header || size > exe.Length)
+            throw new FormatException($"MZ program: header of {header} bytes and size {size} do not fit the {exe.Length}-byte file");
+        var load = size - header;
+        var entry = U16(0x16) * 16 + U16(0x14);
+        if (entry >= load)
+            throw new FormatException($"MZ program: entry {entry:X} lies past the {load}-byte load image");
+        return (exe[header..size], load, entry);
+    }
+
+    /// <summary>
+    /// The image offset of the data segment the start-up code loads: a <c>mov ax,seg /
+    /// mov ds,ax</c> (or the same through DX) within 64 bytes of the entry, or of the routine
+    /// a far call or jump at the entry leads to. The segment must lie inside the load image;
+    /// null when no such load is found.
+    /// </summary>
+    public static int? FindDataSegment(byte[] image, int load, int entry)
+    {
+        var limit = Math.Min(load, image.Length);
+        int? Scan(int from)
+        {
+            if (from < 0 || from >= limit) return null;
+            var code = image.AsSpan(from, Math.Min(64, limit - from));
+            for (var i = 0; i + 5 <= code.Length; i++)
+            {
+                // B8 = mov ax,imm then 8E D8 = mov ds,ax; BA = mov dx,imm then 8E DA = mov ds,dx.
+                if (!(code[i] == 0xB8 && code[i + 3] == 0x8E && code[i + 4] == 0xD8
+                      || code[i] == 0xBA && code[i + 3] == 0x8E && code[i + 4] == 0xDA)) continue;
+                var ds = BinaryPrimitives.ReadUInt16LittleEndian(code[(i + 1)..]) * 16;
+                if (ds < limit) return ds;
+            }
+            return null;
+        }
+        if (Scan(entry) is { } direct) return direct;
+        // A far call (9A) or far jump (EA) at the entry hands over to a start-up routine given
+        // as offset then segment: 9A 10 00 20 00 goes to 0x200 + 0x10.
+        if (entry + 5 <= limit && image[entry] is 0x9A or 0xEA)
+            return Scan(BinaryPrimitives.ReadUInt16LittleEndian(image.AsSpan(entry + 3)) * 16
+                        + BinaryPrimitives.ReadUInt16LittleEndian(image.AsSpan(entry + 1)));
+        return null;
+    }
+
+    /// <summary>A Pascal string in the data segment, at most <paramref name="max"/> bytes; null
+    /// where it runs out of the segment or holds anything but printable ASCII.</summary>
+    public string? PascalString(int at, int max) => PorDsTables.PascalString(Ds, at, max);
+
+    /// <summary>A Pascal string in the overlay, at most <paramref name="max"/> bytes; null without
+    /// an overlay or where the bytes are no clean string.</summary>
+    public string? OverlayString(int at, int max) =>
+        Overlay is { } ov ? PorDsTables.PascalString(ov, at, max) : null;
+
+    /// <summary>
+    /// The prompt shown when a page waits for a key: the first Pascal string of the data segment
+    /// that starts with PRESS and names a KEY, or null when there is none.
+    /// </summary>
+    public string? PagePrompt()
+    {
+        // The length byte sits just before the P, so every P or p is tried as a string's start.
+        for (var i = 1; i + 5 <= Ds.Length; i++)
+            if (Ds[i] is (byte)'P' or (byte)'p' && PascalString(i - 1, 80) is { } s
+                && s.StartsWith("PRESS", StringComparison.OrdinalIgnoreCase)
+                && s.Contains("KEY", StringComparison.OrdinalIgnoreCase))
+                return s;
+        return null;
+    }
+
+    /// <summary>Every position of <paramref name="pat"/> in <paramref name="code"/>, overlapping ones included.</summary>
+    private static IEnumerable<int> All(byte[] code, byte[] pat)
+    {
+        for (var i = code.AsSpan().IndexOf(pat); i >= 0;)
+        {
+            yield return i;
+            var next = code.AsSpan(i + 1).IndexOf(pat);
+            i = next < 0 ? -1 : i + 1 + next;
+        }
+    }
+
+    /// <summary>The program's code: the load image, then the overlay when there is one.</summary>
+    private IEnumerable<byte[]> Code => Overlay is { } ov ? [Image, ov] : [Image];
+
+    /// <summary>
+    /// The word operands that follow <paramref name="pat"/> anywhere in the code, in order of
+    /// appearance, each kept once.
+    /// </summary>
+    private List<int> Operands(byte[] pat)
+    {
+        var found = new List<int>();
+        foreach (var code in Code)
+            foreach (var i in All(code, pat))
+                if (i + pat.Length + 2 <= code.Length
+                    && BinaryPrimitives.ReadUInt16LittleEndian(code.AsSpan(i + pat.Length)) is var v && !found.Contains(v))
+                    found.Add(v);
+        return found;
+    }
+
+    /// <summary>
+    /// A byte table of fixed-size rows: <c>mov dx,stride / mul dx / mov di,ax / add di,cx /
+    /// mov al,[di+base]</c>. Only a single distinct base whose <paramref name="size"/> bytes fit
+    /// the data segment counts.
+    /// </summary>
+    private int? RowTableBase(byte stride, int size)
+    {
+        var hits = Operands([0xBA, stride, 0x00, 0xF7, 0xE2, 0x8B, 0xF8, 0x03, 0xF9, 0x8A, 0x85]);
+        var fit = hits.Where(b => b + size <= Ds.Length).ToList();
+        return fit.Count == 1 ? fit[0] : null;
+    }
+
+    /// <summary>
+    /// The bases of string tables of <paramref name="stride"/>-byte records: <c>mov dx,stride /
+    /// mul dx / mov di,ax / add di,base</c>.
+    /// </summary>
+    private List<int> StringTableBases(byte stride) =>
+        Operands([0xBA, stride, 0x00, 0xF7, 0xE2, 0x8B, 0xF8, 0x81, 0xC7]);
+
+    /// <summary>The per-step AI commands: six rows of five attempt counts (40 bytes with the
+    /// lead-in) indexed by a 5-byte row stride; null unless a single base is found.</summary>
+    public int? AiStepOffsetsBase() => RowTableBase(5, 40);
+
+    /// <summary>The Turn Undead table: rows of ten (111 bytes) indexed by a 10-byte row stride;
+    /// null unless a single base is found.</summary>
+    public int? TurnUndeadBase() => RowTableBase(10, 111);
+
+    /// <summary>
+    /// The random-item table of 16-byte entries of eight words, the first at base+2: the entry
+    /// index is shifted left by four (<c>mov cl,4 / shl di,cl</c>) and a word loaded with
+    /// <c>mov ax,[di+imm]</c>. The lowest operand less 2 is the base, when the 153 words fit.
+    /// </summary>
+    public int? RandomItemBase()
+    {
+        var hits = Operands([0xB1, 0x04, 0xD3, 0xE7, 0x8B, 0x85]);
+        if (hits.Count == 0) return null;
+        var b = hits.Min() - 2;
+        return b >= 0 && b + 2 * 153 <= Ds.Length ? b : null;
+    }
+
+    /// <summary>The item word tokens, 21-byte records (a length byte and 20 letters) from
+    /// word 1 on; null unless a single base holds a readable first word.</summary>
+    public int? ItemWordsBase()
+    {
+        var fit = StringTableBases(21).Where(b => PorDsTables.ItemWord(Image.AsSpan(DataSegment), b, 1) is { Length: > 0 }).ToList();
+        return fit.Count == 1 ? fit[0] : null;
+    }
+
+    /// <summary>The temple-town names, 41-byte records; the base whose ten names read back
+    /// (PorDsTables.TempleNames), or null unless exactly one does.</summary>
+    public int? TempleNamesBase()
+    {
+        var fit = StringTableBases(41).Where(b => PorDsTables.TempleNames(Image.AsSpan(DataSegment), b) is not null).ToList();
+        return fit.Count == 1 ? fit[0] : null;
+    }
+
+    /// <summary>
+    /// The camp menu: the menus are printed by loading their DS offset into DI right before the
+    /// line-printing sequence, and the camp menu is the first of the menus that follow one
+    /// another 41 bytes apart (camp, magic, alter). Null unless such a menu is found.
+    /// </summary>
+    public int? CampMenuDs()
+    {
+        byte[] lines = [0x1E, 0x57, 0xB0, 0x0D, 0x50, 0xB0, 0x0A, 0x50, 0xB0, 0x0F, 0x50];
+        var menus = new HashSet<int>();
+        foreach (var code in Code)
+            foreach (var i in All(code, lines))
+                if (i >= 3 && code[i - 3] == 0xBF
+                    && BinaryPrimitives.ReadUInt16LittleEndian(code.AsSpan(i - 2)) is var at && IsMenu(at))
+                    menus.Add(at);
+        // The lowest printed menu whose next two 41-byte slots hold menus too.
+        var firsts = menus.Where(m => IsMenu(m + 41) && IsMenu(m + 82)).Order().ToList();
+        return firsts.Count > 0 ? firsts[0] : null;
+    }
+
+    /// <summary>A menu line: a Pascal string of up to 40 characters holding at least three words.</summary>
+    private bool IsMenu(int at) =>
+        PascalString(at, 40) is { } s && s.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length >= 3;
+
+    /// <summary>
+    /// The NPC portrait tables: the head byte loaded with <c>mov al,[di+head]</c> and the body
+    /// bytes by the next four such loads within 64 bytes, all above the head and evenly spaced.
+    /// Null when no such run is found.
+    /// </summary>
+    public (int head, int[] bodies)? NpcPortraitBases()
+    {
+        byte[] pat = [0x8A, 0x85];
+        foreach (var code in Code)
+        {
+            var loads = All(code, pat).Where(i => i + 4 <= code.Length).ToList();
+            for (var k = 0; k + 4 < loads.Count; k++)
+            {
+                if (loads[k + 4] - loads[k] > 64) continue;
+                int Op(int j) => BinaryPrimitives.ReadUInt16LittleEndian(code.AsSpan(loads[j] + 2));
+                var head = Op(k);
+                var bodies = Enumerable.Range(k + 1, 4).Select(Op).ToArray();
+                var sorted = bodies.Order().ToArray();
+                var step = sorted[1] - sorted[0];
+                if (sorted[0] > head && step > 0 && sorted[2] - sorted[1] == step && sorted[3] - sorted[2] == step
+                    && sorted[3] < Ds.Length)
+                    return (head, bodies);
+            }
+        }
+        return null;
     }
 }

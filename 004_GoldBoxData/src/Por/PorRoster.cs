@@ -54,7 +54,7 @@ public sealed class PorRoster
     /// Adds the character to CHARLIST.TXT and writes its character document as
     /// STEM.json.
     /// </summary>
-    public void Save(EclCharacter c, EclParty party)
+    public void Save(EclCharacter c, EclParty? party = null)
     {
         // Entries marks party members, so WriteEntries leaves those lines out. c.Name is appended
         // unmarked.

@@ -6,10 +6,11 @@ using GoldBox.Core.Explore;
 namespace GoldBox.Data.Por;
 
 /// <summary>
-/// The pieces of Pool of Radiance's START.EXE that aren't mode records: the wall-piece table the
-/// view is laid out by, the sky colours stored ahead of it, and the explore command words.
+/// The view tables of Pool of Radiance's START.EXE that aren't mode records: the wall-piece table the
+/// view is laid out by, the sky colours stored ahead of it, and the explore command words; read from
+/// the file, or given by a module's rules/program.json.
 /// </summary>
-public sealed class PorStartExe
+public sealed class PorViewTables
 {
     /// <summary>
     /// The scan starts here so the sky slice at LayoutOffset-102 stays inside the file.
@@ -27,9 +28,19 @@ public sealed class PorStartExe
     /// <summary>The 16 EGA colours stored ahead of the wall-piece table.</summary>
     public IReadOnlyList<byte> SkyColours { get; }
 
+    /// <summary>Where the wall-piece table sits in the file; -1 for tables not read from one.</summary>
     public int LayoutOffset { get; }
 
-    public PorStartExe(ReadOnlySpan<byte> exe)
+    /// <summary>Tables given whole, as a module's program document carries them.</summary>
+    public PorViewTables(ViewLayout layout, IReadOnlyList<byte> skyColours, IReadOnlyList<string>? exploreCommands)
+    {
+        Layout = layout;
+        SkyColours = skyColours;
+        ExploreCommands = exploreCommands;
+        LayoutOffset = -1;
+    }
+
+    public PorViewTables(ReadOnlySpan<byte> exe)
     {
         var found = -1;
         // Every offset is tried. A second match throws rather than picking one.
@@ -52,7 +63,7 @@ public sealed class PorStartExe
         ExploreCommands = FindCommandLine(exe);
     }
 
-    public static PorStartExe Open(string path) => new(File.ReadAllBytes(path));
+    public static PorViewTables Open(string path) => new(File.ReadAllBytes(path));
 
     /// <summary>The explore menu's command words, read out of the file, or null when they aren't found.</summary>
     public IReadOnlyList<string>? ExploreCommands { get; }

@@ -54,7 +54,7 @@ public static class CotabImporter
         var manifest = new ModuleManifest { FormatVersion = "0.1", Id = GameProfiles.Cotab.Id, Title = GameProfiles.Cotab.Title, Kind = "game", Game = GameProfiles.Cotab.Id, Rules = GameProfiles.Cotab.Rules, Vm = Vm.Name, Art = new ModuleArt { Variants = ["dos"] },
             Source = new ModuleSource { Importer = "GoldBox.Importer 0.7.46", Game = GameProfiles.Cotab.Id, Platform = "dos", Release = gameDetection.Release, Inputs = report.Inputs } };
         manifest.Save(outDir);
-        PorEngineSave saveLayout = PorEngineSave.Identity(ModuleResolver.Open(outDir));
+        SaveModuleRef saveLayout = PorEngineSave.Identity(ModuleResolver.Open(outDir));
         foreach (var path in Directory.EnumerateFiles(gameDir).Order(StringComparer.Ordinal))
         {
             string name = Path.GetFileName(path).ToUpperInvariant();

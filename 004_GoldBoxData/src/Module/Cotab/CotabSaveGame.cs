@@ -96,7 +96,7 @@ public sealed class CotabSaveGame
     public byte Mode => _data[OffMode];
 
     /// <summary>The three stored wall sets: each's two words.</summary>
-    public IReadOnlyList<(short A, short B)> WallSets => new List<(short, short)>(Enumerable.Range(0, 3).Select(k => (BinaryPrimitives.ReadInt16LittleEndian(_data.AsSpan(OffWallSets + 4 * k)), BinaryPrimitives.ReadInt16LittleEndian(_data.AsSpan(OffWallSets + 4 * k + 2)))));
+    public IReadOnlyList<(short Id, short Slot)> WallSets => new List<(short, short)>(Enumerable.Range(0, 3).Select(k => (BinaryPrimitives.ReadInt16LittleEndian(_data.AsSpan(OffWallSets + 4 * k)), BinaryPrimitives.ReadInt16LittleEndian(_data.AsSpan(OffWallSets + 4 * k + 2)))));
 
     /// <summary>
     /// The names region holds 13149 - 12821 = 328 bytes, exactly eight slots of 41. That is why

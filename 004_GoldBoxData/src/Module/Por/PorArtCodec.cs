@@ -12,10 +12,10 @@ public static class PorArtCodec
     /// <summary>
     ///   Writes a block's files plus its sidecar: one PNG for a still, a directory for an animation sheet. A PNG is
     ///   only written when the block's decoded frames encode back to the same bytes; otherwise the sidecar keeps
-    ///   the bytes and the PNG stays out. A block not tried as a picture (<paramref name="tryPicture"/>) is a
+    ///   the bytes and the PNG stays out. A block not tried as a picture (<paramref name="recognise"/>) is a
     ///   sidecar with its raw bytes and no PNG.
     /// </summary>
-    public static bool Write(string moduleRoot, string variant, string name, int id, byte[] block, bool tryPicture)
+    public static bool Write(string moduleRoot, string variant, string name, int id, byte[] block, bool recognise)
     {
         var (shown, at) = ArtDocument.SplitName(name);
         var rel = ArtDocument.PathOf(variant, shown, at, id);
@@ -23,7 +23,7 @@ public static class PorArtCodec
 
         // Only a block that decodes and re-encodes to identical bytes takes this path, so unedited
         // PNGs plus the sidecar rebuild it byte for byte.
-        if (tryPicture && TryFrames(block) is var (frames, animation))
+        if (recognise && TryFrames(block) is var (frames, animation))
         {
             // Delay is kept only for animation frames. Items counts the stacked images the reader
             // needs to split each PNG back apart.

@@ -250,7 +250,7 @@ public static class PorImporter
         // low byte. Values 0x7F and 0xFF are dropped, and so is any map not on this disk.
         List<int> maps = an.Instructions.Values
             .Where(i => i.Op == 0x21 && i.Operands.Count > 0 && !i.Operands[0].IsMemory)
-            .Select(i => i.Operands[0].Word ?? i.Operands[0].Lo)
+            .Select(i => (int)(i.Operands[0].Word ?? i.Operands[0].Lo))
             .Where(m => m is not (0x7F or 0xFF) && mapDisk.TryGetValue(m, out var d) && d == disk)
             .Distinct().Order().ToList();
         var computed = an.Instructions.Values

@@ -98,7 +98,7 @@ public sealed class PorModule : IGameContent
     // --- IGameContent ---
 
     public byte[]? LoadBlock(int disk, int script)
-        => Script(script) is { } s && DiskMatches(ResourceKind.Script, s.Meta, disk) ? PorModuleCodec.ScriptBlock(s.File, s.Meta) : null;
+        => Script(script) is { } s && DiskMatches(ResourceKind.Script, s.Meta.Meta, disk) ? PorModuleCodec.ScriptBlock(s.File, s.Meta) : null;
 
     /// <summary>
     /// Null means no script; 0 means the script has no recorded disk.

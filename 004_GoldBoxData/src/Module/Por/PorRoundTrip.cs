@@ -68,7 +68,7 @@ public static class PorRoundTrip
 
 		void records(string what, RecordListDocument? doc, RecordFieldCodec codec)
 		{
-			foreach (var (record, i) in (doc?.Records ?? System.Array.Empty<RecordDocument>()).Select((x, i) => (x, i)))
+			foreach (var (record, i) in (doc?.Records ?? new List<RecordDocument>()).Select((x, i) => (x, i)))
 				group($"{what} record {i}", codec, record.Fields, record.Raw);
 		}
 

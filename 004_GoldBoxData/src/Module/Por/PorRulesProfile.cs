@@ -14,6 +14,8 @@ public sealed class UnknownRulesProfileException : Exception
     /// </summary>
     /// <value>The unrecognised ruleset name.</value>
     public string Name { get; }
+
+    public UnknownRulesProfileException(string name) : base($"unknown rules profile '{name}'") => Name = name;
 }
 
 /// <summary>

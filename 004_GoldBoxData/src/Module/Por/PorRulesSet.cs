@@ -63,7 +63,7 @@ public sealed record PorRulesSet
     /// <c>rules/</c> path.
     /// </summary>
     /// <value>Each carried document, keyed by its <c>rules/</c> path.</value>
-    public IEnumerable<(string Path, IRulesDocument Document)> Present()
+    public IEnumerable<(string File, IRulesDocument Document)> Present()
     {
         (string path, IRulesDocument? document)[] all =
         {

@@ -47,7 +47,7 @@ public sealed record CaptureScenario(
     IReadOnlyList<CaptureAction> Actions,
     CaptureParty Party,
     IReadOnlyList<String> TraceFiles,
-    IReadOnlyList<(ushort Seg, ushort Off, string Label)> HostCells,
+    IReadOnlyList<(ushort Low, ushort High, string Why)> HostCells,
     bool AllHost = false,
     string? BeforeFrom = null)
 {

@@ -8,6 +8,8 @@ public enum CaptureOutcome
     Match = 0,
     Diverged = 1,
     NoVmSteps = 2,
+    /// <summary>Nothing was compared because the VM took no step.</summary>
+    Skip = NoVmSteps,
 }
 
 /// <summary>
@@ -17,4 +19,6 @@ public enum CaptureParty
 {
     SaveA = 0,
     SaveB = 1,
+    /// <summary>The party of save A.</summary>
+    PartyA = SaveA,
 }

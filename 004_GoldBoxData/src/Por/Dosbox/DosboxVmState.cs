@@ -95,7 +95,7 @@ public sealed class DosboxVmState
             .Select(n => (ushort)Var(n)).ToArray();
 
     /// <summary>The party's x, y, facing, wall and event byte.</summary>
-    public (byte X, byte Y, byte Facing, byte Wall, byte Event) Position => (
+    public (byte X, byte Y, byte Facing, byte WallAhead, byte EventByte) Position => (
         (byte)Var("party_x"), (byte)Var("party_y"), (byte)Var("party_facing"),
         (byte)Var("party_wall"), (byte)Var("party_event"));
 

@@ -71,52 +71,52 @@ public static class PorGoldenCaptures
     public static IReadOnlyList<CaptureScenario> All { get; } = new[]
     {
         new CaptureScenario(
-            name: "load_saveA",
-            description: "main menu → Load → A",
-            booted: false,
-            program: new CaptureAction[] { new LoadSaveAction("SAVGAMA.DAT") },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: []),
+            Name: "load_saveA",
+            Input: "main menu → Load → A",
+            StartFromBefore: false,
+            Actions: new CaptureAction[] { new LoadSaveAction("SAVGAMA.DAT") },
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: []),
 
         new CaptureScenario(
-            name: "step_west",
-            description: "Up (one step west)",
-            booted: true,
-            program: new CaptureAction[]
+            Name: "step_west",
+            Input: "Up (one step west)",
+            StartFromBefore: true,
+            Actions: new CaptureAction[]
             {
                 new ForwardKeyAction(),
                 new RunVectorAction(0),
                 new StepAction(),
                 new RunVectorAction(1),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock, WallSlot }),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock, WallSlot }),
 
         new CaptureScenario(
-            name: "turn_left",
-            description: "Left (turn)",
-            booted: true,
-            program: new CaptureAction[] { new MoveAction() },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: []),
+            Name: "turn_left",
+            Input: "Left (turn)",
+            StartFromBefore: true,
+            Actions: new CaptureAction[] { new MoveAction() },
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: []),
 
         new CaptureScenario(
-            name: "encamp",
-            description: "E (encamp)",
-            booted: true,
-            program: new CaptureAction[] { new RunVectorAction(2) },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { WallSlot }),
+            Name: "encamp",
+            Input: "E (encamp)",
+            StartFromBefore: true,
+            Actions: new CaptureAction[] { new RunVectorAction(2) },
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { WallSlot }),
 
         new CaptureScenario(
-            name: "rest_interrupted",
-            description: "in camp: R, H, I×8, R (rest interrupted)",
-            booted: true,
-            program: new CaptureAction[]
+            Name: "rest_interrupted",
+            Input: "in camp: R, H, I×8, R (rest interrupted)",
+            StartFromBefore: true,
+            Actions: new CaptureAction[]
             {
                 // One twelfth of an hour per roll; the random encounter is a
                 // one in twenty roll (mean_steps.md §6.13, §7.3, §10). The wake
@@ -128,15 +128,15 @@ public static class PorGoldenCaptures
                 new HostDrawsAction(0, 5, "rest loop 1d100 per interval"),
                 new RunVectorAction(3),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock }),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock }),
 
         new CaptureScenario(
-            name: "door_pick_fail",
-            description: "P at the door menu (pick fails), then the search vector",
-            booted: true,
-            program: new CaptureAction[]
+            Name: "door_pick_fail",
+            Input: "P at the door menu (pick fails), then the search vector",
+            StartFromBefore: true,
+            Actions: new CaptureAction[]
             {
                 // One pick point, so the same roll of seven fails
                 new HostDrawsAction(0, 7, "pick-lock roll"),
@@ -144,15 +144,15 @@ public static class PorGoldenCaptures
                 // runs (mean_steps.md sections 6.8, 10)
                 new RunVectorAction(1),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock, WallSlot }),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock, WallSlot }),
 
         new CaptureScenario(
-            name: "door_bash",
-            description: "Up, B (bash opens the door, step, event)",
-            booted: true,
-            program: new CaptureAction[]
+            Name: "door_bash",
+            Input: "Up, B (bash opens the door, step, event)",
+            StartFromBefore: true,
+            Actions: new CaptureAction[]
             {
                 new ForwardKeyAction(),
                 new RunVectorAction(0),
@@ -166,27 +166,27 @@ public static class PorGoldenCaptures
                 new StepAction(),
                 new RunVectorAction(1),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock, WallSlot }),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock, WallSlot }),
 
         new CaptureScenario(
-            name: "combat_win",
-            description: "Enter, Q per character, N (fight won)",
-            booted: true,
+            Name: "combat_win",
+            Input: "Enter, Q per character, N (fight won)",
+            StartFromBefore: true,
             // Notching needs the combat rules, which do not exist yet; the
             // row's cache side is captured already
-            program: System.Array.Empty<CaptureAction>(),
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: [],
+            Actions: System.Array.Empty<CaptureAction>(),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: [],
             true),
 
         new CaptureScenario(
-            name: "edge_exit_east",
-            description: "save A: Down (face E), then Up off the east edge (CALL $C01E, NEWECL)",
-            booted: true,
-            program: new CaptureAction[]
+            Name: "edge_exit_east",
+            Input: "save A: Down (face E), then Up off the east edge (CALL $C01E, NEWECL)",
+            StartFromBefore: true,
+            Actions: new CaptureAction[]
             {
                 // Down faces the party east (map_area_map_edge_facing_tables),
                 // Up steps off the east edge. The move vector's dispatch is
@@ -197,36 +197,36 @@ public static class PorGoldenCaptures
                 new ForwardKeyAction(),
                 new RunVectorAction(0),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock, WallSlot }),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock, WallSlot }),
 
         new CaptureScenario(
-            name: "load_saveB",
-            description: "restart, main menu → Load → B (in-game save after the fight)",
-            booted: false,
-            program: new CaptureAction[] { new LoadSaveAction("SAVGAMB.DAT") },
-            party: CaptureParty.SaveB,
-            traceFiles: [],
-            allowedScoreboards: []),
+            Name: "load_saveB",
+            Input: "restart, main menu → Load → B (in-game save after the fight)",
+            StartFromBefore: false,
+            Actions: new CaptureAction[] { new LoadSaveAction("SAVGAMB.DAT") },
+            Party: CaptureParty.SaveB,
+            TraceFiles: [],
+            HostCells: []),
 
         new CaptureScenario(
-            name: "edge_wrap_patched",
-            description: "patched save C: Up off the east edge",
-            booted: true,
+            Name: "edge_wrap_patched",
+            Input: "patched save C: Up off the east edge",
+            StartFromBefore: true,
             // The patched save's party starts one step west of the east edge
             // facing east; one forward step stands off the wall and fires
             // the east-edge NEWECL (mean_steps.md section 6.5)
-            program: new CaptureAction[]
+            Actions: new CaptureAction[]
             {
                 new ForwardKeyAction(),
                 new RunVectorAction(0),
                 new StepAction(),
                 new RunVectorAction(1),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock, WallSlot }),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock, WallSlot }),
 
         // The remembered distance must never exceed the item's live option
         // count (the program's checked range, mean_steps.md section 7.8), or
@@ -236,10 +236,10 @@ public static class PorGoldenCaptures
         // exits when that recovery spins dry (mean_steps.md section 7.9).
 
         new CaptureScenario(
-            name: "encmenu_clamp",
-            description: "in camp: R, H, I×8, R (rest interrupted, encounter menu at distance 2, view 1)",
-            booted: true,
-            program: new CaptureAction[]
+            Name: "encmenu_clamp",
+            Input: "in camp: R, H, I×8, R (rest interrupted, encounter menu at distance 2, view 1)",
+            StartFromBefore: true,
+            Actions: new CaptureAction[]
             {
                 // Same rest the encounter row uses (0x7A22: camp+1, party-age
                 // bump every 2nd interval, caller gate §7.3), so both probe
@@ -247,15 +247,15 @@ public static class PorGoldenCaptures
                 new HostDrawsAction(0, 5, "rest loop 1d100 per interval"),
                 new RunVectorAction(3),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock }),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock }),
 
         new CaptureScenario(
-            name: "encmenu_advance",
-            description: "same, then A (advance) at the encounter menu",
-            booted: true,
-            program: new CaptureAction[]
+            Name: "encmenu_advance",
+            Input: "same, then A (advance) at the encounter menu",
+            StartFromBefore: true,
+            Actions: new CaptureAction[]
             {
                 new HostDrawsAction(0, 5, "rest loop 1d100 per interval"),
                 // 0x1A88 reason 3: the encounter-advance item, the sharp reset
@@ -265,23 +265,23 @@ public static class PorGoldenCaptures
                 new AnswersAction(new ushort[] { 3 }),
                 new RunVectorAction(3),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock }),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock }),
 
         new CaptureScenario(
-            name: "encmenu_flee",
-            description: "same, then A (advance) and F (flee) at the encounter menu",
-            booted: true,
-            program: new CaptureAction[]
+            Name: "encmenu_flee",
+            Input: "same, then A (advance) and F (flee) at the encounter menu",
+            StartFromBefore: true,
+            Actions: new CaptureAction[]
             {
                 new HostDrawsAction(0, 5, "rest loop 1d100 per interval"),
                 new AnswersAction(new ushort[] { 3, 2 }),
                 new RunVectorAction(3),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock },
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock },
             false,
             "encmenu_clamp"),
 
@@ -291,27 +291,27 @@ public static class PorGoldenCaptures
         // the encounter-menu trace is the scenario trace.txt itself
         // (Load A, then vector 2's encamp step and vector 3's rest step).
         new CaptureScenario(
-            name: "trace_encmenu",
-            description: "boot, Load A, E, R, H, I×8, R, A (advance), F (flee) (E9 trace)",
-            booted: false,
-            program: new CaptureAction[]
+            Name: "trace_encmenu",
+            Input: "boot, Load A, E, R, H, I×8, R, A (advance), F (flee) (E9 trace)",
+            StartFromBefore: false,
+            Actions: new CaptureAction[]
             {
                 new LoadSaveAction("SAVGAMA.DAT"),
                 new RunVectorAction(2),
                 new AnswersAction(new ushort[] { 3, 2 }),
                 new RunVectorAction(3),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: new[] { "trace_encmenu/trace.txt" },
-            allowedScoreboards: []),
+            Party: CaptureParty.SaveA,
+            TraceFiles: new[] { "trace_encmenu/trace.txt" },
+            HostCells: []),
 
         // The step trace's two halves end to end: the load's pulls, then the
         // step's own, marked STEP in the same file (mean_steps.md section 17).
         new CaptureScenario(
-            name: "trace_load_step",
-            description: "boot, Load A, Up once (E9 trace)",
-            booted: false,
-            program: new CaptureAction[]
+            Name: "trace_load_step",
+            Input: "boot, Load A, Up once (E9 trace)",
+            StartFromBefore: false,
+            Actions: new CaptureAction[]
             {
                 new LoadSaveAction("SAVGAMA.DAT"),
                 new ForwardKeyAction(),
@@ -322,19 +322,19 @@ public static class PorGoldenCaptures
                 new StepAction("step_west"),
                 new RunVectorAction(1),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: new[] { "trace_load_step/trace.txt" },
-            allowedScoreboards: []),
+            Party: CaptureParty.SaveA,
+            TraceFiles: new[] { "trace_load_step/trace.txt" },
+            HostCells: []),
 
         // The camp half of the step trace: the rest's file pulls (mean_steps.md
         // section 17). Its save snapshot restores the step trace's game
         // state, so its own program re-enters and re-steps: the same file
         // then carries both harness reports, the step's section first.
         new CaptureScenario(
-            name: "trace_camp_rest",
-            description: "same boot, then E, R, H, I×8, R (E9 trace)",
-            booted: false,
-            program: new CaptureAction[]
+            Name: "trace_camp_rest",
+            Input: "same boot, then E, R, H, I×8, R (E9 trace)",
+            StartFromBefore: false,
+            Actions: new CaptureAction[]
             {
                 new LoadSaveAction("SAVGAMA.DAT"),
                 new ForwardKeyAction(),
@@ -344,19 +344,19 @@ public static class PorGoldenCaptures
                 new RunVectorAction(2),
                 new RunVectorAction(3),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: new[] { "trace_load_step/trace.txt", "trace_camp_rest/trace.txt" },
-            allowedScoreboards: []),
+            Party: CaptureParty.SaveA,
+            TraceFiles: new[] { "trace_load_step/trace.txt", "trace_camp_rest/trace.txt" },
+            HostCells: []),
 
         // The one-way byte's axis is the wall's sense, covered here on both
         // sheets: a byte marking the near face's side is crossed from its own
         // side and refused from the other, with nothing else changed
         // (mean_steps.md sections 3, 5.1, 6.4, 15).
         new CaptureScenario(
-            name: "oneway_through",
-            description: "patched save E: Up from 5,3 S (wall-less face) into 5,4",
-            booted: true,
-            program: new CaptureAction[]
+            Name: "oneway_through",
+            Input: "patched save E: Up from 5,3 S (wall-less face) into 5,4",
+            StartFromBefore: true,
+            Actions: new CaptureAction[]
             {
                 // Down faces the party south (map_area_map_edge_facing_tables);
                 // the wall at 5,3 faces north, so the near face is clear
@@ -370,15 +370,15 @@ public static class PorGoldenCaptures
                 new StepAction(),
                 new RunVectorAction(1),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock, WallSlot }),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock, WallSlot }),
 
         new CaptureScenario(
-            name: "oneway_blocked",
-            description: "then Down (turn), Up from 5,4 N (wall, barrier 0): refused",
-            booted: true,
-            program: new CaptureAction[]
+            Name: "oneway_blocked",
+            Input: "then Down (turn), Up from 5,4 N (wall, barrier 0): refused",
+            StartFromBefore: true,
+            Actions: new CaptureAction[]
             {
                 // Turn 1 (first appearance) then turn back (probe row:
                 // "turns"). The scenario trace's opening vector dispatch is
@@ -394,39 +394,39 @@ public static class PorGoldenCaptures
                 new StepAction(),
                 new RunVectorAction(1),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock, WallSlot }),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock, WallSlot }),
 
         new CaptureScenario(
-            name: "oneway_barrier_through",
-            description: "patched save F: Up from 4,5 S (wall, barrier 1) into 4,6",
-            booted: true,
-            program: new CaptureAction[]
+            Name: "oneway_barrier_through",
+            Input: "patched save F: Up from 4,5 S (wall, barrier 1) into 4,6",
+            StartFromBefore: true,
+            Actions: new CaptureAction[]
             {
                 new ForwardKeyAction(),
                 new RunVectorAction(0),
                 new StepAction(),
                 new RunVectorAction(1),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock, WallSlot }),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock, WallSlot }),
 
         new CaptureScenario(
-            name: "oneway_barrier_blocked",
-            description: "then Down (turn), Up from 4,6 N (wall, barrier 0): refused",
-            booted: true,
-            program: new CaptureAction[]
+            Name: "oneway_barrier_blocked",
+            Input: "then Down (turn), Up from 4,6 N (wall, barrier 0): refused",
+            StartFromBefore: true,
+            Actions: new CaptureAction[]
             {
                 new ForwardKeyAction(),
                 new RunVectorAction(0),
                 new StepAction(),
                 new RunVectorAction(1),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock, WallSlot }),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock, WallSlot }),
 
         // The 0x1F override at the HMENU. The run hangs every clock presented
         // (mean_steps.md section 10 state 3, FULL_GAME.md section 26.1), so
@@ -439,23 +439,23 @@ public static class PorGoldenCaptures
         // several pointers and byte sets in it (mean_steps.md sections 2.4,
         // 16), and neither side is wired.
         new CaptureScenario(
-            name: "ecl_open_items",
-            description: "patched save D: Load D, state at the HMENU of vector 4",
-            booted: false,
-            program: new CaptureAction[] { new LoadSaveAction("SAVGAMD.DAT") },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock }),
+            Name: "ecl_open_items",
+            Input: "patched save D: Load D, state at the HMENU of vector 4",
+            StartFromBefore: false,
+            Actions: new CaptureAction[] { new LoadSaveAction("SAVGAMD.DAT") },
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock }),
 
         // The scenario trace shows both legs against the one block: the
         // opening Enter's FUNCALL and RETF (ECL-DISPATCH) and the Up's key
         // handler entry and the 0x1F sequence (MENU-OPEN-ITEMS), so one
         // builder run proves the named shapes match the instructions.
         new CaptureScenario(
-            name: "trace_ecl_open_items",
-            description: "boot, Load D, Enter at the HMENU, Up (0x1F hang; E9 trace)",
-            booted: false,
-            program: new CaptureAction[]
+            Name: "trace_ecl_open_items",
+            Input: "boot, Load D, Enter at the HMENU, Up (0x1F hang; E9 trace)",
+            StartFromBefore: false,
+            Actions: new CaptureAction[]
             {
                 // Enter at the HMENU, the probe's step 4 applied on the boot
                 // (a divergent Up is a HANG, which conforms nothing)
@@ -464,9 +464,9 @@ public static class PorGoldenCaptures
                 new ForwardKeyAction(),
                 new RunVectorAction(0),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: new[] { "trace_ecl_open_items/trace.txt" },
-            allowedScoreboards: []),
+            Party: CaptureParty.SaveA,
+            TraceFiles: new[] { "trace_ecl_open_items/trace.txt" },
+            HostCells: []),
 
         // The forest hedge is special content, not geometry: a special-
         // adjacent step tests the bit at CS:0x4F11, and a set bit fires the
@@ -475,19 +475,19 @@ public static class PorGoldenCaptures
         // open north: the player sees the open gate (event 38) and the move
         // steps into 4,14 (map 6 at 4,15 S carries 0x40000).
         new CaptureScenario(
-            name: "hedge_gate",
-            description: "patched save (map 6 at 4,15 S): Up through the south gate",
-            booted: true,
-            program: new CaptureAction[]
+            Name: "hedge_gate",
+            Input: "patched save (map 6 at 4,15 S): Up through the south gate",
+            StartFromBefore: true,
+            Actions: new CaptureAction[]
             {
                 new ForwardKeyAction(),
                 new RunVectorAction(0),
                 new StepAction(),
                 new RunVectorAction(1),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock, WallSlot }),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock, WallSlot }),
 
         // The disorient square is the patched save's other special: map 6 at
         // 9,6 N (0x80000) fires index 2, event cell 0x06, which the event
@@ -498,19 +498,19 @@ public static class PorGoldenCaptures
         // the clock the step advances plus the program's wrapped random
         // facing draws (port_chain_worksheet).
         new CaptureScenario(
-            name: "hedge_disorient",
-            description: "patched save (map 6 at 9,6 N): Up onto 9,5 (event 7)",
-            booted: true,
-            program: new CaptureAction[]
+            Name: "hedge_disorient",
+            Input: "patched save (map 6 at 9,6 N): Up onto 9,5 (event 7)",
+            StartFromBefore: true,
+            Actions: new CaptureAction[]
             {
                 new ForwardKeyAction(),
                 new RunVectorAction(0),
                 new StepAction(
-                    overrideEvents: new byte[] { 9, 5, 0, 7, 71 }),
+                    To: new byte[] { 9, 5, 0, 7, 71 }),
                 new RunVectorAction(1),
             },
-            party: CaptureParty.SaveA,
-            traceFiles: [],
-            allowedScoreboards: new[] { Clock, WallSlot }),
+            Party: CaptureParty.SaveA,
+            TraceFiles: [],
+            HostCells: new[] { Clock, WallSlot }),
     };
 }
