@@ -4,30 +4,30 @@ using GoldBox.Data.Por;
 namespace GoldBox.Characters;
 
 /// <summary>
-/// Curse of the Azure Bonds taking in a Hillsfar character (a .HIL file). The .HIL holds the
-/// character in PoR's 285-byte record layout; what Hillsfar changed — abilities, hit points,
-/// experience and money — is merged into the Curse character of the same name (its .GUY), or
-/// into the PoR character of that name (its .CHA, converted as Curse's Add > Pool does), or the
-/// .HIL itself is converted into a new Curse character. Every path ends trained: each class rises
+/// The second game (Cotab) taking in a character from a .HIL file. The .HIL holds the
+/// character in PoR's 285-byte record layout; what the .HIL's game changed — abilities, hit points,
+/// experience and money — is merged into the Cotab character of the same name (its .GUY), or
+/// into the PoR character of that name (its .CHA, converted as Cotab's Add > Pool does), or the
+/// .HIL itself is converted into a new Cotab character. Every path ends trained: each class rises
 /// to the level its share of the experience reaches, and the derived stats are rebuilt.
 /// </summary>
 public static class CotabHillsfarImport
 {
     /// <summary>Where the Hillsfar character went. The two families' file names are the same
-    /// targets under other words: Guy is the Curse character, Cha the PoR one.</summary>
+    /// targets under other words: Guy is the Cotab character, Cha the PoR one.</summary>
     public enum ImportPath
     {
-        /// <summary>Merged into the Curse character of that name.</summary>
+        /// <summary>Merged into the Cotab character of that name.</summary>
         Cotab,
         /// <summary>Merged into the PoR character of that name, converted first.</summary>
         Por,
-        /// <summary>No character to merge into: a new Curse character.</summary>
+        /// <summary>No character to merge into: a new Cotab character.</summary>
         New,
         Guy = Cotab,
         Cha = Por,
     }
 
-    /// <summary>The Curse character that results, the way it was reached, and what the import
+    /// <summary>The Cotab character that results, the way it was reached, and what the import
     /// did to it, one line each.</summary>
     public sealed record Result(NativeCharacter Character, ImportPath Path, IReadOnlyList<string> Notes);
 
@@ -44,7 +44,7 @@ public static class CotabHillsfarImport
             .Select(f => (f, PorCharacterCodec.Name(File.ReadAllBytes(f))))
             .ToList();
 
-    /// <summary>As Curse does it: the .HIL merged into the Curse character of the same name
+    /// <summary>As Cotab does it: the .HIL merged into the Cotab character of the same name
     /// beside it (NAME.GUY with its .SWG/.FX), else into the PoR one (NAME.CHA with its
     /// .ITM/.SPC), else taken in as a new character.</summary>
     public static Result FromFolder(string file, CotabProgram cotab)
@@ -65,9 +65,9 @@ public static class CotabHillsfarImport
         return Import(hil, cotab, guy, pc);
     }
 
-    /// <summary>The .HIL's bytes merged into <paramref name="guy"/> (a Curse character) when
+    /// <summary>The .HIL's bytes merged into <paramref name="guy"/> (a Cotab character) when
     /// given, else into <paramref name="pc"/> (a PoR character, converted first), else made a
-    /// new Curse character; then trained.</summary>
+    /// new Cotab character; then trained.</summary>
     public static Result Import(byte[] file, CotabProgram cotab, NativeCharacter? guy, NativeCharacter? pc)
     {
         var name = Name(file, "the Hillsfar file");
@@ -80,14 +80,14 @@ public static class CotabHillsfarImport
         if (guy != null)
         {
             if (guy.Record.Length != CotabCharacterCodec.RecordSize)
-                throw new FormatException($"a Curse character record is {CotabCharacterCodec.RecordSize} bytes, this one {guy.Record.Length}");
+                throw new FormatException($"a Cotab character record is {CotabCharacterCodec.RecordSize} bytes, this one {guy.Record.Length}");
             (target, path) = (guy, ImportPath.Cotab);
         }
         else if (pc != null)
         {
             target = CotabPorImport.Convert(pc, cotab);
             path = ImportPath.Por;
-            notes.Add($"{PorCharacterCodec.Name(pc.Record)} converted from PoR as Curse's Add > Pool does"
+            notes.Add($"{PorCharacterCodec.Name(pc.Record)} converted from PoR as Cotab's Add > Pool does"
                 + (pc.Items.Count > 0 ? $" ({pc.Items.Count} items stay behind)" : ""));
         }
         else

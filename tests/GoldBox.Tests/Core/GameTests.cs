@@ -112,7 +112,6 @@ public sealed class GameTests
     {
         var planes = new byte[AreaMap.PlanesLength];
         planes[8 * 16 + 8] = 0x10;                  // a wall north of (8, 8)
-        planes[7 * 16 + 9] = 0x10;                  // and north of (9, 7)
         var map = new AreaMap(planes);
         var arena = new CombatArena();
 
