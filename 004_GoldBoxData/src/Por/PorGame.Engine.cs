@@ -50,6 +50,9 @@ public sealed partial class PorGame
         OutsideEffects = Vm.Effects;
         OutsideEffects.ExperienceTable = Kit?.Experience;
         FightKit.WireLevels(OutsideEffects, Kit?.LevelTables ?? content.Program()?.LevelTables());
+        // Timed effects run down with every clock advance the loop makes.
+        Loop.EffectTimeout = (count, unit) =>
+            CampTime.TimeOutEffects(Memory, Camp, count, unit, (c, node) => OutsideEffects.RemoveEffect(c, node[0], node));
         // A player that fights (QuickFight) has each fight built from the kit over the party's
         // surroundings, its fight menu taking the party's turns; otherwise, or without a kit, the
         // combat runner gets the encounter alone.
