@@ -1,3 +1,4 @@
+using GoldBox.Client;
 using GoldBox.Client.Input;
 using GoldBox.Client.Play;
 using GoldBox.Client.Screens;
@@ -141,6 +142,26 @@ public sealed class ScreenTests : IDisposable
         Assert.True(CellHas(26, 4, 11)); // "DAY 35 09:30"
 
         Press(Keys.F2);
+        Assert.IsType<SetupScreen>(_host.Top);
+    }
+
+    [Fact]
+    public void The_amiga_intro_paints_its_page_on_its_own_colours_and_a_key_ends_it_after_the_closing_fade()
+    {
+        var page = new PorArtImage("amiga", [DaxPicture.Create(8, 2, 0, 0, [[.. Enumerable.Repeat((byte)3, 16)]])], new byte[32 * 3]);
+        var palette = new ScreenPalette();
+        var done = false;
+        var intro = new AmigaIntroScreen([page, page], palette, _host) { Done = () => done = true };
+        _host.Push(new SetupScreen(_host, "", _dir, _ => { }));
+        _host.Push(intro);
+
+        intro.Draw(_frame, _input);
+        Assert.True(_frame[0, 0] > 3 && _frame[0, 0] == _frame[7, 1]);
+
+        Press(Keys.Space);
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (!done && DateTime.UtcNow < until) { Thread.Sleep(100); Press(Keys.None); }
+        Assert.True(done);
         Assert.IsType<SetupScreen>(_host.Top);
     }
 }
