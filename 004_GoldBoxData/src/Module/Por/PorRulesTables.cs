@@ -306,10 +306,10 @@ public static class PorRulesTables
         Profile = profile,
         Terrain = new TerrainTable
         {
-            DsOffset = 0x2764,
+            DsOffset = PorCombatTables.Terrain,
             Entries = Enumerable.Range(0, 64).Select(t =>
             {
-                int[] v = U8s(ds, 0x2764 + 4 * t, 4);
+                int[] v = U8s(ds, PorCombatTables.Terrain + 4 * t, 4);
                 return new TerrainEntry { Terrain = t, MoveCost = v[0], SightHeight = v[1], BlockingHeight = v[2], Tile = v[3] };
             }).ToList(),
         },
@@ -575,7 +575,7 @@ public static class PorRulesTables
         }
         // Anchors are checked before any grid is encoded, so a moved table fails on its offset
         // rather than on its contents.
-        Fixed("terrain", m.Terrain.DsOffset, 0x2764);
+        Fixed("terrain", m.Terrain.DsOffset, PorCombatTables.Terrain);
         Fixed("iconCells", m.IconCells.DsOffset, 0x2844);
         PlacementTables p = m.Placement;
         Fixed("ringDirection", p.RingDirection.DsOffset, 0x2d2);
