@@ -56,7 +56,7 @@ internal static class InventedGame
         return [.. block];
     }
 
-    /// <summary>A Pool of Radiance DOS folder; returns its path.</summary>
+    /// <summary>A DOS folder of the game (Por); returns its path.</summary>
     public static string Write(string root)
     {
         Directory.CreateDirectory(root);
