@@ -588,7 +588,7 @@ internal partial class Program
                     var screen = new CharactersScreen(menuContent.Font, host,
                         new CharacterLibrary(CharacterPaths.Library),
                         Path.Combine(ClientSettings.SavesFolder, "characters"), ClientSettings.SavesFolder,
-                        CharacterSources())
+                        CharacterSources() ?? (menuProgram is { } rules ? new PorRulesCheck(rules, null) : null))
                     {
                         Context = new TransferContext { Cotab = OpenCotab(), AmigaIconPairs = amigaIconPairs },
                         SpellName = player.Resources.SpellName,

@@ -1011,7 +1011,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     public void Fight(EncounterState state) =>
         Acknowledge($"A FIGHT WITH {state.Monsters.Count} CREATURES. THE FIGHT IS NOT IN THIS BUILD YET: IT COUNTS AS WON.");
 
-    public IEnumerable<EclCharacter> PartyMembers => ss().Party?.Members ?? new List<EclCharacter>();
+    public IEnumerable<EclCharacter> PartyMembers => (Game() is null ? null : ss().Party?.Members) ?? new List<EclCharacter>();
 
     public CombatView FightView { get; } = new CombatView();
 

@@ -13,7 +13,7 @@ public sealed class WordSetting
     /// <summary>
     /// VALUE CALLS THESE DELEGATES ON EVERY READ AND WRITE, SO NOTHING IS CACHED HERE.
     /// </summary>
-    public WordSetting(Func<string?> get, Action<string?> set) { @get = get; @set = set; }
+    public WordSetting(Func<string?> get, Action<string?> set) { this.@get = get; this.@set = set; }
 
     /// NULL OR EMPTY BOTH MEAN NO WORD AT ALL.
     public string? Value { get => @get(); set => @set(value); }
