@@ -341,14 +341,16 @@ public sealed class ExploreScreen : IScreen
     private void AfterCommand()
     {
         if (_left) return;
-        // At the game's end the party menu screen replaces this one when it can be built;
-        // otherwise the host quits. _left keeps either from happening twice.
-        if (_game.Loop.Ended && PartyMenu is not null && PartyMenu() is { } drawn)
+        // At the game's end (a script's STOP, or the end game of PROGRAM 8) the party menu screen
+        // replaces this one when it can be built; otherwise the host quits. _left keeps either
+        // from happening twice.
+        bool ended = _game.Loop.Ended || _game.Vm.GameEnded;
+        if (ended && PartyMenu is not null && PartyMenu() is { } drawn)
         {
             Leave(drawn);
             return;
         }
-        if (_game.Loop.Ended)
+        if (ended)
         {
             _left = true;
             _host.Quit();

@@ -33,11 +33,12 @@ public sealed partial class PlayJobsTests : IDisposable
     sealed class Host : IScreenHost
     {
         public readonly Stack<IScreen> Screens = new();
+        public bool Quitted;
         public IScreen Top => Screens.Peek();
         public void Push(IScreen screen) => Screens.Push(screen);
         public void Pop() => Screens.Pop();
         public void Replace(IScreen screen) { Screens.Clear(); Screens.Push(screen); }
-        public void Quit() { }
+        public void Quit() => Quitted = true;
         public void SaveBindings() { }
     }
 
@@ -81,19 +82,170 @@ public sealed partial class PlayJobsTests : IDisposable
         _host.Top.Draw(_frame, _input);
     }
 
-    [Fact]
-    public void Explore_steps_turns_and_bumps_a_wall()
+    /// <summary>Presses the key <paramref name="key"/> picks for each request until one matches; null when the command ended first.</summary>
+    PlayerRequest? Until(Func<PlayerRequest, bool> match, Func<PlayerRequest, Keys> key)
     {
-        Enter();
+        for (var i = 0; i < 3000 && _runner.Pending is { } p; i++)
+        {
+            if (match(p)) return p;
+            Press(key(p));
+        }
+        Assert.Null(_runner.Pending);
+        return null;
+    }
+
+    static bool Offers(PlayerRequest p, string item) => p is ChoiceRequest c && c.Items.Contains(item);
+
+    [Fact]
+    public void Explore_turns_bumps_a_wall_opens_a_door_and_toggles_map_and_search()
+    {
+        Enter(party: S.Party());
         var pos = _game.Memory.Position;
         Assert.Equal(0, _game.Loop.Map?.Id);
 
-        Press(Keys.Right);                                  // west to north
-        Assert.Equal(0, pos.Facing);
-        Press(Keys.Up);                                     // a wall: no step
-        Assert.Equal((S.StartX, S.Row), (pos.X, pos.Y));
-        Press(Keys.Left);
-        Press(Keys.Up);                                     // west onto the print square
-        Assert.Equal((S.PrintX, S.Row), (pos.X, pos.Y));
+        Press(Keys.Right);                                  // west to north: a wall
+        Press(Keys.Up);
+        Assert.Equal((0, S.StartX, S.Row), (pos.Facing, pos.X, pos.Y));
+        Press(Keys.Right);                                  // east, then south: the locked door
+        Press(Keys.Right);
+        Press(Keys.Up);
+        Assert.True(Offers(_runner.Pending!, "PICK"));
+        Press(Keys.P);                                      // the rogue picks it, and the party goes through
+        Assert.Null(_runner.Pending);
+        Assert.Equal((S.StartX, S.Row + 1), (pos.X, pos.Y));
+
+        Press(Keys.A);
+        Assert.True(_game.Loop.ShowAreaMap);
+        Press(Keys.A);
+        Press(Keys.S);
+        Assert.True(_game.Loop.SearchOn);
+    }
+
+    [Fact]
+    public void A_script_prints_asks_a_menu_a_question_and_waits_for_a_key()
+    {
+        Enter();
+        Press(Keys.Up);                                     // onto the print square
+        var menu = Assert.IsType<ChoiceRequest>(Until(p => p is ChoiceRequest, _ => Keys.Enter));
+        Assert.Equal(["LEFT", "RIGHT"], menu.Items);
+        Press(Keys.Down);
+        Press(Keys.Enter);
+        Assert.Equal(1, _game.Memory.Read(S.MenuAnswer));
+
+        Assert.IsType<TextRequest>(Until(p => p is TextRequest, _ => Keys.Enter));
+        foreach (var k in new[] { Keys.O, Keys.A, Keys.K, Keys.Enter }) Press(k);
+        Assert.Equal("OAK", _game.Memory.ReadText(S.Answer));
+
+        Assert.IsType<KeyRequest>(Until(p => p is KeyRequest, _ => Keys.Enter));    // the tale fills the window
+        Press(Keys.Space);
+        Assert.Null(Until(_ => false, _ => Keys.Enter));
+        Assert.Contains("READ THE REST", string.Concat(_player.Text.Lines));  // the second page
+    }
+
+    [Fact]
+    public void An_encounter_menu_leads_to_a_parley()
+    {
+        Enter(S.EncounterX + 1);
+        Press(Keys.Up);
+        Assert.True(Offers(Until(p => p is ChoiceRequest, _ => Keys.Enter)!, "TALK"));
+        Press(Keys.T);
+        Assert.True(Offers(Until(p => p is ChoiceRequest, _ => Keys.Enter)!, "KIND"));
+        Press(Keys.K);
+        Assert.Null(Until(_ => false, _ => Keys.Enter));
+        Assert.Equal(3, _game.Memory.Read(S.ParleyAnswer));  // the nice answer
+    }
+
+    [Fact]
+    public void A_fight_runs_to_its_end_and_the_party_shares_the_loot()
+    {
+        var party = S.Party();
+        Enter(S.FightX + 1, party: party);
+        Press(Keys.Up);
+        Assert.NotNull(Until(_ => _player.FightView.Active, _ => Keys.Enter));
+        // Every member fights on its own (QUICK) until no orc stands; the party fights no more.
+        var loot = Until(p => Offers(p, "SHARE"), p => Offers(p, "QUICK") ? Keys.Q : Offers(p, "NO") ? Keys.N : Keys.Enter);
+        Assert.NotNull(loot);
+        Assert.All(_game.Encounter.State.Monsters, orc => Assert.NotEqual(0, orc[CreatureField.Status]));
+
+        var gold = party.Members.Sum(GoldBox.Core.Game.Money.CharacterGold);
+        Press(Keys.S);
+        Assert.True(party.Members.Sum(GoldBox.Core.Game.Money.CharacterGold) > gold);
+        Assert.Null(Until(_ => false, p => Offers(p, "YES") ? Keys.N : Keys.Escape));  // leave the items
+        Assert.False(_player.FightView.Active);
+    }
+
+    [Fact]
+    public void The_camp_saves_opens_magic_and_rests()
+    {
+        var saves = Directory.CreateTempSubdirectory("goldbox-camp-").FullName;
+        Enter(party: S.Party());
+        _player.SaveFolder = saves;
+        Press(Keys.E);
+        Assert.True(Offers(_runner.Pending!, "MAGIC"));
+        Press(Keys.M);
+        Assert.True(Offers(_runner.Pending!, "MEMORIZE"));
+        Press(Keys.Escape);
+        Press(Keys.S);                                      // save to slot C
+        Press(Keys.C);
+        Until(p => Offers(p, "REST"), p => Offers(p, "YES") ? Keys.N : Keys.Enter);
+        Assert.NotEmpty(Directory.GetFiles(saves, "*.json", SearchOption.AllDirectories));
+
+        Press(Keys.R);                                      // rest: an hour more, then rest
+        Press(Keys.H);
+        Press(Keys.I);
+        Press(Keys.R);
+        Until(p => Offers(p, "MAGIC"), p => Offers(p, "YES") ? Keys.N : Keys.None);  // no key stops it
+        Assert.True(GameClock.TotalMinutes(_game.Memory) > 30);                    // the first interval at least
+        Directory.Delete(saves, recursive: true);
+    }
+
+    [Fact]
+    public void The_shop_sells_an_item_and_the_temple_heals_for_gold()
+    {
+        var party = S.Party();
+        var bran = party.Members[0];
+        Enter(S.ShopX + 1, party: party);
+        Press(Keys.Up);
+        Assert.True(Offers(Until(p => p is ChoiceRequest, _ => Keys.Enter)!, "BUY"));
+        Press(Keys.B);
+        Press(Keys.B);                                      // the stock's second item, for one gold
+        Press(Keys.Escape);
+        Assert.Single(bran.Items);
+        Assert.Equal(199, GoldBox.Core.Game.Money.CharacterGold(bran));
+        Press(Keys.Escape);
+        Until(_ => false, p => Offers(p, "YES") ? Keys.N : Keys.Escape);
+
+        bran[CreatureField.Hp] = 10;
+        Press(Keys.Up);                                     // on to the temple
+        Assert.True(Offers(Until(p => p is ChoiceRequest, _ => Keys.Enter)!, "HEAL"));
+        Press(Keys.H);
+        Press(Keys.Down);
+        Press(Keys.Down);                                   // cure light wounds, 100 gold
+        Press(Keys.H);
+        Until(p => p is ListRequest, p => Offers(p, "YES") ? Keys.Y : Keys.Enter);
+        Assert.True(bran[CreatureField.Hp] > 10);
+        Assert.Equal(99, GoldBox.Core.Game.Money.CharacterGold(bran));
+    }
+
+    [Fact]
+    public void A_script_opens_the_training_hall_and_its_begin_goes_back()
+    {
+        Enter(S.HallX + 1, party: S.Party());
+        Press(Keys.Up);
+        var hall = Assert.IsType<HallMenuRequest>(Until(p => p is HallMenuRequest, _ => Keys.Enter));
+        Assert.Contains(hall.Entries, e => e.Key == 'B');
+        Press(Keys.B);
+        Assert.Null(Until(_ => false, _ => Keys.Enter));
+        Assert.Equal(S.HallX, _game.Memory.Position.X);
+    }
+
+    [Fact]
+    public void The_end_square_plays_the_end_game_and_the_client_quits()
+    {
+        Enter(S.EndX + 1, party: S.Party());
+        Press(Keys.Up);
+        Assert.Null(Until(_ => false, _ => Keys.Enter));
+        Assert.True(_game.Vm.GameEnded);
+        Assert.True(_host.Quitted);
     }
 }

@@ -6,7 +6,7 @@ using GoldBox.Data.Module.Por;
 namespace GoldBox.Tests.Client;
 
 /// <summary>
-/// The sample module's script 0, map 0, area 0, monster 1 and item list 1, hand-assembled.
+/// The sample module's script 0, map 0, area 0, monster 1 and treasure list 1, hand-assembled.
 /// Map 0 is a corridor along row 1 from the new-game square (15,1), facing west, to (8,1):
 /// each square west of the start holds one play job, and a locked door on the start square's
 /// south side leads into a small room. Rewrite the files with GOLDBOX_WRITE_SAMPLE=1 set
@@ -121,19 +121,23 @@ internal static class SampleScripts
         a.Op(EclOpcodes.PrintClr, "THE ORC GRUNTS AND LETS YOU PASS.");
         a.Op(EclOpcodes.Exit);
 
+        // Each venue starts from no monsters: the encounter keeps the last fight's until cleared.
         a.Mark("fight");
+        a.Op(EclOpcodes.ClrMon);
         a.Op(EclOpcodes.LoadMon, Monster, 2, 1);
         a.Op(EclOpcodes.Treasure, 5, 10, 0, 20, 0, 1, 0, Items);
         a.Op(EclOpcodes.Combat);
         a.Op(EclOpcodes.Exit);
 
         a.Mark("shop");
+        a.Op(EclOpcodes.ClrMon);
         a.Op(EclOpcodes.Treasure, 0, 0, 0, 0, 0, 0, 0, Items);
         a.Op(EclOpcodes.Save, 1, At(ShopFlag));
         a.Op(EclOpcodes.Combat);
         a.Op(EclOpcodes.Exit);
 
         a.Mark("temple");
+        a.Op(EclOpcodes.ClrMon);
         a.Op(EclOpcodes.Save, 1, At(TempleFlag));
         a.Op(EclOpcodes.Combat);
         a.Op(EclOpcodes.Exit);
@@ -204,7 +208,7 @@ internal static class SampleScripts
         c[CreatureField.BaseSides] = c[CreatureField.Sides] = 6;
         c[CreatureField.MovementBase] = c[CreatureField.Movement] = 9;
         c[CreatureField.XpBase] = 10;
-        c[CreatureField.InPlay] = c[CreatureField.Hostile] = c[CreatureField.Size] = 1;
+        c[CreatureField.InPlay] = c[CreatureField.Hostile] = c[CreatureField.Size] = c[CreatureField.AutoCombat] = 1;
         for (var i = 0; i < 6; i++) c[CreatureField.Abilities + i] = 10;
         return c.Record;
     }
@@ -230,7 +234,7 @@ internal static class SampleScripts
         c[CreatureField.MovementBase] = c[CreatureField.Movement] = 12;
         c[CreatureField.Age] = 20;
         c[CreatureField.InPlay] = c[CreatureField.Size] = 1;
-        c[CreatureField.Money + 3] = 200;
+        c.SetWord(CreatureField.Money + 6, 200);                     // gold
         for (var i = 0; i < 6; i++) c[CreatureField.Abilities + i] = 15;
         if (classIndex == 2) (c[CreatureField.Abilities], c[CreatureField.StrengthExceptional]) = (18, 100);
         if (classIndex == 6) c[CreatureField.ThiefSkills + 1] = 90;
@@ -262,7 +266,7 @@ internal static class SampleScripts
         return item;
     }
 
-    /// <summary>Writes the script, map, area, monster and item list into the module.</summary>
+    /// <summary>Writes the script, map, area, monster and treasure list (the loot and the shop's stock) into the module.</summary>
     public static void Write(string root, int disk)
     {
         var (ecl, sidecar) = PorModuleCodec.SplitScript(Script0(), disk, 0);
@@ -276,7 +280,7 @@ internal static class SampleScripts
         });
         ModuleJson.Write(Ensure(root, ResourceKey.Monster(disk, Monster).RelativePath(".json")),
             new MonsterDocument { Raw = Orc() });
-        ModuleJson.Write(Ensure(root, ResourceKey.ItemList(disk, Items).RelativePath(".json")), new RecordListDocument
+        ModuleJson.Write(Ensure(root, ResourceKey.TreasureList(disk, Items).RelativePath(".json")), new RecordListDocument
         {
             RecordSize = EclCharacter.ItemRecordSize,
             Records = [new() { Raw = Item(1, 1) }, new() { Raw = Item(2, 2) }],

@@ -185,16 +185,9 @@ public sealed class ToolsTests : IDisposable
     [Fact]
     public void The_sound_devices_play_a_cue_each_in_their_own_voice_and_mute_silences_them()
     {
-        // An invented driver: tune 1 is four notes on voice 0 at full level; every cue plays it.
-        var bytes = new byte[0x1E0];
-        bytes[0] = 60;
-        void W(int at, int v) { bytes[at] = (byte)v; bytes[at + 1] = (byte)(v >> 8); }
-        W(0x18, 0x100 + 0x1B0); W(0x28, 0x100 + 0x1B0);
-        for (var i = 0; i < 12; i++) { var p = (int)Math.Round(1193182 / (32.70 * Math.Pow(2, i / 12.0))); W(0x30 + 2 * i, p); W(0x50 + 2 * i, p); }
-        byte[] stream = [255, 10, 255, 255, 0, 36 | 128, 12, 0, 40 | 128, 12, 0, 43 | 128, 12, 255, 0, 0, 0];
-        stream.CopyTo(bytes, 0x1B0);
-        var image = new PcSoundDriverImage(0x100, bytes, 0x110, 0x120, 0x130, 0x150, 0x170, 0x210, 40, 2, 8192, 60);
-        var sound = new PorSound(image, [.. Enumerable.Repeat(2, 16)], PcSoundCommandUnit.Por13);
+        // The module's own sound documents: audio/dos/pcsound.json and audio/amiga/sound.json.
+        var content = PorModule.Open(Module());
+        var sound = content.Sound()!;
 
         float[] Heard(PcSoundDevice device, TandyChip chip)
         {
@@ -209,6 +202,12 @@ public sealed class ToolsTests : IDisposable
         Assert.Contains(speaker, s => s != 0);
         Assert.Contains(tandy, s => s != 0);
         Assert.NotEqual(speaker, tandy);
+        var amiga = new AmigaMusic(content.AmigaSound()!, ClientAudio.SampleRate);
+        Assert.True(amiga.HasEffects);
+        amiga.PlayEffect(SoundCue.Step);
+        float[] left = new float[ClientAudio.SampleRate / 4], right = new float[left.Length];
+        amiga.Render(left, right);
+        Assert.Contains(left, s => s != 0);
 
         var settings = new ClientSettings { Sound = "tandy-early" };
         List<ClientSoundDevice?> set = [];
