@@ -42,7 +42,8 @@ public sealed partial class PorGame
             MapSource = content.LoadMap,
             NoWrapOffMap = content.NoWrapOffMap,
             OverlandMap = content.Overland(),
-            OverlandColumn = content.OverlandColumn,
+            // The loop asks by view mode (2 to 4), the content by the script that selects it (25 to 27).
+            OverlandColumn = mode => content.OverlandColumn(mode - 2 + PorOverland.FirstScript),
         };
         // The encounter host reads its walls from whatever map the loop holds.
         Loop.MapLoaded += map => Encounter.Map = new MapPlanes(map.PlanesArray);

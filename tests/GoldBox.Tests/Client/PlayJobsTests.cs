@@ -17,7 +17,7 @@ namespace GoldBox.Tests.Client;
 /// the script runner, the client player as its host, and the explore screen driven with the
 /// default keys.
 /// </summary>
-public sealed partial class PlayJobsTests : IDisposable
+public sealed class PlayJobsTests : IDisposable
 {
     readonly Host _host = new();
     readonly ActionInput _input = new(InputBindings.Defaults()) { SkipPauses = true };
@@ -119,6 +119,23 @@ public sealed partial class PlayJobsTests : IDisposable
         Press(Keys.A);
         Press(Keys.S);
         Assert.True(_game.Loop.SearchOn);
+    }
+
+    [Fact]
+    public void The_room_behind_the_door_leads_to_the_overland_where_the_party_travels()
+    {
+        Enter(party: S.Party());
+        Press(Keys.Left);                                   // south, through the picked door
+        Press(Keys.Up);
+        Press(Keys.P);
+        Press(Keys.Right);                                  // west onto the gate square
+        Press(Keys.Up);
+        Assert.Null(Until(_ => false, _ => Keys.Enter));
+        Assert.Equal(S.Overland, _game.Vm.CurrentScript);
+        Assert.True(Overland.Commands(_game.Memory));
+
+        Press(Keys.Up);                                     // one tile north on the overland
+        Assert.Equal((S.LandX, S.LandY - 1), Overland.Position(_game.Memory));
     }
 
     [Fact]

@@ -6,11 +6,11 @@ using GoldBox.Data.Module.Por;
 namespace GoldBox.Tests.Client;
 
 /// <summary>
-/// The sample module's script 0, map 0, area 0, monster 1 and treasure list 1, hand-assembled.
-/// Map 0 is a corridor along row 1 from the new-game square (15,1), facing west, to (8,1):
-/// each square west of the start holds one play job, and a locked door on the start square's
-/// south side leads into a small room. Rewrite the files with GOLDBOX_WRITE_SAMPLE=1 set
-/// while the tests run.
+/// The sample module's scripts 0 and 25, map 0, areas 0 and 25, the overland, monster 1 and
+/// treasure list 1, hand-assembled. Map 0 is a corridor along row 1 from the new-game square
+/// (15,1), facing west, to (8,1): each square west of the start holds one play job, and a locked
+/// door on the start square's south side leads into a small room whose west square goes out to
+/// the overland. Rewrite the files with GOLDBOX_WRITE_SAMPLE=1 set while the tests run.
 /// </summary>
 internal static class SampleScripts
 {
@@ -18,11 +18,14 @@ internal static class SampleScripts
     public const int StartX = 15, Row = 1, PrintX = 14, EncounterX = 13, FightX = 12, ShopX = 11,
         TempleX = 10, HallX = 9, EndX = 8, Monster = 1, Items = 1;
 
+    /// <summary>The room square west of the door that leads out to the overland (script 25), and where the party lands there.</summary>
+    public const int GateX = 14, Overland = 25, LandX = 5, LandY = 5;
+
     /// <summary>Cells the script writes its answers to.</summary>
     public const ushort MenuAnswer = 0x4C00, Answer = 0x4C10, EncounterAnswer = 0x4C40, ParleyAnswer = 0x4C42;
 
-    /// <summary>The event byte under the party and the shop and temple flags.</summary>
-    const ushort EventHere = 0xC04F, ShopFlag = 28268, TempleFlag = 28130;
+    /// <summary>The event byte under the party, the shop and temple flags, the view flag and the overland square.</summary>
+    const ushort EventHere = 0xC04F, ShopFlag = 28268, TempleFlag = 28130, ViewFlag = 0x49E6, LandCellX = 0x49C3, LandCellY = 0x49C4;
 
     /// <summary>
     /// A small assembler: commands are laid down in order, operands typed by what they are (a
@@ -91,8 +94,8 @@ internal static class SampleScripts
         a.Mark("campint");
         a.Op(EclOpcodes.Return);
         a.Mark("square");
-        a.Op(EclOpcodes.OnGoto, At(EventHere), 8, L("none"), L("print"), L("encounter"), L("fight"), L("shop"),
-            L("temple"), L("hall"), L("end"));
+        a.Op(EclOpcodes.OnGoto, At(EventHere), 9, L("none"), L("print"), L("encounter"), L("fight"), L("shop"),
+            L("temple"), L("hall"), L("end"), L("overland"));
         a.Mark("none");
         a.Op(EclOpcodes.Exit);
 
@@ -150,6 +153,25 @@ internal static class SampleScripts
         a.Op(EclOpcodes.PrintClr, "THE QUEST IS DONE.");
         a.Op(EclOpcodes.Program, 8);
         a.Op(EclOpcodes.Exit);
+
+        a.Mark("overland");
+        a.Op(EclOpcodes.NewEcl, Overland);
+        return a.Block();
+    }
+
+    /// <summary>Script 25, the overland: its entry clears the view flag (which picks the overland view) and sets the square.</summary>
+    public static byte[] Script25()
+    {
+        var a = new Asm();
+        foreach (var v in new[] { "move", "square", "move", "move", "init" }) a.Op(0, L(v));
+        a.Mark("init");
+        a.Op(EclOpcodes.Save, 0, At(ViewFlag));
+        a.Op(EclOpcodes.Save, LandX, At(LandCellX));
+        a.Op(EclOpcodes.Save, LandY, At(LandCellY));
+        a.Mark("square");
+        a.Op(EclOpcodes.Exit);
+        a.Mark("move");
+        a.Op(EclOpcodes.Return);
         return a.Block();
     }
 
@@ -185,6 +207,7 @@ internal static class SampleScripts
         int event_ = 1;
         foreach (var x in new[] { PrintX, EncounterX, FightX, ShopX, TempleX, HallX, EndX })
             layers["event"][Row * 16 + x] = event_++;
+        layers["event"][(Row + 1) * 16 + GateX] = event_;
         return new MapDocument
         {
             Width = 16, Height = 16, Layers = layers,
@@ -266,12 +289,27 @@ internal static class SampleScripts
         return item;
     }
 
-    /// <summary>Writes the script, map, area, monster and treasure list (the loot and the shop's stock) into the module.</summary>
+    /// <summary>
+    /// Writes the scripts, map, areas, monster and treasure list (the loot and the shop's stock) into
+    /// the module, and the overland's tiles (all open ground) into its rules.
+    /// </summary>
     public static void Write(string root, int disk)
     {
-        var (ecl, sidecar) = PorModuleCodec.SplitScript(Script0(), disk, 0);
-        File.WriteAllBytes(Ensure(root, ResourceKey.Script(0).RelativePath(".ecl")), ecl);
-        ModuleJson.Write(Ensure(root, ResourceKey.Script(0).RelativePath(".json")), sidecar with { Source = null });
+        foreach (var (id, block) in new[] { (0, Script0()), (Overland, Script25()) })
+        {
+            var (ecl, sidecar) = PorModuleCodec.SplitScript(block, disk, id);
+            File.WriteAllBytes(Ensure(root, ResourceKey.Script(id).RelativePath(".ecl")), ecl);
+            ModuleJson.Write(Ensure(root, ResourceKey.Script(id).RelativePath(".json")), sidecar with { Source = null });
+        }
+        ModuleJson.Write(Ensure(root, ResourceKey.Area(Overland).RelativePath(".json")), new AreaDocument
+        {
+            Id = Overland, Name = "THE WILDS", Views = ["overland-tiles"],
+            Overland = new AreaOverland { Column = 0, Name = "THE WILDS" },
+        });
+        ModuleJson.Write(Ensure(root, OverlandDocument.RelativePath), new OverlandDocument
+        {
+            Width = 44, Height = 36, Tiles = new int[44 * 36],
+        });
         ModuleJson.Write(Ensure(root, ResourceKey.Map(0).RelativePath(".json")), Map0(disk));
         ModuleJson.Write(Ensure(root, ResourceKey.Area(0).RelativePath(".json")), new AreaDocument
         {
