@@ -178,7 +178,7 @@ public sealed class CombatText
         [CombatMsg.AndMisses] = "MISSES",
         [CombatMsg.LostSpell] = "SPELL LOST",
         [CombatMsg.GoesDown] = "FALLS",
-        [CombatMsg.AndIsDying] = "FALLS, DYING",
+        [CombatMsg.AndIsDying] = "IS DYING",
         [CombatMsg.IsKilled] = "IS DEAD",
         [CombatMsg.GotAway] = "ESCAPED",
         [CombatMsg.EscapeBlocked] = "CAN'T ESCAPE",

@@ -151,7 +151,7 @@ public static class VenueScreens
     {
         // This runs once before the loop; each row then reads its price from the item bytes.
         ShopRules.PriceStock(t.Treasure);
-        int position = 1;
+        int position = 0;
         // The loop ends when no member is current or the stock runs out.
         while (t.Current is { } member && t.Treasure.Count > 0)
         {

@@ -114,7 +114,9 @@ public sealed partial class PorGame
         // The callback runs before entry 0, so anything it hooks up sees the entry's first prints
         // and draws.
         started?.Invoke(game);
-        game.RunLoadedEntry(markerCounter);
+        // A party-menu save (mode 0) holds no running script: it begins as the menu's Begin does.
+        if (game.LoadedInterfaceState != 0) game.RunLoadedEntry(markerCounter);
+        else game.RunNewGameEntry();
         return game;
     }
 

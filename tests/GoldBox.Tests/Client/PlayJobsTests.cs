@@ -8,6 +8,7 @@ using GoldBox.Core.Explore;
 using GoldBox.Data.Por;
 using GoldBox.Data.Module.Por;
 using Microsoft.Xna.Framework.Input;
+using Money = GoldBox.Core.Game.Money;
 using S = GoldBox.Tests.Client.SampleScripts;
 
 namespace GoldBox.Tests.Client;
@@ -50,8 +51,8 @@ public sealed class PlayJobsTests : IDisposable
         return root;
     }
 
-    /// <summary>Enters area 0 at the new-game square facing west, as <c>--area 0 --at 15,1,6</c> does.</summary>
-    void Enter(int x = S.StartX, int facing = 6, EclParty? party = null)
+    /// <summary>Enters area 0 at the new-game square facing west, as <c>--area 0 --at 15,1,6</c> does, or the save at <paramref name="save"/> as <c>--save</c> does.</summary>
+    void Enter(int x = S.StartX, int facing = 6, EclParty? party = null, string? save = null)
     {
         var content = PorModule.Open(Module());
         var art = PorViewArt.Load(content);
@@ -60,7 +61,8 @@ public sealed class PlayJobsTests : IDisposable
         _runner.Answered = _player.MenuEnded;
         _runner.Asking = _player.MenuAsked;
         var who = new PorPlayer(_player, _player, _player, _player, _player.Chooser, true, null, _player.Qol);
-        _runner.Start(() => _game = PorGame.Enter(content, art, 0, x, S.Row, facing, who, 1, g =>
+        _runner.Start(() => _game = save != null ? PorGame.FromSave(content, art, save, who, 1, 0, g => _game = g)
+            : PorGame.Enter(content, art, 0, x, S.Row, facing, who, 1, g =>
         {
             _game = g;
             g.Memory.Party = party;
@@ -94,7 +96,7 @@ public sealed class PlayJobsTests : IDisposable
         return null;
     }
 
-    static bool Offers(PlayerRequest p, string item) => p is ChoiceRequest c && c.Items.Contains(item);
+    static bool Offers(PlayerRequest p, string item) => p is ChoiceRequest c && c.Items.Contains(item) || p is PageRequest g && g.Entries.Contains(item);
 
     [Fact]
     public void Explore_turns_bumps_a_wall_opens_a_door_and_toggles_map_and_search()
@@ -119,6 +121,18 @@ public sealed class PlayJobsTests : IDisposable
         Press(Keys.A);
         Press(Keys.S);
         Assert.True(_game.Loop.SearchOn);
+    }
+
+    [Fact]
+    public void A_party_menu_save_starts_the_game_as_the_menus_begin_does()
+    {
+        var save = Path.Combine(Directory.CreateTempSubdirectory("goldbox-save-").FullName, "a.json");
+        PorEngineSave.Write(save, PorGame.UnstartedSave(PorModule.Open(Module()), S.Party(), 'A'));
+        Enter(save: save);
+        Assert.Equal(4, _game.Memory.Party!.Members.Count);
+        Press(Keys.Up);                                     // the script's square event runs
+        Assert.True(Offers(Until(p => p is ChoiceRequest, _ => Keys.Enter)!, "LEFT"));
+        Directory.Delete(Path.GetDirectoryName(save)!, recursive: true);
     }
 
     [Fact]
@@ -176,28 +190,65 @@ public sealed class PlayJobsTests : IDisposable
     public void A_fight_runs_to_its_end_and_the_party_shares_the_loot()
     {
         var party = S.Party();
+        var (odo, pip) = (party.Members[2], party.Members[3]);
+        var staff = S.Item(2, 2);
+        (staff[52], staff[60], staff[61]) = (1, 2, 13);     // readied, two charges of the mage's first spell
+        odo.Items.Add(staff);
+        (pip[CreatureField.Status], pip[CreatureField.Hp], pip[CreatureField.InPlay]) = (5, 0, 0);  // dying
         Enter(S.FightX + 1, party: party);
         Press(Keys.Up);
         Assert.NotNull(Until(_ => _player.FightView.Active, _ => Keys.Enter));
-        // Every member fights on its own (QUICK) until no orc stands; the party fights no more.
-        var loot = Until(p => Offers(p, "SHARE"), p => Offers(p, "QUICK") ? Keys.Q : Offers(p, "NO") ? Keys.N : Keys.Enter);
+        // USE (the mage's staff), TURN (no undead: no effect), CAST and DONE > BANDAGE once each,
+        // then every member fights on its own (QUICK) until no orc stands; the party fights no more.
+        var done = new HashSet<string>();
+        Keys Act(PlayerRequest p)
+        {
+            if (Offers(p, "QUICK"))
+            {
+                foreach (var (word, key) in new[] { ("USE", Keys.U), ("TURN", Keys.T), ("CAST", Keys.C) })
+                    if (Offers(p, word) && done.Add(word)) return key;
+                return done.Contains("BANDAGE") ? Keys.Q : Keys.D;
+            }
+            if (Offers(p, "BANDAGE") && done.Add("BANDAGE")) return Keys.B;
+            return Offers(p, "READY") ? Keys.U : Offers(p, "CAST") ? Keys.C : Offers(p, "NO") ? Keys.N : Keys.Enter;
+        }
+        var loot = Until(p => Offers(p, "SHARE"), Act);
         Assert.NotNull(loot);
+        Assert.Equal(4, done.Count);
+        Assert.Equal(1, staff[60]);                         // USE spent a charge
+        Assert.Equal(0, odo[CreatureField.SpellsMemorised]); // CAST spent the memorised spell
+        Assert.Equal(4, pip[CreatureField.Status]);         // bandaged: unconscious, no longer dying
         Assert.All(_game.Encounter.State.Monsters, orc => Assert.NotEqual(0, orc[CreatureField.Status]));
 
-        var gold = party.Members.Sum(GoldBox.Core.Game.Money.CharacterGold);
+        var gold = party.Members.Sum(Money.CharacterGold);
         Press(Keys.S);
-        Assert.True(party.Members.Sum(GoldBox.Core.Game.Money.CharacterGold) > gold);
+        Assert.True(party.Members.Sum(Money.CharacterGold) > gold);
         Assert.Null(Until(_ => false, p => Offers(p, "YES") ? Keys.N : Keys.Escape));  // leave the items
         Assert.False(_player.FightView.Active);
     }
 
     [Fact]
-    public void The_camp_saves_opens_magic_and_rests()
+    public void The_camp_views_scribes_saves_and_rests()
     {
         var saves = Directory.CreateTempSubdirectory("goldbox-camp-").FullName;
-        Enter(party: S.Party());
+        var party = S.Party();
+        var odo = party.Members[2];
+        var scroll = S.Item(7, 7);
+        (scroll[48], scroll[60]) = (0xD3, 15);               // one page: the mage's third spell
+        odo.Items.Add(scroll);
+        Enter(party: party);
         _player.SaveFolder = saves;
         Press(Keys.E);
+        Press(Keys.V);                                      // VIEW the first member, back
+        Assert.IsType<ListRequest>(_runner.Pending);
+        Press(Keys.Escape);
+        Press(Keys.End);                                    // the mage: MAGIC > SCRIBE the scroll's spell
+        Press(Keys.End);
+        Press(Keys.M);
+        Press(Keys.S);
+        Press(Keys.Enter);
+        Assert.Equal(15 | 0x80, scroll[60]);                // marked, to be copied over a rest
+        foreach (var k in new[] { Keys.Escape, Keys.Escape, Keys.Y, Keys.Escape }) Press(k);
         Assert.True(Offers(_runner.Pending!, "MAGIC"));
         Press(Keys.M);
         Assert.True(Offers(_runner.Pending!, "MEMORIZE"));
@@ -217,7 +268,7 @@ public sealed class PlayJobsTests : IDisposable
     }
 
     [Fact]
-    public void The_shop_sells_an_item_and_the_temple_heals_for_gold()
+    public void The_shop_sells_appraises_pools_and_the_temple_heals_and_cures_for_gold()
     {
         var party = S.Party();
         var bran = party.Members[0];
@@ -225,14 +276,35 @@ public sealed class PlayJobsTests : IDisposable
         Press(Keys.Up);
         Assert.True(Offers(Until(p => p is ChoiceRequest, _ => Keys.Enter)!, "BUY"));
         Press(Keys.B);
+        Press(Keys.Down);
         Press(Keys.B);                                      // the stock's second item, for one gold
         Press(Keys.Escape);
         Assert.Single(bran.Items);
-        Assert.Equal(199, GoldBox.Core.Game.Money.CharacterGold(bran));
-        Press(Keys.Escape);
+        Assert.Equal(199, Money.CharacterGold(bran));
+        void Key(params Keys[] keys)
+        {
+            foreach (var k in keys)
+            {
+                Until(p => p is not DelayRequest, _ => Keys.None);
+                Press(k);
+            }
+        }
+        bran.SetWord(Money.Gems, 2);
+        Key(Keys.A, Keys.Enter, Keys.S, Keys.Enter, Keys.S); // APPRAISE each gem and SELL it
+        Assert.Equal(0, bran.Word(Money.Gems));
+        Assert.True(Money.CharacterGold(bran) > 199);
+        Key(Keys.P);                                         // POOL
+        Assert.All(party.Members, m => Assert.Equal(0, Money.CharacterGold(m)));
+        Key(Keys.T, Keys.Enter, Keys.D1, Keys.D0, Keys.Enter, Keys.Escape);  // TAKE 10 gold
+        Assert.Equal(10, Money.CharacterGold(bran));
+        Key(Keys.S);                                         // SHARE the rest
+        Assert.True(Money.CharacterGold(bran) > 10);
+        Key(Keys.Escape);
         Until(_ => false, p => Offers(p, "YES") ? Keys.N : Keys.Escape);
 
         bran[CreatureField.Hp] = 10;
+        bran.Effects.Add([33, 0, 0, 0, 0, 0, 0, 0, 0]);     // blind
+        for (var k = 0; k < 7; k++) bran.SetWord(Money.Coins + 2 * k, (ushort)(k == 3 ? 1200 : 0));  // gold only
         Press(Keys.Up);                                     // on to the temple
         Assert.True(Offers(Until(p => p is ChoiceRequest, _ => Keys.Enter)!, "HEAL"));
         Press(Keys.H);
@@ -241,7 +313,12 @@ public sealed class PlayJobsTests : IDisposable
         Press(Keys.H);
         Until(p => p is ListRequest, p => Offers(p, "YES") ? Keys.Y : Keys.Enter);
         Assert.True(bran[CreatureField.Hp] > 10);
-        Assert.Equal(99, GoldBox.Core.Game.Money.CharacterGold(bran));
+        Press(Keys.Up);
+        Press(Keys.Up);                                     // cure blindness, 1000 gold
+        Press(Keys.H);
+        Until(p => p is ListRequest, p => Offers(p, "YES") ? Keys.Y : Keys.Enter);
+        Assert.False(bran.HasEffect(33));
+        Assert.Equal(100, Money.CharacterGold(bran));
     }
 
     [Fact]
