@@ -232,6 +232,7 @@ internal static class SampleScripts
         c[CreatureField.MovementBase] = c[CreatureField.Movement] = 9;
         c[CreatureField.XpBase] = 10;
         c[CreatureField.InPlay] = c[CreatureField.Hostile] = c[CreatureField.Size] = c[CreatureField.AutoCombat] = 1;
+        c[CreatureField.Npc] = 0x80; // a monster: the fight draws its own picture
         for (var i = 0; i < 6; i++) c[CreatureField.Abilities + i] = 10;
         return c.Record;
     }
@@ -308,7 +309,7 @@ internal static class SampleScripts
         });
         ModuleJson.Write(Ensure(root, OverlandDocument.RelativePath), new OverlandDocument
         {
-            Width = 44, Height = 36, Tiles = new int[44 * 36],
+            Width = 44, Height = 36, Tiles = [.. Enumerable.Repeat(1, 44 * 36)],
         });
         ModuleJson.Write(Ensure(root, ResourceKey.Map(0).RelativePath(".json")), Map0(disk));
         ModuleJson.Write(Ensure(root, ResourceKey.Area(0).RelativePath(".json")), new AreaDocument
