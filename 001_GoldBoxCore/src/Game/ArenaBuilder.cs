@@ -7,7 +7,10 @@ namespace GoldBox.Core.Game;
 /// Lays out the battlefield a fight starts on. Every map square around the party takes a sheared
 /// block of 6 by 5 arena cells (each row one cell further right), the party's square at (22, 10):
 /// the square (dx, dy) from the party starts at (22 + 6dx + 5dy, 10 + 5dy), as
-/// <see cref="FightPlacement"/> places the teams. A cell holds a terrain code of
+/// <see cref="FightPlacement"/> places the teams, so that first cell is ground a team stands on.
+/// The block's last row and last column lie on its south and east sides, the block above's last
+/// row and the block to the west's last column on its north and west sides: a wall between two
+/// squares is one row or column of cells on the line between them. A cell holds a terrain code of
 /// <see cref="CombatTables.Terrain"/>: 0 is no ground at all, 30 ground nothing ever enters.
 /// The terrain table holds three local tiles for each kind of square.
 /// </summary>
@@ -28,9 +31,10 @@ public static class ArenaBuilder
 
     /// <summary>
     /// A 3D fight: the squares around the party get floor, and each side the map closes (a wall
-    /// without an open door) becomes a row or column of wall cells. Off a bounded map there is no
-    /// ground. The floor is the table's first plain tile (step cost 1), each cell drawn at random
-    /// among the passable tiles of its kind.
+    /// without an open door) becomes a row or column of wall cells on the line between the two
+    /// squares, corners included. Off a bounded map there is no ground. The floor is the table's
+    /// first plain tile (step cost 1), each cell drawn at random among the passable tiles of its kind.
+    /// All floor is laid before any wall, as a wall may fall in a neighbour's block.
     /// </summary>
     public static void BuildDungeon(CombatArena arena, CombatTables tables, AreaMap map,
         int partyX, int partyY, int block, Func<ushort, ushort> random)
@@ -38,16 +42,19 @@ public static class ArenaBuilder
         Clear(arena);
         byte floor = Floor(tables);
         var tiles = Passable(tables, floor / TilesPerSquare);
-        for (int dy = -2; dy <= 2; dy++)
-            for (int dx = -8; dx <= 8; dx++)
-            {
-                int x = partyX + dx, y = partyY + dy;
-                if (map.Bounded && !AreaMap.InMap(x, y)) continue;
-                Square(arena, dx, dy, () => tiles[random((ushort)tiles.Count) % tiles.Count]);
-                foreach (int side in new[] { 0, 2, 4, 6 })
-                    if (WallBetween(map, block, x, y, side) == 1)
-                        Side(arena, dx, dy, side);
-            }
+        for (int pass = 0; pass < 2; pass++)
+            for (int dy = -2; dy <= 2; dy++)
+                for (int dx = -8; dx <= 8; dx++)
+                {
+                    int x = partyX + dx, y = partyY + dy;
+                    if (map.Bounded && !AreaMap.InMap(x, y)) continue;
+                    if (pass == 0)
+                        Square(arena, dx, dy, () => tiles[random((ushort)tiles.Count) % tiles.Count]);
+                    else
+                        foreach (int side in new[] { 0, 2, 4, 6 })
+                            if (WallBetween(map, block, x, y, side) == 1)
+                                Side(arena, dx, dy, side);
+                }
     }
 
     /// <summary>
@@ -107,16 +114,17 @@ public static class ArenaBuilder
                 Put(arena, dx, dy, u, v, code());
     }
 
-    /// <summary>Turns one side of the square (dx, dy) into wall cells.</summary>
+    /// <summary>Turns one side of the square (dx, dy) into wall cells, from corner to corner: north
+    /// the row above its block, south its last row, west the column left of it, east its last.</summary>
     private static void Side(CombatArena arena, int dx, int dy, int side)
     {
-        for (int i = 0; i < BlockWidth; i++)
+        for (int i = -1; i < BlockWidth; i++)
         {
             switch (side)
             {
-                case 0: Put(arena, dx, dy, i, 0, Wall); break;
+                case 0: Put(arena, dx, dy, i, -1, Wall); break;
                 case 4: Put(arena, dx, dy, i, BlockHeight - 1, Wall); break;
-                case 6 when i < BlockHeight: Put(arena, dx, dy, 0, i, Wall); break;
+                case 6 when i < BlockHeight: Put(arena, dx, dy, -1, i, Wall); break;
                 case 2 when i < BlockHeight: Put(arena, dx, dy, BlockWidth - 1, i, Wall); break;
             }
         }

@@ -123,7 +123,10 @@ public sealed class GameTests
         Assert.Equal(0, ArenaBuilder.WallBetween(map, 1, 8, 8, 1));
         planes[8 * 16 + 9] = 0x10;
         Assert.Equal(1, ArenaBuilder.WallBetween(new AreaMap(planes), 1, 8, 8, 1));
-        Assert.All(Enumerable.Range(22, 6), x => Assert.Equal(ArenaBuilder.Wall, arena[x, 10]));
+        // The wall runs on the line above the party's block, corners included; the block's first
+        // cell, where the party's placement starts, is ground.
+        Assert.All(Enumerable.Range(20, 7), x => Assert.Equal(ArenaBuilder.Wall, arena[x, 9]));
+        Assert.Equal(1, arena[22, 10]);
         Assert.Equal(1, arena[23, 11]);
         Assert.Equal(1, arena[28, 10]);
     }
