@@ -198,11 +198,13 @@ public sealed class PlayJobsTests : IDisposable
         Enter(S.FightX + 1, party: party);
         Press(Keys.Up);
         Assert.NotNull(Until(_ => _player.FightView.Active, _ => Keys.Enter));
-        // USE (the mage's staff), TURN (no undead: no effect), CAST and DONE > BANDAGE once each,
+        // USE (the mage's staff), TURN (the priest destroys the dead orc), CAST and DONE > BANDAGE once each,
         // then every member fights on its own (QUICK) until no orc stands; the party fights no more.
         var done = new HashSet<string>();
+        List<EclCharacter>? monsters = null;
         Keys Act(PlayerRequest p)
         {
+            monsters ??= [.. _game.Encounter.State.Monsters];
             if (Offers(p, "QUICK"))
             {
                 foreach (var (word, key) in new[] { ("USE", Keys.U), ("TURN", Keys.T), ("CAST", Keys.C) })
@@ -218,7 +220,8 @@ public sealed class PlayJobsTests : IDisposable
         Assert.True(staff[60] < 2);                         // USE spent a charge
         Assert.Equal(0, odo[CreatureField.SpellsMemorised]); // CAST spent the memorised spell
         Assert.Equal(4, pip[CreatureField.Status]);         // bandaged: unconscious, no longer dying
-        Assert.All(_game.Encounter.State.Monsters, orc => Assert.NotEqual(0, orc[CreatureField.Status]));
+        Assert.All(monsters!, orc => Assert.NotEqual(0, orc[CreatureField.Status]));
+        Assert.Equal(8, monsters!.Single(m => m.Name == "DEAD ORC")[CreatureField.Status]);  // TURN destroyed it (gone)
 
         var gold = party.Members.Sum(Money.CharacterGold);
         Press(Keys.S);

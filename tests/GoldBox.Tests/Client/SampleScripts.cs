@@ -6,8 +6,8 @@ using GoldBox.Data.Module.Por;
 namespace GoldBox.Tests.Client;
 
 /// <summary>
-/// The sample module's scripts 0 and 25, map 0, areas 0 and 25, the overland, monster 1 and
-/// treasure list 1, hand-assembled. Map 0 is a corridor along row 1 from the new-game square
+/// The sample module's scripts 0 and 25, maps 0 and 1, areas 0 and 25, the overland, monsters 1
+/// and 2 and treasure list 1, hand-assembled. Map 0 is a corridor along row 1 from the new-game square
 /// (15,1), facing west, to (8,1): each square west of the start holds one play job, and a locked
 /// door on the start square's south side leads into a small room whose west square goes out to
 /// the overland. Rewrite the files with GOLDBOX_WRITE_SAMPLE=1 set while the tests run.
@@ -16,7 +16,7 @@ internal static class SampleScripts
 {
     /// <summary>The start square (the new game's) and the squares of the jobs, west of it.</summary>
     public const int StartX = 15, Row = 1, PrintX = 14, EncounterX = 13, FightX = 12, ShopX = 11,
-        TempleX = 10, HallX = 9, EndX = 8, Monster = 1, Items = 1;
+        TempleX = 10, HallX = 9, EndX = 8, Monster = 1, Undead = 2, Items = 1;
 
     /// <summary>The room square west of the door that leads out to the overland (script 25), and where the party lands there.</summary>
     public const int GateX = 14, Overland = 25, LandX = 5, LandY = 5;
@@ -127,7 +127,8 @@ internal static class SampleScripts
         // Each venue starts from no monsters: the encounter keeps the last fight's until cleared.
         a.Mark("fight");
         a.Op(EclOpcodes.ClrMon);
-        a.Op(EclOpcodes.LoadMon, Monster, 2, 1);
+        a.Op(EclOpcodes.LoadMon, Monster, 1, 1);
+        a.Op(EclOpcodes.LoadMon, Undead, 1, 1);
         a.Op(EclOpcodes.Treasure, 5, 10, 0, 20, 0, 1, 0, Items);
         a.Op(EclOpcodes.Combat);
         a.Op(EclOpcodes.Exit);
@@ -216,11 +217,12 @@ internal static class SampleScripts
         };
     }
 
-    /// <summary>The orc: 6 hit points, AC 7, one 1d6 attack.</summary>
-    public static byte[] Orc()
+    /// <summary>The orc: 6 hit points, AC 7, one 1d6 attack; with a turn-undead row, the undead orc of that row.</summary>
+    public static byte[] Orc(byte undeadRow = 0)
     {
         var c = new EclCharacter();
-        c.Name = "ORC";
+        c.Name = undeadRow > 0 ? "DEAD ORC" : "ORC";
+        c[CreatureField.UndeadTurnIndex] = undeadRow;
         c[CreatureField.HpMax] = c[CreatureField.Hp] = c[CreatureField.HpRolled] = 6;
         c[CreatureField.Levels] = 1;
         c[CreatureField.Race] = 1;
@@ -312,13 +314,20 @@ internal static class SampleScripts
             Width = 44, Height = 36, Tiles = [.. Enumerable.Repeat(1, 44 * 36)],
         });
         ModuleJson.Write(Ensure(root, ResourceKey.Map(0).RelativePath(".json")), Map0(disk));
+        // Map 1, the cellar: one walled square at (1,1), only for the automap to page to.
+        var cellar = Map0(disk);
+        foreach (var (name, layer) in cellar.Layers) Array.Clear(layer);
+        foreach (var side in "NESW") cellar.Layers["wall" + side][1 * 16 + 1] = 1;
+        ModuleJson.Write(Ensure(root, ResourceKey.Map(1).RelativePath(".json")), cellar);
         ModuleJson.Write(Ensure(root, ResourceKey.Area(0).RelativePath(".json")), new AreaDocument
         {
-            Id = 0, Name = "SAMPLE HALL", Maps = [0], NoWrapOffMap = true,
-            MapNames = new() { [0] = "SAMPLE HALL" },
+            Id = 0, Name = "SAMPLE HALL", Maps = [0, 1], NoWrapOffMap = true,
+            MapNames = new() { [0] = "SAMPLE HALL", [1] = "SAMPLE CELLAR" },
         });
         ModuleJson.Write(Ensure(root, ResourceKey.Monster(disk, Monster).RelativePath(".json")),
             new MonsterDocument { Raw = Orc() });
+        ModuleJson.Write(Ensure(root, ResourceKey.Monster(disk, Undead).RelativePath(".json")),
+            new MonsterDocument { Raw = Orc(1) });
         ModuleJson.Write(Ensure(root, ResourceKey.TreasureList(disk, Items).RelativePath(".json")), new RecordListDocument
         {
             RecordSize = EclCharacter.ItemRecordSize,

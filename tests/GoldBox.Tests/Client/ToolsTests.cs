@@ -244,10 +244,13 @@ public sealed class ToolsTests : IDisposable
         session.Attach(_game);
         var debug = new DebugSession(settings, _runner, () => _game, () => _player.FightView, () => { });
         _host.Push(new ExploreScreen(_game, _player, _runner, _host));
+        session.State.Record(session.MapOf(_game, 1), 1, 1, 0, true);   // the cellar, map 1, seen once
         _host.Push(new AutomapScreen(session, _game, _game.Art.Font, _host) { Debug = debug });
 
         Press(Keys.V);
-        Assert.Single(Directory.GetFiles(_dir, "*.png"));
+        Assert.Single(Directory.GetFiles(_dir, "map-00-*.png"));
+        Press(Keys.End, Keys.V, Keys.Home);         // the next map, the cellar, exported; back to the party's
+        Assert.Single(Directory.GetFiles(_dir, "map-01-*.png"));
         Press(Keys.Left, Keys.T);
         Assert.Equal((14, 1), (_game.Memory.Position.X, _game.Memory.Position.Y));
     }
