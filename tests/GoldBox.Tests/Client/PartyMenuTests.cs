@@ -19,7 +19,7 @@ namespace GoldBox.Tests.Client;
 public sealed class PartyMenuTests : IDisposable
 {
     readonly string _folder = Path.Combine(Path.GetTempPath(), "goldbox-menu-" + Guid.NewGuid().ToString("N"));
-    readonly Host _host = new();
+    readonly TestHost _host = new();
     readonly ActionInput _input = new(InputBindings.Defaults());
     readonly IndexedFrame _frame = new(320, 200);
     readonly ScriptRunner _runner = new();
@@ -34,17 +34,6 @@ public sealed class PartyMenuTests : IDisposable
         if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
     }
 
-    sealed class Host : IScreenHost
-    {
-        public readonly Stack<IScreen> Screens = new();
-        public IScreen Top => Screens.Peek();
-        public void Push(IScreen screen) => Screens.Push(screen);
-        public void Pop() => Screens.Pop();
-        public void Replace(IScreen screen) { Screens.Clear(); Screens.Push(screen); }
-        public bool Quitted { get; private set; }
-        public void Quit() => Quitted = true;
-        public void SaveBindings() { }
-    }
 
     sealed class Explore : IScreen
     {

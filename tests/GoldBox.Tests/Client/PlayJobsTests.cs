@@ -20,7 +20,7 @@ namespace GoldBox.Tests.Client;
 /// </summary>
 public sealed class PlayJobsTests : IDisposable
 {
-    readonly Host _host = new();
+    readonly TestHost _host = new();
     readonly ActionInput _input = new(InputBindings.Defaults()) { SkipPauses = true };
     readonly IndexedFrame _frame = new(320, 200);
     readonly ScriptRunner _runner = new() { AnimationSpeed = AnimationSpeed.Instant };
@@ -31,17 +31,6 @@ public sealed class PlayJobsTests : IDisposable
 
     public void Dispose() => _runner.Dispose();
 
-    sealed class Host : IScreenHost
-    {
-        public readonly Stack<IScreen> Screens = new();
-        public bool Quitted;
-        public IScreen Top => Screens.Peek();
-        public void Push(IScreen screen) => Screens.Push(screen);
-        public void Pop() => Screens.Pop();
-        public void Replace(IScreen screen) { Screens.Clear(); Screens.Push(screen); }
-        public void Quit() => Quitted = true;
-        public void SaveBindings() { }
-    }
 
     /// <summary>The sample module beside the tests, rewritten first when GOLDBOX_WRITE_SAMPLE is set.</summary>
     static string Module([CallerFilePath] string here = "")

@@ -13,24 +13,13 @@ namespace GoldBox.Tests.Client;
 public sealed class ScreenTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("goldbox-screens-").FullName;
-    readonly Host _host = new();
+    readonly TestHost _host = new();
     readonly ActionInput _input = new(InputBindings.Defaults());
     readonly IndexedFrame _frame = new(320, 200);
     TimeSpan _now;
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    sealed class Host : IScreenHost
-    {
-        public readonly Stack<IScreen> Screens = new();
-        public bool Quitted;
-        public IScreen Top => Screens.Peek();
-        public void Push(IScreen screen) => Screens.Push(screen);
-        public void Pop() => Screens.Pop();
-        public void Replace(IScreen screen) { Screens.Clear(); Screens.Push(screen); }
-        public void Quit() => Quitted = true;
-        public void SaveBindings() { }
-    }
 
     /// <summary>One key down and up again, the screen on top reading the frame it went down in.</summary>
     void Press(Keys key)

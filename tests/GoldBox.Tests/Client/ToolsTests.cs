@@ -23,7 +23,7 @@ namespace GoldBox.Tests.Client;
 public sealed class ToolsTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("goldbox-tools-").FullName;
-    readonly Host _host = new();
+    readonly TestHost _host = new();
     readonly ActionInput _input = new(InputBindings.Defaults()) { SkipPauses = true };
     readonly IndexedFrame _frame = new(320, 200);
     readonly ScriptRunner _runner = new() { AnimationSpeed = AnimationSpeed.Instant };
@@ -37,18 +37,6 @@ public sealed class ToolsTests : IDisposable
         Directory.Delete(_dir, recursive: true);
     }
 
-    sealed class Host : IScreenHost
-    {
-        public readonly Stack<IScreen> Screens = new();
-        public string? SavedBindings;
-        public ActionInput? Input;
-        public IScreen Top => Screens.Peek();
-        public void Push(IScreen screen) => Screens.Push(screen);
-        public void Pop() => Screens.Pop();
-        public void Replace(IScreen screen) { Screens.Clear(); Screens.Push(screen); }
-        public void Quit() { }
-        public void SaveBindings() => SavedBindings = Input!.Bindings.ToJson();
-    }
 
     static string Module([CallerFilePath] string here = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "data", "sample-module"));
