@@ -60,7 +60,7 @@ public sealed partial class PorCharacterCodec : ICharacterCodec
     public PorCharacterCodec(byte[]? amigaIconPairs = null) => this.amigaIconPairs = amigaIconPairs;
 
     /// <summary>A new character's record: all zero but the icon colours, the byte at 0x85, the
-    /// byte at 0x10D and the icon size.</summary>
+    /// byte at 0x10D, the icon size and the footprint.</summary>
     public static byte[] Template()
     {
         var r = new byte[RecordSize];
@@ -69,6 +69,7 @@ public sealed partial class PorCharacterCodec : ICharacterCodec
         r[0x85] = 1;
         r[0x10D] = 1;
         r[0xC0] = 1;                // icon size
+        r[0x6C] = 1;                // footprint (size), as CharacterCreation sets it
         return r;
     }
 
@@ -227,6 +228,8 @@ public sealed partial class PorCharacterCodec : ICharacterCodec
         Put(r, 0xA9, 60 - c.ArmorClassBase);
         Put(r, 0x72, c.MovementBase);
         Put(r, 0x10C, Code(CharacterTerms.Statuses, c.Status, r[0x10C]));
+        // In play only while okay or animated, as EclPartyRules takes any other status out of play.
+        Put(r, 0x10D, r[0x10C] <= 1 ? 1 : 0);
         if (c.Npc is { } npc)
         {
             // The high bit of 0x84 marks an NPC and the low seven bits hold morale. The byte is

@@ -715,12 +715,12 @@ internal partial class Program
             return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         }
 
-        /// <summary>Starts this program again with the run's own arguments, bar the folder options the settings now hold.</summary>
+        /// <summary>Starts this program again with the run's own arguments, bar --game, whose folder the settings now hold.</summary>
         void SelfRestart()
         {
             List<string> forwarded = [];
             for (var i = 0; i < args.Length; i++)
-                if (args[i] is "--game" or "--module") i++; else forwarded.Add(args[i]);
+                if (args[i] is "--game") i++; else forwarded.Add(args[i]);
             // Without a program path the restart does nothing.
             if (Environment.ProcessPath is not { } program) return;
             ProcessStartInfo start = new(program) { UseShellExecute = false };
