@@ -1,6 +1,8 @@
 using System.Buffers.Binary;
 using System.Text;
 using GoldBox.Characters;
+using GoldBox.Core.Ecl;
+using GoldBox.Data.Por;
 
 namespace GoldBox.Tests.Characters;
 
@@ -157,6 +159,14 @@ public sealed class CharacterCliTests : IDisposable
         Assert.True(code == 0, error);
         Assert.Contains("Alia", File.ReadAllText(Path.Combine(dir, "charlist.txt")));
         Assert.Equal("por-party-roster", lib.Get(alia.Id)!.History[^1].Target);
+
+        // A character written as JSON, dying: placed on a fight map (footprint 1) and out of play.
+        var json = Path.Combine(dir, "dain.json");
+        CharacterLibrary.Write(json, alia with { Id = Guid.NewGuid().ToString(), Name = "Dain", Status = "dying", Native = null! });
+        Run("import", json);
+        Assert.Equal(0, Run("to-roster", "Dain", dir).Code);
+        var dain = new PorRoster(dir).Load("Dain")!;
+        Assert.Equal((1, 0), (dain[CreatureField.Size], dain[CreatureField.InPlay]));
     }
 
     [Fact]

@@ -145,6 +145,7 @@ public sealed class PlayJobsTests : IDisposable
     public void A_script_prints_asks_a_menu_a_question_and_waits_for_a_key()
     {
         Enter();
+        (_player.Journal.Recording, _player.Journal.Where) = (true, () => JournalPlace.Of(_game));  // as Program.Wire does
         Press(Keys.Up);                                     // onto the print square
         var menu = Assert.IsType<ChoiceRequest>(Until(p => p is ChoiceRequest, _ => Keys.Enter));
         Assert.Equal(["LEFT", "RIGHT"], menu.Items);
@@ -160,6 +161,7 @@ public sealed class PlayJobsTests : IDisposable
         Press(Keys.Space);
         Assert.Null(Until(_ => false, _ => Keys.Enter));
         Assert.Contains("READ THE REST", string.Concat(_player.Text.Lines));  // the second page
+        Assert.Equal([(JournalKind.Entry, 1), (JournalKind.TavernTale, 2)], _player.Journal.Entries.Select(e => (e.Kind, e.Number)));
     }
 
     [Fact]

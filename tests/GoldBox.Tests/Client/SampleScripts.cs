@@ -100,14 +100,13 @@ internal static class SampleScripts
         a.Op(EclOpcodes.Exit);
 
         a.Mark("print");
-        a.Op(EclOpcodes.PrintClr, "WELCOME TO THE SAMPLE HALL.");
+        a.Op(EclOpcodes.PrintClr, "WELCOME TO THE SAMPLE HALL. SEE ENTRY 1.");
         a.Op(EclOpcodes.VMenu, At(MenuAnswer), "WHICH DOOR?", 2, "LEFT", "RIGHT");
         a.Op(EclOpcodes.PrintClr, "WHAT IS THE WORD?");
         a.Op(EclOpcodes.InputStr, 10, At(Answer));
-        a.Op(EclOpcodes.PrintClr, "THE OLD MAN NODS AND TELLS A LONG TALE OF THE HALL, ITS SHOP, " +
+        a.Op(EclOpcodes.PrintClr, "THE OLD MAN NODS AND TELLS TAVERN TALE 2, OF THE HALL, ITS SHOP, " +
             "ITS TEMPLE AND THE HALL OF TRAINING FURTHER WEST, AND OF THE ORC WHO GUARDS THE WAY. " +
-            "HE TALKS ON AND ON UNTIL THE WINDOW IS FULL AND YOU MUST PRESS A KEY TO READ THE REST " +
-            "OF IT, WHICH IS NOT MUCH: GO WEST.");
+            "HE TALKS ON UNTIL THE WINDOW IS FULL AND YOU MUST PRESS A KEY TO READ THE REST OF IT: GO WEST.");
         a.Op(EclOpcodes.Exit);
 
         a.Mark("encounter");
