@@ -5,21 +5,21 @@ namespace GoldBox.Characters;
 
 /// <summary>
 /// The second game (Cotab) taking in a character from a .HIL file. The .HIL holds the
-/// character in PoR's 285-byte record layout; what the .HIL's game changed — abilities, hit points,
+/// character in the game's 285-byte record layout; what the .HIL's game changed — abilities, hit points,
 /// experience and money — is merged into the Cotab character of the same name (its .GUY), or
-/// into the PoR character of that name (its .CHA, converted as Cotab's Add > Pool does), or the
+/// into the game's character of that name (its .CHA, converted as the second game's Add > Pool does), or the
 /// .HIL itself is converted into a new Cotab character. Every path ends trained: each class rises
 /// to the level its share of the experience reaches, and the derived stats are rebuilt.
 /// </summary>
 public static class CotabHillsfarImport
 {
     /// <summary>Where the Hillsfar character went. The two families' file names are the same
-    /// targets under other words: Guy is the Cotab character, Cha the PoR one.</summary>
+    /// targets under other words: Guy is the Cotab character, Cha the game's one.</summary>
     public enum ImportPath
     {
         /// <summary>Merged into the Cotab character of that name.</summary>
         Cotab,
-        /// <summary>Merged into the PoR character of that name, converted first.</summary>
+        /// <summary>Merged into the game's character of that name, converted first.</summary>
         Por,
         /// <summary>No character to merge into: a new Cotab character.</summary>
         New,
@@ -45,7 +45,7 @@ public static class CotabHillsfarImport
             .ToList();
 
     /// <summary>As Cotab does it: the .HIL merged into the Cotab character of the same name
-    /// beside it (NAME.GUY with its .SWG/.FX), else into the PoR one (NAME.CHA with its
+    /// beside it (NAME.GUY with its .SWG/.FX), else into the game's one (NAME.CHA with its
     /// .ITM/.SPC), else taken in as a new character.</summary>
     public static Result FromFolder(string file, CotabProgram cotab)
     {
@@ -66,14 +66,14 @@ public static class CotabHillsfarImport
     }
 
     /// <summary>The .HIL's bytes merged into <paramref name="guy"/> (a Cotab character) when
-    /// given, else into <paramref name="pc"/> (a PoR character, converted first), else made a
+    /// given, else into <paramref name="pc"/> (a character of the game, converted first), else made a
     /// new Cotab character; then trained.</summary>
     public static Result Import(byte[] file, CotabProgram cotab, NativeCharacter? guy, NativeCharacter? pc)
     {
         var name = Name(file, "the Hillsfar file");
         var notes = new List<string>();
-        // The Hillsfar character in Curse's layout: abilities held to the race's limits as the
-        // PoR import holds them.
+        // The Hillsfar character in the second game's layout: abilities held to the race's limits
+        // as the import from the game holds them.
         var hil = CotabPorImport.Convert(new NativeCharacter(file, [], []), cotab);
         NativeCharacter target;
         ImportPath path;
@@ -87,20 +87,20 @@ public static class CotabHillsfarImport
         {
             target = CotabPorImport.Convert(pc, cotab);
             path = ImportPath.Por;
-            notes.Add($"{PorCharacterCodec.Name(pc.Record)} converted from PoR as Cotab's Add > Pool does"
+            notes.Add($"{PorCharacterCodec.Name(pc.Record)} converted from the game as the second game's Add > Pool does"
                 + (pc.Items.Count > 0 ? $" ({pc.Items.Count} items stay behind)" : ""));
         }
         else
         {
             (target, path) = (hil, ImportPath.New);
-            notes.Add($"no Curse or PoR character named {name}: a new one from the Hillsfar record");
+            notes.Add($"no character of the game or the second game named {name}: a new one from the Hillsfar record");
         }
 
         var r = target.Record.ToArray();
         if (path != ImportPath.New)
         {
             // Base and current abilities with exceptional strength (0x10-0x1D), maximum HP,
-            // rolled HP, current HP, experience, then the seven money words from the PoR layout.
+            // rolled HP, current HP, experience, then the seven money words from the game's layout.
             Array.Copy(hil.Record, 0x10, r, 0x10, 14);
             r[0x78] = hil.Record[0x78];
             r[0x12C] = hil.Record[0x12C];
@@ -112,14 +112,14 @@ public static class CotabHillsfarImport
         notes.AddRange(Train(r, cotab));
 
         var trained = new NativeCharacter(r, [.. target.Items.Select(i => i.ToArray())], target.Effects);
-        // The stats pass over items needs Curse's ITEMS file; without it only the class stats
+        // The stats pass over items needs the second game's ITEMS file; without it only the class stats
         // are rebuilt.
         if (trained.Items.Count == 0 || cotab.BaseItems != null)
             trained = CotabPorImport.RecalcLoad(trained, cotab, CotabPorImport.LoadFixes.Faithful);
         else
         {
             CotabPorImport.RecalcClassStats(r, cotab, CotabPorImport.LoadFixes.Faithful.ThiefResidue);
-            notes.Add("no ITEMS file in the Curse folder: the item stats are left as they were");
+            notes.Add("no ITEMS file in the second game's folder: the item stats are left as they were");
         }
         return new Result(trained, path, notes);
     }

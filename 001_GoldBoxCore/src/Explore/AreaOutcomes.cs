@@ -42,9 +42,6 @@ public enum AreaMessage
 
     /// <summary>An overland step into a river without the raft.</summary>
     RiverBlocks,
-
-    /// <summary>The screen's name for the same line: the way is blocked.</summary>
-    Blocked = RiverBlocks,
 }
 
 /// <summary>What one step forward did.</summary>

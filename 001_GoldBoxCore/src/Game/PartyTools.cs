@@ -272,8 +272,5 @@ public static class PartyTools
         NotLevelOne,
         Abilities,
         Alignment,
-        NotFirstLevel = NotLevelOne,
-        AbilityTooLow = Abilities,
-        AlignmentRule = Alignment,
     }
 }

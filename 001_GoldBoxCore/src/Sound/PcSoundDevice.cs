@@ -24,7 +24,7 @@ public enum PcSoundCommandUnit
     Cotab13,
     /// <summary>The name the COTAB import gives <see cref="Cotab13"/>.</summary>
     Word = Cotab13,
-    /// <summary>The name the PoR program's sound gives <see cref="Por13"/>, its default.</summary>
+    /// <summary>The name the game's program sound gives <see cref="Por13"/>, its default.</summary>
     Millisecond = Por13,
 }
 

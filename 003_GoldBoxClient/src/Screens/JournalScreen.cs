@@ -16,9 +16,6 @@ public sealed class JournalScreen(TextFont font, IScreenHost host, JournalLog jo
     private const int WhereCol = 12, WhenCol = 26;
     private int _top;
 
-    /// <summary>The first entry on the page.</summary>
-    public int Top => _top;
-
     private int Count => journal.Entries.Count;
 
     private void Scroll(int rows) => _top = Math.Clamp(_top + rows, 0, Math.Max(0, Count - PageRows));

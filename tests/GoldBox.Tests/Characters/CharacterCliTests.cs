@@ -7,8 +7,8 @@ using GoldBox.Data.Por;
 namespace GoldBox.Tests.Characters;
 
 /// <summary>Every goldbox-chars command through <see cref="CharacterCli.Run"/>, on a library of
-/// invented characters in a temporary folder: Alia (PoR DOS fighter), Brom (Curse fighter) and
-/// Cyra (PoR Amiga).</summary>
+/// invented characters in a temporary folder: Alia (the game's DOS fighter), Brom (the second
+/// game's fighter) and Cyra (the game's Amiga character).</summary>
 public sealed class CharacterCliTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("goldbox-chars-").FullName;
@@ -46,7 +46,7 @@ public sealed class CharacterCliTests : IDisposable
         Encoding.ASCII.GetBytes(name).CopyTo(r, 1);
     }
 
-    /// <summary>A PoR dwarf fighter 3: Str 18/05, 3000 XP, 20 HP, 50 gold.</summary>
+    /// <summary>The game's dwarf fighter 3: Str 18/05, 3000 XP, 20 HP, 50 gold.</summary>
     private static byte[] PorRecord(string name)
     {
         var r = PorCharacterCodec.Template();
@@ -59,7 +59,7 @@ public sealed class CharacterCliTests : IDisposable
         return r;
     }
 
-    /// <summary>An invented Curse folder: an MZ START.EXE whose data segment holds the race
+    /// <summary>An invented folder of the second game: an MZ START.EXE whose data segment holds the race
     /// limits (abilities 3..18, exceptional strength up to 100, for every race; race 7's row is
     /// the mark CotabProgram looks for), experience thresholds of 1000 per level and a fighter's
     /// saves at level 3.</summary>

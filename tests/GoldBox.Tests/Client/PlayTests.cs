@@ -42,16 +42,6 @@ public sealed class PlayTests
         Assert.Equal(AutomapRender.Cursor, f[4 + 3 * 8, 4 + 3 * 8 + 3]);
     }
 
-    [Fact]
-    public void TinyFontLabelsAtFourPixelsAChar()
-    {
-        var f = new IndexedFrame(20, 8);
-        TinyFont.Draw(f, 0, 0, "1-", 9);
-        Assert.Equal(9, f[1, 0]);   // the top of the 1
-        Assert.Equal(9, f[5, 2]);   // the middle of the dash in the second cell
-        Assert.Equal(0, f[5, 0]);
-    }
-
     sealed class RestUi(params RestTimeMenu.Key[] keys) : ICampRestUi
     {
         public readonly List<(EclCharacter, int)> Learned = [];

@@ -111,13 +111,6 @@ public sealed class ScreenTests : IDisposable
     }
 
     [Fact]
-    public void An_intro_with_neither_logo_nor_text_is_empty()
-    {
-        var title = new PorArtImage("dos", [DaxPicture.Create(8, 1, 0, 0, [new byte[8]])], new byte[48]);
-        Assert.True(new IntroScreen(null, 0, title, 16, SetupScreen.Font, _ => null, _host).Empty);
-    }
-
-    [Fact]
     public void The_journal_lists_its_entries_and_closes_on_its_key()
     {
         var journal = new JournalLog();

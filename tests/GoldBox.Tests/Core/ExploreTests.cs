@@ -149,7 +149,6 @@ public class ExploreTests
         loop.Step();
         Assert.Equal(y, loop.Memory.Read(Overland.CellY));
         Assert.Equal(message is { } m ? new[] { m } : [], ui.Messages);
-        Assert.Equal(AreaMessage.RiverBlocks, AreaMessage.Blocked);
     }
 
     [Fact]

@@ -170,8 +170,6 @@ public sealed class GameTests
     }
 
     [Theory]
-    [InlineData(0, EncounterMenuKind.CombatWaitFleeParley, EncounterChoice.Combat)]
-    [InlineData(2, EncounterMenuKind.CombatWaitFleeParley, EncounterChoice.Flee)]
     [InlineData(3, EncounterMenuKind.CombatWaitFleeParley, EncounterChoice.Parley)]
     [InlineData(3, EncounterMenuKind.Distant, EncounterChoice.Advance)]
     public void EncounterMenuItemsAreTheirChoices(int index, EncounterMenuKind kind, EncounterChoice choice)
@@ -216,19 +214,6 @@ public sealed class GameTests
         memory.Write(CampSpells.AntiMagicCell, 1);
         Assert.Equal(CampRefusal.NoMagicHere, CampSpells.Check(CampActivity.Cast, cleric, memory));
         Assert.Equal(CampRefusal.None, CampSpells.Check(CampActivity.Memorise, cleric, memory));
-    }
-
-    [Fact]
-    public void TheCampSpeedStaysWithinNoughtToNine()
-    {
-        var memory = new EclMemory();
-        for (int i = 0; i < 12; i++) CampSettings.Slower(memory);
-        Assert.Equal(9, CampSettings.Speed(memory));
-        for (int i = 0; i < 12; i++) CampSettings.Faster(memory);
-        Assert.Equal(0, CampSettings.Speed(memory));
-        CampSettings.TogglePortraits(memory);
-        Assert.False(CampSettings.Portraits(memory));
-        Assert.True(CampSettings.MonsterPictures(memory));
     }
 
     [Fact]

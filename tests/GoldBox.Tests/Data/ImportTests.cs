@@ -115,6 +115,22 @@ public class ImportTests : IDisposable
     }
 
     [Fact]
+    public void A_save_is_placed_in_an_area_or_on_the_overland_of_a_wilderness_script_only()
+    {
+        var root = InventedGame.Write(Path.Combine(_root, "game"));
+        File.WriteAllBytes(Path.Combine(root, "ECL1.DAX"), InventedGame.Dax((0, InventedGame.Script()), (25, InventedGame.Script())));
+        var game = new PorGameDirectory(root);
+        var save = File.ReadAllBytes(Path.Combine(root, PorSaveGame.FileName('a')));
+
+        var area = new PorSaveGame(PorSaveGame.PlaceInArea(save, game, 0, 3, 4, 2));
+        Assert.Equal((1, 0, 3, 4, 2), (area.Disk, area.ScriptId, area.X, area.Y, area.Facing));
+        // On the overland the square is held in cells 0x49C3/0x49C4 and the location type is the view mode.
+        var land = new PorSaveGame(PorSaveGame.PlaceOnOverland(save, game, 25, 5, 6, 4));
+        Assert.Equal((25, 5, 6, 2), (land.ScriptId, land.Area4900[0xC3], land.Area4900[0xC4], land.LocationType));
+        Assert.Throws<ArgumentException>(() => PorSaveGame.PlaceOnOverland(save, game, 0, 5, 6, 4));
+    }
+
+    [Fact]
     public void The_second_games_trace_replay_runs_the_load_and_step_of_its_scenario()
     {
         var game = new PorGameDirectory(InventedGame.WriteCotab(Path.Combine(_root, "cotab")));

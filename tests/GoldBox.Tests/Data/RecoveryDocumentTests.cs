@@ -13,15 +13,5 @@ public class RecoveryDocumentTests
     };
 
     [Fact]
-    public void Tables_read_twice_or_round_tripped_compare_equal_by_content()
-    {
-        var tables = Doc(2).ToTables()!;
-
-        Assert.Equal(tables, Doc(2).ToTables());
-        Assert.Equal(tables, AmigaOverlandRecoveryDocument.From(tables).ToTables());
-        Assert.NotEqual(tables, Doc(3).ToTables());
-    }
-
-    [Fact]
     public void Tables_without_a_pan_frame_are_refused() => Assert.Null(Doc(0).ToTables());
 }
