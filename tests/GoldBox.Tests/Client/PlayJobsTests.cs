@@ -161,7 +161,7 @@ public sealed class PlayJobsTests : IDisposable
         Press(Keys.Space);
         Assert.Null(Until(_ => false, _ => Keys.Enter));
         Assert.Contains("READ THE REST", string.Concat(_player.Text.Lines));  // the second page
-        Assert.Equal([(JournalKind.Entry, 1), (JournalKind.TavernTale, 2)], _player.Journal.Entries.Select(e => (e.Kind, e.Number)));
+        Assert.Equal((JournalKind.TavernTale, 2), _player.Journal.Entries.Select(e => (e.Kind, e.Number)).Single());
     }
 
     [Fact]

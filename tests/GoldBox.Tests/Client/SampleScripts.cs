@@ -100,7 +100,7 @@ internal static class SampleScripts
         a.Op(EclOpcodes.Exit);
 
         a.Mark("print");
-        a.Op(EclOpcodes.PrintClr, "WELCOME TO THE SAMPLE HALL. SEE ENTRY 1.");
+        a.Op(EclOpcodes.PrintClr, "WELCOME TO THE SAMPLE HALL.");
         a.Op(EclOpcodes.VMenu, At(MenuAnswer), "WHICH DOOR?", 2, "LEFT", "RIGHT");
         a.Op(EclOpcodes.PrintClr, "WHAT IS THE WORD?");
         a.Op(EclOpcodes.InputStr, 10, At(Answer));
@@ -120,7 +120,7 @@ internal static class SampleScripts
         a.Op(EclOpcodes.Exit);
         a.Mark("parley");
         a.Op(EclOpcodes.Parley, 1, 2, 3, 4, 5, At(ParleyAnswer));
-        a.Op(EclOpcodes.PrintClr, "THE ORC GRUNTS AND LETS YOU PASS.");
+        a.Op(EclOpcodes.PrintClr, "THE ORC GRUNTS AND LETS YOU PASS. SEE ENTRY 1.");
         a.Op(EclOpcodes.Exit);
 
         // Each venue starts from no monsters: the encounter keeps the last fight's until cleared.
