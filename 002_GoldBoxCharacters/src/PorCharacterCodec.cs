@@ -60,7 +60,7 @@ public sealed partial class PorCharacterCodec : ICharacterCodec
     public PorCharacterCodec(byte[]? amigaIconPairs = null) => this.amigaIconPairs = amigaIconPairs;
 
     /// <summary>A new character's record: all zero but the icon colours, the byte at 0x85, the
-    /// byte at 0x10D, the icon size and the footprint.</summary>
+    /// byte at 0x10D, the icon size, the footprint and the bare-handed attack.</summary>
     public static byte[] Template()
     {
         var r = new byte[RecordSize];
@@ -70,6 +70,8 @@ public sealed partial class PorCharacterCodec : ICharacterCodec
         r[0x10D] = 1;
         r[0xC0] = 1;                // icon size
         r[0x6C] = 1;                // footprint (size), as CharacterCreation sets it
+        // two attacks of 1d2 with the strength bonus, as CharacterCreation sets them
+        (r[0xA1], r[0xA3], r[0xA5], r[0xAA]) = (2, 1, 2, 1);
         return r;
     }
 
