@@ -228,6 +228,10 @@ public sealed partial class PorCharacterCodec : ICharacterCodec
         // Stored as 60 minus the value, as Decode reads it. A base of 20 is stored as 40.
         Put(r, 0x2D, 60 - c.Thac0Base);
         Put(r, 0xA9, 60 - c.ArmorClassBase);
+        // A record built from the template takes its current THAC0 and AC (front and rear) from
+        // these bases, as the game's own records hold them before any recalculation.
+        if (c.Native is not ({ Format: FormatId, Record.Length: RecordSize } or { Format: "por-amiga", Record.Length: 288 }))
+            (r[0x110], r[0x111], r[0x112]) = (r[0x2D], r[0xA9], r[0xA9]);
         Put(r, 0x72, c.MovementBase);
         Put(r, 0x10C, Code(CharacterTerms.Statuses, c.Status, r[0x10C]));
         // In play only while okay or animated, as EclPartyRules takes any other status out of play.

@@ -169,6 +169,7 @@ public sealed class CharacterCliTests : IDisposable
         var dain = new PorRoster(dir).Load("Dain")!;
         Assert.Equal((1, 0), (dain[CreatureField.Size], dain[CreatureField.InPlay]));
         Assert.Equal((2, 1, 2), (dain[CreatureField.BaseAttacks], dain[CreatureField.BaseDice], dain[CreatureField.BaseSides]));
+        Assert.Equal(60 - alia.ArmorClassBase, dain[CreatureField.Ac]);
     }
 
     [Fact]
