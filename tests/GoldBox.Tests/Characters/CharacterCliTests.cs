@@ -160,16 +160,16 @@ public sealed class CharacterCliTests : IDisposable
         Assert.Contains("Alia", File.ReadAllText(Path.Combine(dir, "charlist.txt")));
         Assert.Equal("por-party-roster", lib.Get(alia.Id)!.History[^1].Target);
 
-        // A character written as JSON, dying: placed on a fight map (footprint 1), out of play, and
-        // striking bare-handed as a new character does.
+        // A character written as JSON, dying: placed on a fight map (footprint 1), out of play,
+        // striking bare-handed as a new character does, and with its base AC as its current one.
         var json = Path.Combine(dir, "dain.json");
-        CharacterLibrary.Write(json, alia with { Id = Guid.NewGuid().ToString(), Name = "Dain", Status = "dying", Native = null! });
+        CharacterLibrary.Write(json, alia with { Id = Guid.NewGuid().ToString(), Name = "Dain", Status = "dying", ArmorClassBase = 5, Native = null! });
         Run("import", json);
         Assert.Equal(0, Run("to-roster", "Dain", dir).Code);
         var dain = new PorRoster(dir).Load("Dain")!;
         Assert.Equal((1, 0), (dain[CreatureField.Size], dain[CreatureField.InPlay]));
         Assert.Equal((2, 1, 2), (dain[CreatureField.BaseAttacks], dain[CreatureField.BaseDice], dain[CreatureField.BaseSides]));
-        Assert.Equal(60 - alia.ArmorClassBase, dain[CreatureField.Ac]);
+        Assert.Equal(60 - 5, dain[CreatureField.Ac]);
     }
 
     [Fact]
