@@ -229,7 +229,7 @@ public sealed partial class PorCharacterCodec : ICharacterCodec
         Put(r, 0x2D, 60 - c.Thac0Base);
         Put(r, 0xA9, 60 - c.ArmorClassBase);
         // A record built from the template takes its current THAC0 and AC (front and rear) from
-        // these bases, as the game's own records hold them before any recalculation.
+        // these bases, so the party menu and the explore screen show them before a recalculation.
         if (c.Native is not ({ Format: FormatId, Record.Length: RecordSize } or { Format: "por-amiga", Record.Length: 288 }))
             (r[0x110], r[0x111], r[0x112]) = (r[0x2D], r[0xA9], r[0xA9]);
         Put(r, 0x72, c.MovementBase);
