@@ -124,6 +124,7 @@ public sealed class ToolsTests : IDisposable
         Assert.Empty(book.Autosaves());
         _game.Vm.SetCurrentScript(1, 1);            // the party has moved to another area
         autosave.Prompt(_player, _game);
+        File.SetLastWriteTimeUtc(book.PathOf('1')!, DateTime.UtcNow.AddMinutes(-1)); // file times are coarse
         autosave.FightStarting();
         autosave.FightStarting();
 
