@@ -217,16 +217,16 @@ public sealed class EclPartyRules {
 				foreach (var m in members.ToList()) {
 					// Bit 5 exempts the whole area from saving, so everyone takes the damage.
 					bool exempt = (f & 0x20) != 0;
-					if (exempt || !SavingThrow(m, bonus, type)) Apply(m, r0);
+					if (exempt || !SavingThrow(m, type, bonus)) Apply(m, r0);
 				}
 			} else if ((t & 0x80) != 0) {
 				var m = party.Current;
 				// Bit 7 of t targets the current member. A bonus of 0 there means no save is
 				// allowed.
-				if (m is not null && (bonus == 0 || !SavingThrow(m, bonus - 1, type))) Apply(m, r0);
+				if (m is not null && (bonus == 0 || !SavingThrow(m, type, bonus - 1))) Apply(m, r0);
 			} else {
 				var m = Member( targ );
-				if (m is not null && !SavingThrow(m, bonus, type)) Apply(m, r0);
+				if (m is not null && !SavingThrow(m, type, bonus)) Apply(m, r0);
 			}
 		} else {
 			// Here f counts attacks, and each attack picks its own random target.

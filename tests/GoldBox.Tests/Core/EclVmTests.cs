@@ -102,6 +102,23 @@ public class EclVmTests
         Assert.Equal(0, vm.StackDepth);
     }
 
+    [Fact]
+    public void A_damage_save_is_made_against_the_target_of_its_save_type()
+    {
+        var memory = new EclMemory { Party = new EclParty() };
+        var hero = new EclCharacter();
+        hero[EclPartyRules.Hp] = 10;
+        hero[EclPartyRules.InPlay] = 1;
+        hero[EclPartyRules.Saves] = 20;
+        hero[EclPartyRules.Saves + 2] = 8;                        // save type 2 needs 8
+        memory.Party.Members.Add(hero);
+        var rules = new EclPartyRules(memory, n => n == 20 ? 9 : 0);   // the d20 rolls 10
+
+        rules.Damage(0x80 | 0x40 | 2, 1, 4, 0, 0);                // all save against type 2, no bonus
+
+        Assert.Equal(10, hero[EclPartyRules.Hp]);
+    }
+
     [Theory]
     [InlineData(EclProfiles.Por13Name, EclStopReason.RanReturn)]
     [InlineData(EclProfiles.Cotab13Name, EclStopReason.Exit)]
