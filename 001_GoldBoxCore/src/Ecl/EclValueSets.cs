@@ -41,7 +41,8 @@ public static class EclValueSets
     public static IReadOnlySet<int> ImmediateWrites(EclAnalysis an, ushort cell) =>
         an.Instructions.Values
             .Where(p => p.Op == 9 && Dst(p) == cell)
-            .Select(p => Immediate(p.Operands[0])!.Value)
+            .Select(p => Immediate(p.Operands[0]))
+            .OfType<int>()
             .ToHashSet();
 
     private static IReadOnlySet<int>? Before(Context ctx, int offset, ushort cell, int depth)

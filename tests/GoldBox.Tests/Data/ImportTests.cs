@@ -1,6 +1,9 @@
 using System.Text.Json;
+using GoldBox.Core.Ecl;
+using GoldBox.Core.Ecl.Profiles;
 using GoldBox.Data.Cotab.Dosbox;
 using GoldBox.Data.Games;
+using GoldBox.Data.Module.Cotab;
 using GoldBox.Data.Module.Por;
 using GoldBox.Data.Por;
 using GoldBox.Data.Por.Dosbox;
@@ -128,6 +131,20 @@ public class ImportTests : IDisposable
         var land = new PorSaveGame(PorSaveGame.PlaceOnOverland(save, game, 25, 5, 6, 4));
         Assert.Equal((25, 5, 6, 2), (land.ScriptId, land.Area4900[0xC3], land.Area4900[0xC4], land.LocationType));
         Assert.Throws<ArgumentException>(() => PorSaveGame.PlaceOnOverland(save, game, 0, 5, 6, 4));
+    }
+
+    [Fact]
+    public void A_second_game_script_that_copies_a_cell_into_the_view_flag_imports()
+    {
+        var cotab = InventedGame.WriteCotab(Path.Combine(_root, "cotab"));
+        var flag = EclProfiles.Cotab13.Cells.ViewFlag;
+        // SAVE [0x4B40] into the view flag, after the LOADFILES and before the EXIT.
+        byte[] script = [.. InventedGame.Script(EclProfiles.Cotab13)[..^1], EclOpcodes.Save, 1, 0x40, 0x4B, 1, (byte)flag, (byte)(flag >> 8), EclOpcodes.Exit];
+        File.WriteAllBytes(Path.Combine(cotab, "ECL1.DAX"), InventedGame.Dax((1, script)));
+
+        var report = CotabImporter.Import(cotab, Path.Combine(_root, "module"));
+
+        Assert.Equal(1, report.Areas);
     }
 
     [Fact]
