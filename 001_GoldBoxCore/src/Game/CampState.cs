@@ -168,7 +168,7 @@ public static class CampTime
                 // The successor is taken before removeEffect, which can change the list.
                 var next = Next(pos, list);
                 removeEffect(c, pos);
-                pos = events == First(list) ? First(list) : next;
+                pos = events == pos ? First(list) : next;
             }
             for (events = First(list); events != null && events != pos && Next(events, list) != pos; events = Next(events, list)) { }
         }

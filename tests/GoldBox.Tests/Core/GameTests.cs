@@ -217,6 +217,22 @@ public sealed class GameTests
     }
 
     [Fact]
+    public void AnEffectRunningOutAgesTheOneBeforeItOnlyOnce()
+    {
+        var ann = Creature("ANN", false, 8, 0, 50, 4);
+        var first = EffectHandlers.AddEffect(ann, 1, 30, 0, false);
+        EffectHandlers.AddEffect(ann, 2, 5, 0, false);            // runs out in this step
+        var third = EffectHandlers.AddEffect(ann, 3, 30, 0, false);
+        var memory = new EclMemory { Party = new EclParty() };
+        memory.Party.Members.Add(ann);
+
+        CampTime.TimeOutEffects(memory, new byte[72], false, 5, CampTime.Minutes, (c, e) => c.Effects.Remove(e));
+
+        Assert.Equal([first, third], ann.Effects);
+        Assert.Equal((25, 25), (first[1], third[1]));
+    }
+
+    [Fact]
     public void AShopSaleGivesACopyForTheCharactersGold()
     {
         var buyer = Creature("ANN", false, 8, 0, 50, 4);
