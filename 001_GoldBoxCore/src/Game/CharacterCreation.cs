@@ -198,7 +198,7 @@ public sealed class CharacterCreation
         // a multi-class takes the full throw on the table of one of its classes
         int? first = ((sbyte) c[Class]) switch
           {
-          8 or 9 or 11 or 12 => 0,
+          8 or 9 or 10 or 11 or 12 => 0,
           13 or 15 or 16 => 5,
           14 => 2,
           _ => null,

@@ -311,6 +311,19 @@ public sealed class GameTests
         Assert.Equal("ANN", ann.Name);
     }
 
+    [Fact]
+    public void AClericRangerTakesItsAgeOffTheClericsTable()
+    {
+        var tables = Creation();
+        tables.Data[16159] = 20; tables.Data[16161] = 1; tables.Data[16162] = 4;   // race 7's cleric: 20 + 1d4
+        var make = new CharacterCreation(tables, Dice(0));
+        make.PickRace(7);
+        make.PickClass(10);
+        make.PickAlignment(0);
+
+        Assert.Equal(24, make.Character.Word(CreatureField.Age));
+    }
+
     static TrainingTables Training()
     {
         var t = new TrainingTables { Data = new byte[0x4200], Levels = new LevelStatsTables
