@@ -542,7 +542,8 @@ public sealed class CombatMap : IFightMap, IFightGeometry, IFightAuraRange, IFig
 
     public int Distance(EclCharacter a, EclCharacter b)
     {
-        var saved = _targets.AsSpan(1, 72).ToArray();
+        int savedCount = TargetCount;
+        var saved = _targets.AsSpan(1, MaxSlots).ToArray();
         Arena.LineMode = 1; // lines ignore blocking terrain
         var (ax, ay) = Position(a);
         BuildTargetList(ax, ay, MaxSlots, MaxSlots, IconSize(a));
@@ -551,6 +552,7 @@ public sealed class CombatMap : IFightMap, IFightGeometry, IFightAuraRange, IFig
         while (!ReferenceEquals(_creature[_targets[i].Slot], b) && i < TargetCount) i++;
         int d = _targets[i].Dist;
         saved.CopyTo(_targets.AsSpan(1));
+        TargetCount = savedCount;
         // Halving turns the walked distance back into steps: 7 becomes 3.
         return d >> 1;
     }
