@@ -1887,7 +1887,7 @@ public sealed class EffectHandlers : IFightEffects
         }
         // 5 points per level below 11 come off, and 5 per level above are added. For example, 50
         // at level 9 gives 40, and 50 at level 13 gives 60.
-        byte chance = (byte)(pct - 5 * (11 - level));
+        int chance = pct - 5 * (11 - level);
         // There is nothing to resist unless an effect is pending or flag 8 is set.
         if (Cells.PendingEffect == 0 && (F.DamageFlags & 8) == 0) return;
         if (Dice(1, 100) <= chance) Nullify(0);
@@ -2011,7 +2011,7 @@ public sealed class EffectHandlers : IFightEffects
             {
                 if (effect[0] != 38) continue;
                 var (strength, exc) = StrengthFromCode(effect[3]);
-                if (wearing && effect[0] < 128 || strength == 18 && exc == 100 && !wearing)
+                if (wearing && effect[3] < 128 || strength == 18 && exc == 100 && !wearing)
                 {
                     RemoveEffect(c, 38, effect);
                     return;

@@ -169,6 +169,17 @@ public sealed class GameTests
         Assert.False(WeaponSets.CanStrikeAdjacent(types, bow));
     }
 
+    [Fact]
+    public void LowMagicResistanceLetsALowLevelSpellThrough()
+    {
+        var effects = new EffectHandlers(Dice(0)) { CasterLevel = _ => 7 };   // 15 - 20: never resisted
+        effects.Cells.PendingEffect = 5;
+
+        effects.CallHandler(106, Creature("ORC", true, 6, 0, 0, 2), null, false);
+
+        Assert.Equal(5, effects.Cells.PendingEffect);
+    }
+
     [Theory]
     [InlineData(3, EncounterMenuKind.CombatWaitFleeParley, EncounterChoice.Parley)]
     [InlineData(3, EncounterMenuKind.Distant, EncounterChoice.Advance)]
