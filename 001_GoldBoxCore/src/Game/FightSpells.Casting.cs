@@ -122,7 +122,7 @@ public sealed partial class FightSpells
         if (targetType == 0) { Targets.Add(caster); return true; }               // the caster itself
         if (targetType == 15) {                                                   // one creature, else the square
             if (!AimAuto(fight, caster, spell, out var pick)) { return false; }
-            var target = fight.Record(caster).Other;
+            var target = pick;
             if (target is not null) { Targets.Add(target); } else {
                 Targets.AddRange(Around(fight, AimedSquare, targetType >> 4));
                 Effects.Cells.MultiTarget = 1;

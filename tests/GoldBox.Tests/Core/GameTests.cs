@@ -180,6 +180,24 @@ public sealed class GameTests
         Assert.Equal(5, effects.Cells.PendingEffect);
     }
 
+    [Fact]
+    public void AComputerCasterPutsASpellOnItselfNotOnItsLastFoe()
+    {
+        var hero = Creature("HERO", false, 20, 10, 50, 8);
+        var orc = Creature("ORC", true, 6, 0, 0, 2);
+        var memory = new EclMemory { Party = new EclParty() };
+        memory.Party.Members.AddRange([hero, orc]);
+        var fight = new Fight(memory, new EncounterState(), new BaseItemTable(new byte[2048]), Dice(0),
+            new EndActionsController(), new CombatMap(Tables()));
+        var table = new SpellTable(new Dictionary<int, SpellInfo> { [1] = new(0, 1, 0, 0, 0, 0, 15, 0, 0, 0, 0, 1, 0, 0, 0, 0) });
+        var spells = new FightSpells(table, new EffectHandlers(Dice(0)), Dice(0));
+        fight.Record(orc).Other = hero;                           // the foe it struck last
+
+        Assert.True(spells.PickAuto(fight, orc, 1));
+
+        Assert.Equal([orc], spells.Targets);
+    }
+
     [Theory]
     [InlineData(3, EncounterMenuKind.CombatWaitFleeParley, EncounterChoice.Parley)]
     [InlineData(3, EncounterMenuKind.Distant, EncounterChoice.Advance)]
