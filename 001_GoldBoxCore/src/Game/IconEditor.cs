@@ -220,6 +220,7 @@ public sealed class IconEditor
         {
             if (Part is not ('H' or 'W'))
             {
+                State = Parent;
                 return;
             }
 
