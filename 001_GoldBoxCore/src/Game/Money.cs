@@ -76,7 +76,7 @@ public static class Money
         ushort weight = c.Word(Weight);
         // If the strength allowance is 0, the weight is 1400 and 200 is added, then 1600 is over
         // 1500 and room is 100.
-        if ((ushort)(weight + add) > limit) { room = (ushort)(limit - weight); return true; }
+        if ((ushort)(weight + add) > limit) { room = weight >= limit ? (ushort)0 : (ushort)(limit - weight); return true; }
         room = 0; return false;
     }
 

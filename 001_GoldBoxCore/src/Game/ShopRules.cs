@@ -309,7 +309,7 @@ public static class ShopRules
             {
                 // This pass includes every member, whatever the NPC byte. A member with no room is
                 // skipped.
-                ushort room = (ushort)(Money.CarryLimit(strengthAllowance(c)) - c.Word(Money.Weight));
+                ushort room = (ushort)Math.Max(0, Money.CarryLimit(strengthAllowance(c)) - c.Word(Money.Weight));
                 if (room == 0) continue;
                 ushort n = Math.Min(remainders[kind], room);
                 AddCoins(c, Money.Coins + 2 * kind, n);

@@ -281,6 +281,18 @@ public sealed class GameTests
     }
 
     [Fact]
+    public void PlatinumForAnOverloadedCharacterAllGoesToThePool()
+    {
+        var ann = Creature("ANN", false, 8, 0, 50, 4);
+        ann.SetWord(Money.Weight, 1600);                          // over the limit of 1500
+        var pool = new uint[7];
+
+        Assert.True(Money.AddPlatinum(ann, pool, 10, 0));
+
+        Assert.Equal((0, 1600, 10u), ((int)ann.Word(Money.Platinum), (int)ann.Word(Money.Weight), pool[4]));
+    }
+
+    [Fact]
     public void TheTempleCuresBlindnessForItsPrice()
     {
         var blind = Creature("ANN", false, 8, 0, 50, 4);
