@@ -89,7 +89,7 @@ namespace GoldBox.Core.Game
                     diceOne--;
                     // After a destroy, a spent d12 budget is topped back up while fewer than six
                     // successes have happened, so destroying can run on to six targets.
-                    if (diceOne == 0 && actionTeamSize > 0 && dist < 0) diceOne++;
+                    if (diceOne == 0 && actionTeamSize > 0 && dist <= 0) diceOne++;
                 }
             }
             if (!anyTurned) notice?.Invoke(FightNotice.NothingHappens, null);
