@@ -233,7 +233,7 @@ public sealed class AmigaMusicPlayer
             // A clear loop flag repeats from the Silence slot, which is pointer slot 15
             // (SamplePtrs + 60).
             int start = (uint)_m[LoopFlags + v] == 0 ? Silence : SampleStart;
-            int point = W(RepOff + 2 * v) + L(start + 4 * v);
+            int point = W(RepOff + 2 * v) + L(start == Silence ? Silence : start + 4 * v);
             _out.Long(AmigaSfx.Ch + 16 * v + AmigaSfx.Ptr, point);
         }
 
