@@ -79,12 +79,22 @@ public sealed class CharacterLibrary(string folder) {
       return true;
    }
 
-   /// <summary>The character's backups, ordered by file name.</summary>
+   /// <summary>The character's backups, ordered by stamp and then by numeric suffix.</summary>
    public List<string> Versions(string id) {
       ValidateId(id);
       var folder = Path.Combine(Backups, id);
       return Directory.Exists(folder)
-         ? [.. Directory.EnumerateFiles(folder, "*.json").Order(StringComparer.Ordinal)] : [];
+         ? [.. Directory.EnumerateFiles(folder, "*.json")
+            .OrderBy(f => VersionKey(f).Stamp, StringComparer.Ordinal)
+            .ThenBy(f => VersionKey(f).N)] : [];
+   }
+
+   static (string Stamp, int N) VersionKey(string path) {
+      var name = Path.GetFileNameWithoutExtension(path);
+      var dash = name.IndexOf('-');
+      if (dash < 0) return (name, 0);
+      return (name[..dash], int.TryParse(name[(dash + 1)..], NumberStyles.None,
+         CultureInfo.InvariantCulture, out var n) ? n : 0);
    }
 
    /// <summary>Restores the character's last backup and returns it, or null when
@@ -94,7 +104,7 @@ public sealed class CharacterLibrary(string folder) {
    public CharacterDocument? Undo(string id) {
       var versions = Versions(id);
       if (versions.Count == 0) return null;
-      // The last name in ordinal order is the newest backup.
+      // The last entry in Versions' order is the newest backup.
       var backup = versions[^1];
       // The .undone name is outside Versions' *.json pattern, so a displaced document is never
       // picked up as a backup.

@@ -284,6 +284,15 @@ public sealed class CharacterCliTests : IDisposable
     }
 
     [Fact]
+    public void UndoRestoresTheNewestBackupOfOneMillisecond()
+    {
+        var sameTime = new CharacterLibrary(lib.Folder) { Now = () => new DateTime(2026, 1, 1) };
+        sameTime.Put(alia with { Experience = 4000 }, "edit");
+        sameTime.Put(alia with { Experience = 5000 }, "edit");
+        Assert.Equal(4000, sameTime.Undo(alia.Id)!.Experience);
+    }
+
+    [Fact]
     public void PartySaveAndPartyImport()
     {
         var (code, output, _) = Run("party-save", "Two Friends", "Alia", "Brom");
