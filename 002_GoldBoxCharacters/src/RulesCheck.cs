@@ -162,7 +162,7 @@ public sealed class PorRulesCheck(GoldBox.Data.Por.PorProgramData program,
             if (race > 0 && RaceLimit(race, slot, c.Abilities.Str) is { } lim && l.Level > lim)
                 Error($"classes.{l.Class}", $"level {l.Level} is above the {c.Race} limit {lim}");
             // A level needs its class's experience threshold.
-            if (xp is not null && l.Level is >= 2 and <= 9)
+            if (xp is not null && slot >= 0 && l.Level is >= 2 and <= 9)
             {
                 // Fourteen thresholds per slot, indexed by level, so slot 1 at level 3 reads
                 // xp[17]. A negative threshold is not checked, and a shortfall only warns.
