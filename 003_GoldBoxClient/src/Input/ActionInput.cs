@@ -504,6 +504,7 @@ public sealed class ActionInput
     {
         _pressed.Clear();
         _clicks.Clear();
+        _newInput = null;
         MiddleClicked = false;
         WheelSteps = 0;
     }
