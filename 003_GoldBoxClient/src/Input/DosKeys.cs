@@ -163,7 +163,7 @@ public static class DosKeys
     };
 
     // The scan codes given for the digits 1 to 9.
-    private static readonly byte[] CursorPad = [79, 80, 81, 75, 32, 77, 71, 72, 73];
+    private static readonly byte[] CursorPad = [79, 80, 81, 75, 76, 77, 71, 72, 73];
 
     // The character each of these keys produces with shift held.
     private static readonly Dictionary<string, char> ShiftedPlain = new()

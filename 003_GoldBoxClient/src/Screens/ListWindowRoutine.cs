@@ -23,7 +23,7 @@ public sealed class ListWindowRoutine
   /// 1..9 (SW, S, SE, W, centre, E, NW, N, NE), the scan codes the
   /// selector's keypad steps arrive as; <see cref="MenuKey"/> maps digits
   /// into it.</summary>
-  public static readonly byte[] KeypadCodes = [79, 80, 81, 75, 32, 77, 71, 72, 73];
+  public static readonly byte[] KeypadCodes = [79, 80, 81, 75, 76, 77, 71, 72, 73];
 
   public ListWindowRoutine(
     IReadOnlyList<string> rows,
