@@ -20,7 +20,9 @@ public static class OptionGroups
         SettingToggle.RosterDeletes(settings, hooks.Saved),
         SettingToggle.AmigaFolder(settings, hooks.RunningAmigaFolder, hooks.Saved),
         SettingToggle.CheckUpdates(settings, hooks.Saved),
-        SettingToggle.UpdateNow(hooks.UpdateScreen ?? ((_, _) => throw new InvalidOperationException("no updater"))),
+        .. (hooks.UpdateScreen is { } updateScreen
+            ? new[] { SettingToggle.UpdateNow(updateScreen) }
+            : Array.Empty<SettingToggle>()),
     ];
 
     /// <summary>

@@ -162,7 +162,7 @@ public sealed class ToolsTests : IDisposable
         var groups = OptionGroups.Build(settings, new OptionHooks { Scaling = m => applied = m, Saved = () => saved++ });
         _host.Push(new OptionsScreen(SetupScreen.Font, _host, groups));
 
-        Press(Enumerable.Repeat(Keys.Down, 8).ToArray()); // past GENERAL's eight to DISPLAY's SCALING
+        Press(Enumerable.Repeat(Keys.Down, 7).ToArray()); // past GENERAL's seven (no updater, no UPDATE NOW) to DISPLAY's SCALING
         Press(Keys.Enter);
 
         Assert.NotNull(applied);
