@@ -1165,6 +1165,8 @@ public sealed class CombatScreen
         {
             string s = c.Items[i];
             if (col + s.Length > 40) break;
+            // An empty item draws nothing but keeps its column, as WordAt counts it.
+            if (s.Length == 0) { col++; continue; }
             Text(f, col, MenuRow, s[..1], 15);
             Text(f, col + 1, MenuRow, s[1..], i == selected && Chrome.AmigaGadget is null ? (byte)15 : (byte)10);
             if (i == selected) Chrome.AmigaGadget?.Entry(f, col, MenuRow, s);

@@ -1754,7 +1754,7 @@ public sealed class ExploreScreen : IScreen
                 }
                 // The hotkey character is always lit, selected or not. Example: ENCAMP with hotkey
                 // C has hot 2, so EN is redrawn in the normal colour and C is lit.
-                Chrome.Text(f, font, column + hot, 24, word.Substring(hot, 1), lit);
+                if (word.Length > 0) Chrome.Text(f, font, column + hot, 24, word.Substring(hot, 1), lit);
             }
             if (i == gadgetEntry) gadget?.Entry(f, column, 24, word);
             column += word.Length + 1;

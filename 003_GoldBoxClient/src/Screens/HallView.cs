@@ -96,7 +96,7 @@ public sealed class HallView
                     // highlighted.
                     int hot = Math.Max(0, item.IndexOf(choice.HotkeyOf(i)));
                     Chrome.Text(f, font, col, BottomRow, item, i == choiceSelected ? (byte)15 : (byte)10);
-                    Chrome.Text(f, font, col + hot, BottomRow, item.Substring(hot, 1), 15);
+                    if (item.Length > 0) Chrome.Text(f, font, col + hot, BottomRow, item.Substring(hot, 1), 15);
                     col += item.Length + 1;
                 }
                 break;

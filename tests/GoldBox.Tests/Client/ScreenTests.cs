@@ -128,6 +128,17 @@ public sealed class ScreenTests : IDisposable
     }
 
     [Fact]
+    public void The_fight_menu_draws_an_empty_word_as_a_gap()
+    {
+        using var runner = new ScriptRunner();
+        runner.Start(() => runner.Ask(new ChoiceRequest(null, ["SLOWER", "", "EXIT"], false)));
+        var fight = new CombatScreen(new CombatView(), new CombatArt(), SetupScreen.Font, runner, new CombatText(), _ => "");
+
+        fight.Draw(_frame, _input);
+        Assert.True(CellHas(8, 24, 15)); // EXIT's E, one column past the empty word
+    }
+
+    [Fact]
     public void The_amiga_intro_paints_its_page_on_its_own_colours_and_a_key_ends_it_after_the_closing_fade()
     {
         var page = new PorArtImage("amiga", [DaxPicture.Create(8, 2, 0, 0, [[.. Enumerable.Repeat((byte)3, 16)]])], new byte[32 * 3]);
