@@ -329,7 +329,7 @@ public sealed class CharactersScreen : IScreen
     public GameAction? MapClick(ScreenClick click)
     {
         if (click.Right) return GameAction.Cancel;
-        if (Scrolls && click.Y / 8 == MoreRow) { PageDown(); return null; }
+        if (Scrolls && click.Y / 8 == MoreRow) { PageDown(); _selected = _top; return null; }
         for (int i = 0; i < Current.Rows.Count; i++)
             if (RowOf(i) is { } at && click.Y / 8 == at)
             {

@@ -195,7 +195,7 @@ public sealed class ControlsScreen : IScreen
         if (Scrolls && click.Y / 8 == MoreRow)
         {
             // CLICKING >MORE PAGES THE LIST, SO A MOUSE PLAYER CAN READ THE REST.
-            Page(); return null;
+            Page(); if (_selected < Rows.Length) _selected = _top; return null;
         }
         // PIXEL 128 IS COLUMN 16, WHERE THE KEY COLUMN STARTS. A CLICK ON THE KEY OR PAD SIDE OF A
         // BINDING ROW ADDS A BINDING; A CLICK ELSEWHERE SETS OR CHOOSES.

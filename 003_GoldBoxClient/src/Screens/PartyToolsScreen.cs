@@ -335,6 +335,7 @@ public sealed class PartyToolsScreen : IScreen
             // MORE pages forward by Visible, clamped so the last page is full, then wraps to the
             // top. With 20 rows and 14 visible, _top goes 0, 6, 0.
             _top = _top + Visible >= Current.Rows.Count ? 0 : Math.Min(_top + Visible, Current.Rows.Count - Visible);
+            _selected = _top;
             return null;
         }
         for (var i = 0; i < Current.Rows.Count; i++)
