@@ -50,11 +50,11 @@ public sealed class ListPage
     }
 
     /// <summary>Whether a LIST's own menu starts above the action row.</summary>
-    static bool TwoLines(ListRequest r)
+    bool TwoLines(ListRequest r)
     {
         // The first cell's row shows whether the menu wrapped. Spell pages and empty menus count
         // as one line.
-        if (r.Spell != null || ActionCells(Menu(r, r.Top).Item1) is not [(_, var lead), ..])
+        if (r.Spell != null || ActionCells(Menu(r, _top).Item1) is not [(_, var lead), ..])
             return false;
         return lead != ActionRow;
     }
@@ -62,8 +62,8 @@ public sealed class ListPage
     /// <summary>
     /// A two-line menu takes row 23, so the hint moves up to 22 and the list ends one row earlier.
     /// </summary>
-    static int HintRow(ListRequest r) => TwoLines(r) ? 22 : 23;
-    static int LastListRow(ListRequest r) => HintRow(r) - 1;
+    int HintRow(ListRequest r) => TwoLines(r) ? 22 : 23;
+    int LastListRow(ListRequest r) => HintRow(r) - 1;
 
     static (List<string>, List<int>) Menu(ListRequest r, int top)
     {
@@ -180,7 +180,7 @@ public sealed class ListPage
     /// starts at row 4 or later.
     /// </summary>
     static int FirstRow(ListRequest r) => r.Paging == null ? Math.Max(r.FirstRow, r.Lines.Count + 1) : r.FirstRow;
-    static int Visible(ListRequest r) => r.Paging != null ? Math.Max(1, r.Paging.Rows) : Math.Max(1, Math.Min(r.VisibleRows, LastListRow(r) - FirstRow(r) + 1));
+    int Visible(ListRequest r) => r.Paging != null ? Math.Max(1, r.Paging.Rows) : Math.Max(1, Math.Min(r.VisibleRows, LastListRow(r) - FirstRow(r) + 1));
     void Scroll(ListRequest r)
     {
         if (r.Paging != null) return; // the list is already only the page
