@@ -108,7 +108,7 @@ public sealed class PartyHudScreen : IScreen {
         string prompt = input.LastDevice == InputDevice.Mouse
             ? "CLICK TO GO BACK"
             : PromptLabels.For(input.Bindings, GameAction.Cancel, input.LastDevice) + " BACK";
-        Chrome.Text(f, font, 1, 24, prompt, 7);
+        Chrome.TextRight(f, font, 39, 0, prompt, 7);
     }
 
     private static string Fit(string s, int n) => s.Length <= n ? s : s[..n];
