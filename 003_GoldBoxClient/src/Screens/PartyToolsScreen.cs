@@ -186,6 +186,7 @@ public sealed class PartyToolsScreen : IScreen
                 // Pops the picker directly instead of calling Back, which refuses to leave a learn
                 // picker while spells are still queued.
                 _pages.Pop();
+                _selected = 0; _top = 0;
                 _note = step.Item1.Name.ToUpperInvariant() + " LEARNED SPELL " + N(id) + ".";
                 NextLearn();
             }));

@@ -324,6 +324,24 @@ public sealed class ToolsTests : IDisposable
     }
 
     [Fact]
+    public void Party_tools_go_back_to_their_menu_after_a_spell_is_picked_low_in_the_learn_list()
+    {
+        Enter();
+        var ann = _game.Memory.Party!.Members[0];
+        (ann[PartyTools.ClassByte], ann[PartyTools.Levels + 2], ann[PartyTools.Levels + 5]) = (5, 0, 1);  // a level-1 magic-user
+        ann.SetDWord(TrainingHall.Experience, 2500);
+        var settings = new ClientSettings { ToolLevelUp = true };
+        var screen = new PartyToolsScreen(SetupScreen.Font, _host, PartyToolsContext.For(_player, settings, new RaceHackStore()));
+        _host.Push(screen);
+
+        Press(Keys.Enter, Keys.Enter);              // LEVEL UP, ANN: the learn picker opens
+        Assert.True(screen.RowLabels.Count > 2);
+        Press(Keys.Down, Keys.Down, Keys.Enter);    // the third spell, back on the two-row menu
+        Press(Keys.Enter);                          // LEVEL UP again
+        Assert.StartsWith("ANN", screen.RowLabels[0]);
+    }
+
+    [Fact]
     public void The_ecl_monitor_sets_a_cell_and_keeps_a_new_watch()
     {
         Enter();
