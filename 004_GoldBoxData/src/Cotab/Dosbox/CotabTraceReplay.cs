@@ -355,11 +355,13 @@ public sealed class CotabTraceReplay
             for (ushort v = 0; v < range; v++)
             {
                 prefix.Add(v);
-                // This run screens the value; Try then replays the same prefix to record it and
-                // search deeper.
+                // This run screens the value and is kept when it gets furthest; Try then replays
+                // the same prefix to search deeper.
                 var childAttempt = Run(s, prefix);
                 attempts++;
-                Matched(childAttempt, out bool childMismatch);
+                int childMatched = Matched(childAttempt, out bool childMismatch);
+                if (best == null || childMatched > best.Value.Matched)
+                    best = (new List<ushort>(prefix), childAttempt, childMatched);
                 if (!childMismatch && Try(prefix)) return true;
                 prefix.RemoveAt(prefix.Count - 1);
                 // Once the budget is spent, the whole search stops, not just this level.

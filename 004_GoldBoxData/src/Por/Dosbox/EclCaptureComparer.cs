@@ -455,8 +455,10 @@ public sealed class EclCaptureComparer(string fixturesDir, IGameContent game)
                 prefix.Add(v);
                 var sub = Run(s, 0, prefix);
                 attempts++;
+                int subMatched = Matched(sub, out bool subMismatch);
+                if (best is null || subMatched > best.Value.Matched)
+                    best = ([.. prefix], sub, subMatched);
                 // The count of values that survive up to and through the next roll.
-                Matched(sub, out bool subMismatch);
                 if (!subMismatch) found++;
                 // Inserted at the front because the innermost roll records first while the
                 // recursion unwinds, which leaves the list in roll order. found counts only the
