@@ -1,50 +1,101 @@
+using System;
 using System.Collections.Generic;
-using System.Linq;
 using GoldBox.Core.Ecl;
 
-namespace GoldBox.Core.Game;
-
-/// <summary>
-/// The turn-undead chart: 111 bytes from its base, read ten to a row.
-/// </summary>
-public sealed class TurnUndeadTable
+namespace GoldBox.Core.Game
 {
     /// <summary>
-    /// Rows are ten bytes apart, so byte 110 is row 11, column 0.
+    /// Every target found is resolved against one d12 budget and one d20 roll, and the first failed
+    /// check ends the whole attempt.
     /// </summary>
-    public const int Length = 111;
-    readonly byte[] _bytes;
-
-    public TurnUndeadTable(byte[] fromBase)
+    public static class TurnUndead
     {
-        if (fromBase.Length < Length)
-        {
-            throw new System.ArgumentException($"turn-undead table needs {Length} bytes from its base", nameof(fromBase));
-        }
-        // The array is kept by reference, so the caller's later changes show through.
-        _bytes = fromBase;
-    }
+        public const int RowLimit = 13;
 
-    public sbyte Value(int row, int column)
-    {
-        // Only the flat index is checked, so a column of 10 or more reads into the next row.
-        int at = row * 10 + column;
-        if (at < 0 || at >= _bytes.Length)
+        public static readonly CreatureRef Row = (CreatureRef)CreatureField.UndeadTurnIndex;
+        public static readonly CreatureRef ClericLevel = (CreatureRef)CreatureField.Levels;
+
+        // Levels 1-8 have their own column, 9-13 share column 9, anything else reads column 10.
+        public static int Column(sbyte level) =>
+            level >= 1 && level <= 8 ? level : level > 8 && level <= RowLimit ? 9 : 10;
+
+        // The enemy with the lowest turn-table row that has not been turned yet.
+        public static EclCharacter NextTarget(Fight fight, EclCharacter cleric)
         {
-            throw new System.ArgumentOutOfRangeException(nameof(row), $"[?] row {row} column {column} lies outside the bytes read");
+            EclCharacter best = null;
+            // Starting at RowLimit means rows of 13 or more, and rows of zero or below, are never
+            // chosen.
+            sbyte bestRow = RowLimit;
+            foreach (EclCharacter enemy in FightSearch.EnemiesNear(fight, cleric, 255))
+            {
+                var row = (sbyte)enemy[Row];
+                // Field 16 is set once a target is turned, so no undead is picked twice.
+                if (fight.Record(enemy)[16] == 0 && row > 0 && row < bestRow)
+                {
+                    bestRow = row;
+                    best = enemy;
+                }
+            }
+            return best;
         }
-        // Bytes are read as signed, so 255 gives -1.
-        return (sbyte)_bytes[at];
+
+        public static TurnUndeadResult Run(Fight fight, EclCharacter cleric, TurnUndeadTable table,
+            Action<FightNotice, EclCharacter> notice = null)
+        {
+            notice?.Invoke(FightNotice.TurnsUndead, cleric);
+            bool anyTurned = false;
+            bool failTurn = false;
+            var rounds = fight.Record(cleric);
+            rounds[17] = 1;
+            var actionTeamSize = 6;
+            var diceOne = FightRules.Dice(fight.Random, 1, 12);
+            var diceTwo = FightRules.Dice(fight.Random, 1, 20);
+            // Kept apart because diceOne is spent as targets fall.
+            var reportedOne = (byte)diceOne;
+            var column = Column((sbyte)cleric[ClericLevel]);
+            var turned = new List<EclCharacter>();
+            var destroyed = new List<EclCharacter>();
+            while (true)
+            {
+                var target = NextTarget(fight, cleric);
+                if (target is null || diceOne <= 0 || failTurn) break;
+                if (table is null)
+                    throw new InvalidOperationException(
+                        "turn undead found an undead target but has no turn-undead table (START.EXE)");
+                var dist = table.Value((sbyte)target[Row], column);
+                // The magnitude of the table value is what the d20 must reach, and its sign picks
+                // turn (positive) or destroy (zero or negative). For example, -7 with a roll of 9
+                // destroys.
+                if (diceTwo < Math.Abs(dist))
+                    failTurn = true;
+                else
+                {
+                    anyTurned = true;
+                    if (dist > 0)
+                    {
+                        fight.Record(target)[16] = 1;
+                        turned.Add(target);
+                        notice?.Invoke(FightNotice.Turned, target);
+                    }
+                    else
+                    {
+                        notice?.Invoke(FightNotice.Destroyed, target);
+                        fight.Map?.Remove(target);
+                        target[FightRules.Status] = 8;
+                        target[FightRules.InPlay] = 0;
+                        destroyed.Add(target);
+                    }
+                    if (actionTeamSize > 0) actionTeamSize--;
+                    diceOne--;
+                    // After a destroy, a spent d12 budget is topped back up while fewer than six
+                    // successes have happened, so destroying can run on to six targets.
+                    if (diceOne == 0 && actionTeamSize > 0 && dist <= 0) diceOne++;
+                }
+            }
+            if (!anyTurned) notice?.Invoke(FightNotice.NothingHappens, null);
+            FightRules.CountTeams(fight.List, fight.State);
+            fight.EndActions(cleric);
+            return new TurnUndeadResult(reportedOne, diceTwo, anyTurned, turned, destroyed);
+        }
     }
 }
-
-/// <summary>
-/// The result of a turn-undead attempt. It holds the count, the roll, and whether the
-/// attempt worked. It also lists the undead turned and the undead destroyed.
-/// </summary>
-public readonly record struct TurnUndeadResult(
-    byte Count,
-    byte Roll,
-    bool Affected,
-    IReadOnlyList<EclCharacter> Turned,
-    IReadOnlyList<EclCharacter> Destroyed);
