@@ -139,7 +139,7 @@ public sealed record CotabSaveLayout
 /// is the authoritative field spec. Empty trailing arrays in the original tooling's model are <c>null</c>
 /// here, matching its <c>JSONtoLoadBin_OptionalArray</c> convention: a null
 /// <see cref="Por"/>/<see cref="Cotab"/> layout means "zero-filled, as
-/// <c>save.m</c> freshly initialises", exactly as <see cref="SavedRegion.Raw"/>
+/// <c>save.m</c> freshly initialises", exactly as <see cref="SavedRegion.Cells"/>
 /// left on disk zero means absent.</para>
 ///
 /// <para>The party records keep their raw bytes on <see cref="SavedCharacter.Raw"/>

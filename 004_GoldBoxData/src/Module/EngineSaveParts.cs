@@ -1,7 +1,7 @@
 namespace GoldBox.Data.Module;
 
 // =====================================================================
-// Manifest model
+// Engine-save parts
 // =====================================================================
 
 /// <summary>A module (PARTY/GAME/CONFIG/...) referenced by an imported save.</summary>

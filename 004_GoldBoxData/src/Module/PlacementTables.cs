@@ -13,8 +13,8 @@ public sealed record CellDelta
 
 /// <summary>
 /// The typed spatial tables (direction/start-magnitude/etc.) consulted when
-/// re-placing a script. Each is a Dungeon-Script byte-grid plus its segment
-/// pointer.
+/// re-placing a script. Each is a data-segment byte grid plus its offset
+/// there.
 /// </summary>
 public sealed record PlacementTables
 {
