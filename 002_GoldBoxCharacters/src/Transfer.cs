@@ -21,10 +21,10 @@ public sealed record TransferContext
 }
 
 /// <summary>The two halves of a transfer: applying a manifest document to a character
-/// built from its source, and telling two characters apart (the Step 7 byte diff).</summary>
+/// built from its source, and telling two characters apart (the byte diff).</summary>
 public static class TransferRules
 {
-    /// <summary>§3 pipeline: pick the manifest entry by the character's native format
+    /// <summary>The pipeline: pick the manifest entry by the character's native format
     /// (or "*"), run its ops; result + change log. For some steps the change log is the only
     /// place the loss is legible (the status flag is genuinely unrepresentable in CotAB).</summary>
     public static TransferResult Apply(this TransferDocument doc, CharacterDocument c, TransferContext? context = null)
@@ -126,7 +126,7 @@ public static class TransferRules
             }
             case "encode":
             {
-                // §5.6 round trip: a different format's record genuinely differs (growth
+                // Round trip: a different format's record genuinely differs (growth
                 // anchors, dice, field widths); the change list is the byte diff.
                 var codec = context.Codec(step.Codec ?? throw new FormatException("encode needs codec"));
                 // Encoding then decoding keeps only what the target format can hold. History and
@@ -166,8 +166,8 @@ public static class TransferRules
         }
     }
 
-    /// <summary>Plain-English differences between two characters — one line each. Step 7
-    /// builds its byte-level diff view on the decoded views; the transfer log uses the
+    /// <summary>Plain-English differences between two characters — one line each. The
+    /// byte-level diff view is built on the decoded views; the transfer log uses the
     /// same field-by-field comparison.</summary>
     public static List<string> Differences(CharacterDocument a, CharacterDocument b)
     {
