@@ -300,7 +300,7 @@ public sealed class CharacterCli(TextWriter output, TextWriter error)
         {
             (NativeCharacter? guy, NativeCharacter? pc) = existing.Native?.Format switch
             {
-                "cotab-dos" => ((NativeCharacter?)new CotabCharacterCodec().Encode(existing), null),
+                "cotab-dos" => (new CotabCharacterCodec().Encode(existing), null),
                 "por-dos" => ((NativeCharacter?)null, new PorCharacterCodec().Encode(existing)),
                 _ => throw new ArgumentException(existing.Name
                     + ": a Hillsfar character merges into a Curse or PoR character only"),
