@@ -92,7 +92,7 @@ public static partial class CotabPorImport
         int race = S8(r[0x74]), cls = S8(r[0x119]);
         // Each race has a 16-byte row. Strength limits depend on class (min at row+cls, max at
         // row+2+cls); ability i uses row+4+2i and row+5+2i, so ability 2 uses row+8 and row+9.
-        int baseRow = 0x3F88 + race * 16;
+        int baseRow = CotabProgram.RaceLimits + race * 16;
         byte ps;
         for (int i = 0; i < 6; i++)
         {
@@ -496,7 +496,7 @@ public static partial class CotabPorImport
         for (int i = 0; i < 8; i++)
         {
             int cl = S8(r[0x109 + i]);
-            byte sc = ds.At(0x3E3A + i * 13 + cl);
+            byte sc = ds.At(CotabProgram.Thac0 + i * 13 + cl);
             if (sc > r[0x73]) { r[0x73] = sc; }
 
             if (S8(r[0xE5]) < cl) { r[0xE5] = (byte)cl; }
@@ -519,7 +519,7 @@ public static partial class CotabPorImport
             int t = S8(r[0x111 + i]);
             if (S8(r[0x109 + i]) > 0 || (t > 0 && t < S8(r[0xE5])))
             {
-                r[0x12B] = (byte)(r[0x12B] + ds.At(0x3EA2 + i));
+                r[0x12B] = (byte)(r[0x12B] + ds.At(CotabProgram.ClassItemMask + i));
             }
         }
 
@@ -542,7 +542,7 @@ public static partial class CotabPorImport
                 int lv = S8(r[0x111 + i]);
                 if (((i == 2 || i == 3) && lv > 6) || (i == 4 && lv > 7)) { r[0x11C] = 3; }
 
-                byte sc = ds.At(0x3E3A + i * 13 + lv);
+                byte sc = ds.At(CotabProgram.Thac0 + i * 13 + lv);
                 if (sc > r[0x73]) { r[0x73] = sc; }
             }
 
@@ -587,7 +587,7 @@ public static partial class CotabPorImport
             {
                 // Rows are 5 bytes per level inside a 99-byte block per class, so class 0, level
                 // 2, slot 1 reads 0x42BC + 11.
-                r[dst + k] = (byte)(r[dst + k] + ds.At(0x42BC + cls * 99 + li * 5 + k));
+                r[dst + k] = (byte)(r[dst + k] + ds.At(CotabProgram.SlotGain + cls * 99 + li * 5 + k));
             }
         }
     }
@@ -617,7 +617,7 @@ public static partial class CotabPorImport
 
     private static void RecalcSpellSlots(byte[] r, CotabProgram ds, IReadOnlyList<byte[]> items)
     {
-        bool cl(int t) => ds.At(0x37DC + t * 16) == 0;
+        bool cl(int t) => ds.At(CotabProgram.Spells + t * 16) == 0;
         r.AsSpan(0x12D, 15).Clear();
         int msf = EarlierClassActive(r);
         for (int i = 0; i < 8; i++)
@@ -639,7 +639,7 @@ public static partial class CotabPorImport
                 {
                     // Spells 1-100 with table byte 0 are marked known when their spell level has a
                     // slot; class 0 leaves out spell 36.
-                    if (cl(k) && r[0x12C + ds.S8(0x37DC + k * 16 + 1)] != 0 && k != 36) { r[0x78 + k] = 1; }
+                    if (cl(k) && r[0x12C + ds.S8(CotabProgram.Spells + k * 16 + 1)] != 0 && k != 36) { r[0x78 + k] = 1; }
                 }
             }
             else if (i == 3 && lv > 8)
@@ -647,7 +647,7 @@ public static partial class CotabPorImport
                 AddGains(r, ds, 0x12C, 3, 9, lv, 1, 5);
                 for (int k = 1; k <= 100; k++)
                 {
-                    if (cl(k) && r[0x12C + ds.S8(0x37DC + k * 16 + 1)] != 0) { r[0x78 + k] = 1; }
+                    if (cl(k) && r[0x12C + ds.S8(CotabProgram.Spells + k * 16 + 1)] != 0) { r[0x78 + k] = 1; }
                 }
             }
             else if (i == 4 && lv > 7)
@@ -663,7 +663,7 @@ public static partial class CotabPorImport
                 {
                     // Class 4 above level 7 marks every spell whose table byte is 1, whatever the
                     // slots.
-                    if (ds.At(0x37DC + k * 16) == 1) { r[0x78 + k] = 1; }
+                    if (ds.At(CotabProgram.Spells + k * 16) == 1) { r[0x78 + k] = 1; }
                 }
             }
             else if (i == 5)
@@ -723,8 +723,8 @@ public static partial class CotabPorImport
                 tr = residue;
             }
 
-            int d = ds.At(0x3EC0 + row * 8 + k);
-            int a = ds.S8(0x3F20 + ad * 8 + k);
+            int d = ds.At(CotabProgram.ThiefBase + row * 8 + k);
+            int a = ds.S8(CotabProgram.ThiefRace + ad * 8 + k);
             // A negative racial adjustment zeroes the skill when the base is below its size plus
             // the residue. With adjustment -5 and residue 7, base 10 gives 0, while base 15 gives
             // 17 before dexterity.
@@ -738,7 +738,7 @@ public static partial class CotabPorImport
                 if (k < 6)
                 {
                     // Only skills 1-5 get the dexterity adjustment.
-                    v += ds.S8(0x3F33 + r[0x17] * 5 + k);
+                    v += ds.S8(CotabProgram.ThiefDex + r[0x17] * 5 + k);
                 }
 
                 r[0xE9 + k] = (byte)v;

@@ -34,24 +34,24 @@ public sealed class CotabRulesCheck(CotabProgram program) : IRulesCheck
 
         // Here each race owns fourteen bytes: a count, then up to 13 class codes, so race 1 reads
         // from 0x4008.
-        if (!List(0x3FFA + 14 * race, 14).Contains(cls))
+        if (!List(CotabProgram.ClassesByRace + 14 * race, 14).Contains(cls))
             Error("classes",
                 $"{string.Join("/", c.Classes.Select(x => x.Class))} is not offered to a {c.Race}");
 
         var ali = CharacterTerms.Code(CharacterTerms.Alignments, c.Alignment);
         // Each class owns ten bytes: a count, then up to nine alignment codes.
-        if (!List(0x41DA + 10 * cls, 10).Contains(ali))
+        if (!List(CotabProgram.AlignmentsByClass + 10 * cls, 10).Contains(ali))
             Error("alignment",
                 $"{c.Alignment} is not offered to a {string.Join("/", c.Classes.Select(x => x.Class))}");
 
         if (gender is 0 or 1)
         {
-            int lim = 0x3F88 + race * 16;       // the race's ability bounds, sixteen bytes a race
+            int lim = CotabProgram.RaceLimits + race * 16;       // the race's ability bounds, sixteen bytes a race
             byte B(int f) => program.At(lim + f);
             var a = c.Abilities;
             // The class minimums (six bytes a class: Str Int Wis Dex Con Cha)
             // raise the lower bound.
-            byte Min(int stat) => program.At(0x4174 + cls * 6 + stat);
+            byte Min(int stat) => program.At(CotabProgram.ClassMinimums + cls * 6 + stat);
             void Range(string name, int v, int lo, int hi, int stat)
             {
                 lo = Math.Max(lo, Min(stat));   // the per-class minimum raises the lower bound
@@ -159,7 +159,7 @@ public sealed class CotabRulesCheck(CotabProgram program) : IRulesCheck
             // Each class record is 99 bytes from 0x4293, with the level-l threshold as a
             // little-endian 32-bit value at l*4. Slot 2 at level 5 reads from 0x436D, and a set
             // top bit makes the value negative.
-            var at = 0x4293 + slot * 99 + l * 4;
+            var at = CotabProgram.Experience + slot * 99 + l * 4;
             if ((program.At(at) | program.At(at + 1) << 8 | program.At(at + 2) << 16
                  | program.At(at + 3) << 24) >= 0)
                 max = l;

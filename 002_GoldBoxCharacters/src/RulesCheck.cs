@@ -103,13 +103,13 @@ public sealed class PorRulesCheck(GoldBox.Data.Por.PorProgramData program,
 
         // Each race owns 12 bytes from 0x3E17: a count, then up to 11 offered class codes, so race
         // 2 reads from 0x3E2F. Race 0 skips this check, the ability checks and the racial limit.
-        if (race > 0 && race < PorCharacterCodec.Races.Count && !List(0x3E17 + 12 * race, 12).Contains(cls))
+        if (race > 0 && race < PorCharacterCodec.Races.Count && !List(CreationTables.ClassesByRace + 12 * race, 12).Contains(cls))
             Error("classes",
                 $"{string.Join("/", c.Classes.Select(x => x.Class))} is not offered to a {c.Race}");
 
         var ali = CharacterTerms.Code(CharacterTerms.Alignments, c.Alignment);
         // Each class owns ten bytes: a count, then up to nine alignment codes.
-        if (!List(0x3FE7 + 10 * cls, 10).Contains(ali))
+        if (!List(CreationTables.AlignmentsByClass + 10 * cls, 10).Contains(ali))
             Error("alignment",
                 $"{c.Alignment} is not offered to a {string.Join("/", c.Classes.Select(x => x.Class))}");
 
@@ -220,8 +220,8 @@ public sealed class PorRulesCheck(GoldBox.Data.Por.PorProgramData program,
 
         // R and Min capture race and cls. Min reads the class's six minimums in the order Str,
         // Int, Wis, Dex, Con, Cha, which matches Range's stat argument.
-        byte R(int ch) => t.At(0x3DA3 + race * 16 + ch);
-        byte Min(int stat) => t.At(0x3F81 + cls * 6 + stat);
+        byte R(int ch) => t.At(CreationTables.RaceLimits + race * 16 + ch);
+        byte Min(int stat) => t.At(CreationTables.ClassMinimums + cls * 6 + stat);
         void Range(string name, int v, int lo, int hi, int stat)
         {
             lo = Math.Max(lo, Min(stat));       // the per-class minimum raises the lower bound
