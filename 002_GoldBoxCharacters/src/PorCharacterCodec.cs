@@ -100,7 +100,7 @@ public sealed partial class PorCharacterCodec : ICharacterCodec
         // CharacterTerms.Money order.
         for (var i = 0; i < 7; i++) money[CharacterTerms.Money[i]] = U16(r, 0x88 + 2 * i);
         int npcByte = r[0x84];
-        var c = new CharacterDocument
+        return new CharacterDocument
         {
             Id = id ?? Guid.NewGuid().ToString(),
             Name = Name(r),
@@ -139,7 +139,6 @@ public sealed partial class PorCharacterCodec : ICharacterCodec
             },
             Native = new NativeRecord { Format = FormatId, Record = r.ToArray() },
         };
-        return c;
     }
 
     public NativeCharacter Encode(CharacterDocument c)
