@@ -335,16 +335,16 @@ public static partial class CotabPorImport
             r[0x1A2 + i] = r[0x122 + i];
         }
 
-        var sbz = new sbyte[5];
-        bool nd = false;
+        var acTerms = new sbyte[5];
+        bool dropKind9Term = false;
         r[0x186] = 0;
         r[0x19A] = r[0x124];
         r[0x1A5] = r[0xE4];
         r[0x199] = r[0x73];
-        sbz[0] = (sbyte)DexAc(r[0x17]);
+        acTerms[0] = (sbyte)DexAc(r[0x17]);
         var code = StrengthCode(r);
         // Strength adds to hit and damage only when 0x125 is nonzero.
-        int shit = r[0x125] != 0 ? StrToHit(code) : 0, sdam = r[0x125] != 0 ? StrDamage(code) : 0;
+        int strToHit = r[0x125] != 0 ? StrToHit(code) : 0, strDamage = r[0x125] != 0 ? StrDamage(code) : 0;
         if (eq[0] is { } wi)
         {
             var wep = items[wi];
@@ -358,8 +358,8 @@ public static partial class CotabPorImport
             r[0x1A2] = ds.Item(wp, 11);
             if ((fl & 4) != 0)
             {
-                r[0x199] = (byte)(r[0x199] + shit);
-                r[0x1A2] = (byte)(r[0x1A2] + sdam);
+                r[0x199] = (byte)(r[0x199] + strToHit);
+                r[0x1A2] = (byte)(r[0x1A2] + strDamage);
             }
 
             var sb = S8(wep[0x32]);
@@ -387,8 +387,8 @@ public static partial class CotabPorImport
         }
         else
         {
-            r[0x199] = (byte)(r[0x199] + shit);
-            r[0x1A2] = (byte)(r[0x1A2] + sdam);
+            r[0x199] = (byte)(r[0x199] + strToHit);
+            r[0x1A2] = (byte)(r[0x1A2] + strDamage);
         }
 
         foreach (var it in items)
@@ -402,11 +402,11 @@ public static partial class CotabPorImport
             sbyte sh = S8(it[0x32]);
             if (kind == 2)
             {
-                int swt = it[0x37] | it[0x38] << 8;
+                int armourWeight = it[0x37] | it[0x38] << 8;
                 // Armor weight sets movement: under 151 keeps the base, 151-399 gives 9, 400 or
                 // more gives 6. A nonzero bonus adds 3 when the result is below 10, and the last
                 // readied kind 2 item decides.
-                r[0x1A5] = swt < 151 ? r[0xE4] : (swt <= 399 ? (byte)9 : (byte)6);
+                r[0x1A5] = armourWeight < 151 ? r[0xE4] : (armourWeight <= 399 ? (byte)9 : (byte)6);
                 if (sh != 0 && r[0x1A5] < 10)
                 {
                     r[0x1A5] = (byte)(r[0x1A5] + 3);
@@ -422,60 +422,60 @@ public static partial class CotabPorImport
                 band &= 127;
                 if (kind == 1)
                 {
-                    sbz[1] = (sbyte)(band + sh);
+                    acTerms[1] = (sbyte)(band + sh);
                 }
                 else if (band == 0)
                 {
                     if (kind == 9)
                     {
-                        if (sbz[3] < sh) { sbz[3] = sh; }
+                        if (acTerms[3] < sh) { acTerms[3] = sh; }
                     }
                     else
                     {
-                        sbz[2] = (sbyte)(sbz[2] + sh);
+                        acTerms[2] = (sbyte)(acTerms[2] + sh);
                     }
 
                     r[0x186] = (byte)(r[0x186] + it[0x33]);
                 }
-                else if (sbz[4] < band + sh)
+                else if (acTerms[4] < band + sh)
                 {
-                    sbz[4] = (sbyte)(band + sh);
+                    acTerms[4] = (sbyte)(band + sh);
                     if (sh > 0 && kind == 2)
                     {
-                        nd = true;
+                        dropKind9Term = true;
                     }
                 }
             }
         }
 
         // A kind 2 item with a positive bonus that set the best band drops the kind 9 term.
-        if (nd)
+        if (dropKind9Term)
         {
-            sbz[3] = 0;
+            acTerms[3] = 0;
         }
 
         BinaryPrimitives.WriteUInt16LittleEndian(r.AsSpan(0x187), (ushort)w);
         // For example, weight 1500 with code 19 (allowance 1000) leaves 500, which is not over
         // 0x200, so movement stays; 600 would cap it at 9.
-        int wl = (short)(w - CarryAllowance(code)); if (wl < 0) { wl = 0; }
-        int msl = wl <= 0x200 ? r[0x1A5] : (wl <= 0x300 ? 9 : (wl <= 0x400 ? 6 : 3));
-        if (msl < r[0x1A5])
+        int overload = (short)(w - CarryAllowance(code)); if (overload < 0) { overload = 0; }
+        int loadMovement = overload <= 0x200 ? r[0x1A5] : (overload <= 0x300 ? 9 : (overload <= 0x400 ? 6 : 3));
+        if (loadMovement < r[0x1A5])
         {
-            r[0x1A5] = (byte)msl;
+            r[0x1A5] = (byte)loadMovement;
         }
 
         // 0x19A still holds the base from 0x124, which acts as a floor for the best band.
-        if (sbz[4] < r[0x19A])
+        if (acTerms[4] < r[0x19A])
         {
-            sbz[4] = (sbyte)r[0x19A];
+            acTerms[4] = (sbyte)r[0x19A];
         }
 
-        r[0x19A] = (byte)(sbz[0] + sbz[1] + sbz[2] + sbz[3] + sbz[4]);
-        r[0x19B] = (byte)(sbz[4] + sbz[2] + sbz[3] - 2);
-        int cm = S8(r[0x10B]), ct = S8(r[0x113]), msf = EarlierClassActive(r);
+        r[0x19A] = (byte)(acTerms[0] + acTerms[1] + acTerms[2] + acTerms[3] + acTerms[4]);
+        r[0x19B] = (byte)(acTerms[4] + acTerms[2] + acTerms[3] - 2);
+        int cm = S8(r[0x10B]), ct = S8(r[0x113]), earlierActive = EarlierClassActive(r);
         // For example, 0x10B at 3 and 0x113 at 2 with the earlier class active give 5; race below
         // 1 always gives 1.
-        r[0xDD] = (cm < 1 && (ct < 1 || msf == 0)) || S8(r[0x74]) < 1 ? (byte)1 : (byte)(cm + ct * msf);
+        r[0xDD] = (cm < 1 && (ct < 1 || earlierActive == 0)) || S8(r[0x74]) < 1 ? (byte)1 : (byte)(cm + ct * earlierActive);
         return eq;
     }
 
@@ -617,14 +617,14 @@ public static partial class CotabPorImport
 
     private static void RecalcSpellSlots(byte[] r, CotabProgram ds, IReadOnlyList<byte[]> items)
     {
-        bool cl(int t) => ds.At(CotabProgram.Spells + t * 16) == 0;
+        bool IsClassZeroSpell(int t) => ds.At(CotabProgram.Spells + t * 16) == 0;
         r.AsSpan(0x12D, 15).Clear();
-        int msf = EarlierClassActive(r);
+        int earlierActive = EarlierClassActive(r);
         for (int i = 0; i < 8; i++)
         {
             // The earlier level replaces the current one when the earlier class is active and has
             // a level.
-            int ml = S8(r[0x111 + i]), lv = msf != 0 && ml != 0 ? ml : S8(r[0x109 + i]);
+            int earlierLevel = S8(r[0x111 + i]), lv = earlierActive != 0 && earlierLevel != 0 ? earlierLevel : S8(r[0x109 + i]);
             if (lv <= 0)
             {
                 continue;
@@ -639,7 +639,7 @@ public static partial class CotabPorImport
                 {
                     // Spells 1-100 with table byte 0 are marked known when their spell level has a
                     // slot; class 0 leaves out spell 36.
-                    if (cl(k) && r[0x12C + ds.S8(CotabProgram.Spells + k * 16 + 1)] != 0 && k != 36) { r[0x78 + k] = 1; }
+                    if (IsClassZeroSpell(k) && r[0x12C + ds.S8(CotabProgram.Spells + k * 16 + 1)] != 0 && k != 36) { r[0x78 + k] = 1; }
                 }
             }
             else if (i == 3 && lv > 8)
@@ -647,7 +647,7 @@ public static partial class CotabPorImport
                 AddGains(r, ds, 0x12C, 3, 9, lv, 1, 5);
                 for (int k = 1; k <= 100; k++)
                 {
-                    if (cl(k) && r[0x12C + ds.S8(CotabProgram.Spells + k * 16 + 1)] != 0) { r[0x78 + k] = 1; }
+                    if (IsClassZeroSpell(k) && r[0x12C + ds.S8(CotabProgram.Spells + k * 16 + 1)] != 0) { r[0x78 + k] = 1; }
                 }
             }
             else if (i == 4 && lv > 7)

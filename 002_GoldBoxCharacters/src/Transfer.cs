@@ -213,8 +213,8 @@ public static class TransferRules
         if (!a.Saves.SequenceEqual(b.Saves)) d.Add("saves " + string.Join(" ", a.Saves) + " → " + string.Join(" ", b.Saves));
         if (!a.ThiefSkills.SequenceEqual(b.ThiefSkills)) d.Add("thief skills " + string.Join(" ", a.ThiefSkills) + " → " + string.Join(" ", b.ThiefSkills));
         F("status", a.Status, b.Status);
-        var ic = a.Appearance?.IconColors ?? []; var icb = b.Appearance?.IconColors ?? [];
-        if (!ic.SequenceEqual(icb)) d.Add("icon colours " + string.Join(" ", ic.Select(x => x.ToString("X2", System.Globalization.CultureInfo.InvariantCulture))) + " → " + string.Join(" ", icb.Select(x => x.ToString("X2", System.Globalization.CultureInfo.InvariantCulture))));
+        var iconsA = a.Appearance?.IconColors ?? []; var iconsB = b.Appearance?.IconColors ?? [];
+        if (!iconsA.SequenceEqual(iconsB)) d.Add("icon colours " + string.Join(" ", iconsA.Select(x => x.ToString("X2", System.Globalization.CultureInfo.InvariantCulture))) + " → " + string.Join(" ", iconsB.Select(x => x.ToString("X2", System.Globalization.CultureInfo.InvariantCulture))));
         if (a.Native?.Format != b.Native?.Format) d.Add("record " + (a.Native?.Format ?? "none") + " → " + (b.Native?.Format ?? "none"));
         return d;
     }
