@@ -116,12 +116,12 @@ public static class EclOpcodes
     private static EclOpcodeTable BuildCotabTable()
     {
         EclOpcodeInfo[] ops = Build();
-        ops[(int)SetupMon] = ops[(int)SetupMon] with { SkipCount = 3 };
-        ops[(int)Clock] = new(Clock, "CLOCK", ["amount", "unit"], EclVariadic.None, 1, EclEffectSource.Program);
-        ops[(int)Protect] = new(Protect, "PROTECT", ["unused"], EclVariadic.None, 1, EclEffectSource.Program);
-        ops[(int)Dump] = new(Dump, "DUMP", [], EclVariadic.None, 0, EclEffectSource.Program);
-        ops[(int)FindSpecial] = new(FindSpecial, "FINDSPECIAL", ["effect"], EclVariadic.None, 1, EclEffectSource.Program);
-        ops[(int)DestroyItems] = new(DestroyItems, "DESTROYITEMS", ["item_type"], EclVariadic.None, 1, EclEffectSource.Program);
+        ops[SetupMon] = ops[SetupMon] with { SkipCount = 3 };
+        ops[Clock] = new(Clock, "CLOCK", ["amount", "unit"], EclVariadic.None, 1, EclEffectSource.Program);
+        ops[Protect] = new(Protect, "PROTECT", ["unused"], EclVariadic.None, 1, EclEffectSource.Program);
+        ops[Dump] = new(Dump, "DUMP", [], EclVariadic.None, 0, EclEffectSource.Program);
+        ops[FindSpecial] = new(FindSpecial, "FINDSPECIAL", ["effect"], EclVariadic.None, 1, EclEffectSource.Program);
+        ops[DestroyItems] = new(DestroyItems, "DESTROYITEMS", ["item_type"], EclVariadic.None, 1, EclEffectSource.Program);
         int[] skip = new int[256];
         void Set(int n, byte[] codes) { foreach (byte c in codes) skip[c] = n; }
         Set(1, [Goto, Gosub, LoadChar, Picture, Print, PrintClr, PartyStr, NewEcl, Call, FindItem, Clock, AddNpc, Program, Who, Protect, FindSpecial, DestroyItems]);
@@ -139,13 +139,13 @@ public static class EclOpcodes
     private static EclOpcodeTable BuildSotsbTable()
     {
         EclOpcodeInfo[] ops = Build();
-        ops[(int)SetupMon] = ops[(int)SetupMon] with { SkipCount = 3 }; // 2→3
-        ops[(int)Clock] = new(Clock, "CLOCK", ["amount", "unit"], EclVariadic.None, 1, EclEffectSource.Program);
-        ops[(int)Dump] = new(Dump, "DUMP", [], EclVariadic.None, 0, EclEffectSource.Program);
-        ops[(int)FindSpecial] = new(FindSpecial, "FINDSPECIAL", ["effect"], EclVariadic.None, 1, EclEffectSource.Program);
-        ops[(int)DestroyItems] = new(DestroyItems, "DESTROYITEMS", ["item_type"], EclVariadic.None, 1, EclEffectSource.Program);
-        ops[(int)AddEp] = new(AddEp, "ADDEP", ["who", "amount"], EclVariadic.None, 2, EclEffectSource.Program);
-        ops[(int)Protect] = null;
+        ops[SetupMon] = ops[SetupMon] with { SkipCount = 3 }; // 2→3
+        ops[Clock] = new(Clock, "CLOCK", ["amount", "unit"], EclVariadic.None, 1, EclEffectSource.Program);
+        ops[Dump] = new(Dump, "DUMP", [], EclVariadic.None, 0, EclEffectSource.Program);
+        ops[FindSpecial] = new(FindSpecial, "FINDSPECIAL", ["effect"], EclVariadic.None, 1, EclEffectSource.Program);
+        ops[DestroyItems] = new(DestroyItems, "DESTROYITEMS", ["item_type"], EclVariadic.None, 1, EclEffectSource.Program);
+        ops[AddEp] = new(AddEp, "ADDEP", ["who", "amount"], EclVariadic.None, 2, EclEffectSource.Program);
+        ops[Protect] = null;
         int[] skip = new int[256];
         void Set(int n, byte[] codes) { foreach (byte c in codes) skip[c] = n; }
         Set(1, [Goto, Gosub, LoadChar, Picture, Print, PrintClr, PartyStr, NewEcl, Call, FindItem, Clock, AddNpc, Program, Who, Protect, FindSpecial, DestroyItems]);

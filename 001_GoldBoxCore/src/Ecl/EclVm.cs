@@ -160,7 +160,7 @@ public sealed partial class EclVm
             return r;
         });
         PartyRules.Diagnostic += Diag;
-        Effects = new EffectHandlers(n => (ushort)PartyRules.Random((int)n), null);
+        Effects = new EffectHandlers(n => (ushort)PartyRules.Random(n), null);
         Effects.AttachTo(PartyRules);
         PartyRules.Damaged += d =>
             HostCall("DamageReport", [d.Target.Name, Num(d.Damage), d.Dies ? "dies" : "hit"], null, () => Host.DamageReport(d));
@@ -617,7 +617,7 @@ public sealed partial class EclVm
                         Diag("[?] DESTROYITEMS: a readied item is unreadied by OVR 0x28D70 first (not read; record left as it is)");
                 }
                 member.Items.Remove(it);
-                _step?.HostCalls.Add(new EclTraceHostCall("ItemDestroyed", [member.Name, Num((ushort)item)], null));
+                _step?.HostCalls.Add(new EclTraceHostCall("ItemDestroyed", [member.Name, Num(item)], null));
             }
         }
         if (CotabHandlers)

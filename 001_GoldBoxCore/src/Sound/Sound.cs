@@ -225,7 +225,7 @@ public sealed class PcSoundDriver
             // Signed phase over 16 indexes the table. The signed byte is scaled by depth: byte 64
             // with depth 0x100 gives (64 << 8) * 256 >> 16 = 64.
             int index = (((short)phase) >> 4) + W(d + LfoTable);
-            mod = (((short)(sbyte)B(index)) << 8) * (short)W(d + LfoDepth) >> 16 & 0xFFFF;
+            mod = ((sbyte)B(index) << 8) * (short)W(d + LfoDepth) >> 16 & 0xFFFF;
         }
         SetW(d + OutPeriod, mod + W(d + Period));
         if (W(d + GateLen) != 0)
