@@ -696,7 +696,7 @@ public sealed partial class EclVm
         }
         // An NPC is only created while the value at 0x6E3E is 7 or less, and each NPC added raises
         // that value by one.
-        if (ReadMem(0x6E3E) <= 7)
+        if (ReadMem(EclPartyRules.PartySizeCell) <= 7)
         {
             EclCharacter? npc = null;
             HostCall("CreateNpc", [Num(monster)], () => npc?.Name ?? "none", () => npc = Host.CreateNpc((ushort)monster));
@@ -721,7 +721,7 @@ public sealed partial class EclVm
                 party.Members.Add(npc);
                 // The new NPC becomes current, so the morale byte below is written to it.
                 party.CurrentIndex = party.Members.Count - 1;
-                Memory.Write(0x6E3E, (ushort)(ReadMem(0x6E3E) + 1));
+                Memory.Write(EclPartyRules.PartySizeCell, (ushort)(ReadMem(EclPartyRules.PartySizeCell) + 1));
                 if (Effects.LevelStats is { } levelStats)
                     levelStats(npc);
                 else

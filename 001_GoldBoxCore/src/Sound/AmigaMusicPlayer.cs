@@ -50,7 +50,7 @@ public sealed class AmigaMusicPlayer
     /// <summary>
     /// Whether a tune is playing, or one is waiting to start at the next tick.
     /// </summary>
-    public bool IsPlaying => _m[6101] != 0 || _command is >= 1 and <= 7;
+    public bool IsPlaying => _m[Playing] != 0 || _command is >= 1 and <= 7;
 
     /// <summary>
     /// Queues tune <paramref name="n"/> (0 stops the music) for the next tick and silences the voices.
