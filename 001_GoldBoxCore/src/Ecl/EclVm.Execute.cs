@@ -201,8 +201,7 @@ public sealed partial class EclVm
                 // marks the party and bit 1 the monsters, as the fight's initiative reads them.
                 int party = Value(1) + Value(2);
                 int monsters = Value(3) + Value(4);
-                ushort result = (ushort)(party < monsters ? 1 : monsters < party ? 2 : 0);
-                Memory.Write(Profile.Cells.SurpriseResult, result);
+                Memory.Write(Profile.Cells.SurpriseResult, (ushort)(party < monsters ? 1 : monsters < party ? 2 : 0));
                 break;
             }
             case EclOpcodes.Combat:
