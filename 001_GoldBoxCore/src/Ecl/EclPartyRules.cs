@@ -204,7 +204,7 @@ public sealed class EclPartyRules {
 		var members = party.Members;
 		int index = party.CurrentIndex;
 		// In every save path, each member shares this one damage roll.
-		int r0 = Dice(n, s) + b;
+		int damageRoll = Dice(n, s) + b;
 		bool area = (f & 0x40) != 0;
 		int targ = 0;
 		// This roll is made whenever bit 6 is clear, even on the attack path, which rolls again.
@@ -217,26 +217,26 @@ public sealed class EclPartyRules {
 				foreach (var m in members.ToList()) {
 					// Bit 5 exempts the whole area from saving, so everyone takes the damage.
 					bool exempt = (f & 0x20) != 0;
-					if (exempt || !SavingThrow(m, type, bonus)) Apply(m, r0);
+					if (exempt || !SavingThrow(m, type, bonus)) Apply(m, damageRoll);
 				}
 			} else if ((t & 0x80) != 0) {
 				var m = party.Current;
 				// Bit 7 of t targets the current member. A bonus of 0 there means no save is
 				// allowed.
-				if (m is not null && (bonus == 0 || !SavingThrow(m, type, bonus - 1))) Apply(m, r0);
+				if (m is not null && (bonus == 0 || !SavingThrow(m, type, bonus - 1))) Apply(m, damageRoll);
 			} else {
 				var m = Member( targ );
-				if (m is not null && !SavingThrow(m, type, bonus)) Apply(m, r0);
+				if (m is not null && !SavingThrow(m, type, bonus)) Apply(m, damageRoll);
 			}
 		} else {
 			// Here f counts attacks, and each attack picks its own random target.
 			for (int i = 1; i <= f; i++) {
 				targ = Dice(1, Memory.Read(PartySizeCell) & 0xFF);
 				var m = MemberFromHead( targ );
-				if (m is not null && Hits(m, t)) Apply(m, r0);
+				if (m is not null && Hits(m, t)) Apply(m, damageRoll);
 				// The damage is rerolled after every attack, hit or miss, so that the random
 				// sequence stays fixed.
-				r0 = Dice(n, s) + b;
+				damageRoll = Dice(n, s) + b;
 			}
 		}
 		// Restores the selection on entry. It becomes -1 when that index no longer names a member.

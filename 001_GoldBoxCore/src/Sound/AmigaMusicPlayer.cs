@@ -83,7 +83,7 @@ public sealed class AmigaMusicPlayer
     }
 
     /// <summary>The current voice's byte of field <paramref name="f"/>.</summary>
-    private ref byte F(int f) => ref _m[Vs + f + _v]; // the fields hold one byte per voice side by side
+    private ref byte F(int f) => ref _m[Vs + f + _voice]; // the fields hold one byte per voice side by side
 
     // ---- TICK -----------------------------------------------------------------------------
 
@@ -103,7 +103,7 @@ public sealed class AmigaMusicPlayer
         {
             // The tune's 16-byte header over the live one, then the four tracks.
             Buffer.BlockCopy(_m, Songs + 16 * (_command - 1), _m, Song, 16);
-            for (_v = 3; _v >= 0; _v--)
+            for (_voice = 3; _voice >= 0; _voice--)
             {
                 // Time, effect mode and track position are cleared, so each voice starts its track
                 // from the beginning.
@@ -154,7 +154,7 @@ public sealed class AmigaMusicPlayer
     /// </summary>
     private void NextPattern()
     {
-        int o = _v * 4;
+        int o = _voice * 4;
         L(TrackTmp, L(Song + o));
         while (true)
         {
@@ -184,11 +184,11 @@ public sealed class AmigaMusicPlayer
     }
 
     /// <summary>
-    /// <see cref="_v"/> is the current voice's number, <see cref="_d4"/> the count of the row's
+    /// <see cref="_voice"/> is the current voice's number, <see cref="_rowBytesRead"/> the count of the row's
     /// bytes read.
     /// </summary>
-    private int _v;
-    private int _d4;
+    private int _voice;
+    private int _rowBytesRead;
 
     // ---- the voices -----------------------------------------------------------------------
 
@@ -205,11 +205,11 @@ public sealed class AmigaMusicPlayer
         _m[VoiceNo] = 3;
         do
         {
-            _v = _m[VoiceNo];
+            _voice = _m[VoiceNo];
             // These are this voice's byte offsets into the 4-byte and 2-byte per-voice tables,
             // kept in memory for the routines below.
-            L(V4, _v * 4);
-            L(V2, _v * 2);
+            L(V4, _voice * 4);
+            L(V2, _voice * 2);
             // F(0) is this voice's offset into the channel registers, counted from AmigaSfx.Ch.
             _m[RegOff] = F(0);
             if (!Voice())
@@ -275,7 +275,7 @@ public sealed class AmigaMusicPlayer
         if (--F(20) == 0 && F(112) == 0)
         {
             // Out of time with no hold: the voice goes off.
-            _m[DmaOff] |= (byte)(1 << _v);
+            _m[DmaOff] |= (byte)(1 << _voice);
         }
         else if ((sbyte)F(20) < 0)
         {
@@ -323,11 +323,11 @@ public sealed class AmigaMusicPlayer
         L(PatTmp, L(PatPtr + L(V4))); // The voice's pattern pointer
 
         // One row's bytes, read one at a time with the row counter advancing with each.
-        int a3;
+        int rowAt;
         byte Next()
         {
-            _d4++;
-            return At(a3++);
+            _rowBytesRead++;
+            return At(rowAt++);
         }
 
         // The pattern's end: the track's next one, from its first row.
@@ -339,11 +339,11 @@ public sealed class AmigaMusicPlayer
 
         while (true)
         {
-            // _d4 counts the row's bytes from here. Note stores the count in RowPos and moves the
+            // _rowBytesRead counts the row's bytes from here. Note stores the count in RowPos and moves the
             // pattern pointer past them.
-            _d4 = _m[RowPos];
+            _rowBytesRead = _m[RowPos];
             _m[RowPos]++;
-            a3 = L(PatTmp);
+            rowAt = L(PatTmp);
             byte first = Next();
 
             if (first == 255)
@@ -361,7 +361,7 @@ public sealed class AmigaMusicPlayer
 
             if (first == 252)
             {
-                _command = At(a3); // Jump: the byte after the command is which tune
+                _command = At(rowAt); // Jump: the byte after the command is which tune
                 Entry();
                 return false;
             }
@@ -443,20 +443,20 @@ public sealed class AmigaMusicPlayer
                         F(24) = 1;
                         // The target note takes the track's transposition, just like the played
                         // note.
-                        F(36) = (byte)(At(a3++) + F(32));
+                        F(36) = (byte)(At(rowAt++) + F(32));
                         // The high nibble is the rows before the glide starts; the low nibble is
                         // its length in rows.
-                        F(40) = At(a3++);
-                        _d4 += 2;
+                        F(40) = At(rowAt++);
+                        _rowBytesRead += 2;
                         first = Next();
                         break;
 
                     case 122: // vibrato delay
-                        // The note byte is read in place without moving a3, and the 2 added to _d4
+                        // The note byte is read in place without moving rowAt, and the 2 added to _rowBytesRead
                         // counts both it and the delay.
-                        F(68) = At(a3++);
-                        first = At(a3);
-                        _d4 += 2;
+                        F(68) = At(rowAt++);
+                        first = At(rowAt);
+                        _rowBytesRead += 2;
                         break;
                 }
             }
@@ -468,22 +468,22 @@ public sealed class AmigaMusicPlayer
         }
     }
 
-    /// <summary>Starts note <paramref name="d0"/> on the current voice.</summary>
-    private void Note(byte d0)
+    /// <summary>Starts note <paramref name="note"/> on the current voice.</summary>
+    private void Note(byte note)
     {
-        _m[DmaOff] &= (byte)~(1 << _v);
+        _m[DmaOff] &= (byte)~(1 << _voice);
         // With bit 15 clear, the synth turns off the voices named by the low bits, so Output's
         // on-write later this tick reloads them from the pointer set below.
         _out.Word(AmigaSfx.Dma, F(100));
-        _m[RowPos] = (byte)_d4;
+        _m[RowPos] = (byte)_rowBytesRead;
 
         SetInstrument();
         SetEnvelope();
         // The transposition wraps in a byte.
-        d0 += F(32);
-        F(8) = d0;
+        note += F(32);
+        F(8) = note;
         // Index 0 gets no offset here, and in Effects it gets only the envelope.
-        if (d0 != 0 && F(28) == 0 && F(52) != 0)
+        if (note != 0 && F(28) == 0 && F(52) != 0)
         {
             F(8) += 2;
         }
@@ -803,7 +803,7 @@ public sealed class AmigaMusicPlayer
         if (vol == 0 || (sbyte)vol < 0)
         {
             F(96) = 0;
-            _m[DmaOff] |= (byte)(1 << _v); // silent: stop this voice
+            _m[DmaOff] |= (byte)(1 << _voice); // silent: stop this voice
         }
         else
         {

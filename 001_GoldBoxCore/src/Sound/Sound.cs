@@ -87,7 +87,7 @@ public sealed class PcSoundDriver
     /// Every access masks the address, so reads and writes wrap at 64 KiB.
     /// </summary>
     private readonly byte[] _m = new byte[0x10000];
-    private int _curTune, _spkrVoice, _voiceLeft, _seqVoice, _voiceBase, _freqBase, _seqRet, _si;
+    private int _curTune, _spkrVoice, _voiceLeft, _seqVoice, _voiceBase, _freqBase, _seqRet, _voice;
     private byte _port61;
     public bool OutputOn { get; set; } = true;
 
@@ -149,14 +149,14 @@ public sealed class PcSoundDriver
         if (_curTune != 0)
         {
             _spkrVoice = 0; _voiceLeft = 4; _freqBase = _d.SpeakerNotes; _voiceBase = _d.SpeakerVoices;
-            for (_si = _d.SpeakerVoices; ; _si += _d.VoiceSize)
+            for (_voice = _d.SpeakerVoices; ; _voice += _d.VoiceSize)
             {
-                if (W(_si) != 0)
+                if (W(_voice) != 0)
                 {
                     VoiceStep();
                     // Duration is checked again because VoiceStep can end the voice. The first
                     // voice that is still sounding drives the speaker.
-                    if (_spkrVoice == 0 && W(_si + Level) != 0 && W(_si) != 0) _spkrVoice = _si;
+                    if (_spkrVoice == 0 && W(_voice + Level) != 0 && W(_voice) != 0) _spkrVoice = _voice;
                 }
                 if (--_voiceLeft == 0) break;
             }
@@ -200,9 +200,9 @@ public sealed class PcSoundDriver
     private void StepTandyVoices()
     {
         _voiceLeft = 4; _freqBase = _d.TandyNotes; _voiceBase = _d.TandyVoices;
-        for (_si = _d.TandyVoices; ; _si += _d.VoiceSize)
+        for (_voice = _d.TandyVoices; ; _voice += _d.VoiceSize)
         {
-            if (W(_si) != 0) VoiceStep();
+            if (W(_voice) != 0) VoiceStep();
             if (--_voiceLeft == 0) break;
         }
     }
@@ -213,7 +213,7 @@ public sealed class PcSoundDriver
 
     private void VoiceStep()
     {
-        int d = _si;
+        int d = _voice;
         SetW(d + Level, W(d + Level) + W(d + LevelAdd));
         SetW(d + Period, W(d + Period) + W(d + PeriodAdd));
         int mod = 0, phase = (W(d + LfoPhase) + W(d + LfoRate)) & 0xFFFF;
@@ -237,8 +237,8 @@ public sealed class PcSoundDriver
         }
         SetW(d, W(d) - 1);
         if (W(d) == 0) SeqProc();
-        // SeqProc moves _si while it runs, so the record is fetched again.
-        d = _si;
+        // SeqProc moves _voice while it runs, so the record is fetched again.
+        d = _voice;
         if (W(d + EnvWait) == 0) return;
         SetW(d + EnvWait, W(d + EnvWait) - 1);
         if (W(d + EnvWait) != 0) return;
@@ -259,60 +259,60 @@ public sealed class PcSoundDriver
     }
     private void SeqProc()
     {
-        int di = W(_si + Stream);
-        if (di == 0) return;
-        _seqVoice = _si;
+        int stream = W(_voice + Stream);
+        if (stream == 0) return;
+        _seqVoice = _voice;
         while (true)
         {
-            int op = B(di++);
-            if (op < 250) { if (Note(op, ref di)) break; continue; }
+            int op = B(stream++);
+            if (op < 250) { if (Note(op, ref stream)) break; continue; }
             switch (op)
             {
                 case 254:
-                    int counter = B(di++); int target = W(di); di += 2;
-                    int voice = _si + counter;
+                    int counter = B(stream++); int target = W(stream); stream += 2;
+                    int voice = _voice + counter;
                     // Jumps to target unless the counter word at that voice offset has just
                     // counted down to zero; a counter already at zero always jumps.
                     if (W(voice) != 0) { SetW(voice, W(voice) - 1); if (W(voice) == 0) continue; }
-                    di = target; continue;
+                    stream = target; continue;
                 // Switches the record being written to another voice relative to _voiceBase and
                 // clears it. SeqEnd switches back to _seqVoice.
-                case 253: _si = (W(di) + _voiceBase) & 0xFFFF; di += 2; Reset(); continue;
+                case 253: _voice = (W(stream) + _voiceBase) & 0xFFFF; stream += 2; Reset(); continue;
                 case 250: Reset(); continue;
                 case 255:
-                    int field = B(di++); SetW(_si + field, W(di)); di += 2;
+                    int field = B(stream++); SetW(_voice + field, W(stream)); stream += 2;
                     // Only a write to Duration ends this parse; other fields keep reading.
                     if (field != Duration) continue;
-                    SeqEnd(di); return;
-                case 251: di = _seqRet; continue;
+                    SeqEnd(stream); return;
+                case 251: stream = _seqRet; continue;
                 default:
                     // A call keeps one return address shared by all voices, so calls do not nest.
-                    _seqRet = (di + 2) & 0xFFFF; di = W(di); continue;
+                    _seqRet = (stream + 2) & 0xFFFF; stream = W(stream); continue;
             }
         }
-        SeqEnd(di);
+        SeqEnd(stream);
     }
-    private void Reset() { foreach (int f in ResetFields) SetW(_si + f, 0); }
-    private void SeqEnd(int di)
+    private void Reset() { foreach (int f in ResetFields) SetW(_voice + f, 0); }
+    private void SeqEnd(int stream)
     {
-        _si = _seqVoice;
-        if (W(_si) == 0) di = 0;
-        SetW(_si + Stream, di & 0xFFFF);
+        _voice = _seqVoice;
+        if (W(_voice) == 0) stream = 0;
+        SetW(_voice + Stream, stream & 0xFFFF);
     }
-    private bool Note(int first, ref int di)
+    private bool Note(int first, ref int stream)
     {
         while (true)
         {
-            int p = di;
+            int p = stream;
             int code = first >> 5;
             // Each note event is three bytes: voice code in bits 5-7 of the first, note in the low
             // 7 bits of the second with bit 7 ending the group, and length in the third. Only code
             // 0 sets a pitch.
             int voice = (code * _d.VoiceSize + _voiceBase) & 0xFFFF;
-            int tempo = W(_si + Tempo);
+            int tempo = W(_voice + Tempo);
             // A tempo low byte above 1 scales the length byte: tempo 3 and length 4 give 12 ticks.
             int length = (tempo & 0xFF) > 1 ? (tempo & 0xFF) * B(p + 1) : B(p + 1);
-            SetW(_si, length);
+            SetW(_voice, length);
             int note = B(p) & 127;
             if (note != 127 && code == 0)
             {
@@ -332,9 +332,9 @@ public sealed class PcSoundDriver
                 SetW(voice + Period, period); SetW(voice + OutPeriod, period);
             }
             bool stop = (B(p) & 128) != 0;
-            di = p + 2;
+            stream = p + 2;
             if (stop) return true;
-            first = B(di++);
+            first = B(stream++);
         }
     }
 }
