@@ -32,12 +32,11 @@ public sealed record ModuleManifest
     /// <summary>Record id the module implements. Empty for a shared module.</summary>
     public string Game { get; init; } = "";
     /// <summary>Record id of the rule set; empty means the module's games fix their
-    /// own. Purity statement: rulesets.md §7.1.</summary>
+    /// own.</summary>
     public string? Rules { get; init; }
     public string? Vm { get; init; }
 
-    /// <summary>What <c>--module</c> starts when nothing is named (§6.13, The third
-    /// entry, owned here).</summary>
+    /// <summary>What <c>--module</c> starts when nothing is named (owned here).</summary>
     public ModuleStart? Start { get; init; }
     /// <summary>Exactly one resolution algorithm, for typefaces and base records
     /// alike (docs/byoc-engine.md §6.4). Pack modules in precedence bands.</summary>
@@ -59,7 +58,7 @@ public sealed record ModuleManifest
             throw new FileNotFoundException($"{moduleRoot} is not a module (no {FileName})", path);
         var manifest = ModuleJson.Read<ModuleManifest>(path);
 
-        // §4.3: an old engine keeps reading N-1; a new engine reads N and N+1. A
+        // An old engine keeps reading N-1; a new engine reads N and N+1. A
         // file from the FUTURE is the one thing that must be refused, not guessed at.
         if (MajorOf(manifest.FormatVersion) > MajorOf(CurrentFormatVersion))
             throw new FormatException(

@@ -137,7 +137,7 @@ public sealed class ModuleResolver
     }
 
     /// <summary>First module in precedence order holding this module-relative path
-    /// (docs/byoc-engine.md §6.4, P5).</summary>
+    /// (docs/byoc-engine.md §6.4).</summary>
     public string? File(string relativePath)
     {
         foreach (var m in Chain)
