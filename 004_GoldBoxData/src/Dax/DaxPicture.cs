@@ -59,7 +59,7 @@ foreach (var f in frames)
 {
 var d = new byte[4];
 // A frame without a delay is written with 0.
-BinaryPrimitives.WriteUInt32LittleEndian(d, (uint)(f.Delay ?? 0));
+BinaryPrimitives.WriteUInt32LittleEndian(d, f.Delay ?? 0);
 b.AddRange(d);
 b.AddRange(f.Encode());
 }

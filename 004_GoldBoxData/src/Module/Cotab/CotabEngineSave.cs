@@ -64,7 +64,7 @@ public static class CotabEngineSave
 		// Script id 0 skips the lookup. MatchesModule then stays null, meaning unchecked rather
 		// than mismatched.
 		byte[]? scriptData = save.ScriptId != 0
-			? scriptBlock?.Invoke((int)save.Disk, save.ScriptId) : null;
+			? scriptBlock?.Invoke(save.Disk, save.ScriptId) : null;
 		bool? matches = scriptData != null
 			? save.ScriptAreaMismatches(scriptData) == 0 : null;
 		// The slot letter comes from the file name (SAVGAMB.DAT),

@@ -147,7 +147,7 @@ public static class PorAmigaRunes
             {
                 // Only the last part may be a file; every earlier part must be a directory.
                 string? next = (i == parts.Length - 1
-                    ? (IEnumerable<string>)Directory.EnumerateFiles(at)
+                    ? Directory.EnumerateFiles(at)
                     : Directory.EnumerateDirectories(at))
                     .Where(p => Path.GetFileName(p).Equals(parts[i], StringComparison.OrdinalIgnoreCase))
                     .OrderBy(p => p, StringComparer.Ordinal).FirstOrDefault();

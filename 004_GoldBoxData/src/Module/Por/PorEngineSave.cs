@@ -149,7 +149,7 @@ public static class PorEngineSave
             });
 
         // Without a script block the script comparison is skipped.
-        var script = scriptBlock?.Invoke((int)sg.Disk, sg.ScriptId);
+        var script = scriptBlock?.Invoke(sg.Disk, sg.ScriptId);
         // Null when no script block was handed in; true only when the block matches the save's
         // script area byte for byte.
         bool? original = script == null ? null : sg.ScriptAreaMismatches(script) == 0;

@@ -173,8 +173,8 @@ public sealed class EclCaptureComparer(string fixturesDir, IGameContent game)
                     case StepAction step:
                         // The old position goes to $49F0/$49F1. While $6DC9 is 255 or more it is
                         // cleared and the party stays; otherwise the party lands on the destination.
-                        memory.Write(0x49F0, (ushort)memory.Position.X);
-                        memory.Write(0x49F1, (ushort)memory.Position.Y);
+                        memory.Write(0x49F0, memory.Position.X);
+                        memory.Write(0x49F1, memory.Position.Y);
                         if (memory.Read(0x6DC9) >= 255)
                         {
                             memory.Write(0x6DC9, 0);
@@ -243,7 +243,7 @@ public sealed class EclCaptureComparer(string fixturesDir, IGameContent game)
 
     private MapPlanes? GeoMap(EclMemory memory)
     {
-        AreaMap? map = Content.LoadMap((int)memory.Disk, (int)memory.Read(0x49C5));
+        AreaMap? map = Content.LoadMap(memory.Disk, memory.Read(0x49C5));
         return map is null ? null : new MapPlanes(map.PlanesArray);
     }
 
