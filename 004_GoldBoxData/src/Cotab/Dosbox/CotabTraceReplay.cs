@@ -3,6 +3,7 @@ using System.Text;
 using GoldBox.Core.Ecl;
 using GoldBox.Core.Ecl.Profiles;
 using GoldBox.Core.Explore;
+using GoldBox.Data.Module.Cotab;
 using GoldBox.Data.Por;
 using GoldBox.Data.Por.Dosbox;
 
@@ -72,33 +73,33 @@ public sealed class CotabTraceReplay
         // Layout: disk byte at 0, 1024 cells at 1, 1024 at 2049, 512 at 4097, 7680 script bytes at
         // 5121, position from 12801, party from 12820. Any other length is rejected before memory
         // is touched.
-        if (b.Length != 13149)
+        if (b.Length != CotabSaveGame.Size)
             throw new InvalidDataException($"{path}: {b.Length} bytes, a Curse v1.3 save has 13,149");
 
         m.Disk = b[0];
         for (int i = 0; i < 1024; i++)
-            m.Cells4900[i] = BitConverter.ToUInt16(b, 1 + 2 * i);
+            m.Cells4900[i] = BitConverter.ToUInt16(b, CotabSaveGame.Off4B00 + 2 * i);
         for (int i = 0; i < 1024; i++)
-            m.Cells6B00[i] = BitConverter.ToUInt16(b, 2049 + 2 * i);
+            m.Cells6B00[i] = BitConverter.ToUInt16(b, CotabSaveGame.Off7C00 + 2 * i);
         for (int i = 0; i < 512; i++)
-            m.Cells9700[i] = BitConverter.ToUInt16(b, 4097 + 2 * i);
-        b.AsSpan(5121, 7680).CopyTo(m.ScriptArea);
+            m.Cells9700[i] = BitConverter.ToUInt16(b, CotabSaveGame.Off7A00 + 2 * i);
+        b.AsSpan(CotabSaveGame.OffScript, CotabSaveGame.ScriptSize).CopyTo(m.ScriptArea);
 
         m.Position.X = b[12801];
         m.Position.Y = b[12802];
         m.Position.Facing = b[12803];
         m.Position.WallAhead = b[12804];
         m.Position.EventByte = b[12805];
-        m.PreviousGameMode = b[12806];
-        m.GameMode = b[12807];
+        m.PreviousGameMode = b[CotabSaveGame.OffPreviousMode];
+        m.GameMode = b[CotabSaveGame.OffMode];
 
         var party = new EclParty();
         string dir = Path.GetDirectoryName(path)!;
-        int numChars = b[12820];
+        int numChars = b[CotabSaveGame.OffPartySize];
         for (int slot = 0; slot < numChars; slot++)
         {
             // Each party slot is 41 bytes, so slot 2 starts at 12821 + 82 = 12903.
-            int rec = 12821 + 41 * slot;
+            int rec = CotabSaveGame.OffNames + 41 * slot;
             // Pascal string at the start of the record: one length byte, then the name.
             int len = b[rec];
             string name = Encoding.ASCII.GetString(b, rec + 1, len);
@@ -123,7 +124,7 @@ public sealed class CotabTraceReplay
 
         // Redraw when a picture had been loaded, the game mode is live and
         // the saved view top is positive.
-        return m.Read(P.Cells.ViewFlag) != 0 && b[12807] != 0
+        return m.Read(P.Cells.ViewFlag) != 0 && b[CotabSaveGame.OffMode] != 0
                && BitConverter.ToInt16(b, 12808) > 0;
     }
 

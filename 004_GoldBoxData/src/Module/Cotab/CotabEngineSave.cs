@@ -158,7 +158,7 @@ public static class CotabEngineSave
 		// Layout of the 13149 bytes: disk at 0, regions at their own offsets, position
 		// 12801..12805, modes 12806..12807, three 4-byte wall sets 12808..12819, party size 12820,
 		// then 328 bytes of name slots from 12821 (12821 + 328 = 13149).
-		var file = new byte[13149];
+		var file = new byte[CotabSaveGame.Size];
 		file[0] = (byte)c.Disk;
 		foreach (var r in save.Memory)
 		{
@@ -169,25 +169,25 @@ public static class CotabEngineSave
 			r.Cells.CopyTo(file, CotabSaveGame.RegionOffset(r.Name));
 		}
 		var p = save.Position;
-		file[12801] = (byte)p.X;
-		file[12801 + 1] = (byte)p.Y;
-		file[12801 + 2] = (byte)p.Facing;
-		file[12801 + 3] = (byte)p.WallAhead;
-		file[12801 + 4] = (byte)p.EventByte;
-		file[12806] = (byte)c.PreviousMode;
-		file[12806 + 1] = (byte)c.Mode;
+		file[CotabSaveGame.OffPosition] = (byte)p.X;
+		file[CotabSaveGame.OffPosition + 1] = (byte)p.Y;
+		file[CotabSaveGame.OffPosition + 2] = (byte)p.Facing;
+		file[CotabSaveGame.OffPosition + 3] = (byte)p.WallAhead;
+		file[CotabSaveGame.OffPosition + 4] = (byte)p.EventByte;
+		file[CotabSaveGame.OffPreviousMode] = (byte)c.PreviousMode;
+		file[CotabSaveGame.OffMode] = (byte)c.Mode;
 		if (c.WallSets.Count != 3)
 			throw new System.FormatException(
 				$"engine save has {c.WallSets.Count} wall-set slots, Curse's save holds 3");
 		for (int i = 0; i < 3; i++)
 		{
-			int o = 12808 + 4 * i;
+			int o = CotabSaveGame.OffWallSets + 4 * i;
 			// Ids and slots are written as 16-bit little-endian values, so larger values are
 			// truncated.
 			BinaryPrimitives.WriteInt16LittleEndian(file.AsSpan(o), (short)c.WallSets[i].Id);
 			BinaryPrimitives.WriteInt16LittleEndian(file.AsSpan(o + 2), (short)c.WallSets[i].Slot);
 		}
-		file[12820] = (byte)c.PartySize;
+		file[CotabSaveGame.OffPartySize] = (byte)c.PartySize;
 		// Stored name slots are copied unchanged only when no rename is asked for. Otherwise, or
 		// when none are stored, they are rebuilt from the slot letter.
 		if (!Renames(c, letter) && c.NameSlots is { } nameSlots)
@@ -195,7 +195,7 @@ public static class CotabEngineSave
 			if (nameSlots.Length != 328)
 				throw new System.FormatException(
 					$"engine save name slots are {nameSlots.Length} bytes, expected 328");
-			nameSlots.CopyTo(file, 12821);
+			nameSlots.CopyTo(file, CotabSaveGame.OffNames);
 		}
 		else
 		{
@@ -206,7 +206,7 @@ public static class CotabEngineSave
 				string name = CotabSaveGame.Stem(l, i + 1);
 				// Each name slot is 41 bytes, a length byte then the ASCII stem, so eight slots
 				// fill the 328 bytes. Slots past the party size stay zero.
-				int o = 12821 + 41 * i;
+				int o = CotabSaveGame.OffNames + 41 * i;
 				file[o] = (byte)name.Length;
 				System.Text.Encoding.ASCII.GetBytes(name).CopyTo(file, o + 1);
 			}

@@ -1,3 +1,5 @@
+using GoldBox.Data.Por;
+
 namespace GoldBox.Data.Module.Por;
 
 /// <summary>
@@ -192,7 +194,7 @@ public static class PorEngineSave
                 LocationType = sg.LocationType,
                 InterfaceState = sg.InterfaceState,
                 PartySize = sg.PartySize,
-                NameSlots = savgam[12809..13137],
+                NameSlots = savgam[PorSaveGame.OffNames..PorSaveGame.Size],
             },
             Source = source,
         };
@@ -239,24 +241,24 @@ public static class PorEngineSave
     /// </summary>
     private static byte[] RegionBytes(byte[] s, string name) => name switch
     {
-        "4900" => s[1..2049],
-        "6B00" => s[2049..4097],
-        "9700" => s[4097..5121],
-        "script" => s[5121..12801],
+        "4900" => s[PorSaveGame.Off4900..PorSaveGame.Off6B00],
+        "6B00" => s[PorSaveGame.Off6B00..PorSaveGame.Off9700],
+        "9700" => s[PorSaveGame.Off9700..PorSaveGame.OffScript],
+        "script" => s[PorSaveGame.OffScript..PorSaveGame.OffPosition],
         // A saved region the format defines no offsets for is refused.
         _ => throw new NotSupportedException("region " + name + " is not in PoR's save"),
     };
 
-    private const int AreaStart = 12801;
+    private const int AreaStart = PorSaveGame.OffPosition;
     private const int HeaderModuleLength = 328;
 
     /// <summary>Where each saved region starts in the save block.</summary>
     private static int RegionOffset(string name) => name switch
     {
-        "4900" => 1,
-        "6B00" => 2049,
-        "9700" => 4097,
-        "script" => 5121,
+        "4900" => PorSaveGame.Off4900,
+        "6B00" => PorSaveGame.Off6B00,
+        "9700" => PorSaveGame.Off9700,
+        "script" => PorSaveGame.OffScript,
         _ => throw new FormatException("engine save: region " + name + " is not in PoR's save"),
     };
 
@@ -318,7 +320,7 @@ public static class PorEngineSave
         // The block is 13137 bytes: the disk byte, the regions (2048 + 2048 + 1024 + 7680 bytes,
         // ending at 12801), eight position and layout bytes (12801..12808), then the 328-byte name
         // table at 12809.
-        var s = new byte[13137];
+        var s = new byte[PorSaveGame.Size];
         s[0] = (byte)por.Disk;
         foreach (var r in save.Memory)
         {
@@ -334,9 +336,9 @@ public static class PorEngineSave
         s[12803] = (byte)pos.Facing;
         s[12804] = (byte)pos.WallAhead;
         s[12805] = (byte)pos.EventByte;
-        s[12806] = (byte)por.LocationType;
-        s[12807] = (byte)por.InterfaceState;
-        s[12808] = (byte)por.PartySize;
+        s[PorSaveGame.OffLocationType] = (byte)por.LocationType;
+        s[PorSaveGame.OffInterface] = (byte)por.InterfaceState;
+        s[PorSaveGame.OffPartySize] = (byte)por.PartySize;
         // Handing in the same letter as the stored slot is not a rename and keeps the stored name
         // table.
         var renamed = letter != null && !string.Equals(
@@ -347,7 +349,7 @@ public static class PorEngineSave
             // it is refused.
             if (slots.Length != HeaderModuleLength)
                 throw new FormatException($"engine save name slots are {slots.Length} bytes, expected {HeaderModuleLength}");
-            slots.CopyTo(s, 12809);
+            slots.CopyTo(s, PorSaveGame.OffNames);
         }
         // Where the slot is renamed or no name table is stored, the character
         // names are written from the party's stems.
@@ -357,7 +359,7 @@ public static class PorEngineSave
         {
             // The name table holds eight 41-byte slots (8 × 41 = 328), each a length byte followed
             // by the name's characters.
-            var at = 12809 + 41 * k;
+            var at = PorSaveGame.OffNames + 41 * k;
             // With the stored table already copied and the slot unchanged, nothing is overwritten
             // here.
             if (!renamed && por.NameSlots != null) continue;
@@ -382,9 +384,9 @@ public static class PorEngineSave
         }
         // A scratch block with only the name table and party size filled in, so the stems come
         // back as PorSaveGame reads them from a save block.
-        var s = new byte[13137];
-        por.NameSlots.CopyTo(s, 12809);
-        s[12808] = (byte)por.PartySize;
+        var s = new byte[PorSaveGame.Size];
+        por.NameSlots.CopyTo(s, PorSaveGame.OffNames);
+        s[PorSaveGame.OffPartySize] = (byte)por.PartySize;
         return new GoldBox.Data.Por.PorSaveGame(s).PartyFileStems.ToList();
     }
 

@@ -52,8 +52,8 @@ public static class PorModuleCodec
     /// </summary>
     public static MapDocument MapFromGeo(byte[] block, int disk, int id)
     {
-        if (block.Length != 1026)
-            throw new FormatException($"GEO{disk} block {id} is {block.Length} bytes, expected {1026}");
+        if (block.Length != PorGeo.BlockSize)
+            throw new FormatException($"GEO{disk} block {id} is {block.Length} bytes, expected {PorGeo.BlockSize}");
         // The planes start after the 2-byte marker. Plane 0 holds wallN/wallE, plane 1
         // wallS/wallW, plane 2 the events and plane 3 the barriers, which is not the order of
         // MapLayers.

@@ -315,25 +315,25 @@ public static class PorRulesTables
         },
         IconCells = new IconCellTable
         {
-            DsOffset = 0x2844, // sizes 1-7
+            DsOffset = PorCombatTables.IconDelta, // sizes 1-7
             Sizes = Span(1, 7).Select(s => new IconSize
             {
                 Size = s,
                 Cells = Enumerable.Range(0, 4).Select(c => new CellDelta
                 {
-                    Dx = S8(ds, 0x2844 + 8 * s + 2 * c),
-                    Dy = S8(ds, 0x2844 + 8 * s + 2 * c + 1),
+                    Dx = S8(ds, PorCombatTables.IconDelta + 8 * s + 2 * c),
+                    Dy = S8(ds, PorCombatTables.IconDelta + 8 * s + 2 * c + 1),
                 }).ToList(),
             }).ToList(),
         },
         Placement = new PlacementTables
         {
-            RingDirection = Grid(ds, 0x2d2, 4, 4, false),
-            RingStart = Grid(ds, 0x2e2, 4, 4, false),
-            QuadDirection = Grid(ds, 0x2f2, 1, 4, false),
-            StartQuadX = Grid(ds, 0x2f6, 2, 4, true),
-            StartQuadY = Grid(ds, 0x2fe, 2, 4, true),
-            RowBand = Grid(ds, 0x306, 5, 12, true),
+            RingDirection = Grid(ds, PorCombatTables.RingDir, 4, 4, false),
+            RingStart = Grid(ds, PorCombatTables.RingStart, 4, 4, false),
+            QuadDirection = Grid(ds, PorCombatTables.QuadDir, 1, 4, false),
+            StartQuadX = Grid(ds, PorCombatTables.StartQuadX, 2, 4, true),
+            StartQuadY = Grid(ds, PorCombatTables.StartQuadY, 2, 4, true),
+            RowBand = Grid(ds, PorCombatTables.RowBand, 5, 12, true),
         },
         Source = StartExe,
     };
@@ -576,14 +576,14 @@ public static class PorRulesTables
         // Anchors are checked before any grid is encoded, so a moved table fails on its offset
         // rather than on its contents.
         Fixed("terrain", m.Terrain.DsOffset, PorCombatTables.Terrain);
-        Fixed("iconCells", m.IconCells.DsOffset, 0x2844);
+        Fixed("iconCells", m.IconCells.DsOffset, PorCombatTables.IconDelta);
         PlacementTables p = m.Placement;
-        Fixed("ringDirection", p.RingDirection.DsOffset, 0x2d2);
-        Fixed("ringStart", p.RingStart.DsOffset, 0x2e2);
-        Fixed("quadDirection", p.QuadDirection.DsOffset, 0x2f2);
-        Fixed("startQuadX", p.StartQuadX.DsOffset, 0x2f6);
-        Fixed("startQuadY", p.StartQuadY.DsOffset, 0x2fe);
-        Fixed("rowBand", p.RowBand.DsOffset, 0x306);
+        Fixed("ringDirection", p.RingDirection.DsOffset, PorCombatTables.RingDir);
+        Fixed("ringStart", p.RingStart.DsOffset, PorCombatTables.RingStart);
+        Fixed("quadDirection", p.QuadDirection.DsOffset, PorCombatTables.QuadDir);
+        Fixed("startQuadX", p.StartQuadX.DsOffset, PorCombatTables.StartQuadX);
+        Fixed("startQuadY", p.StartQuadY.DsOffset, PorCombatTables.StartQuadY);
+        Fixed("rowBand", p.RowBand.DsOffset, PorCombatTables.RowBand);
         w.Count("terrain entries", m.Terrain.Entries.Count, 64);
         foreach (TerrainEntry e in m.Terrain.Entries)
         {

@@ -173,11 +173,11 @@ public sealed class EclCaptureComparer(string fixturesDir, IGameContent game)
                     case StepAction step:
                         // The old position goes to $49F0/$49F1. While $6DC9 is 255 or more it is
                         // cleared and the party stays; otherwise the party lands on the destination.
-                        memory.Write(0x49F0, memory.Position.X);
-                        memory.Write(0x49F1, memory.Position.Y);
-                        if (memory.Read(0x6DC9) >= 255)
+                        memory.Write(AreaLoop.PreviousX, memory.Position.X);
+                        memory.Write(AreaLoop.PreviousY, memory.Position.Y);
+                        if (memory.Read(AreaLoop.CancelStep) >= 255)
                         {
-                            memory.Write(0x6DC9, 0);
+                            memory.Write(AreaLoop.CancelStep, 0);
                             break;
                         }
                         // Exactly five values give X, Y, facing, wall ahead and event byte in that
@@ -214,7 +214,7 @@ public sealed class EclCaptureComparer(string fixturesDir, IGameContent game)
                                 leaves = nx < 0 || nx > 15 || ny < 0 || ny > 15;
                                 att.Notes.Add("forward key: no map planes, $6DD5 from the grid alone");
                             }
-                            memory.Write(0x6DD5, (ushort)(leaves ? 1 : 0));
+                            memory.Write(EclVm.EdgeStepCell, (ushort)(leaves ? 1 : 0));
                             break;
                         }
                     case HostDrawsAction d:
