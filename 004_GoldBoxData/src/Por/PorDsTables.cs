@@ -66,7 +66,7 @@ public static class PorDsTables
         IReadOnlyList<byte[]>? codeNames)
     {
         // The bases list must hold at least three entries, or the indexing throws.
-        var t = new EffectNameTables
+        return new EffectNameTables
         {
             GnomeFoes = FoeNames(ds, bases[0], 4),
             DwarfFoes = FoeNames(ds, bases[1], 8),
@@ -76,7 +76,6 @@ public static class PorDsTables
                 ? c.Select(s => s.ToArray()).ToList()
                 : Array.Empty<byte[]>(),
         };
-        return t;
     }
 
     /// <summary>v1.3 byte/word table accessors over the DSEG image.</summary>

@@ -37,7 +37,7 @@ public static class PorFight
         var p = memory.Position;
         // Only the first 1024 bytes of planes are used; anything shorter gives no map. Without
         // noWrapOffMap, only blocks 0 and 10 scroll bounded.
-        var area = new FightStartArea
+        return new FightStartArea
         {
             ViewMode = memory.ViewMode,
             PartyX = p.X, PartyY = p.Y, PartyFacing = p.Facing,
@@ -48,6 +48,5 @@ public static class PorFight
             WildX = memory.Read(0x49C3) & 0xff, WildY = memory.Read(0x49C4) & 0xff, // wilderness coords
             YarashDone = (memory.Read(0x4AB3) & 0xff) == 0xff, // Yarash post-battle flag
         };
-        return area;
     }
 }

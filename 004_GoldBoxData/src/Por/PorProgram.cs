@@ -121,8 +121,7 @@ public sealed class PorProgramData
             view = new PorViewTables(start);
         }
         catch (FormatException) { }
-        var data = FromProgram(new PorProgram(start, overlay), view);
-        return data;
+        return FromProgram(new PorProgram(start, overlay), view);
     }
 
     /// <summary>
@@ -148,7 +147,7 @@ public sealed class PorProgramData
         var spellNames = PorSpellNames.Scan(p.Image);
         // Ds is copied with ToArray, so the returned data holds its own buffer rather than the
         // program's.
-        var result = new PorProgramData
+        return new PorProgramData
         {
             Ds = p.Ds.ToArray(),
             OverlandOffsets = overlandOffsets,
@@ -182,7 +181,6 @@ public sealed class PorProgramData
             SpellNames = spellNames.Count > 0 ? spellNames : null,
             PagePrompt = p.PagePrompt(),
         };
-        return result;
     }
 
     /// <summary>The spell table at its DS base, or null when that build has none.</summary>

@@ -160,9 +160,8 @@ public sealed class DosboxVmState
         }
 
         vec.CopyTo(vm.Vectors, 0);
-        var f = Flags;
         // Flags always has six entries, in the dump's order.
-        Array.Copy(f, vm.Flags, 6);
+        Array.Copy(Flags, vm.Flags, 6);
         vm.Pc = Pc;
         vm.Opcode = Opcode;
         vm.PreviousOpcode = PreviousOpcode;
