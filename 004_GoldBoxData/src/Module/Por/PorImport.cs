@@ -152,10 +152,10 @@ public static class PorImporter
             int? cues = PorSoundDriver.CueTable(start.Ds);
             // START.EXE is read again from disk to load the image the sound driver is found in.
             // The cue table must also be present, or no sound file is written.
-            if (game.Find("START.EXE") is { } soundVessel &&
-                PorSoundDriver.Read(PorProgram.LoadImage(File.ReadAllBytes(soundVessel)).Item1) is { } driver1 && cues != null)
+            if (game.Find("START.EXE") is { } startExe &&
+                PorSoundDriver.Read(PorProgram.LoadImage(File.ReadAllBytes(startExe)).Item1) is { } driver && cues != null)
             {
-                ModuleJson.Write(im.Out("audio/dos/pcsound.json"), PcSoundDocument.From(driver1, cues, null, default));
+                ModuleJson.Write(im.Out("audio/dos/pcsound.json"), PcSoundDocument.From(driver, cues, null, default));
                 rep.Sound = true;
             }
             else rep.Notes.Add("the sound driver or its cue table was not found in START.EXE: audio/dos/pcsound.json not written");

@@ -246,8 +246,8 @@ public static class PorRoundTrip
 				var offsets = cd.OverlandOffsets;
 				if (offsets != null)
 				{
-					string? lyt = m.File("rules/overland.json");
-					OverlandDocument? doc = lyt != null ? ModuleJson.Read<OverlandDocument>(lyt) : null;
+					string? overlandPath = m.File("rules/overland.json");
+					OverlandDocument? doc = overlandPath != null ? ModuleJson.Read<OverlandDocument>(overlandPath) : null;
 					var rebuilt = doc == null ? null : PorModuleCodec.Overland(doc);
 					byte[] ds = cd.Ds;
 					Same("overland tiles",

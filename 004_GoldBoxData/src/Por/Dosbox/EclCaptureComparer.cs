@@ -334,12 +334,12 @@ public sealed class EclCaptureComparer(string fixturesDir, IGameContent game)
         {
             // Every listed address must have a value in both the capture and VM memory. A null
             // cell throws here.
-            ushort doz = after.Cell(a)!.Value;
-            ushort cij = vm.Memory.Cell(a)!.Value;
-            if (doz == cij) continue;
+            ushort dosboxValue = after.Cell(a)!.Value;
+            ushort vmValue = vm.Memory.Cell(a)!.Value;
+            if (dosboxValue == vmValue) continue;
             // A cell inside one of the scenario's host cell ranges is host-owned output, not a divergence.
             var hostRange = s.HostCells.FirstOrDefault(h => a >= h.Low && a <= h.High);
-            string line = $"${a:X4} VM {cij}, DOSBox {doz} ({WhoWrote(at, a)})";
+            string line = $"${a:X4} VM {vmValue}, DOSBox {dosboxValue} ({WhoWrote(at, a)})";
             if (hostRange.Why is not null) rep.HostOwned.Add(line + " — " + hostRange.Why);
             else rep.Divergences.Add(line);
         }
