@@ -3,7 +3,7 @@ using GoldBox.Core.Ecl;
 namespace GoldBox.Core.Game;
 
 /// <summary>
-/// The one order's own parameter cells the include-folded plan read in place, which have no read path through the affected function's own bytes either: each is a function prologue's constant, never stored and never read back (p4 summon 17BA3, entanglement 17D30, charm-monster 17BEE, power-word 17C3B).
+/// The parameter cells the effect handlers read in place. None has a read path through the affected function's own bytes: each is a function prologue's constant, never stored and never read back (p4 summon 17BA3, entanglement 17D30, charm-monster 17BEE, power-word 17C3B).
 /// </summary>
 public sealed class EffectCells
 {
