@@ -136,7 +136,7 @@ public sealed class AreaLoop
     {
         // A missing MapSource or a missing block leaves the current map in place and only records
         // a diagnostic.
-        AreaMap? next = MapSource?.Invoke((int)Memory.Disk, id);
+        AreaMap? next = MapSource?.Invoke(Memory.Disk, id);
         if (next == null)
         {
             Vm.Diagnostics.Add(

@@ -219,7 +219,7 @@ public sealed class CharacterCreation
   /// Words 1 to 4 of the race's ten-byte age table are the steps Older compares against. The age
   /// must lie above a step, not on it.
   /// </summary>
-  private ushort AgeStep(int k) => _t.Word(16180 - 5 + (int) Character[Race] * 10 + 2 * k);
+  private ushort AgeStep(int k) => _t.Word(16180 - 5 + Character[Race] * 10 + 2 * k);
   private bool Older(int k) => AgeStep(k) < Character.Word(Age);
 
   /// <summary>
@@ -227,11 +227,11 @@ public sealed class CharacterCreation
   /// The exceptional-strength cap is at 4 or 5. A minimum and maximum pair for each other attribute
   /// follows from 6.
   /// </summary>
-  private byte RaceMin(int field) => _t.At(15779 + (int) Character[Race] * 16 + field);
+  private byte RaceMin(int field) => _t.At(15779 + Character[Race] * 16 + field);
   /// <summary>
   /// Six minimums a class, in attribute order.
   /// </summary>
-  private byte ClassMin(int stat) => _t.At(16257 + (int) Character[Class] * 6 + stat);
+  private byte ClassMin(int stat) => _t.At(16257 + Character[Class] * 6 + stat);
 
   private readonly CreationTables _t;
   private readonly Func<ushort, ushort> _random;
@@ -402,7 +402,7 @@ public sealed class CharacterCreation
       if ((sbyte) c[Levels + level] <= 0) continue;
       // The bonus is looked up by constitution and added once per class with a level, so a
       // two-class character gets it twice.
-      bonuses += (sbyte) t.At(16526 + (int) con);
+      bonuses += (sbyte) t.At(16526 + con);
       if (con > 16 && c[Class] == 2) bonuses++; // class 2 takes one more above sixteen and another above seventeen
       if (con > 17 && c[Class] == 2) bonuses++;
       }
@@ -468,8 +468,8 @@ public sealed class CharacterModify
   // The field the cursor stands on: 0 to 5 the attributes, 6 the hit points.
   public int Field { get; private set; }
 
-  private byte Limit(int k) => _t.At(15779 + (int) Character[CharacterCreation.Race] * 16 + k);
-  private byte ClassMin(int stat) => _t.At(16257 + (int) Character[CharacterCreation.Class] * 6 + stat);
+  private byte Limit(int k) => _t.At(15779 + Character[CharacterCreation.Race] * 16 + k);
+  private byte ClassMin(int stat) => _t.At(16257 + Character[CharacterCreation.Class] * 6 + stat);
 
   // The race's range for a field; strength's depends on gender
   private (byte Min, byte Max) Limits(int i)

@@ -217,7 +217,7 @@ public sealed class EncounterHost(EclMemory memory, IEclHost inner,
         {
             DifficultyRules.ScaleMonster(record, level, DifficultyRecord.Por);
         }
-        var size = (byte)count > 0 ? (int)(byte)count : 1;
+        var size = (byte)count > 0 ? (byte)count : 1;
         Ui.LoadCombatIcon((byte)picture, State.IconSlot);
         Append(record);
         // The first copy was appended above; each further one gets its own cloned item and effect

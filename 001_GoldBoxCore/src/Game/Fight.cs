@@ -140,7 +140,7 @@ public sealed class Fight
     public EclCharacter? NextCreature()
     {
         var list = List;
-        var turn = CombatRules.NextCreature(list.Select(c => (sbyte)Record(c).InitiativeValue).ToList(),
+        var turn = CombatRules.NextCreature(list.Select(c => Record(c).InitiativeValue).ToList(),
             () => FightRules.Dice(Random, 1, 100));
         // The index refers to the list read just above.
         return turn is { } index ? list[index] : null;

@@ -43,7 +43,7 @@ public sealed class FightMenu
     /// <summary>
     /// Inclusive upper bound, so 21 memorised-spell fields are scanned.
     /// </summary>
-    public static readonly CreatureRef SpellsLast = (CreatureRef)(CreatureField.SpellsMemorised + 20);
+    public static readonly CreatureRef SpellsLast = CreatureField.SpellsMemorised + 20;
     public static readonly CreatureRef ItemCount = (CreatureRef)CreatureField.ItemCount;
 
     /// The eight step directions, clockwise from north.

@@ -202,7 +202,7 @@ public static class FightRules
         fight.RateX2 = c[BaseAttacksSecondary];
         fight.CalculatingMovement = false;
         effects.Trigger(TriggerRate, c, fight);
-        c[(CreatureRef)(Attacks + 1)] = AttacksFromRate(fight.RateX2, fight.RoundCounter);
+        c[Attacks + 1] = AttacksFromRate(fight.RateX2, fight.RoundCounter);
         rec[5] = PartyTools.SweepBudget(c);
 
         if (c[InPlay] != 0)

@@ -51,7 +51,7 @@ namespace GoldBox.Core.Game
             var diceOne = FightRules.Dice(fight.Random, 1, 12);
             var diceTwo = FightRules.Dice(fight.Random, 1, 20);
             // Kept apart because diceOne is spent as targets fall.
-            var reportedOne = (byte)diceOne;
+            var reportedOne = diceOne;
             var column = Column((sbyte)cleric[ClericLevel]);
             var turned = new List<EclCharacter>();
             var destroyed = new List<EclCharacter>();
