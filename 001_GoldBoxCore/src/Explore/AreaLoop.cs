@@ -558,7 +558,7 @@ public sealed class AreaLoop
     {
         // Cleared on every Forward, and set only when the side is blocked and the next square lies
         // off the 16 x 16 grid.
-        Memory.Write(28117, 0);
+        Memory.Write(EclVm.EdgeStepCell, 0);
         var pos = Memory.Position;
         if (Map == null || Map.Passage(pos.X, pos.Y, pos.Facing) == DoorBarrier.Passable)
         {
@@ -567,7 +567,7 @@ public sealed class AreaLoop
         // The cast reads a stored 255 as -1.
         int nx = (sbyte)pos.X + Facing.DeltaX(pos.Facing);
         int ny = (sbyte)pos.Y + Facing.DeltaY(pos.Facing);
-        if (!AreaMap.InMap(nx, ny)) Memory.Write(28117, 1);
+        if (!AreaMap.InMap(nx, ny)) Memory.Write(EclVm.EdgeStepCell, 1);
     }
 
     /// <summary>move_player: a pending cancel step swallows the

@@ -120,6 +120,6 @@ public sealed class WallSetCache
     public void WriteTo(EclMemory m)
     {
         for (int n = 0; n < 3; n++)
-        { m.Write((ushort)(19194 + n), _set[n]); m.Write((ushort)(19197 + n), _slot[n]); }
+        { m.Write((ushort)(SaveSetCell + n), _set[n]); m.Write((ushort)(SaveSlotCell + n), _slot[n]); }
     }
 }

@@ -49,9 +49,9 @@ public sealed class AfterCombat
   /// <summary>The variables cleared when the combat ends.</summary>
   public static readonly ushort[] ClearedAtEnd =
   [
-    28272,
-    28273,
-    28274,
+    FightRules.MonsterThac0Cell,
+    FightRules.PartyThac0Cell,
+    FightRules.PartyMoveCell,
     NoCombatItems,
     MirrorDuel,
   ];

@@ -101,7 +101,7 @@ public static class CampTime
         else
         {
             bool any = false;
-            int n = memory.Read(0x6E3E);
+            int n = memory.Read(EclPartyRules.PartySizeCell);
             int i = 1;
             do
             {

@@ -48,7 +48,7 @@ public sealed class EffectHandlers : IFightEffects
     public List<StinkingCloud> Clouds {get;} = new();
 
     /// <summary>The reach handler 84's line of sight walks.</summary>
-    internal int CharmGazeRange { get; set; } = 15960;
+    internal int CharmGazeRange { get; set; } = CharmGazeRangeResidue;
 
     public EffectHandlers(Func<ushort, ushort> random, EffectNameTables? names = null)
     {

@@ -443,7 +443,7 @@ public sealed class EncounterHost(EclMemory memory, IEclHost inner,
         var party = Memory.Party?.Members ?? [];
         // Members past the first allowed count sit out: with 6 allowed and 8 members, the last two
         // go into NotParty.
-        var allowed = Memory.Read(28222);
+        var allowed = Memory.Read(EclPartyRules.PartySizeCell);
         for (var i = 0; i < party.Count; i++)
         {
             var member = party[i];
@@ -605,7 +605,7 @@ public sealed class EncounterHost(EclMemory memory, IEclHost inner,
         // CALL 32768 / 32769: only the current character stays in play; the mirror
         // duel adds a hostile copy of it.
         State.Duel = true;
-        Memory.Write(28134, (ushort)(mirror ? 1 : 0));
+        Memory.Write(AfterCombat.MirrorDuel, (ushort)(mirror ? 1 : 0));
         var party = Memory.Party;
         var current = party?.Current;
         if (party == null || current == null)

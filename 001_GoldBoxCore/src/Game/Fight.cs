@@ -126,7 +126,7 @@ public sealed class Fight
             FightRules.BeginRound(c, Record(c), State, Items, Memory, Random, Effects);
         }
         // Written after every creature's round setup and before the first turn.
-        Memory.Write(28107, 0);
+        Memory.Write(FightRules.SurpriseCell, 0);
 
         // Ends only when no creature has a positive initiative; each turn must lower its actor's
         // initiative or mark a delay.

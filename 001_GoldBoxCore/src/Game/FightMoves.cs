@@ -314,7 +314,7 @@ public sealed class FightMoves : IFightMoves
         }
         else
         {
-            ushort mapType = fight.Memory.Read(28274);
+            ushort mapType = fight.Memory.Read(FightRules.PartyMoveCell);
             // Both rates are halved before comparing. For example, 12 becomes 6 against a fastest
             // foe's 9 becomes 4, and the flight succeeds.
             byte own = (byte)(FightRules.CreatureMovement(c, mapType, fight.State, fight.Effects) >> 1);
@@ -352,7 +352,7 @@ public sealed class FightMoves : IFightMoves
     {
         // Hostile 0 faces side 1; any other value faces side 0.
         byte otherSide = (byte)(c[FightRules.Hostile] == 0 ? 1 : 0);
-        ushort mapType = fight.Memory.Read(28274);
+        ushort mapType = fight.Memory.Read(FightRules.PartyMoveCell);
         byte best = 0;
         foreach (EclCharacter other in fight.List)
         {

@@ -88,7 +88,7 @@ public static class FightPlacement
     {
         // Fighters past this many in list order get record[19] = 1, the late-arrival mark that
         // PlaceAll checks.
-        int nonHostile = fight.Memory.Read(28222);
+        int nonHostile = fight.Memory.Read(EclPartyRules.PartySizeCell);
         int tallied = 0;
         foreach (EclCharacter c in fight.List)
         {

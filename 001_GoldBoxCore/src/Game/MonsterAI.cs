@@ -261,7 +261,7 @@ public sealed class MonsterAi : IFightController
             return false;
 
         int enemyMove = HighestEnemyMovement(f, c);
-        int ownMove = FightRules.CreatureMovement(c, f.Memory.Read(0x6E72), f.State, f.Effects) >> 1;
+        int ownMove = FightRules.CreatureMovement(c, f.Memory.Read(FightRules.PartyMoveCell), f.State, f.Effects) >> 1;
         // If no live enemy is faster than this creature, it flees. Fleeing does not end the turn;
         // MoveAttack steps it away.
         if (enemyMove <= ownMove)
@@ -289,7 +289,7 @@ public sealed class MonsterAi : IFightController
         int side = EnemySide(c);
         int result = 0;
         foreach (var own in f.List.Where(o => o[FightRules.Hostile] == side && o[FightRules.InPlay] != 0))
-            result = Math.Max(result, FightRules.CreatureMovement(own, f.Memory.Read(0x6E72), f.State, f.Effects) >> 1);
+            result = Math.Max(result, FightRules.CreatureMovement(own, f.Memory.Read(FightRules.PartyMoveCell), f.State, f.Effects) >> 1);
         return result;
     }
 
