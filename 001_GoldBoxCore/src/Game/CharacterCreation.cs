@@ -69,7 +69,7 @@ public sealed class CharacterCreation
     // the six icon colours, each a table nibble in both halves, the upper one lifted by 8
     for (int k = 1; k <= 6; k++)
       {
-      int c = tables.At(15605 + k);
+      int c = tables.At(CreationTables.IconColours + k);
       // Adding binds before shifting, so this is ((c + 8) << 4) + c. A table value of 3 gives
       // 0xB3.
       Character[IconColours - 1 + k] = (byte) ((c + 8 << 4) + c);
@@ -158,7 +158,7 @@ public sealed class CharacterCreation
       if (lvl <= 0) continue;
       byte thac0 = _t.Levels.At(_t.Levels.Thac0 + i * 11 + lvl);
       if (thac0 > c[Thac0Base]) c[Thac0Base] = thac0;
-      c[Usable] += _t.At(1494 + i);
+      c[Usable] += _t.At(CreationTables.Usability + i);
       }
     LevelStats.SavingThrows(c, _t.Levels);
     }
@@ -184,7 +184,7 @@ public sealed class CharacterCreation
     int race = (sbyte) c[Race];
     // Four bytes per class and 28 per race: a starting-age word, then the count and the sides of
     // the dice thrown on top of it.
-    int Entry(int cls) => 15963 + race * 28 + cls * 4;
+    int Entry(int cls) => CreationTables.StartingAge + race * 28 + cls * 4;
     switch ((sbyte) c[Class])
       {
       case <= 7:
@@ -219,7 +219,7 @@ public sealed class CharacterCreation
   /// Words 1 to 4 of the race's ten-byte age table are the steps Older compares against. The age
   /// must lie above a step, not on it.
   /// </summary>
-  private ushort AgeStep(int k) => _t.Word(16180 - 5 + Character[Race] * 10 + 2 * k);
+  private ushort AgeStep(int k) => _t.Word(CreationTables.AgeSteps + Character[Race] * 10 + 2 * k);
   private bool Older(int k) => AgeStep(k) < Character.Word(Age);
 
   /// <summary>
@@ -227,11 +227,11 @@ public sealed class CharacterCreation
   /// The exceptional-strength cap is at 4 or 5. A minimum and maximum pair for each other attribute
   /// follows from 6.
   /// </summary>
-  private byte RaceMin(int field) => _t.At(15779 + Character[Race] * 16 + field);
+  private byte RaceMin(int field) => _t.At(CreationTables.RaceLimits + Character[Race] * 16 + field);
   /// <summary>
   /// Six minimums a class, in attribute order.
   /// </summary>
-  private byte ClassMin(int stat) => _t.At(16257 + Character[Class] * 6 + stat);
+  private byte ClassMin(int stat) => _t.At(CreationTables.ClassMinimums + Character[Class] * 6 + stat);
 
   private readonly CreationTables _t;
   private readonly Func<ushort, ushort> _random;
@@ -379,9 +379,9 @@ public sealed class CharacterCreation
     for (int i = 0; i <= 7; i++)
       {
       // A class counts only when its byte at 1502 shares a bit with the mask.
-      if ((sbyte) c[Levels + i] <= 0 || (_t.At(1502 + i) & mask) == 0) continue;
-      byte sides = _t.At(2238 + i);
-      byte die = FightRules.Dice(_random, _t.At(2230 + i), sides);
+      if ((sbyte) c[Levels + i] <= 0 || (_t.At(CreationTables.ClassBits + i) & mask) == 0) continue;
+      byte sides = _t.At(CreationTables.HpDiceSides + i);
+      byte die = FightRules.Dice(_random, _t.At(CreationTables.HpDiceCount + i), sides);
       // This is integer two-thirds: a d8 floors at 5, a d10 at 6 and a d4 at 2. Only a class at
       // level 1 is raised.
       if (c[Levels + i] == 1 && die < sides * 2 / 3) die = (byte) (sides * 2 / 3);
@@ -402,7 +402,7 @@ public sealed class CharacterCreation
       if ((sbyte) c[Levels + level] <= 0) continue;
       // The bonus is looked up by constitution and added once per class with a level, so a
       // two-class character gets it twice.
-      bonuses += (sbyte) t.At(16526 + con);
+      bonuses += (sbyte) t.At(CreationTables.ConHp + con);
       if (con > 16 && c[Class] == 2) bonuses++; // class 2 takes one more above sixteen and another above seventeen
       if (con > 17 && c[Class] == 2) bonuses++;
       }
@@ -468,8 +468,8 @@ public sealed class CharacterModify
   // The field the cursor stands on: 0 to 5 the attributes, 6 the hit points.
   public int Field { get; private set; }
 
-  private byte Limit(int k) => _t.At(15779 + Character[CharacterCreation.Race] * 16 + k);
-  private byte ClassMin(int stat) => _t.At(16257 + Character[CharacterCreation.Class] * 6 + stat);
+  private byte Limit(int k) => _t.At(CreationTables.RaceLimits + Character[CharacterCreation.Race] * 16 + k);
+  private byte ClassMin(int stat) => _t.At(CreationTables.ClassMinimums + Character[CharacterCreation.Class] * 6 + stat);
 
   // The race's range for a field; strength's depends on gender
   private (byte Min, byte Max) Limits(int i)

@@ -125,15 +125,15 @@ public static class PartyTools
         for (int x = 0; x < 8; x++) if (x != from && (sbyte)c[Levels + x] > 0) return ConvertRefusal.NotSingleClass;
         if (c[Levels + from] != 1) return ConvertRefusal.NotLevelOne;
         for (int a = 0; a < 6; a++)
-            if (c[CreatureField.Abilities + a] < At(0x3F81 + to * 6 + a)) return ConvertRefusal.Abilities;
+            if (c[CreatureField.Abilities + a] < At(CreationTables.ClassMinimums + to * 6 + a)) return ConvertRefusal.Abilities;
 
         // Each class has a ten-byte record: a count, then up to nine allowed alignments. A count
         // of 0 allows any alignment.
-        int n = At(0x3FE7 + 10 * to);
+        int n = At(CreationTables.AlignmentsByClass + 10 * to);
         if (n > 0)
         {
             bool ok = false;
-            for (int i = 1; i <= n && i < 10; i++) ok |= At(0x3FE7 + 10 * to + i) == c[CreatureField.Alignment];
+            for (int i = 1; i <= n && i < 10; i++) ok |= At(CreationTables.AlignmentsByClass + 10 * to + i) == c[CreatureField.Alignment];
             if (!ok) return ConvertRefusal.Alignment;
         }
         return ConvertRefusal.None;
