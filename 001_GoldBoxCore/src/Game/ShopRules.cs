@@ -156,10 +156,9 @@ public static class ShopRules
     {
         // Bands are 1–25, 26–50, 51–70, 71–90 and 91–99, and anything above 99 gives 5000. A roll
         // of 0 or below gives 10.
-        ushort value = d100 <= 25 ? (ushort)10 : d100 <= 50 ? (ushort)50
+        return d100 <= 25 ? (ushort)10 : d100 <= 50 ? (ushort)50
             : d100 <= 70 ? (ushort)100 : d100 <= 90 ? (ushort)500
             : d100 <= 99 ? (ushort)1000 : (ushort)5000;
-        return value;
     }
 
     /// <summary>A jewel's value: a d100 roll picks a range, then a random amount within it
