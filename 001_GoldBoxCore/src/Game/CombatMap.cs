@@ -400,28 +400,28 @@ public sealed class CombatMap : IFightMap, IFightGeometry, IFightAuraRange, IFig
     /// </summary>
     public void BuildTargetList(int x, int y, int range, int filter, int size)
     {
-        var tcell_map = Cells(x, y, size);
+        var ownCells = Cells(x, y, size);
         TargetCount = 0;
 
         for (int slot = 1; slot <= SlotCount && slot <= MaxSlots; slot++)
         {
             if (_size[slot] == 0) continue;
 
-            var hcell = Cells(_x[slot], _y[slot], _size[slot]);
+            var targetCells = Cells(_x[slot], _y[slot], _size[slot]);
 
             bool any = false;
-            int best = MaxSlots, donor = 0, taker = 0;
+            int best = MaxSlots, bestOwnCell = 0, bestTargetCell = 0;
             for (int t = 0; t <= 3; t++)
             {
                 // Every pair of own and target cells is tried, and best keeps the shortest walked
                 // distance, with ties going to the first pair found. No slot is skipped for being
                 // the searcher, so a creature building from its own position lists itself at
                 // distance 0 unless its own tile stops the line.
-                if (hcell[t] is not { } targetCell) continue;
+                if (targetCells[t] is not { } targetCell) continue;
                 var (ttx, tty) = targetCell;
                 for (int h = 0; h <= 3; h++)
                 {
-                    if (tcell_map[h] is not { } ownCell) continue;
+                    if (ownCells[h] is not { } ownCell) continue;
                     var (cx, cy) = ownCell;
                     if (!IsDirToward(cx, cy, ttx, tty, filter)) continue;
 
@@ -429,7 +429,7 @@ public sealed class CombatMap : IFightMap, IFightGeometry, IFightAuraRange, IFig
                     if (!WalkLine(cx, cy, ref hx, ref hy, ref dist)) continue;
 
                     any = true;
-                    if (dist < best) { best = dist; donor = h; taker = t; }
+                    if (dist < best) { best = dist; bestOwnCell = h; bestTargetCell = t; }
                 }
             }
             if (!any) continue;
@@ -442,8 +442,8 @@ public sealed class CombatMap : IFightMap, IFightGeometry, IFightAuraRange, IFig
             if ((byte)filter < 8) testdir = (byte)filter;
             else
             {
-                var (cx, cy) = tcell_map[donor]!.Value;
-                var (ttx, tty) = hcell[taker]!.Value;
+                var (cx, cy) = ownCells[bestOwnCell]!.Value;
+                var (ttx, tty) = targetCells[bestTargetCell]!.Value;
                 while (testdir < 9 && !IsDirToward(cx, cy, ttx, tty, testdir)) testdir++;
             }
 

@@ -1680,10 +1680,10 @@ public sealed class EffectHandlers : IFightEffects
         t[CreatureField.DrainLevels]++;
         byte totalLevels = 0;
         for (int i = 0; i < 8; i++) totalLevels += t[ClassLevels + i];
-        int den = 0;
+        int hpPerLevel = 0;
         if (totalLevels == 0) Diag("[?] level drain with no class levels divides by 0");
-        else den = (byte)(t[HpMax] / totalLevels);
-        for (int n = 1; n <= den; n++)                                   // hit points lost
+        else hpPerLevel = (byte)(t[HpMax] / totalLevels);
+        for (int n = 1; n <= hpPerLevel; n++)                            // hit points lost
         {
             if (t[HpMax] > 0) t[HpMax]--;
             if (t[HpRolled] > 0) t[HpRolled]--;

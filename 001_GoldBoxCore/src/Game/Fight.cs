@@ -288,10 +288,10 @@ public sealed class Fight
         // this round or the attack comes from behind.
         if (record[15] < 3 && !fromBehind)
         {
-            var wasTurned = record[9];
+            var facingBefore = record[9];
             // The defender turns first, so its facing is set before the attacker's pose.
             record[9] = (byte)Geometry.DirectionToward(defender, attacker);
-            DefenderTurned?.Invoke(defender, wasTurned);
+            DefenderTurned?.Invoke(defender, facingBefore);
         }
         AttackPanel?.Invoke(attacker);
         attackerRecord[9] = (byte)Geometry.DirectionToward(attacker, defender);

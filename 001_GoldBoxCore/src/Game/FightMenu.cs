@@ -526,7 +526,7 @@ public sealed class FightMenu
         var actor = Creature;
         var record = Record;
         // The movement left and the facing at the start, restored by Escape.
-        byte startZz = record[6];
+        byte startMovement = record[6];
         byte startFacing = record[9];
         var map = Fight.Map;
         var start = map?.Position(actor);
@@ -541,7 +541,7 @@ public sealed class FightMenu
             if (input == MoveInput.Escape)
             {
                 // Retreat to the same square and facing as the start.
-                record[6] = startZz;
+                record[6] = startMovement;
                 // With no map nothing is moved back and the turn goes on; a failed placement back
                 // ends the menu turn.
                 done = start is (int sx, int sy) && !map.Place(actor, sx, sy);

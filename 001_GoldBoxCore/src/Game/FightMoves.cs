@@ -314,10 +314,10 @@ public sealed class FightMoves : IFightMoves
         }
         else
         {
-            ushort mapType = fight.Memory.Read(FightRules.PartyMoveCell);
+            ushort partyMoveModifier = fight.Memory.Read(FightRules.PartyMoveCell);
             // Both rates are halved before comparing. For example, 12 becomes 6 against a fastest
             // foe's 9 becomes 4, and the flight succeeds.
-            byte own = (byte)(FightRules.CreatureMovement(c, mapType, fight.State, fight.Effects) >> 1);
+            byte own = (byte)(FightRules.CreatureMovement(c, partyMoveModifier, fight.State, fight.Effects) >> 1);
             byte theirs = HighestEnemyMovement(fight, c);
             // Only a strictly faster fighter always escapes. A tie succeeds when a 1 comes up on
             // Dice(1, 2).
@@ -352,13 +352,13 @@ public sealed class FightMoves : IFightMoves
     {
         // Hostile 0 faces side 1; any other value faces side 0.
         byte otherSide = (byte)(c[FightRules.Hostile] == 0 ? 1 : 0);
-        ushort mapType = fight.Memory.Read(FightRules.PartyMoveCell);
+        ushort partyMoveModifier = fight.Memory.Read(FightRules.PartyMoveCell);
         byte best = 0;
         foreach (EclCharacter other in fight.List)
         {
             if (other[FightRules.Hostile] == otherSide && other[FightRules.InPlay] != 0)
             {
-                byte movement = (byte)(FightRules.CreatureMovement(other, mapType, fight.State,
+                byte movement = (byte)(FightRules.CreatureMovement(other, partyMoveModifier, fight.State,
                     fight.Effects) >> 1);
                 if (movement > best)
                 {

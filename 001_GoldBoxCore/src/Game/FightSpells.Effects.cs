@@ -521,10 +521,10 @@ public sealed partial class FightSpells
                 do {
                     // The walk passes terrain costing 1 or less and stops at the line's end or at
                     // a creature not hit yet.
-                    bool cellWithinAlgo = walk.Next();
+                    bool onLine = walk.Next();
                     (slot, terrain) = map.Contents(walk.Cx, walk.Cy);
                     // Stop at the end of the line or at a creature not hit yet.
-                    if (!cellWithinAlgo || slot > 0 && slot != trackedSlot) { break; }
+                    if (!onLine || slot > 0 && slot != trackedSlot) { break; }
                 } while (terrain != 0 && map.Tables.Cost(terrain) <= 1 && walk.Dist < left);
                 // The creature just hit is remembered, so the next leg does not stop on it again.
                 trackedSlot = slot;

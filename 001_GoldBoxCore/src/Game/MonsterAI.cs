@@ -872,11 +872,11 @@ public sealed class MonsterAi : IFightController
         if (worn[1] != null) c[HandsUsed] = (byte)(c[HandsUsed] - Hands(f, worn[1]!));
 
         byte[]? bestMelee = null, bestOccult = null, bestRanged = null;
-        // A melee candidate must score above 1. slot1 starts at the natural attack's value (dice ×
+        // A melee candidate must score above 1. bestOccultScore starts at the natural attack's value (dice ×
         // sides + 2 × bonus), so bestOccult must beat the natural attacks.
         byte bestMeleeScore = 1, bestRangedScore = 0;
-        byte slot1 = (byte)(c[NaturalDice] * c[NaturalSides]);
-        if ((sbyte)c[NaturalBonus] > 0) slot1 = (byte)(slot1 + (sbyte)c[NaturalBonus] * 2);
+        byte bestOccultScore = (byte)(c[NaturalDice] * c[NaturalSides]);
+        if ((sbyte)c[NaturalBonus] > 0) bestOccultScore = (byte)(bestOccultScore + (sbyte)c[NaturalBonus] * 2);
         foreach (var item in c.Items)
         {
             int baseType = item[46];
@@ -886,7 +886,7 @@ public sealed class MonsterAi : IFightController
             {
                 byte score = WeaponPriority(f, c, item);
                 if ((flags & 24) != 0 && score > bestMeleeScore) { bestMelee = item; bestMeleeScore = score; }
-                if ((flags & 8) == 0 && score > slot1) { bestOccult = item; slot1 = score; }
+                if ((flags & 8) == 0 && score > bestOccultScore) { bestOccult = item; bestOccultScore = score; }
             }
             if (f.Items[baseType, 0] == 1 && usable)
             {
@@ -916,7 +916,7 @@ public sealed class MonsterAi : IFightController
         // The melee pick wins only if it beats half the best other score, has its effect
         // available, and is either ranged-capable or has no adjacent enemy. Otherwise bestOccult
         // is used, which may be null.
-        byte[]? main = bestMelee != null && bestMeleeScore > slot1 >> 1 && meleeEffect
+        byte[]? main = bestMelee != null && bestMeleeScore > bestOccultScore >> 1 && meleeEffect
             && (bothRanged || EnemiesWithin(f, c, 1).Count == 0)
             ? bestMelee : bestOccult;
 

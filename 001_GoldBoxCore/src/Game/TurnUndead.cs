@@ -45,33 +45,33 @@ namespace GoldBox.Core.Game
             notice?.Invoke(FightNotice.TurnsUndead, cleric);
             bool anyTurned = false;
             bool failTurn = false;
-            var rounds = fight.Record(cleric);
-            rounds[17] = 1;
-            var actionTeamSize = 6;
-            var diceOne = FightRules.Dice(fight.Random, 1, 12);
-            var diceTwo = FightRules.Dice(fight.Random, 1, 20);
-            // Kept apart because diceOne is spent as targets fall.
-            var reportedOne = diceOne;
+            var record = fight.Record(cleric);
+            record[17] = 1;
+            var successesLeft = 6;
+            var budget = FightRules.Dice(fight.Random, 1, 12);
+            var roll = FightRules.Dice(fight.Random, 1, 20);
+            // Kept apart because budget is spent as targets fall.
+            var reportedOne = budget;
             var column = Column((sbyte)cleric[ClericLevel]);
             var turned = new List<EclCharacter>();
             var destroyed = new List<EclCharacter>();
             while (true)
             {
                 var target = NextTarget(fight, cleric);
-                if (target is null || diceOne <= 0 || failTurn) break;
+                if (target is null || budget <= 0 || failTurn) break;
                 if (table is null)
                     throw new InvalidOperationException(
                         "turn undead found an undead target but has no turn-undead table (START.EXE)");
-                var dist = table.Value((sbyte)target[Row], column);
+                var chartValue = table.Value((sbyte)target[Row], column);
                 // The magnitude of the table value is what the d20 must reach, and its sign picks
                 // turn (positive) or destroy (zero or negative). For example, -7 with a roll of 9
                 // destroys.
-                if (diceTwo < Math.Abs(dist))
+                if (roll < Math.Abs(chartValue))
                     failTurn = true;
                 else
                 {
                     anyTurned = true;
-                    if (dist > 0)
+                    if (chartValue > 0)
                     {
                         fight.Record(target)[16] = 1;
                         turned.Add(target);
@@ -85,17 +85,17 @@ namespace GoldBox.Core.Game
                         target[FightRules.InPlay] = 0;
                         destroyed.Add(target);
                     }
-                    if (actionTeamSize > 0) actionTeamSize--;
-                    diceOne--;
+                    if (successesLeft > 0) successesLeft--;
+                    budget--;
                     // After a destroy, a spent d12 budget is topped back up while fewer than six
                     // successes have happened, so destroying can run on to six targets.
-                    if (diceOne == 0 && actionTeamSize > 0 && dist <= 0) diceOne++;
+                    if (budget == 0 && successesLeft > 0 && chartValue <= 0) budget++;
                 }
             }
             if (!anyTurned) notice?.Invoke(FightNotice.NothingHappens, null);
             FightRules.CountTeams(fight.List, fight.State);
             fight.EndActions(cleric);
-            return new TurnUndeadResult(reportedOne, diceTwo, anyTurned, turned, destroyed);
+            return new TurnUndeadResult(reportedOne, roll, anyTurned, turned, destroyed);
         }
     }
 }
