@@ -32,7 +32,7 @@ public sealed record ClientOptions
     // Alt and Ctrl pass through to the Amiga's keys rather than widening them.
     public bool? AmigaAltKeys { get; init; }
     public bool? AmigaGridOffText { get; init; }
-    // The Amiga Roster's F5 DELETE (§4.7).
+    // The Amiga Roster's F5 DELETE.
     public bool? RosterDeletes { get; init; }
     public bool? DebugTools { get; init; }
 
