@@ -101,7 +101,7 @@ public sealed class AutomapSession
             try
             {
                 // When the content names no disk for this map, the disk in game memory is used.
-                map = ((IAreaMapSource)g.Content).LoadMap(g.Content.MapDisk(id) ?? g.Memory.Disk, id);
+                map = g.Content.LoadMap(g.Content.MapDisk(id) ?? g.Memory.Disk, id);
             }
             catch (Exception e) when (e is IOException || e is FormatException || e is ArgumentException)
             {
@@ -190,7 +190,7 @@ public sealed class AutomapSession
             EclPartyPosition p = game.Memory.Position;
             State.Read(s =>
             {
-                AutomapRender.DrawMap(_panel, 4, 4, PanelCell, map, s.Map(id), _settings.AutomapReveal, ((int)p.X, (int)p.Y, (int)p.Facing), null, Overlay);
+                AutomapRender.DrawMap(_panel, 4, 4, PanelCell, map, s.Map(id), _settings.AutomapReveal, (p.X, p.Y, p.Facing), null, Overlay);
                 // The value is unused; the callback has to return something.
                 return 0;
             });
@@ -239,7 +239,7 @@ public sealed class AutomapSession
         // Throws when the map cannot be loaded.
         AreaMap map = MapOf(g, id) ?? throw new IOException($"map {id} not found");
         EclPartyPosition p = g.Memory.Position;
-        (int, int, int)? party = CurrentMap(g) == id ? ((int)p.X, (int)p.Y, (int)p.Facing) : null;
+        (int, int, int)? party = CurrentMap(g) == id ? (p.X, p.Y, p.Facing) : null;
         IndexedFrame frame = State.Read(s => ExportFrame(id, map, s.Map(id), _settings.AutomapReveal, party, Overlay));
         Directory.CreateDirectory(ExportFolder);
         // Invariant culture keeps the digits plain; D2 pads ids, e.g. 7 becomes "07".

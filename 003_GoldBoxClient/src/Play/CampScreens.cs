@@ -443,7 +443,7 @@ public static class CampScreens
                 window.Put(22, 1, label, 10);
                 window.Put(22, 1 + label.Length, c.Trade.ItemName(used), 10);
                 // One message delay after the charge is spent.
-                var pause = AmigaView.MessagePause((int)c.Memory.GameSpeed);
+                var pause = AmigaView.MessagePause(c.Memory.GameSpeed);
                 if (pause.Ticks > 0) c.Dialog.Ask(new DelayRequest(pause));
                 window.ClearRect(1, 18, 38, 22);
             }, hooks));
@@ -541,7 +541,7 @@ public static class CampScreens
         // without one the caller clears it.
         if (!pause) return;
         // A zero pause skips the delay, but the message is still cleared.
-        var span = AmigaView.MessagePause((int)c.Memory.GameSpeed);
+        var span = AmigaView.MessagePause(c.Memory.GameSpeed);
         if (span.Ticks > 0) c.Dialog.Ask(new DelayRequest(span));
         // Only rows 18 to 22 are cleared here; row 17 keeps whatever was drawn there.
         window.ClearRect(1, 18, 38, 22);
@@ -978,11 +978,11 @@ public static class CampScreens
                 var amiga = AmigaView.ParseLine(amigaLine);
                 // EntryRoles gives the role of each Amiga word by its position.
                 if (amiga.Words.Count == EntryRoles.Length)
-                    return ((List<string>)amiga.Words, amiga.Hotkeys, null, EntryRoles);
+                    return (amiga.Words, amiga.Hotkeys, null, EntryRoles);
             }
             // A DOS word's role comes from its hotkey letter; unknown letters get None.
             var (dosWords, dosHotkeys) = CampScreens.ParseMenu(dosLine);
-            return ((List<string>)dosWords, dosHotkeys,
+            return (dosWords, dosHotkeys,
                 CampScreens.MenuColumns(dosLine), dosHotkeys.Select(
                 k => k switch
                 {

@@ -384,13 +384,13 @@ public static class CharacterView
     // Shows the text on the bottom line for the message pause; nothing when the pause is zero.
     internal static void RowMessage(TradeContext t, string text)
     {
-        var pause = AmigaView.MessagePause((int)t.GameSpeed);
+        var pause = AmigaView.MessagePause(t.GameSpeed);
         if (pause.Ticks > 0) t.Dialog.Ask(new DelayRequest(pause) { BottomLine = (text, 10) });
     }
 
     static void PauseOnly(TradeContext t)
     {
-        var pause = AmigaView.MessagePause((int)t.GameSpeed);
+        var pause = AmigaView.MessagePause(t.GameSpeed);
         if (pause.Ticks > 0) t.Dialog.Ask(new DelayRequest(pause));
     }
 

@@ -473,7 +473,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     /// </summary>
     public void Delay()
     {
-        var hold = AmigaView.MessagePause((int)ss().GameSpeed);
+        var hold = AmigaView.MessagePause(ss().GameSpeed);
         if (hold > System.TimeSpan.Zero)
             sr.Ask(new DelayRequest(hold));
     }
@@ -1345,8 +1345,8 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     public void Halt(ProgramHaltException e)
     {
         Halted = e;
-        Log.Add($"program halt: run-time error {e.Code} ({((Exception)e).Message})");
-        Console.Error.WriteLine($"game logic: the original program halts here with run-time error {e.Code}: {((Exception)e).Message}");
+        Log.Add($"program halt: run-time error {e.Code} ({e.Message})");
+        Console.Error.WriteLine($"game logic: the original program halts here with run-time error {e.Code}: {e.Message}");
         PrintAtOnce(HaltNotice(e));
         sr.Ask(new KeyRequest(null));
         // With no Quit set, the game goes on after the key.

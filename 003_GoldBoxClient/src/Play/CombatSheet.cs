@@ -69,9 +69,9 @@ public static class CombatSheet
         if (c[132] > 127) Put(name.Length + 3, 1, T(Msg.NpcTag), Green);
         // Rows 3-5: gender, race and age, then alignment and class.
         int col = 1;
-        foreach (string token in new[] { Or(r.Gender((int)c[158]),
+        foreach (string token in new[] { Or(r.Gender(c[158]),
                      c[158] < Genders.Length ? Genders[c[158]] : "?"),
-                 Or(r.Race((int)c[46]), "RACE " + N(c[46])) })
+                 Or(r.Race(c[46]), "RACE " + N(c[46])) })
         {
             Put(col, 3, token, White);
             // Each token is followed by one blank column. The age follows the race on the same
@@ -79,8 +79,8 @@ public static class CombatSheet
             col += token.Length + 1;
         }
         Put(col, 3, GameText.Cat(T(Msg.Age), N(c.Word(48))), White);
-        Put(1, 4, Or(r.Alignment((int)c[160]), "ALIGNMENT " + N(c[160])), White);
-        Put(1, 5, Or(r.ClassName((int)c[47]), "CLASS " + N(c[47])), White);
+        Put(1, 4, Or(r.Alignment(c[160]), "ALIGNMENT " + N(c[160])), White);
+        Put(1, 5, Or(r.ClassName(c[47]), "CLASS " + N(c[47])), White);
         // Rows 7-12: the six ability scores, with the percentile of an 18 strength.
         var stats = new[] { Msg.Str, Msg.Int, Msg.Wis, Msg.Dex, Msg.Con, Msg.Cha };
         for (int i = 0; i < 6; i++)
@@ -158,7 +158,7 @@ public static class CombatSheet
         row++;
         Put(1, row, T(Msg.Status), White);
         byte status = c[268];
-        Put(8, row, Or(r.StatusName((int)status),
+        Put(8, row, Or(r.StatusName(status),
             status < Statuses.Length ? Statuses[status] : N(status)), Green);
         return lines;
     }

@@ -24,7 +24,7 @@ public sealed record JournalPlace(
         (int x, int y) = Overland.StatusPosition(m);
         // Minutes are two cells, tens then units: cells 2 and 1 holding 4 and 7 give 47.
         return new JournalPlace(
-            game.Vm.CurrentScript, game.Loop.Map?.Id, x, y, (int)m.Position.Facing, Cell(6),
+            game.Vm.CurrentScript, game.Loop.Map?.Id, x, y, m.Position.Facing, Cell(6),
             Cell(5), Cell(4), Cell(3),
             (10 * Cell(2)) + Cell(1));
     }

@@ -302,7 +302,7 @@ public sealed partial class PartyMenuFlow(Func<PlayerRequest, object> ask, Party
             Tables = r.Training,
             HallMask = HallMask,
             GameSpeed = (GameMemory ?? _loaded?.Memory)?.GameSpeed ?? 1,
-            Random = n => (ushort)Random.Next(n),
+            Random = n => Random.Next(n),
             Halt = Halt,
             ProgramWord = ProgramWord,
             YesNo = q => YesNo(q, 13),

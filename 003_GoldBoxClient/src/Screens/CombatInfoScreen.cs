@@ -291,10 +291,10 @@ public sealed class CombatInfoScreen : IScreen
         // names leave.
         string who = CreatureFacts.IsNpc(c)
             ? "HIT DICE " + N(c[CreatureFacts.HitDice])
-            : $"{Word(_res.Race((int)c[CreatureFacts.Race]))} {Word(_res.ClassName((int)c[CreatureFacts.Class]))} {CreatureFacts.LevelsText(c)}".Trim();
+            : $"{Word(_res.Race(c[CreatureFacts.Race]))} {Word(_res.ClassName(c[CreatureFacts.Class]))} {CreatureFacts.LevelsText(c)}".Trim();
         Chrome.Text(f, _font, 1, row, Fit(who, 38), ListRow);
         row++;
-        string status = Word(_res.StatusName((int)c[CreatureFacts.Status]));
+        string status = Word(_res.StatusName(c[CreatureFacts.Status]));
         if (status.Length == 0) status = "STATUS " + N(c[CreatureFacts.Status]);
         Chrome.Text(f, _font, 1, row, Fit(status, 16),
             c[CreatureFacts.InPlay] == 0 ? (byte)12 : (byte)10);

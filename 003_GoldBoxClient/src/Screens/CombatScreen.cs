@@ -1005,7 +1005,7 @@ public sealed class CombatScreen
         {
             // Name, hit points and armour as last shown for this creature, else as they are now.
             var lines = _view.ShownLines is { } shownLines && ReferenceEquals(shownLines.Item1, me)
-                ? shownLines : (me, CombatChooser.NameColour(me), (int)me[FightRules.Hp]);
+                ? shownLines : (me, CombatChooser.NameColour(me), me[FightRules.Hp]);
             // The snapshot is used only when it belongs to the creature shown; otherwise the
             // current values are used.
             var (_, nameColour, hitsWas) = lines;

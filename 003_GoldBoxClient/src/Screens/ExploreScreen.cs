@@ -61,9 +61,9 @@ public sealed class ExploreScreen : IScreen
     /// drawn. Otherwise the script's own picture is shown.
     /// </summary>
     private ViewPicture ShownPicture => _player.Camping
-        ? new ViewPicture(ViewPictureKind.Picture, CampPicture, null, 0, (int)_game.Memory.Disk)
+        ? new ViewPicture(ViewPictureKind.Picture, CampPicture, null, 0, _game.Memory.Disk)
         : _player.Interface == Venue.Loot && _player.LootDrawn
-            ? new ViewPicture(ViewPictureKind.Picture, LootPicture, null, 0, (int)_game.Memory.Disk)
+            ? new ViewPicture(ViewPictureKind.Picture, LootPicture, null, 0, _game.Memory.Disk)
             : _player.ViewPicture;
     public const int CampPicture = 29;
     public const int LootPicture = 1;
@@ -1581,7 +1581,7 @@ public sealed class ExploreScreen : IScreen
         // The x,y prefix appears only while the byte at 0x49FB is zero. Facing and time always
         // appear, then CAMPING, or SEARCH when not camping.
         var line = memory.Read(0x49FB) == 0 ? $"{x},{y} " : "";
-        line = line + Facing.Letter((int)memory.Position.Facing) + " " + GameClock.Format(memory);
+        line = line + Facing.Letter(memory.Position.Facing) + " " + GameClock.Format(memory);
         if (camping) line += " CAMPING";
         else if (game.Loop.SearchOn) line += " SEARCH";
         return line;
@@ -1599,7 +1599,7 @@ public sealed class ExploreScreen : IScreen
     private void DrawOverlandMarker(IndexedFrame f, OverlandMarkerDraw m)
     {
         if (OverlandUi.Column(_game) is { } column)
-            _art.Overland.Art.DrawMarker(f, 8, 8, Overland.MarkerCell(column, m.Square.Item1, m.Square.Item2), m.Frame, (int)m.Facing, null);
+            _art.Overland.Art.DrawMarker(f, 8, 8, Overland.MarkerCell(column, m.Square.Item1, m.Square.Item2), m.Frame, m.Facing, null);
     }
 
     private bool OverlandBoxed => OverlandUi.Boxed(_player) || _player.Interface is Venue.Inn or Venue.Temple or Venue.Tavern;

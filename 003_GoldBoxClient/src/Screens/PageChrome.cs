@@ -64,7 +64,7 @@ public static class PageChrome
             foreach (var line in list.FrameSpill)
             {
                 font.DrawPassTwoFrom(f, line.Column * 8,
-                    line.Row * 8, line.Text, (int)line.Colour, 312);
+                    line.Row * 8, line.Text, line.Colour, 312);
             }
         }
         foreach (var (col, row, s, c) in p.Texts)

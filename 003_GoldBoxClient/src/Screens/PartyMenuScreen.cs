@@ -621,9 +621,9 @@ public sealed class PartyMenuScreen(PartyMenuFlow flow, ScriptRunner runner, ISc
                     if (field is not { } j) return GameAction.Cancel;
                     // A click on another field answers that field's number. On the field being
                     // changed, a right click gives Step and a left click gives StepBack.
-                    ClickReply(j == m.Field ? (object)ModifyKey.Step : j);
+                    ClickReply(j == m.Field ? ModifyKey.Step : j);
                 }
-                else if (field is { } k) ClickReply(k == m.Field ? (object)ModifyKey.StepBack : k);
+                else if (field is { } k) ClickReply(k == m.Field ? ModifyKey.StepBack : k);
                 else if (row == MenuRow && WordAt(m.Actions, col, WordsStart(m.Prompt, vertical: false)) is { } mi) { _flow.Highlight.Chosen(mi); ClickReply(mi == 0 ? ModifyKey.Ok : ModifyKey.Exit); }
                 break;
             case ChoiceRequest cr:
