@@ -48,7 +48,7 @@ namespace GoldBox.Client.Play
         {
             Ask = Camp.Dialog.Ask, State = State, Text = Text, Resources = Camp.Resources,
             Party = Camp.Party, Tables = Tables,
-            HallMask = Memory.Read(28072), GameSpeed = Memory.GameSpeed,
+            HallMask = Memory.Read(TrainingHall.HallMaskCell), GameSpeed = Memory.GameSpeed,
             Random = Random, Halt = Camp.Trade.Halt, ProgramWord = ProgramWord,
             YesNo = q => Camp.Dialog.YesNo(q)
         };

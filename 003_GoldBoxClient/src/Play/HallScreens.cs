@@ -32,7 +32,7 @@ namespace GoldBox.Client.Play
                 // Menu entries depend on whether a member is selected, the hall mask word at
                 // 28072, the password, and the defaults.
                 bool[] enabled = TrainingHall.MenuFlags(party.Current != null,
-                    h.Memory.Read(28072), trusted, h.Defaults);
+                    h.Memory.Read(TrainingHall.HallMaskCell), trusted, h.Defaults);
                 var entries = new List<HallEntry>();
                 for (int k = 0; k < enabled.Length; k++)
                 {
@@ -118,7 +118,7 @@ namespace GoldBox.Client.Play
                             // The ushort cast wraps when the change is negative. EndGameSequence
                             // passes this word to EndGame.Steps.
                             if (members != 0 && entry != TrainingHall.Entry.Load)
-                                h.Memory.Write(28222, (ushort)(h.Memory.Read(28222) + members));
+                                h.Memory.Write(EclPartyRules.PartySizeCell, (ushort)(h.Memory.Read(EclPartyRules.PartySizeCell) + members));
                             var note = h.Hooks.Notice?.Invoke();
                             if (note != null) Message(h.Trainer(), note, 14);
                         }

@@ -19,7 +19,7 @@ public sealed record JournalPlace(
     public static JournalPlace Of(PorGame game) {
         EclMemory m = game.Memory;
 
-        int Cell(int i) => m.Read((ushort)(18886 + i));
+        int Cell(int i) => m.Read((ushort)(GameClock.FirstCell + i));
 
         (int x, int y) = Overland.StatusPosition(m);
         // Minutes are two cells, tens then units: cells 2 and 1 holding 4 and 7 give 47.

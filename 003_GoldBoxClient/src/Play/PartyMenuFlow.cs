@@ -279,7 +279,7 @@ public sealed partial class PartyMenuFlow(Func<PlayerRequest, object> ask, Party
     }
 
     /// <summary>The game's flags word at 28072 of the current memory, 0 where none loads.</summary>
-    private ushort HallMask => (GameMemory ?? _loaded?.Memory)?.Read(28072) ?? (ushort)0;
+    private ushort HallMask => (GameMemory ?? _loaded?.Memory)?.Read(TrainingHall.HallMaskCell) ?? (ushort)0;
 
     /// <summary>The Hall's trainer over the run's resources; null where no resources are wired.</summary>
     private HallTrainer Trainer()
