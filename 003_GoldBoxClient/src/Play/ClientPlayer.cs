@@ -506,8 +506,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
         // The swap runs before upper-casing because it compares against the button text ordinally,
         // so case matters.
         labels.AddRange(Upper(OneWordSwap(choices)).Select(AmigaView.HmenuCase));
-        int n = Choose(null, labels, animates: CloseUpAnimates, amigaPens: AmigaView.HmenuPens);
-        return (ushort)n;
+        return (ushort)Choose(null, labels, animates: CloseUpAnimates, amigaPens: AmigaView.HmenuPens);
     }
 
     /// <summary>

@@ -689,10 +689,9 @@ public sealed class CombatChooser : IFightMenuChooser, IItemScreenChooser
     public void BattleBegins()
     {
         if (!Pauses) return;
-        byte s = View.Speed;
         // The blank pause is 225 ms per speed step, 900 ms at speed 4; speed 0 and speeds above 9
         // skip it.
-        if (s is > 0 and <= 9)
+        if (View.Speed is > 0 and <= 9)
             _ask(new DelayRequest(TimeSpan.FromMilliseconds(225 * View.Speed)) { BottomLine = ("", 10) });
         // A zero delay just shows the battle-begins line.
         _ask(new DelayRequest(TimeSpan.Zero) { BottomLine = (Text[CombatMsg.BattleBegins], 10) });

@@ -34,8 +34,7 @@ public static class MemberPick {
             });
 
             // Anything but a number counts as the last line.
-            int n = result is int i ? i : items.Count - 1;
-            pick = n;
+            pick = result is int i ? i : items.Count - 1;
             int count = party.Members.Count;
             // Escape does not end the prompt. It clears the member being considered and asks
             // again.

@@ -292,7 +292,7 @@ public sealed partial class PartyMenuFlow(Func<PlayerRequest, object> ask, Party
 
         // Built on each call so HallMask and GameSpeed follow the current memory. Hall state is
         // shared and survives between calls. GameSpeed is 1 when no memory is loaded.
-        HallTrainer tr = new()
+        return new()
         {
             Ask = _ask,
             State = Hall,
@@ -307,7 +307,6 @@ public sealed partial class PartyMenuFlow(Func<PlayerRequest, object> ask, Party
             ProgramWord = ProgramWord,
             YesNo = q => YesNo(q, 13),
         };
-        return tr;
     }
 
     private bool YesNo(string prompt, byte promptColour = 14)

@@ -68,10 +68,10 @@ public sealed class SaveBook
     public bool PageOn => Settings.SavePageOn;
 
     /// <summary>The original ten slots, A through J.</summary>
-    public static bool IsOriginalSlot(char c) { var u = char.ToUpperInvariant(c); return u is >= 'A' and <= 'J'; }
+    public static bool IsOriginalSlot(char c) { return char.ToUpperInvariant(c) is >= 'A' and <= 'J'; }
 
     /// <summary>The further slots, K through Z.</summary>
-    public static bool IsMoreSlot(char c) { var u = char.ToUpperInvariant(c); return u is >= 'K' and <= 'Z'; }
+    public static bool IsMoreSlot(char c) { return char.ToUpperInvariant(c) is >= 'K' and <= 'Z'; }
     /// <summary>
     /// Autosave slots are the digits '1' to '9'. They have no case, so no upper-casing is needed.
     /// </summary>

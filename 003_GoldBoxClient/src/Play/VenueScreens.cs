@@ -246,8 +246,7 @@ public static class VenueScreens
         // The row ends at the first null. A name of up to 30 characters stops at the field's end.
         // A longer name covers that null and runs into the second copy, so a 31-character name
         // with price 15 gives the name followed by "15".
-        var x = Array.IndexOf(raw, '\0');
-        return new string(raw, 0, x);
+        return new string(raw, 0, Array.IndexOf(raw, '\0'));
     }
 
     /// <summary>
