@@ -22,9 +22,9 @@ using GoldBox.Data.Dax;
 /// </summary>
 public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaUi
 {
-    private ScriptRunner sr;
+    private ScriptRunner _runner;
 
-    private Func<EclMemory> ss;
+    private Func<EclMemory> _memory;
     private readonly TextWindow _text;
     private Dialog _dialog;
     private string[] _viewOverlay;
@@ -49,8 +49,8 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
 
     public ClientPlayer(ScriptRunner runner, Func<EclMemory> memory)
     {
-        sr=runner;
-        ss=memory;
+        _runner=runner;
+        _memory=memory;
         _text = new TextWindow();
     }
 
@@ -81,7 +81,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
         // While text is typed this never returns. Each hour-long hold keeps the command line. With
         // typing off the print goes on at once.
         while (true)
-            sr.Ask(new DelayRequest(System.TimeSpan.FromHours(1)) { KeepCommandLine = true });
+            _runner.Ask(new DelayRequest(System.TimeSpan.FromHours(1)) { KeepCommandLine = true });
     }
 
     /// <summary>
@@ -113,9 +113,9 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
         // _atOnce silences both the word and the character holds while PrintAtOnce runs.
         if (!TypesText || _atOnce)
             return;
-        byte speed = ss().GameSpeed;
+        byte speed = _memory().GameSpeed;
         if (speed > 0)
-            sr.Ask(new DelayRequest(TextWindow.AmigaWordDelay(speed))
+            _runner.Ask(new DelayRequest(TextWindow.AmigaWordDelay(speed))
             {
                 Chained = true,
                 KeepCommandLine = true
@@ -129,13 +129,13 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     {
         if (!TypesText || _atOnce)
             return;
-        var memory = ss();
+        var memory = _memory();
         int speed = memory.GameSpeed;
         // Both the player's setting and program memory must allow typing, and speed 0 means no
         // hold. Speed 5 gives 50 ms per character.
         if (!memory.TypesText || speed <= 0)
             return;
-        sr.Ask(new DelayRequest(System.TimeSpan.FromMilliseconds(10 * speed))
+        _runner.Ask(new DelayRequest(System.TimeSpan.FromMilliseconds(10 * speed))
         {
             Chained = true,
             KeepCommandLine = true
@@ -160,7 +160,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     /// The window's presses-key prompts and pause, shared with the player's own Escape menu by
     /// wrapping the same ask; built on first use.
     /// </summary>
-    private Dialog Dialog => _dialog ??= new Dialog(r => sr.Ask(r), Text);
+    private Dialog Dialog => _dialog ??= new Dialog(r => _runner.Ask(r), Text);
 
     /// <summary>
     /// The placeholder lines shown over the view window for the picture last asked for.
@@ -259,14 +259,14 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
 
     private int Choose(string prompt, IReadOnlyList<string> items, bool vertical = false, int? cancel = null, bool animates = false, int? listRow = null, bool scriptText = false, (int Top, int Bottom)? amigaPens = null, ListPaging paging = null)
     {
-        var memory = ss();
+        var memory = _memory();
         bool animated = memory.MenuAnimates && FramesLoaded;
         animates |= animated;
         // MenuAnimates is reset in finally, so one menu uses up the arming even when the ask
         // throws. An answer that is not an int counts as 0.
         try
         {
-            return sr.Ask(new ChoiceRequest(prompt, items, vertical, cancel) { Animates = animates, EveryPass = animated, ListRow = listRow, Paging = paging, ScriptText = scriptText, AmigaPens = amigaPens }) is int n ? n : 0;
+            return _runner.Ask(new ChoiceRequest(prompt, items, vertical, cancel) { Animates = animates, EveryPass = animated, ListRow = listRow, Paging = paging, ScriptText = scriptText, AmigaPens = amigaPens }) is int n ? n : 0;
         }
         finally
         {
@@ -278,14 +278,14 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     /// <summary>
     /// Whether the close-up picture is armed to animate the next menu, as program memory holds it.
     /// </summary>
-    public bool PictureArmed { get => ss().PictureArmed; set => ss().PictureArmed = value; }
+    public bool PictureArmed { get => _memory().PictureArmed; set => _memory().PictureArmed = value; }
 
     /// <summary>
     /// Whether typed output is held back between characters the way the original holds it.
     /// </summary>
     public bool TypesText { get; set; } = true;
 
-    private bool CloseUpAnimates => ss().PictureShown && PictureArmed && ViewPicture is { Kind: ViewPictureKind.Picture };
+    private bool CloseUpAnimates => _memory().PictureShown && PictureArmed && ViewPicture is { Kind: ViewPictureKind.Picture };
 
     /// <summary>
     /// One response line, at once, then the key the player presses to go on.
@@ -293,7 +293,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     private void Acknowledge(string text)
     {
         PrintAtOnce(text);
-        sr.Ask(new KeyRequest(null));
+        _runner.Ask(new KeyRequest(null));
     }
 
     private void PrintAtOnce(string text)
@@ -309,7 +309,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     /// <summary>
     /// Makes a full text window pause for a key press, marking the page prompt as raised.
     /// </summary>
-    public void InstallPaging() => Text.Pause = () => { _pagePrompted = true; sr.Ask(new KeyRequest (null) { PagePrompt = true }); };
+    public void InstallPaging() => Text.Pause = () => { _pagePrompted = true; _runner.Ask(new KeyRequest (null) { PagePrompt = true }); };
 
     /// <summary>
     /// The page prompt raised since the last command prompt, taken and forgotten.
@@ -473,9 +473,9 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     /// </summary>
     public void Delay()
     {
-        var hold = AmigaView.MessagePause(ss().GameSpeed);
+        var hold = AmigaView.MessagePause(_memory().GameSpeed);
         if (hold > System.TimeSpan.Zero)
-            sr.Ask(new DelayRequest(hold));
+            _runner.Ask(new DelayRequest(hold));
     }
 
     /// <summary>
@@ -538,14 +538,14 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
             {
                 // `with { }` gives a fresh copy of the request each round. A null answer means the
                 // ask was abandoned and gives 0.
-                if ((raw = sr.Ask(ask with { }) as string) == null)
+                if ((raw = _runner.Ask(ask with { }) as string) == null)
                     return 0;
                 n = GoldBox.Core.Explore.DosLineInput.Number(raw);
             } while (n is null);
             return n.Value;
         }
         // NumberStyles.None rejects signs, spaces and separators, and any such answer reads as 0.
-        return int.TryParse(AmigaView.Number(sr.Ask, ask) ?? "", System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int amiga) ? amiga : 0;
+        return int.TryParse(AmigaView.Number(_runner.Ask, ask) ?? "", System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int amiga) ? amiga : 0;
     }
 
     /// <summary>
@@ -555,7 +555,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     {
         // The Amiga field is one character shorter and keeps the typed case. Anything but a string
         // answer gives an empty string.
-        var ask = sr.Ask(new TextRequest("", false, AmigaView.On ? 39 : 40) { KeepsCase = AmigaView.On, ScriptInput = true });
+        var ask = _runner.Ask(new TextRequest("", false, AmigaView.On ? 39 : 40) { KeepsCase = AmigaView.On, ScriptInput = true });
         return ask as string ?? "";
     }
 
@@ -565,7 +565,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     public void Who(string prompt)
     {
         // The current member changes only on a pick of 0 or more with a party present.
-        if (PickCharacter(prompt) is { } index and >= 0 && ss().Party is { } party)
+        if (PickCharacter(prompt) is { } index and >= 0 && _memory().Party is { } party)
             party.CurrentIndex = index;
     }
 
@@ -577,7 +577,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     {
         // With no party, no members or no trade context this gives null, and nothing is asked or
         // cleared.
-        if (ss().Party is not { Members.Count: > 0 } party || Trade(null) is not { } t)
+        if (_memory().Party is not { Members.Count: > 0 } party || Trade(null) is not { } t)
             return null;
         Text.ClearRect(1, 17, 38, 22);
         return MemberPick.Run(t, AmigaView.Case(prompt), party.Current, Resources.SelectMenu ?? "Select") is { } c ? party.Members.IndexOf(c) : -1;
@@ -657,7 +657,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
         Log.Add($"CALL {routine:X4}");
         // Only routine 0xBA03 plays a sound, and only when cell 0x03DE has been written. Values
         // other than 8 and 10 play nothing.
-        if (routine == 0xBA03 && ss().SpecialWriteValues.TryGetValue(0x03DE, out ushort cue))
+        if (routine == 0xBA03 && _memory().SpecialWriteValues.TryGetValue(0x03DE, out ushort cue))
             if (cue == 8)
                 Sound.Cue(SoundCue.WheelSettle);
             else if (cue == 10)
@@ -696,7 +696,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
             // Holds by pass number. Passes before Pan.Count hold 510 ms, the pass at Pan.Count
             // holds 410 ms, and any later pass holds one update.
             var hold = pass < tables.Pan.Count ? RecoveryFrame : pass == tables.Pan.Count ? RecoveryLastPass : AnimationTiming.OneUpdate;
-            sr.Ask(new DelayRequest(hold) { Animation = true });
+            _runner.Ask(new DelayRequest(hold) { Animation = true });
         }, Delay, randomMode =>
         {
             var amiga = art?.AmigaRecovery;
@@ -799,7 +799,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
             },
             State = state,
             Text = Resources.HallTexts,
-            Memory = ss(),
+            Memory = _memory(),
             Tables = Resources.Training,
             Random = n => game != null ? game.Rng.Next(n) : (ushort)0,
             Defaults = Resources.HallDefaults,
@@ -807,7 +807,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
             ProgramWord = () => ProgramWord
         };
         Hall = state;
-        var memory = ss();
+        var memory = _memory();
         memory.InterfaceState = 0;
         try
         {
@@ -833,7 +833,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
         if (game == null)
         {
             // With no game the window reset still runs, using the state held in memory.
-            InterfaceDrawn(ss().InterfaceState);
+            InterfaceDrawn(_memory().InterfaceState);
             return;
         }
         FollowInterface(game);
@@ -896,7 +896,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     public bool PictureUndrawn { get; set; }
 
     public bool CampingLine => Camping ||
-        (Interface == null && Hall == null && ss().InterfaceState == 2 && Game()?.Loop.OverlandInterfacePending != true);
+        (Interface == null && Hall == null && _memory().InterfaceState == 2 && Game()?.Loop.OverlandInterfacePending != true);
 
     public string ProgramWord { get; set; }
 
@@ -911,7 +911,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
 
     public HallHooks HallHooks { get; } = new HallHooks();
 
-    public void EndGameSequence() => HallScreens.EndGameSequence(this, Text, sr.Ask, ss());
+    public void EndGameSequence() => HallScreens.EndGameSequence(this, Text, _runner.Ask, _memory());
 
     /// <summary>
     /// An encounter picture: a close-up picture or portrait at distance zero, a sprite further off.
@@ -924,16 +924,16 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
             : new[] { "MONSTER", $"SPRITE {sprite}", $"DISTANCE {distance}", "", "(ART NOT", "FOUND)" };
         // A head cell of 0xFF means no head: the close-up is a plain picture, and VenuePortrait is
         // left as it was.
-        ushort head = ss().Read(0x6DE1);
+        ushort head = _memory().Read(0x6DE1);
         if (distance == 0 && head != 0xFF)
             VenuePortrait = ((byte)head, picture);
         ViewPicture shown;
         if (distance != 0)
-            shown = new ViewPicture(ViewPictureKind.Sprite, sprite, null, distance, ss().Disk) { OnOverland = ss().ViewMode != 1 };
+            shown = new ViewPicture(ViewPictureKind.Sprite, sprite, null, distance, _memory().Disk) { OnOverland = _memory().ViewMode != 1 };
         else if (head == 0xFF)
-            shown = new ViewPicture(ViewPictureKind.Picture, picture, null, 0, ss().Disk);
+            shown = new ViewPicture(ViewPictureKind.Picture, picture, null, 0, _memory().Disk);
         else
-            shown = new ViewPicture(ViewPictureKind.Portrait, picture, head, 0, ss().Disk);
+            shown = new ViewPicture(ViewPictureKind.Portrait, picture, head, 0, _memory().Disk);
         ViewPicture = shown;
     }
 
@@ -948,7 +948,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
         }
         ViewBlanked = false;
         ViewOverlay = new[] { "MONSTER", $"SPRITE {sprite}", $"DISTANCE {distance}", "", "(ART NOT", "FOUND)" };
-        ViewPicture = new ViewPicture(ViewPictureKind.Sprite, sprite, null, 0, ss().Disk) { OnOverland = ss().ViewMode != 1 };
+        ViewPicture = new ViewPicture(ViewPictureKind.Sprite, sprite, null, 0, _memory().Disk) { OnOverland = _memory().ViewMode != 1 };
     }
 
     public void ShowPicture(byte picture, byte? head)
@@ -958,8 +958,8 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
             ? new[] { "PICTURE", $"HEAD {head.Value}", $"BODY {picture}" }
             : new[] { "PICTURE", $"{picture}" };
         ViewPicture = head.HasValue
-            ? new ViewPicture(ViewPictureKind.Portrait, picture, head.Value, 0, ss().Disk)
-            : new ViewPicture(ViewPictureKind.Picture, picture, null, 0, ss().Disk);
+            ? new ViewPicture(ViewPictureKind.Portrait, picture, head.Value, 0, _memory().Disk)
+            : new ViewPicture(ViewPictureKind.Picture, picture, null, 0, _memory().Disk);
         if (head.HasValue)
             VenuePortrait = (head.Value, picture);
     }
@@ -982,7 +982,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     {
         // A blank asked for before this frame carries over as a blanked box, except while the
         // overland view is shown.
-        if (ViewBlanked && !Overland.Shown(ss()))
+        if (ViewBlanked && !Overland.Shown(_memory()))
             ViewBoxBlank = true;
         ViewBlanked = false;
         ViewOverlay = null;
@@ -999,7 +999,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     public void ShowEncounterMessage(EncounterMessage message)
     {
         Text.Print(Resources.Texts[message == EncounterMessage.BothSidesWait ? Msg.BothSidesWait : Msg.MonstersFlee], true, 10);
-        sr.Ask(new DelayRequest(TimeSpan.FromMilliseconds(900)));
+        _runner.Ask(new DelayRequest(TimeSpan.FromMilliseconds(900)));
     }
 
     public int ChooseParleyAttitude() => Choose(null, Resources.Texts.Words(Msg.ParleyAttitudes));
@@ -1010,17 +1010,17 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     public void Fight(EncounterState state) =>
         Acknowledge($"A FIGHT WITH {state.Monsters.Count} CREATURES. THE FIGHT IS NOT IN THIS BUILD YET: IT COUNTS AS WON.");
 
-    public IEnumerable<EclCharacter> PartyMembers => (Game() is null ? null : ss().Party?.Members) ?? new List<EclCharacter>();
+    public IEnumerable<EclCharacter> PartyMembers => (Game() is null ? null : _memory().Party?.Members) ?? new List<EclCharacter>();
 
     public CombatView FightView { get; } = new CombatView();
 
     public Action<int> PlaySong { get; init; }
 
-    public CombatChooser Chooser => _chooser ??= new CombatChooser(sr.Ask, FightView)
+    public CombatChooser Chooser => _chooser ??= new CombatChooser(_runner.Ask, FightView)
     {
         Resources = () => Resources,
-        Typing = () => ss().TypesText,
-        PortraitsOn = () => CampSettings.Portraits(ss())
+        Typing = () => _memory().TypesText,
+        PortraitsOn = () => CampSettings.Portraits(_memory())
     };
 
     public void Fight(EncounterState state, GoldBox.Core.Game.Fight fight)
@@ -1031,11 +1031,11 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
         // The picture standing when the fight starts is marked as freed, so FramesLoaded no longer
         // treats it as a frame to animate menus over after the fight.
         _freedPicture = ViewPicture;
-        int speed = ss().GameSpeed;
+        int speed = _memory().GameSpeed;
         // Game speeds above 9 reach the fight view as 0. The speed is written back from the fight
         // view afterwards, so a change made during the fight is kept, and so is the 0.
         FightView.Speed = (byte)(speed <= 9 ? speed : 0);
-        FightView.Dungeon = ss().ViewMode == 1;
+        FightView.Dungeon = _memory().ViewMode == 1;
         PlaySong?.Invoke(2);
         Chooser.BattleBegins();
         Chooser.Attach(fight);
@@ -1049,7 +1049,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
             // The chooser is detached in finally, so a fight that throws still leaves no chooser
             // attached.
             Chooser.Detach(fight);
-            ss().GameSpeed = FightView.Speed;
+            _memory().GameSpeed = FightView.Speed;
         }
     }
 
@@ -1101,7 +1101,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
             // The rows are handed over again after printing, so the finished text stands while the
             // key is awaited.
             Window = box.WindowLines();
-            sr.Ask(new KeyRequest(texts[Msg.PressAnyKey]) { Original = texts.Raw(Msg.PressAnyKey) });
+            _runner.Ask(new KeyRequest(texts[Msg.PressAnyKey]) { Original = texts.Raw(Msg.PressAnyKey) });
         }
         finally
         {
@@ -1124,7 +1124,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
         {
             Text.MoveTo(Text.Column, 17);
             clear = true;
-            sr.Ask(new KeyRequest(texts[Msg.DamageHitContinue]) { Colour = 15, Original = texts.Raw(Msg.DamageHitContinue), AmigaPen = "keyDamage" });
+            _runner.Ask(new KeyRequest(texts[Msg.DamageHitContinue]) { Colour = 15, Original = texts.Raw(Msg.DamageHitContinue), AmigaPen = "keyDamage" });
         }
         Text.MoveTo(38, Text.Row);
         // Only pens 16 to 31 are taken from the Amiga call. Anything else prints in pen 15.
@@ -1153,12 +1153,12 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
                 (string, byte)? bottom = _pagePrompted
                     ? ((Resources.PagePrompt ?? "PRESS A KEY").ToUpperInvariant(), (byte)13)
                     : null;
-                sr.Ask(new DelayRequest(hold) { BottomLine = bottom });
+                _runner.Ask(new DelayRequest(hold) { BottomLine = bottom });
             }
         }
         try
         {
-            sr.Ask(new KeyRequest(texts[Msg.DamageContinue]) { Colour = 15, Original = texts.Raw(Msg.DamageContinue), AmigaPen = "keyDamage" });
+            _runner.Ask(new KeyRequest(texts[Msg.DamageContinue]) { Colour = 15, Original = texts.Raw(Msg.DamageContinue), AmigaPen = "keyDamage" });
         }
         finally
         {
@@ -1223,7 +1223,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     /// </summary>
     internal TradeContext Trade(EncounterState state)
     {
-        var party = ss().Party;
+        var party = _memory().Party;
         if (party == null)
             return null;
         var game = Game();
@@ -1305,7 +1305,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
             TalkOverItemsPage = on => ItemsTalk?.Invoke(on ? Text : null),
             FrameOverItemsPage = on => ItemsTalkFramed?.Invoke(on),
             Coins = Coins,
-            Memory = ss(),
+            Memory = _memory(),
             PickMenu = Resources.TargetMenu,
             InterfaceRedraw = () =>
             {
@@ -1347,7 +1347,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
         Log.Add($"program halt: run-time error {e.Code} ({e.Message})");
         Console.Error.WriteLine($"game logic: the original program halts here with run-time error {e.Code}: {e.Message}");
         PrintAtOnce(HaltNotice(e));
-        sr.Ask(new KeyRequest(null));
+        _runner.Ask(new KeyRequest(null));
         // With no Quit set, the game goes on after the key.
         Quit?.Invoke();
     }
@@ -1376,10 +1376,10 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     /// </summary>
     public void Flash(string text, byte colour)
     {
-        var pause = AmigaView.MessagePause(ss().GameSpeed);
+        var pause = AmigaView.MessagePause(_memory().GameSpeed);
         // At a speed whose pause is zero, the line is never shown.
         if (pause.Ticks > 0)
-            sr.Ask(new DelayRequest(pause) { BottomLine = (text, colour) });
+            _runner.Ask(new DelayRequest(pause) { BottomLine = (text, colour) });
     }
 
     /// <summary>
@@ -1414,7 +1414,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
         // Once per game, so the event handler is never added twice.
         if (!_effectsShown.Add(g))
             return;
-        var shown = new OutsideEffectMessages(Text, sr.Ask, () => ss().GameSpeed, Resources.CombatTexts, () => false,
+        var shown = new OutsideEffectMessages(Text, _runner.Ask, () => _memory().GameSpeed, Resources.CombatTexts, () => false,
             cue => Sound.Cue(cue), null, HoldRosterName, ReleaseRosterNames);
         g.OutsideEffects.Event += (c, e) => shown.Show(c, e, g.OutsideEffects);
         FollowInterface(g);
@@ -1422,12 +1422,12 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
 
     private EclCharacter ShownCurrent()
     {
-        var party = ss().Party;
+        var party = _memory().Party;
         // After the script has changed the party, its selected member is shown in place of
         // Current.
         if (party is { ChangedByScript: true, Selected: { } selected })
             return selected;
-        return ss().Party?.Current;
+        return _memory().Party?.Current;
     }
 
     public void HoldRosterName(EclCharacter c)
@@ -1460,7 +1460,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
         EclCharacter current = null;
         try
         {
-            var party = ss().Party;
+            var party = _memory().Party;
             if (party != null)
             {
                 // Keys compare by reference, so two members with equal values stay separate
@@ -1527,7 +1527,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
         var before = Interface;
         OtherLayout();
         Interface = Venue.Camp;
-        var memory = ss();
+        var memory = _memory();
         // The previous venue and interface state are put back in finally, and the song is stopped,
         // even when the camp throws.
         byte state = memory.InterfaceState;
@@ -1568,7 +1568,7 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
 
     private CampContext CampContextFor(TradeContext t, Action interfaceRedraw = null)
     {
-        var memory = ss();
+        var memory = _memory();
         var game = Game();
         Func<ushort, ushort> random = n => game != null ? game.Rng.Next(n) : (ushort)0;
         var table = Resources.Spells ?? new SpellTable(new Dictionary<int, SpellInfo>());
@@ -1622,9 +1622,9 @@ public sealed class ClientPlayer : IEclHost, IEncounterUi, ICombatRunner, IAreaU
     {
         EclParty party;
         // SaveFolder, a party and a game are all needed, or the save is refused with a message.
-        if (SaveFolder == null || (party = ss().Party) == null || Game() == null)
+        if (SaveFolder == null || (party = _memory().Party) == null || Game() == null)
             return "NO SAVE FOLDER.";
-        var memory = ss();
+        var memory = _memory();
         AmigaView.SaveNames(party.Members);
         Game().Art.WallCache.WriteTo(memory);
         // Unlike SaveSnapshot, these changes to live memory stay after the save.

@@ -126,9 +126,9 @@ public sealed class ClientResources
         Func<int, string?> Stride(int b, int stride) => k => v13 && k is >= 0 and <= 255
             ? program!.PascalString(b + stride * k, stride - 1) : null;
         // A type counts as a scroll when its first item-type column is 11, 12 or 13.
-        Func<byte, bool> Scrolls = items is null ? _ => false : t => items[t, 0] is >= 11 and <= 13;
+        Func<byte, bool> isScroll = items is null ? _ => false : t => items[t, 0] is >= 11 and <= 13;
         return new ClientResources
-        { Texts = new(program), CombatTexts = new(program), ItemWord = program is null ? _ => null : program.ItemWord, IsScroll = Scrolls, ItemTypes = items,
+        { Texts = new(program), CombatTexts = new(program), ItemWord = program is null ? _ => null : program.ItemWord, IsScroll = isScroll, ItemTypes = items,
           TempleNames = program?.TempleNames(), CampMenu = camp, MagicMenu = Pascal(MagicMenuDs), AlterMenu = Pascal(AlterMenuDs),
           OrderMenus = v13 && Pascal(OrderMenuDs) is { } order && Pascal(0x5AD) is { } specif ? [order, specif] : null,
           SpellName = id => id is >= 1 and <= 56 ? Pascal(SpellNamesDs + 41 * (id - 1)) : null,

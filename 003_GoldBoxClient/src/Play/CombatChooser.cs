@@ -672,7 +672,7 @@ public sealed class CombatChooser : IFightMenuChooser, IItemScreenChooser
             fs.Event += SpellEvent;
             fs.Effects.Event += EffectMessage;
         }
-        if (fight.Controller is MenuController mc3 && mc3.Ai is MonsterAi ai)
+        if (fight.Controller is MenuController menu && menu.Ai is MonsterAi ai)
         {
             ai.Message = AiSays;
             ai.Starting = _ => { View.MovePrompt = null; View.Row24Written(); ClearMessageWindow(); };
@@ -725,8 +725,8 @@ public sealed class CombatChooser : IFightMenuChooser, IItemScreenChooser
         fight.State.Flight = null;
         fight.State.Posed = null;
         fight.PartyMemberDying = null; fight.Guarded = null; fight.StepDrawing = null; fight.StepDrawn = null; fight.GuardAttacking = null; fight.PanelShown = null;
-        if (fight.Spells is FightSpells fs2) { fs2.Announce = null; fs2.CastDone = null; fs2.ItemUsed = null; fs2.Event -= SpellEvent; fs2.Effects.Event -= EffectMessage; }
-        if (fight.Controller is MenuController mc3 && mc3.Ai is MonsterAi ai) { ai.Message = null; ai.PanelRedrawn = null; ai.ReadyNotice = null; }
+        if (fight.Spells is FightSpells spells) { spells.Announce = null; spells.CastDone = null; spells.ItemUsed = null; spells.Event -= SpellEvent; spells.Effects.Event -= EffectMessage; }
+        if (fight.Controller is MenuController menu && menu.Ai is MonsterAi ai) { ai.Message = null; ai.PanelRedrawn = null; ai.ReadyNotice = null; }
         // The per-fight state is reset so nothing carries into the next fight.
         _menu = null;
         _announced = null;

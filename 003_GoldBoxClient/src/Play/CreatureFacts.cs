@@ -204,13 +204,13 @@ public readonly record struct NextLevel(int? Needed, int Class, int Level, int? 
             // take the line as the fallback.
             if (firstProgressing < 0) firstProgressing = k;
             if (LevelStats.RaceLimitStops(c, k)) continue;
-            int t2 = t.Threshold(k, lvl + 1);
+            int nextThreshold = t.Threshold(k, lvl + 1);
             // A threshold of zero or below means the table has no next level for this class.
-            if (t2 <= 0) continue;
+            if (nextThreshold <= 0) continue;
             // The strict less-than keeps the earlier class on a tie. The distance goes negative
             // when xp is already past the threshold, and the most negative distance wins. With
             // thresholds 2500 and 2250 and 2000 xp, the second class wins with 250.
-            if (best is null || t2 - xp < best) { best = t2 - xp; bestClass = k; }
+            if (best is null || nextThreshold - xp < best) { best = nextThreshold - xp; bestClass = k; }
         }
         // When the fallback class is used, Needed stays null.
         int cls = bestClass >= 0 ? bestClass : firstProgressing;

@@ -12,7 +12,7 @@ namespace GoldBox.Client.Play
     {
         public const char PasswordKey = 'J';
 
-        private const byte Chrome11 = 11;
+        private const byte CaptionColour = 11;
 
         public static void Run(HallContext h)
         {
@@ -223,7 +223,7 @@ namespace GoldBox.Client.Play
             // 3 puts it at column 7.
             var page = new List<(int, int, string, byte)>
             {
-                (4, 4, name, Chrome11),
+                (4, 4, name, CaptionColour),
                 (name.Length + 4, 4, AmigaView.Case(h.Text["Hall.WillBecome"]), 10)
             };
             int row = 4;
@@ -284,7 +284,7 @@ namespace GoldBox.Client.Play
             for (;;)
             {
                 var answer = h.Ask(new ListRequest(
-                    new[] { new ListLine(caption, Chrome11, 1) }, lines,
+                    new[] { new ListLine(caption, CaptionColour, 1) }, lines,
                     new[] { AmigaView.Case(h.Text["Hall.Learn"]) },
                     null, 5, 18)
                 {

@@ -342,18 +342,18 @@ public sealed class AutomapScreen : IScreen
         else if (Shown is int show && show >= 0 && _session.MapOf(_game, show) is { } map)
         {
             // The party marker and its position line appear only on the party's own map.
-            bool party1 = AutomapSession.CurrentMap(_game) == show;
+            bool onPartyMap = AutomapSession.CurrentMap(_game) == show;
             // Read takes a function with a result, so 0 is a throwaway.
             _session.State.Read(s =>
             {
                 // What is seen of an unvisited map is the settings' call.
                 AutomapRender.DrawMap(f, MapX, MapY, Cell, map, s.Map(show),
                     _session.Settings.AutomapReveal,
-                    party1 ? (party.X, party.Y, party.Facing) : null, (_cx, _cy), _session.Overlay);
+                    onPartyMap ? (party.X, party.Y, party.Facing) : null, (_cx, _cy), _session.Overlay);
                 return 0;
             });
             // Where the party is - so a square clicked elsewhere reads as somewhere else.
-            if (party1)
+            if (onPartyMap)
                 Chrome.Text(f, _font, PanelCol, 2,
                     $"PARTY {party.X},{party.Y} {Facing.Letter(party.Facing)}", 10);
             Chrome.Text(f, _font, PanelCol, 4, $"SQUARE {_cx},{_cy}", 14);

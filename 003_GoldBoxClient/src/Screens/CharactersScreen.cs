@@ -812,13 +812,13 @@ public sealed class CharactersScreen : IScreen
             + (errors > 0 ? " (THE GAME COULD NOT HAVE MADE IT)" : "") + ".").ToList();
         var all = issues.SelectMany(i =>
             Wrap($"{i.Severity.ToUpperInvariant()}: {i.Field.ToUpperInvariant()}: {i.Message.ToUpperInvariant()}")).ToList();
-        var all2 = lines.Concat(all).ToList();
+        var allLines = lines.Concat(all).ToList();
         // Up to 8 lines are shown in full. With more, 7 are kept, a pointer line is added, and the
         // full messages get a page of their own. A summary line plus 9 message lines makes 10, so
         // 7 show.
-        return all2.Count <= 8
-            ? (all2.Concat(new[] { "WRITE AS:" }).ToList(), null)
-            : (all2.Take(7).Append("... (ALL THE RULES MESSAGES BELOW)").Append("WRITE AS:").ToList(), all);
+        return allLines.Count <= 8
+            ? (allLines.Concat(new[] { "WRITE AS:" }).ToList(), null)
+            : (allLines.Take(7).Append("... (ALL THE RULES MESSAGES BELOW)").Append("WRITE AS:").ToList(), all);
     }
 
     /// <summary>A save onto one of the saves program's named save games: the file's party is shown by name, read from its records.</summary>

@@ -618,12 +618,12 @@ public sealed class CombatScreen
         int m = pr.Entries.Count;
         // The step keys move rows only when the keyboard was the last device used.
         bool pc = input.LastDevice == InputDevice.Keyboard;
-        var page10 = ListWindowRoutine.DigitRowKey(input);
+        var digitKey = ListWindowRoutine.DigitRowKey(input);
         if (n > 0 && (input.Pressed(GameAction.MenuUp) || input.Pressed(GameAction.PreviousMember)
-            || (pc && input.Pressed(GameAction.StepUpLeft)) || page10 is (byte)'G'))
+            || (pc && input.Pressed(GameAction.StepUpLeft)) || digitKey is (byte)'G'))
             page.Selected = (page.Selected + n - 1) % n;
         if (n > 0 && (input.Pressed(GameAction.MenuDown) || input.Pressed(GameAction.NextMember)
-            || (pc && input.Pressed(GameAction.StepDownLeft)) || page10 is (byte)'O'))
+            || (pc && input.Pressed(GameAction.StepDownLeft)) || digitKey is (byte)'O'))
             page.Selected = (page.Selected + 1) % n;
         if (m > 0 && (input.Pressed(GameAction.MenuLeft) || input.NewInput == (InputDevice.Keyboard, "OemComma")))
             _selected = (_selected + m - 1) % m;
@@ -968,7 +968,7 @@ public sealed class CombatScreen
     {
         // A creature with no attack pose falls back to its still picture.
         if (c[CombatRules.Npc] >= 128 && c[CombatRules.Npc] != 179
-            && (_view.Fight is not { } icon || icon.Record(c)[19] != 0))
+            && (_view.Fight is not { } fight || fight.Record(c)[19] != 0))
             return _view.IconPictures.TryGetValue(c[191], out int icv)
                 ? _art.Monster(icv & 255, attack, icv >> 8) ?? _art.Monster(icv & 255, false, icv >> 8)
                 : null;

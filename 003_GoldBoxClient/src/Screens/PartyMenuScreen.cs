@@ -487,18 +487,18 @@ public sealed class PartyMenuScreen(PartyMenuFlow flow, ScriptRunner runner, ISc
     /// A line with a cap answers empty on Escape.</summary>
     private Reply? TypeOrPick(TextRequest t, ActionInput input)
     {
-        if (input.NewInput is (InputDevice.Keyboard, var t6))
+        if (input.NewInput is (InputDevice.Keyboard, var key))
         {
-            if (t6 == "Enter") return new Reply(_typed);
-            if (t6 == "Escape" && t.Maximum != null) return new Reply("");
+            if (key == "Enter") return new Reply(_typed);
+            if (key == "Escape" && t.Maximum != null) return new Reply("");
             // With the Amiga view on, Escape is not an answer. It falls through to the grid code
             // below, where Cancel erases.
-            if (t6 == "Escape" && !AmigaView.On) return new Reply(_typed);
-            if (t6 == "Back") { Erase(); return null; }
-            if (CharGrid.KeyChar(t6, input, t.KeepsCase) is { } cc) { Type(t, cc); return null; }
+            if (key == "Escape" && !AmigaView.On) return new Reply(_typed);
+            if (key == "Back") { Erase(); return null; }
+            if (CharGrid.KeyChar(key, input, t.KeepsCase) is { } cc) { Type(t, cc); return null; }
             // Any other key that typed nothing is swallowed here, so it cannot also act on the
             // grid.
-            if (t6 is "Up" or "Down" or "Left" or "Right" or "Escape") { /* fall through to the grid */ } else return null;
+            if (key is "Up" or "Down" or "Left" or "Right" or "Escape") { /* fall through to the grid */ } else return null;
         }
         if (input.Pressed(GameAction.MenuLeft)) _selected = (_selected + Cells - 1) % Cells;
         if (input.Pressed(GameAction.MenuRight)) _selected = (_selected + 1) % Cells;
@@ -584,11 +584,11 @@ public sealed class PartyMenuScreen(PartyMenuFlow flow, ScriptRunner runner, ISc
                 else if (row == MenuRow && m.Notice == null && col < m.Prompt.Length) ClickReply('J');
                 else if (row >= RosterRow && row - RosterRow < _flow.Party.Members.Count && row < ItemsRow) // a party row steps towards that member
                 {
-                    var m2 = row - RosterRow;
+                    var clicked = row - RosterRow;
                     // A negative current index counts as member 0. A click steps one member
                     // towards the clicked row, and a click on the current member does nothing.
                     var cur = Math.Max(0, _flow.Party.CurrentIndex);
-                    if (m2 != cur) ClickReply(m2 > cur ? -3 : -2);
+                    if (clicked != cur) ClickReply(clicked > cur ? -3 : -2);
                 }
                 break;
             case PickRequest p:
