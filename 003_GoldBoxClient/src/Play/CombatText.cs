@@ -1,4 +1,4 @@
-using Boxes = GoldBox.Core.Game;
+using GoldBox.Core.Game;
 using GoldBox.Data.Por;
 
 namespace GoldBox.Client.Play;
@@ -31,7 +31,7 @@ public sealed class CombatText
         }
         // Effect keys are used exactly as given, with no prefix added. That is why EffectTable
         // stores full keys.
-        foreach (var key in Boxes.EffectTexts.All)
+        foreach (var key in EffectTexts.All)
         {
             var line = program.Text(key);
             if (line is not null) _effects[key] = line;
@@ -70,17 +70,17 @@ public sealed class CombatText
     /// This maps a handler event to its combat line. It returns null for any other event so the
     /// caller can try another mapping.
     /// </summary>
-    internal static CombatMsg? HandlerMessage(Boxes.EffectEvent e) => e switch
+    internal static CombatMsg? HandlerMessage(EffectEvent e) => e switch
     {
-        Boxes.EffectEvent.HandlerStartsTraining => CombatMsg.HandlerStartsTraining,
-        Boxes.EffectEvent.HandlerHardier => CombatMsg.HandlerHardier,
-        Boxes.EffectEvent.HandlerSilenced => CombatMsg.HandlerSilenced,
-        Boxes.EffectEvent.HandlerGainsItem => CombatMsg.HandlerGainsItem,
-        Boxes.EffectEvent.HandlerLostImage => CombatMsg.HandlerLostImage,
-        Boxes.EffectEvent.HandlerCoughing => CombatMsg.HandlerCoughing,
-        Boxes.EffectEvent.HandlerAges => CombatMsg.HandlerAges,
-        Boxes.EffectEvent.HandlerAvoids => CombatMsg.HandlerAvoids,
-        Boxes.EffectEvent.HandlerWeakened => CombatMsg.HandlerWeakened,
+        EffectEvent.HandlerStartsTraining => CombatMsg.HandlerStartsTraining,
+        EffectEvent.HandlerHardier => CombatMsg.HandlerHardier,
+        EffectEvent.HandlerSilenced => CombatMsg.HandlerSilenced,
+        EffectEvent.HandlerGainsItem => CombatMsg.HandlerGainsItem,
+        EffectEvent.HandlerLostImage => CombatMsg.HandlerLostImage,
+        EffectEvent.HandlerCoughing => CombatMsg.HandlerCoughing,
+        EffectEvent.HandlerAges => CombatMsg.HandlerAges,
+        EffectEvent.HandlerAvoids => CombatMsg.HandlerAvoids,
+        EffectEvent.HandlerWeakened => CombatMsg.HandlerWeakened,
         _ => null,
     };
 
@@ -89,17 +89,17 @@ public sealed class CombatText
     /// own. Only the blindness, dispel, curse-lifted and uncursed events carry HealBreakdown =
     /// true. Any other event gives null.
     /// </summary>
-    internal static (CombatMsg Id, bool HealBreakdown)? SpellMessage(Boxes.EffectEvent e) => e switch
+    internal static (CombatMsg Id, bool HealBreakdown)? SpellMessage(EffectEvent e) => e switch
     {
-        Boxes.EffectEvent.SpellStrengthened => (CombatMsg.HandlerStronger, false),
-        Boxes.EffectEvent.SpellReduced => (CombatMsg.SpellReduced, false),
-        Boxes.EffectEvent.SpellCured => (CombatMsg.SpellEffectRemoved, false),
-        Boxes.EffectEvent.SpellCloud => (CombatMsg.SpellCloudFormed, false),
-        Boxes.EffectEvent.SpellUnblinded => (CombatMsg.SpellBlindnessCured, true),
-        Boxes.EffectEvent.SpellDispelled => (CombatMsg.SpellMagicDispelled, true),
-        Boxes.EffectEvent.SpellCurseLifted => (CombatMsg.SpellCurseLifted, true),
-        Boxes.EffectEvent.SpellUncursed => (CombatMsg.SpellItemUncursed, true),
-        Boxes.EffectEvent.SpellRestoredLevel => (CombatMsg.SpellLevelRestored, false),
+        EffectEvent.SpellStrengthened => (CombatMsg.HandlerStronger, false),
+        EffectEvent.SpellReduced => (CombatMsg.SpellReduced, false),
+        EffectEvent.SpellCured => (CombatMsg.SpellEffectRemoved, false),
+        EffectEvent.SpellCloud => (CombatMsg.SpellCloudFormed, false),
+        EffectEvent.SpellUnblinded => (CombatMsg.SpellBlindnessCured, true),
+        EffectEvent.SpellDispelled => (CombatMsg.SpellMagicDispelled, true),
+        EffectEvent.SpellCurseLifted => (CombatMsg.SpellCurseLifted, true),
+        EffectEvent.SpellUncursed => (CombatMsg.SpellItemUncursed, true),
+        EffectEvent.SpellRestoredLevel => (CombatMsg.SpellLevelRestored, false),
         _ => null,
     };
 
