@@ -317,7 +317,7 @@ namespace GoldBox.Client.Play
             int speed = memory.GameSpeed;
             try
             {
-                foreach (var step in amiga ? EndGame.AmigaSteps() : EndGame.Steps(memory.Read(28222), speed))
+                foreach (var step in amiga ? EndGame.AmigaSteps() : EndGame.Steps(memory.Read(EclPartyRules.PartySizeCell), speed))
                 {
                         switch (step)
                         {
