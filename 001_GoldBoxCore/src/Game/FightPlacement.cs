@@ -232,12 +232,12 @@ public static class FightPlacement
         CombatTables t = map.Tables;
         TeamGrid tg = teams[team & 1];
 
-        // Whether a wall closes the given direction from the team's square; only the 3D views have walls.
+        // Whether a wall closes the given direction from the team's square; only the 3D view has walls.
         bool Walled(int dir)
         {
             int sx = unchecked((sbyte)(tg.PlaceX + area.PartyX));
             int sy = unchecked((sbyte)(tg.PlaceY + area.PartyY));
-            return area.ViewMode <= 1 && ArenaBuilder.WallBetween(area.Map!, area.EclBlock, sx, sy, dir) == 1;
+            return area.ViewMode == 1 && ArenaBuilder.WallBetween(area.Map!, area.EclBlock, sx, sy, dir) == 1;
         }
 
         bool lowerEdge = true;

@@ -80,6 +80,32 @@ public sealed class GameTests
         Assert.Equal(1, hero[FightRules.InPlay]);
     }
 
+    [Fact]
+    public void AFightInViewZeroIsPlacedOnTheWildernessArenaWithoutAMap()
+    {
+        var hero = Creature("HERO", false, 60, 40, 60, 8);
+        var orc = Creature("ORC", true, 6, 0, 0, 2);
+        var memory = new EclMemory { Party = new EclParty() };
+        memory.Party.Members.AddRange([hero, orc]);
+        var encounter = new EncounterState();
+        encounter.Monsters.Add(orc);
+        encounter.NotParty.Add(orc);
+        var kit = new FightKit
+        {
+            Tables = Tables(),
+            Spells = new SpellTable(new Dictionary<int, SpellInfo>()),
+            Items = new BaseItemTable(new byte[2048]),
+            AiSteps = new byte[16],
+        };
+
+        var fight = kit.Create(memory, encounter, Dice(5, 3, 7, 11, 2, 9), new FightStartArea
+        {
+            ViewMode = 0, PartyX = 8, PartyY = 8, PartyFacing = 2, WildX = 8, WildY = 8,
+        });
+
+        Assert.Equal(2, fight.List.Count);
+    }
+
     [Theory]
     [InlineData(5, 5, CreatureStatus.Unconscious)]
     [InlineData(5, 8, CreatureStatus.Dying)]
