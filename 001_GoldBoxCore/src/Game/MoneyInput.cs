@@ -69,8 +69,8 @@ public sealed class MoneyInput
         // Nothing happens on an empty field.
         if (Typed.Length == 0) return;
         Typed = Typed.Substring(0, Typed.Length - 1);
-        if (_cursor >= 0 && _cursor < 40) _cells[_cursor] = ' ';
         _cursor--;
+        if (_cursor >= 0 && _cursor < 40) _cells[_cursor] = ' ';
     }
 
     /// <summary>Pre-populated content.</summary>

@@ -288,6 +288,19 @@ public sealed class GameTests
     }
 
     [Fact]
+    public void BackspaceInTheMoneyFieldClearsTheLastDigitShown()
+    {
+        var money = new MoneyInput(500);
+        money.Key('1');
+        money.Key('2');
+
+        money.Backspace();
+
+        Assert.Equal("1", money.Typed);
+        Assert.Equal("1", money.ProgramCells);
+    }
+
+    [Fact]
     public void AShopSaleGivesACopyForTheCharactersGold()
     {
         var buyer = Creature("ANN", false, 8, 0, 50, 4);
