@@ -50,8 +50,8 @@ public sealed class GameTests
         return c;
     }
 
-    [Fact]
-    public void QuickFightRunsUntilTheMonsterIsDown()
+    /// <summary>A hero against an orc, started from the given area.</summary>
+    static (Fight Fight, EclCharacter Hero, EclCharacter Orc) HeroAgainstOrc(FightStartArea area)
     {
         var hero = Creature("HERO", false, 60, 40, 60, 8);
         var orc = Creature("ORC", true, 6, 0, 0, 2);
@@ -67,7 +67,13 @@ public sealed class GameTests
             Items = new BaseItemTable(new byte[2048]),
             AiSteps = new byte[16],
         };
-        var fight = kit.Create(memory, encounter, Dice(5, 3, 7, 11, 2, 9), new FightStartArea
+        return (kit.Create(memory, encounter, Dice(5, 3, 7, 11, 2, 9), area), hero, orc);
+    }
+
+    [Fact]
+    public void QuickFightRunsUntilTheMonsterIsDown()
+    {
+        var (fight, hero, orc) = HeroAgainstOrc(new FightStartArea
         {
             Map = AreaMap.Unread(), PartyX = 8, PartyY = 8, PartyFacing = 2, EclBlock = 1,
         });
@@ -83,22 +89,7 @@ public sealed class GameTests
     [Fact]
     public void AFightInViewZeroIsPlacedOnTheWildernessArenaWithoutAMap()
     {
-        var hero = Creature("HERO", false, 60, 40, 60, 8);
-        var orc = Creature("ORC", true, 6, 0, 0, 2);
-        var memory = new EclMemory { Party = new EclParty() };
-        memory.Party.Members.AddRange([hero, orc]);
-        var encounter = new EncounterState();
-        encounter.Monsters.Add(orc);
-        encounter.NotParty.Add(orc);
-        var kit = new FightKit
-        {
-            Tables = Tables(),
-            Spells = new SpellTable(new Dictionary<int, SpellInfo>()),
-            Items = new BaseItemTable(new byte[2048]),
-            AiSteps = new byte[16],
-        };
-
-        var fight = kit.Create(memory, encounter, Dice(5, 3, 7, 11, 2, 9), new FightStartArea
+        var (fight, _, _) = HeroAgainstOrc(new FightStartArea
         {
             ViewMode = 0, PartyX = 8, PartyY = 8, PartyFacing = 2, WildX = 8, WildY = 8,
         });
